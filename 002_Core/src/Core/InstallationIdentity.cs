@@ -1,0 +1,35 @@
+namespace Core;
+
+internal static class InstallConstants {
+	internal const string ProductName = "gardaTra.Windows";
+	internal const string ExecutableName = "GardaTra.Windows.exe";
+	internal const string InstallationFileName = "installation.json";
+	internal const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+	internal const string StartupValueName = "gardaTraWindows";
+	internal const string UninstallKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\gardaTra.Windows";
+
+	internal static string UserSid { get { return System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; } }
+	internal static string DirectoryPath { get { return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), Messages.l(), Messages.p()); } }
+	/// <summary>
+	/// The user's SID is appended so separate Windows users never block each other.
+	/// </summary>
+	internal static string MutexPrefix { get { return Messages.Q() + UserSid; } }
+	/// <summary>
+	/// Access denied still means the mutex exists, only under rights this process lacks, so it
+	/// counts as present.
+	/// </summary>
+	internal static bool MutexExists(string name) { try { using (System.Threading.Mutex.OpenExisting(name)) return true; } catch (System.Threading.WaitHandleCannotBeOpenedException) { return false; } catch (System.UnauthorizedAccessException) { return true; } }
+}
+
+internal sealed class SingleInstanceGuard : System.IDisposable {
+	private readonly System.Threading.Mutex Mutex;
+	private bool canStart;
+	internal bool CanStart { get { return canStart; } private set { canStart = value; } }
+	/// <summary>
+	/// The mutex is held for this guard's lifetime so other instances can see this one; CanStart
+	/// only reflects whether a differently suffixed mutex already exists, so the two names must
+	/// stay distinct.
+	/// </summary>
+	internal SingleInstanceGuard(string sessionKey = null) { sessionKey = sessionKey ?? InstallConstants.MutexPrefix; Mutex = new System.Threading.Mutex(false, sessionKey + Messages.q()); CanStart = !InstallConstants.MutexExists(sessionKey + Messages.R()); }
+	public void Dispose() { Mutex.Dispose(); }
+}

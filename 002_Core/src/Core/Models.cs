@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using Microsoft.Win32;
+using GardaTra.Setup;
+namespace Core {
+    /// <summary>
+    /// ErrorText holds the same text as Message.
+    /// </summary>
+    sealed class SetupException:Exception {
+        internal readonly string ErrorText;
+        internal SetupException(string m):base(m) {ErrorText=m;}
+    }
+    /// <summary>
+    /// A null cached result means not yet computed. IsResolved is volatile so other threads see it
+    /// without a lock.
+    /// </summary>
+    sealed class InstallOptions {
+        internal bool? CachedResult;
+        internal bool? CachedLegacyResult;
+        internal volatile bool IsResolved;
+    }
+    /// <summary>
+    /// All paths are fixed at construction. IsPerUserInstall is readonly and set to false, so the
+    /// per-user branches that read it never run for this class.
+    /// </summary>
+    sealed class InstallPlan {
+        internal readonly string InstallDirectory,ParentDirectory,ProgramsFolderPath,DesktopMainLink,StartMenuFolder,MutexPrefix,ProductFolderName,ProductKeyName,ExtraDataPath,LocalDataDirectory,RegistryRootKey,RegistrySubPath,DefaultValueData;
+        internal readonly bool IsPerUserInstall;
+        internal InstallPlan(Payload d) {
+            IsPerUserInstall=false;
+            // A payload with a test root is refused outright.
+            if(!string.IsNullOrEmpty(d.testRoot)) throw new SetupException(Messages.aQ());
+            InstallDirectory=InstallConstants.DirectoryPath;
+            ParentDirectory=Path.GetDirectoryName(InstallDirectory);
+            ProgramsFolderPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),Messages.l());
+            DesktopMainLink=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),Messages.cF());
+            StartMenuFolder=Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+            MutexPrefix=InstallConstants.MutexPrefix;
+            ProductFolderName=Messages.cf();
+            ProductKeyName=Messages.cG();
+            ExtraDataPath=Messages.cg();
+            RegistryRootKey=Messages.cH();
+            RegistrySubPath=Messages.cH();
+            DefaultValueData=Messages.ch();
+            LocalDataDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),Messages.l(),Messages.cI(),Messages.ci());
+        }
+        /// <summary>
+        /// Recomputed from InstallDirectory on every read.
+        /// </summary>
+        internal string ExecutablePath { get {return Path.Combine(InstallDirectory,Messages.aR());} }
+        internal string Uninstaller { get {return Path.Combine(InstallDirectory,Messages.ar());} }
+        internal string MainLink { get {return Path.Combine(ProgramsFolderPath,Messages.cF());} }
+        internal string SendLink { get {return Path.Combine(ProgramsFolderPath,Messages.cJ());} }
+        internal string SyncExe { get {return Path.Combine(InstallDirectory,Messages.at());} }
+        internal string SyncLink { get {return Path.Combine(ProgramsFolderPath,Messages.cj());} }
+        internal string RemoveLink { get {return Path.Combine(ProgramsFolderPath,Messages.cK());} }
+        /// <summary>
+        /// A per-user install would use a folder beside the install directory instead of the SendTo
+        /// folder.
+        /// </summary>
+        internal string SendToLink { get {return Path.Combine(IsPerUserInstall? Path.Combine(ParentDirectory,Messages.ck()) : Environment.GetFolderPath(Environment.SpecialFolder.SendTo),Messages.cL());} }
+        internal string LegacyMain { get {return Path.Combine(StartMenuFolder,Messages.cl());} }
+        internal string LegacySend { get {return Path.Combine(StartMenuFolder,Messages.cJ());} }
+        /// <summary>
+        /// Every shortcut the install may create or back up, including the desktop and legacy Start
+        /// Menu ones.
+        /// </summary>
+        internal string[] Links {get {return new[]{MainLink,SendLink,SyncLink,RemoveLink,SendToLink,DesktopMainLink,LegacyMain,LegacySend};}}
+    }
+}
+namespace GardaTra.Setup {
+    /// <summary>
+    /// Lowercase member names are the names stored in serialized payload and journal data. Renaming
+    /// one changes that format.
+    /// </summary>
+    sealed class PayloadFile {
+        public string name { get; set; }
+        public string resource { get; set; }
+        public string sha256 { get; set; }
+        public long bytes { get; set; }
+    }
+    sealed class Payload {
+        public int schema { get; set; }
+        public string product { get; set; }
+        public string version { get; set; }
+        public string testRoot { get; set; }
+        public string releaseMode { get; set; }
+        public string publisherCertificateSha256 { get; set; }
+        public string legalRevision { get; set; }
+        public List<PayloadFile> files { get; set; }
+    }
+    sealed class Installed {
+        public int schema;
+        public string product,version,owner,setupHash;
+        public List<PayloadFile> files;
+    }
+    sealed class FileBackup { public string name; public bool existed; public string backup,hash; }
+    sealed class LinkBackup { public string path; public bool existed; public string backup,hash; }
+    /// <summary>
+    /// existed, kind and value hold the state before install. The after fields hold what the
+    /// install writes. Binary data in either state is a base64 string.
+    /// </summary>
+    sealed class ValueBackup {
+        public string key,name;
+        public bool existed;
+        public string kind;
+        public object value;
+        public bool afterExisted;
+        public string afterKind;
+        public object after;
+    }
+    /// <summary>
+    /// committed marks whether the recorded changes were finished.
+    /// </summary>
+    sealed class Journal {
+        public int schema;
+        public string product,owner;
+        public bool committed;
+        public List<FileBackup> files;
+        public List<LinkBackup> links;
+        public List<ValueBackup> values;
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Threading.Tasks;
+
+namespace CloudSync
+{
+    /// <summary>
+    ///     An abstraction layer over a sync folder
+    /// </summary>
+    internal interface ISyncProvider : IDisposable
+    {
+        /// <summary>
+        ///     Should files sync on demand?
+        /// </summary>
+        bool FilesOnDemand { get; }
+
+        void SetHydrationHandler(string path, Func<DownloadRequest, Task> handler);
+
+        bool IsPlaceholder(string path);
+        bool IsPinned(string path);
+        RemoteItem GetMetadata(string path);
+        bool IsHydrated(string path);
+        /// <summary>
+        /// Reports the outcome as a bool, where UpdateMetadata returns nothing.
+        /// </summary>
+        bool TryUpdateMetadata(string path, RemoteItem item);
+        void UpdateMetadata(string path, RemoteItem item);
+        void MoveItem(string sourcePath, string targetPath, RemoteItem item);
+        void SetPinned(string path, bool pinned);
+        /// <summary>
+        /// Target is optional and defaults to null.
+        /// </summary>
+        void CreatePlaceholder(string path, string name, RemoteItem item, string identity, string target = null);
+        void SetInSync(string path, bool inSync);
+        bool Exists(string path);
+        void Dehydrate(string path);
+        void Hydrate(string path);
+        /// <summary>
+        /// Copies count bytes from buffer, beginning at index start, to the file at offset. For
+        /// example, offset 4096, start 0 and count 1024 fill file bytes 4096 to 5119.
+        /// </summary>
+        void WriteChunk(DownloadRequest request, long offset, byte[] buffer, int start, int count);
+        void Delete(string path);
+    }
+}

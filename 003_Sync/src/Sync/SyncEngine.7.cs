@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CloudSync;
+
+namespace Sync
+{
+    internal sealed partial class SyncEngine : IDisposable
+    {
+        /// <summary>
+        /// Cancellation is signalled first and the timer and watcher are disposed before awaiting
+        /// the run loop, so no new work is queued while it winds down.
+        /// </summary>
+        public async Task DisposeAsync()
+        {
+            stopSource.Cancel();
+            debounceTimer?.Dispose();
+            rootWatcher?.Dispose();
+            try { if (runTask != null) await runTask; }
+            catch (OperationCanceledException) { }
+            // State is saved under the run lock, so the save can't interleave with a sync pass
+            // that still holds it.
+            await runLock.WaitAsync();
+            try { SaveState(); fileSystemPolicy.Dispose(); }
+            finally { runLock.Release(); }
+        }
+
+        private async Task<bool> TryWriteAsync(SyncNode frame, RemoteItem remote, string relative, CancellationToken token)
+        {
+            // Items that can't be deferred are downloaded in full before any local move or
+            // conversion.
+            if (!remote.canDeferDownload) await DownloadAsync(remote, token, false, null);
+
+            var model = fileSystemPolicy as IFileOperations ?? throw new ServiceException("onedrive-required", 0, 0);
+            // The lease follows the item's file identity through moves; every Revalidate below
+            // checks it still refers to the same file.
+            var climber = SafeFileOps.OpenLease(syncState, frame, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, path => IsRecoverableLocalPath(frame, remote, path), true);
+
+            try
+            {
+                var folder = frame.relative;
+                var folderPath = SafeFileOps.CombineUnderRoot(syncState.root, relative);
+
+                if (folder != relative)
+                {
+                    if (File.Exists(folderPath) || Directory.Exists(folderPath))
+                    {
+                        // An existing target blocks the move unless it is the same path under
+                        // case-insensitive comparison and the same file identity, which allows a
+                        // case-only rename of this item.
+                        if (!(string.Equals(SafeFileOps.CombineUnderRoot(syncState.root, folder), folderPath, StringComparison.OrdinalIgnoreCase) && SafeFileOps.ReadFileIdentity(folderPath) == climber.fileId))
+                        {
+                            RecordConflict("restore-conflict", relative);
+                            return false;
+                        }
+                    }
+
+                    climber.MoveTo(relative);
+                    climber.VerifyState();
+                    frame.relative = relative;
+                }
+
+                // The previous remote metadata is copied through JSON before it is overwritten, so
+                // an interrupted run still holds the last materialized version.
+                if (frame.materializedRemote == null) frame.materializedRemote = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(frame.remote));
+                frame.remote = remote;
+                // First throws if no node has the parent's remote id, so the parent must already
+                // be tracked before its children are written.
+                frame.parentKey = remote.parentId == null ? null : syncState.nodes.First(e => e.remote.id == remote.parentId).key;
+
+                // State is persisted before the placeholder conversion, so a crash after it leaves
+                // a record that the node was moved.
+                PersistState();
+                var source = fileSystemPolicy.GetMetadata(climber.Path);
+                // The handle is closed before reporting to the file system model, then
+                // revalidated, so the item is still checked to be the same file.
+                climber.Close();
+                climber.Revalidate();
+                model.ReportConflict(syncState.root, frame.relative, remote, climber.fileId, source);
+                climber.SetFilter(CreateIdentityPredicate(remote));
+
+                frame.materializedRemote = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(remote));
+                PersistState();
+
+                // The in-sync mark and the pinned attributes are applied only for pinned items or
+                // items being restored.
+                if (frame.pinned || frame.restorePending)
+                {
+                    climber.Close();
+                    climber.Revalidate();
+                    fileSystemPolicy.SetInSync(folderPath, frame.pinned);
+                    if (frame.pinned) await Task.Run(() => SetAttributes(folderPath), token);
+
+                    climber.Revalidate();
+                    VerifyRemoteState(frame, remote, folderPath, climber.fileId);
+                }
+
+                // Clearing the snapshot marks the conversion as finished; while it is set, the
+                // node counts as half-written.
+                frame.materializedRemote = null;
+                if (frame.restorePending)
+                {
+                    frame.restorePending = false;
+                    // This removes every pending restore operation, not only the one for this
+                    // node.
+                    syncState.operations.RemoveAll(e => e.kind == PendingKind.Restore);
+                }
+
+                PersistState();
+                climber.Revalidate();
+                return true;
+            }
+            finally { climber.Dispose(); }
+        }
+    }
+}
