@@ -30,13 +30,17 @@ namespace App
                 // Failures in setting the identity or applying the list are only logged, so
                 // startup goes on without taskbar tasks.
                 Marshal.ThrowExceptionForHR(SetCurrentProcessExplicitAppUserModelID(ResourceStrings.CachedText473()));
-                CreateJumpList().Apply();
+                ApplyNewJumpList();
             }
             catch (Exception exception)
             {
                 Logger.AppendLog(ResourceStrings.CachedText474(), exception);
             }
         }
+
+        // The WPF types are only touched in methods of their own, so where WPF is missing (Mono) the
+        // failure to load them is raised inside the callers' try blocks.
+        static void ApplyNewJumpList() { CreateJumpList().Apply(); }
 
         static JumpList CreateJumpList()
         {
@@ -114,6 +118,17 @@ namespace App
             }
         }
 
+        static void ApplyTestJumpList()
+        {
+            JumpList list = CreateJumpList();
+            int rejected = 0;
+            list.JumpItemsRejected += (sender, e) => rejected += e.RejectedItems.Count;
+            list.Apply();
+            // All three tasks must be accepted; any rejected item or a different count fails
+            // the test.
+            if (rejected != 0 || list.JumpItems.Count != 3) throw new InvalidOperationException(ResourceStrings.CachedText486());
+        }
+
         /// <summary>Applies the jump list under a temporary identity, removes it again and writes a JSON report.</summary>
         internal static int RunJumpListSelfTest(string outputPath)
         {
@@ -127,13 +142,7 @@ namespace App
             {
                 Marshal.ThrowExceptionForHR(SetCurrentProcessExplicitAppUserModelID(appId));
                 steps.Add(ResourceStrings.CachedText485());
-                JumpList list = CreateJumpList();
-                int rejected = 0;
-                list.JumpItemsRejected += (sender, e) => rejected += e.RejectedItems.Count;
-                list.Apply();
-                // All three tasks must be accepted; any rejected item or a different count fails
-                // the test.
-                if (rejected != 0 || list.JumpItems.Count != 3) throw new InvalidOperationException(ResourceStrings.CachedText486());
+                ApplyTestJumpList();
                 steps.Add(ResourceStrings.CachedText487());
                 steps.Add(ResourceStrings.CachedText488());
                 destinations = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(ResourceStrings.CachedText489())));

@@ -32,7 +32,7 @@ namespace App
             _verifyOverride = verifyOverride;
             // The default runner moves the verification onto the thread pool, so the timeout race
             // below can complete while it runs.
-            _installerRunner = installerRunner ?? ((path, offer) => Task.Run(() => UpdateVerifier.A(path, offer, false)));
+            _installerRunner = installerRunner ?? ((path, offer) => Task.Run(() => UpdateVerifier.VerifyInstalledFile(path, offer, false)));
             _manifestTimeoutMs = manifestTimeoutMs;
             _downloadTimeoutMs = downloadTimeoutMs;
             _expectedKey = expectedKey ?? ResourceStrings.CachedText520();
@@ -69,7 +69,7 @@ namespace App
                                                                       {
                                                                           return memory.WriteAsync(chunk, 0, count, cts.Token);
                                                                       }).ConfigureAwait(false);
-                return UpdateVerifier.A(memory.ToArray(), _expectedKey, _expectedKeyId, DateTimeOffset.UtcNow, timestamp, _verifyOverride);
+                return UpdateVerifier.VerifyOffer(memory.ToArray(), _expectedKey, _expectedKeyId, DateTimeOffset.UtcNow, timestamp, _verifyOverride);
             }
         }
 
@@ -159,9 +159,9 @@ namespace App
                 throw new UpdateException(ResourceStrings.CachedText494());
             }
 
-            disk.A();
-            disk.B();
-            string downloadPath = Path.Combine(disk.cT, ResourceStrings.CachedText661() + Guid.NewGuid().ToString(ResourceStrings.CachedString56()) + ResourceStrings.CachedText662());
+            disk.EnsureFolder();
+            disk.DeleteStaleFiles();
+            string downloadPath = Path.Combine(disk.Folder, ResourceStrings.CachedText661() + Guid.NewGuid().ToString(ResourceStrings.CachedString56()) + ResourceStrings.CachedText662());
             string finalPath = Path.ChangeExtension(downloadPath, ResourceStrings.CachedText663());
             try
             {
@@ -203,7 +203,7 @@ namespace App
                                 Logger.AppendLog(ResourceStrings.CachedText659(), task.Exception);
                             }
 
-                            disk.B(downloadPath);
+                            disk.DeleteOwnedFile(downloadPath);
                         }, TaskScheduler.Default);
                         cts.Token.ThrowIfCancellationRequested();
                         await cleanup.ConfigureAwait(false);
@@ -220,21 +220,21 @@ namespace App
             catch
             {
                 // Both paths are removed because the failure may come before or after the rename.
-                disk.B(downloadPath);
-                disk.B(finalPath);
+                disk.DeleteOwnedFile(downloadPath);
+                disk.DeleteOwnedFile(finalPath);
                 throw;
             }
         }
 
         internal static Process LaunchInstaller(string installerPath, UpdateOffer offer, UpdateDisk disk)
         {
-            if (!disk.a(installerPath))
+            if (!disk.IsOwnedFile(installerPath))
                 throw new UpdateException(ResourceStrings.CachedText497());
             // Holding a read-share handle blocks writers between verification and process start,
             // so the bytes checked are the bytes run.
             using (new FileStream(installerPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                UpdateVerifier.A(installerPath, offer, true);
+                UpdateVerifier.VerifyInstalledFile(installerPath, offer, true);
                 // The current process id is passed on the installer's command line.
                 return Process.Start(new ProcessStartInfo(installerPath, ResourceStrings.CachedText523() + Process.GetCurrentProcess().Id.ToString()) { UseShellExecute = false });
             }

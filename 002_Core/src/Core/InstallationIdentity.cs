@@ -8,7 +8,10 @@ internal static class InstallConstants {
 	internal const string StartupValueName = "gardaTraWindows";
 	internal const string UninstallKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\gardaTra.Windows";
 
-	internal static string UserSid { get { return System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; } }
+	/// <summary>
+	/// Mono has no user SID (NotImplementedException); the user name scopes the names there.
+	/// </summary>
+	internal static string UserSid { get { try { return System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; } catch (System.NotImplementedException) { return System.Environment.UserName; } } }
 	internal static string DirectoryPath { get { return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), Messages.l(), Messages.p()); } }
 	/// <summary>
 	/// The user's SID is appended so separate Windows users never block each other.

@@ -28,7 +28,7 @@ namespace Core {
     /// </summary>
     sealed class InstallPlan {
         internal readonly string InstallDirectory,ParentDirectory,ProgramsFolderPath,DesktopMainLink,StartMenuFolder,MutexPrefix,ProductFolderName,ProductKeyName,ExtraDataPath,LocalDataDirectory,RegistryRootKey,RegistrySubPath,DefaultValueData;
-        internal readonly bool IsPerUserInstall;
+        internal readonly bool IsPerUserInstall,DeveloperBuild,aj;
         internal InstallPlan(Payload d) {
             IsPerUserInstall=false;
             // A payload with a test root is refused outright.

@@ -35,10 +35,10 @@ namespace CloudSync
         void Dehydrate(string path);
         void Hydrate(string path);
         /// <summary>
-        /// Copies count bytes from buffer, beginning at index start, to the file at offset. For
-        /// example, offset 4096, start 0 and count 1024 fill file bytes 4096 to 5119.
+        /// Copies the first count bytes of buffer to the file at offset and reports status with
+        /// them (0 = success). For example, offset 4096 and count 1024 fill file bytes 4096 to 5119.
         /// </summary>
-        void WriteChunk(DownloadRequest request, long offset, byte[] buffer, int start, int count);
+        void WriteChunk(DownloadRequest request, long offset, byte[] buffer, int count, int status);
         void Delete(string path);
     }
 }

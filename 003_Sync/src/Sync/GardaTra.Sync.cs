@@ -56,11 +56,14 @@ namespace Sync {
             do {
                 // Server intervals outside 2 to 10 seconds fall back to 5. The delay comes before
                 // each poll, so the first request waits too.
-                await Task.Delay(TimeSpan.FromSeconds(device.intervalSeconds < 2 || device.intervalSeconds > 10 ? 5 : device.intervalSeconds), cancel);
+                await Task.Delay(TimeSpan.FromSeconds(device.interval < 2 || device.interval > 10 ? 5 : device.interval), cancel);
                 try {
                     using (HttpResponseMessage response = await Raw(() => request(AuthUri("device/token"), new DeviceCodeBody<string>(device.deviceCode)), false, cancel)) {
                         AuthSession t = await ReadJsonAsync<AuthSession>(response, cancel);
-                        return Validate(t, null, null);
+                        object account = null, email = null; if (t.User != null) { t.User.TryGetValue(EncodedStringTable.hr(), out account); t.User.TryGetValue(EncodedStringTable.hS(), out email); }
+                        // The new session is saved before it is used, as on a refresh.
+                        Credentials next = Validate(t, account as string, email as string);
+                        store.SaveSecrets(next); Credentials = next; return next;
                     }
                 } catch (ServiceException e) {
                     // These error descriptions mean the user has not finished yet or the server

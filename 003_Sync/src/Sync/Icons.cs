@@ -18,8 +18,21 @@ namespace Sync
             // exists.
             using (var stream = type.GetManifestResourceStream("GardaTra.Icons." + name + ".ico"))
             {
-                if (stream != null)
+                // WPF is absent under Mono, so there only the .png is read.
+                if (stream != null && Type.GetType("Mono.Runtime") == null)
                 {
+                    var icon = DecodeIcon(stream);
+                    if (icon != null) return icon;
+                }
+            }
+            using (var stream = type.GetManifestResourceStream("GardaTra.Icons." + name + ".png"))
+            using (var decoded = new Bitmap(stream ?? throw new InvalidDataException("icon" + name)))
+                return new Bitmap(decoded);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Bitmap DecodeIcon(Stream stream)
+        {
                     try
                     {
                         // OnLoad reads the whole image now, so the frame does not depend on the
@@ -41,14 +54,10 @@ namespace Sync
                     catch (NotSupportedException) { }
                     catch (FileFormatException) { }
                     catch (InvalidOperationException) { }
-                }
-            }
-            using (var stream = type.GetManifestResourceStream("GardaTra.Icons." + name + ".png"))
-            using (var decoded = new Bitmap(stream ?? throw new InvalidDataException("icon" + name)))
-                return new Bitmap(decoded);
+                    return null;
         }
 
-        internal static Bitmap RenderSymbol(SyncState symbol, Color color, int dpi)
+        internal static Bitmap RenderSymbol(SyncSymbol symbol, Color color, int dpi)
         {
             // The size scales 18 px at 96 DPI by the device DPI, with a floor of 14 px; at 144 DPI
             // it is 27 px, and at 72 DPI 13.5 rounds to 14.
@@ -65,15 +74,15 @@ namespace Sync
                 graphics.ScaleTransform(pixels / 20f, pixels / 20f);
                 switch (symbol)
                 {
-                    case SyncState.Pending:
+                    case SyncSymbol.Pending:
                         graphics.DrawRectangle(pen, 2.5f, 2.5f, 15f, 15f);
                         graphics.DrawLine(pen, 2.5f, 7f, 17.5f, 7f);
                         graphics.DrawLine(pen, 8f, 7f, 8f, 17.5f);
                         break;
-                    case SyncState.PendingPinned:
+                    case SyncSymbol.PendingPinned:
                         Points(new[] { new PointF(1.8f, 10), new PointF(6, 10), new PointF(8.5f, 4), new PointF(12, 16), new PointF(14, 10), new PointF(18.2f, 10) });
                         break;
-                    case SyncState.Synced:
+                    case SyncSymbol.Synced:
                         foreach (var y in new[] { 4, 10, 16 })
                         {
                             // The middle line has its knob at x=12 and the outer lines at x=7;
@@ -84,27 +93,27 @@ namespace Sync
                             graphics.DrawEllipse(pen, x - 2, y - 2, 4, 4);
                         }
                         break;
-                    case SyncState.SyncedPinned:
+                    case SyncSymbol.SyncedPinned:
                         Points(new[] { new PointF(2, 16.5f), new PointF(2, 4.5f), new PointF(7.5f, 4.5f), new PointF(9.5f, 7), new PointF(18, 7), new PointF(18, 16.5f), new PointF(2, 16.5f) });
                         break;
-                    case SyncState.Offline:
+                    case SyncSymbol.Offline:
                         graphics.DrawArc(pen, 3, 3, 14, 14, 194, 145); graphics.DrawArc(pen, 3, 3, 14, 14, 14, 145);
                         Points(new[] { new PointF(17.3f, 3.4f), new PointF(17, 8), new PointF(12.8f, 7.4f) });
                         Points(new[] { new PointF(2.7f, 16.6f), new PointF(3, 12), new PointF(7.2f, 12.6f) });
                         break;
-                    case SyncState.OfflinePinned:
+                    case SyncSymbol.OfflinePinned:
                         graphics.DrawLine(pen, 7, 4, 7, 16); graphics.DrawLine(pen, 13, 4, 13, 16);
                         break;
-                    case SyncState.Error:
+                    case SyncSymbol.Error:
                         Points(new[] { new PointF(6, 3), new PointF(16, 10), new PointF(6, 17), new PointF(6, 3) });
                         break;
-                    case SyncState.ErrorPinned:
+                    case SyncSymbol.ErrorPinned:
                         graphics.DrawEllipse(pen, 2, 2, 16, 16); Points(new[] { new PointF(6, 10), new PointF(9, 13), new PointF(14, 7) });
                         break;
-                    case SyncState.SyncingPinned:
+                    case SyncSymbol.SyncingPinned:
                         graphics.DrawEllipse(pen, 2, 2, 16, 16); graphics.DrawLine(pen, 10, 6, 10, 11); graphics.DrawEllipse(pen, 9.65f, 13.4f, .7f, .7f);
                         break;
-                    case SyncState.Syncing:
+                    case SyncSymbol.Syncing:
                         using (var path = new GraphicsPath())
                         {
                             path.AddBezier(5, 15, 1, 15, 1, 9, 5.5f, 9);
@@ -113,9 +122,9 @@ namespace Sync
                             path.CloseFigure(); graphics.DrawPath(pen, path);
                         }
                         break;
-                    case SyncState.ConflictPinned:
-                    case SyncState.Conflict:
-                        bool down = symbol == SyncState.ConflictPinned;
+                    case SyncSymbol.ConflictPinned:
+                    case SyncSymbol.Conflict:
+                        bool down = symbol == SyncSymbol.ConflictPinned;
                         // Both states put the arrowhead at y=10. ConflictPinned points the tip
                         // down to 15 with the bar at 18, and the other points up to 5 with the bar
                         // at 2.
@@ -135,13 +144,17 @@ namespace Sync
         /// <summary>
         /// Setting the same value does nothing, so the bitmap is not drawn again.
         /// </summary>
-        SyncState? symbol; internal SyncState? Symbol { get => symbol; set { if (symbol != value) { symbol = value; Refresh(); } } }
-        internal SymbolButton() { AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; TextImageRelation = TextImageRelation.ImageBeforeText; ImageAlign = ContentAlignment.MiddleCenter; DpiChangedAfterParent += (s, e) => Refresh(); ForeColorChanged += (s, e) => Refresh(); }
+        SyncSymbol? symbol; internal SyncSymbol? Symbol { get => symbol; set { if (symbol != value) { symbol = value; Refresh(); } } }
+        internal SymbolButton() { AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; TextImageRelation = TextImageRelation.ImageBeforeText; ImageAlign = ContentAlignment.MiddleCenter; if (!Mono) HookDpi(); ForeColorChanged += (s, e) => Refresh(); }
+        // Mono's Windows Forms has no DeviceDpi or DpiChangedAfterParent; there the button draws at 96 DPI.
+        static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] void HookDpi() { DpiChangedAfterParent += (s, e) => Refresh(); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] int WindowsDpi() { return DeviceDpi; }
         /// <summary>
         /// The old image is disposed only after the new one is assigned, so the button never shows
         /// a disposed bitmap.
         /// </summary>
-        new void Refresh() { var previous = Image; Image = symbol.HasValue ? IconRenderer.RenderSymbol(symbol.Value, ForeColor, DeviceDpi) : null; previous?.Dispose(); }
+        new void Refresh() { var previous = Image; Image = symbol.HasValue ? IconRenderer.RenderSymbol(symbol.Value, ForeColor, Mono ? 96 : WindowsDpi()) : null; previous?.Dispose(); }
         /// <summary>
         /// The image is detached before disposal so the base class does not paint with a freed
         /// bitmap.

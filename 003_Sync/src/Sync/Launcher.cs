@@ -84,7 +84,7 @@ namespace Sync
                 }
                 // The names include the user SID, so one instance runs per user and different
                 // users do not block each other.
-                var session_id = EncodedStringTable.Ci() + WindowsIdentity.GetCurrent().User.Value;
+                var session_id = EncodedStringTable.Ci() + StartGate.UserSid;
                 using (var signal = new EventWaitHandle(false, EventResetMode.AutoReset,
                     session_id + EncodedStringTable.CJ()))
                 using (var mutex = new Mutex(false, session_id))

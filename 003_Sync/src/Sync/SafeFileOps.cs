@@ -1,3 +1,4 @@
+global using LockedSession = Sync.SafeFileOps.LockedSession;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -215,6 +216,7 @@ namespace Sync {
             }
         }
 
+        internal static List<FileEntry> A(string Root, Func<string, bool> AllowReparse) => EnumerateEntries(Root, AllowReparse);
         internal static List<FileEntry> EnumerateEntries(string Root, Func<string, bool> AllowReparse) {
             List<FileEntry> Entries = new List<FileEntry>();
             Queue<string> Pending = new Queue<string>();
@@ -1637,6 +1639,11 @@ namespace Sync {
                 Store.Validate();
             }
 
+            internal void Write(string Id, bool Folder, Func<string, bool> Filter) => Bind(Id, Folder, Filter);
+            internal void VerifyState() => Verify();
+            // ReleaseFinal drops the handle (after a last Verify) so the provider can open the file; Release rechecks the folder chain.
+            internal void ReleaseFinal() => Close();
+            internal void Release() => Revalidate();
             internal void Bind(string Id, bool Folder, Func<string, bool> Filter) {
                 Revalidate();
                 Ensure(Handle == null && FileId == null && Utilities.IsValidLength(Id, 24), EncodedStringTable.gH());
@@ -2402,6 +2409,9 @@ namespace Sync {
                 return WalkCore(Visit, RequirePlain);
             }
 
+            internal bool A(Func<string, string, bool, bool> Visit) => WalkPlaceholders(Visit);
+            internal bool A(Func<string, string, bool, bool> Visit, bool RequirePlain) => Walk(Visit, RequirePlain);
+            internal void A() => Verify();
             internal bool WalkPlaceholders(Func<string, string, bool, bool> Visit) {
                 Ensure(PlaceholderMode, EncodedStringTable.Hj());
                 return WalkCore(Visit, false);

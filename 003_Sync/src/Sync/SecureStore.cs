@@ -24,6 +24,7 @@ namespace Sync
             // another folder.
             if ((File.GetAttributes(RootDirectory) & FileAttributes.ReparsePoint) != 0)
                 throw new ServiceException(EncodedStringTable.BD(), 0, 0);
+            try {
             var acl = new DirectorySecurity();
             // Inheritance is cut and inherited rules are dropped, so the single full-control rule
             // for the current user is the whole access list.
@@ -33,11 +34,16 @@ namespace Sync
                 FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
             Directory.SetAccessControl(RootDirectory, acl);
+            // Mono has no Windows identities or ACLs; owner-only mode 700 gives the same access.
+            } catch (NotImplementedException) { if (chmod(RootDirectory, 448) != 0) throw; }
             DataDirectory = Path.Combine(RootDirectory, EncodedStringTable.br());
             EntryDirectory = Path.Combine(RootDirectory, EncodedStringTable.bS());
             Directory.CreateDirectory(DataDirectory);
             Directory.CreateDirectory(EntryDirectory);
         }
+
+        [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+        private static extern int chmod(string path, int mode);
 
         internal static void WriteFile(string path, byte[] bytes)
         {

@@ -15,7 +15,7 @@ namespace Sync
         /// when it is a folder-kind remote, is pinned, or has staging, creation, children or queued
         /// operations, so only settled leaf files are touched.
         /// </summary>
-        public async Task RunAsync(CancellationToken b)
+        public async Task ScanAsync(CancellationToken b)
         {
             if (!fileSystemPolicy.FilesOnDemand)
             {
@@ -29,9 +29,9 @@ namespace Sync
                 foreach (var item in syncState.nodes.Where((SyncNode i) => i.remote != null && i.remote.kind != EncodedStringTable.bh() && !i.pinned))
                 {
                     b.ThrowIfCancellationRequested();
-                    // Any queued operation for the same itemKey means local state may still
+                    // Any queued operation for the same node key means local state may still
                     // change, so converting it now could discard pending work.
-                    if (item.pendingCanonical || item.restorePending || HasCreationPending(item) || HasChildren(item) || syncState.operations.Any((PendingOperation operation) => operation.itemKey == item.itemKey))
+                    if (item.pendingCanonical || item.restorePending || HasCreationPending(item) || HasChildren(item) || syncState.operations.Any((PendingOperation operation) => operation.nodeKey == item.key))
                     {
                         continue;
                     }
@@ -91,15 +91,15 @@ namespace Sync
                             await DownloadAsync(item.remote, b, false, null);
                         }
                         // Handles are released before CreatePlaceholder, which works on the path;
-                        // ReleaseFinal is called again afterwards for the session.ee handle.
+                        // ReleaseFinal is called again afterwards for the session.FileId handle.
                         session.ReleaseAll();
                         session.ReleaseFinal();
-                        fileSystemPolicy.CreatePlaceholder(syncState.root, item.relative, item.remote, hash, session.ee);
+                        fileSystemPolicy.CreatePlaceholder(syncState.root, item.relative, item.remote, hash, session.FileId);
                         session.ReleaseFinal();
-                        VerifyRemoteState(item, item.remote, path, session.ee);
+                        VerifyRemoteState(item, item.remote, path, session.FileId);
                         item.materializedRemote = null;
                         item.localHash = hash;
-                        HydrateFile(item, path, session.ee, session.ReleaseFinal);
+                        HydrateFile(item, path, session.FileId, session.ReleaseFinal);
                     }
                 }
             }
@@ -113,7 +113,7 @@ namespace Sync
         /// Re-applies pinned state to every non-folder remote node. With keepPinned, orphan
         /// recovery runs first; otherwise orphans are only retried.
         /// </summary>
-        public async Task ProcessQueueAsync(CancellationToken b, bool keepPinned)
+        public async Task SyncAsync(bool keepPinned, CancellationToken b)
         {
             // Unregistered sync roots are left untouched.
             if (syncState.unregistered)
@@ -281,10 +281,10 @@ namespace Sync
                         lease.Close();
                         using (var walker = SafeFileOps.OpenTreeWalker(syncState, path, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), lease.fileId))
                         {
-                            // Every child in the walked tree must match the entry's checksum state
-                            // before the orphan is removed; otherwise recovery stops with an
-                            // error.
-                            if (!walker.A((string name, string client, bool changed) => client == Utilities.Ge ? (entry.localChecksumState == 0) : (entry.localChecksumState != 1), true))
+                            // The walked tree must hold the leased folder with the entry's identity,
+                            // which is detached from the placeholder system; otherwise recovery stops
+                            // with an error.
+                            if (!walker.A(new ContentWriter { Name = path, Context = new OrphanContext { Remote = entry, Path = lease, Engine = this } }.TryWriteContent, true))
                             {
                                 throw new ServiceException(EncodedStringTable.Gm(), 0, 0);
                             }
@@ -339,7 +339,7 @@ namespace Sync
             }
         }
 
-        private async Task ProcessCreationAsync(SyncNode target, CancellationToken b)
+        private async Task RefreshPlaceholdersAsync(SyncNode target, CancellationToken b)
         {
             if (!fileSystemPolicy.FilesOnDemand)
             {
@@ -358,7 +358,7 @@ namespace Sync
                 bool hydrated = fileSystemPolicy.IsHydrated(path);
                 // An unpinned hydrated file with no queued operations only gets its metadata
                 // updated when possible, so its local content stays as it is.
-                if (hydrated && !node.pinned && !syncState.operations.Any((PendingOperation operation) => operation.itemKey == node.itemKey))
+                if (hydrated && !node.pinned && !syncState.operations.Any((PendingOperation operation) => operation.nodeKey == node.key))
                 {
                     if (fileSystemPolicy.TryUpdateMetadata(path, node.materializedRemote ?? node.remote))
                     {

@@ -219,7 +219,7 @@ namespace Sync
                 this.RecordConflict(EncodedStringTable.cs(), node.relative);
                 return;
             }
-            if (!this.IsReservedName(node.relative))
+            if (!IsReservedName(node.relative))
             {
                 this.RecordConflict(EncodedStringTable.Da(), node.relative);
                 return;
@@ -936,7 +936,7 @@ namespace Sync
                     node.hydrated = false;
                     node.localHash = null;
                     node.materializedRemote = null;
-                    this.ClearRecoveryPending(node);
+                    ClearRecoveryPending(node);
                     this.PersistState();
                 }
                 recovered.Release();

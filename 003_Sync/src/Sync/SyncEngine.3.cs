@@ -587,12 +587,14 @@ namespace Sync
         private sealed class CachedEntry
         {
             internal RemoteItem Id;
-            internal string ETag;
+            internal string FileIdentity;
         }
 
         [Serializable]
         private sealed partial class DelegateCache
         {
+            internal static readonly DelegateCache Instance = new DelegateCache();
+
             internal bool IsInvalidOrphan(RecoveryEntry entry)
             {
                 return entry == null || !Utilities.IsValidLength(entry.key, 32) || entry.remote == null || !Utilities.IsValidLength(entry.remote.id, 32) || !Utilities.IsValidLength(entry.remote.etag, 64) || entry.relative == null || entry.originalRelative == null || string.IsNullOrWhiteSpace(entry.reason);

@@ -71,7 +71,7 @@ namespace Sync {
 
             internal void RemovePending()
             {
-                Context.Parent.Engine.fileSystemPolicy.c(Path);
+                Context.Parent.Engine.fileSystemPolicy.Dehydrate(Path);
             }
         }
 
@@ -285,7 +285,7 @@ namespace Sync {
 
             internal void RemovePath()
             {
-                Group.Group.Engine.fileSystemPolicy.c(Path);
+                Group.Group.Engine.fileSystemPolicy.Dehydrate(Path);
             }
 
             internal bool IsItemDeleteOperation(PendingOperation op)
@@ -298,12 +298,12 @@ namespace Sync {
                 SyncEngine engine = Group.Group.Engine;
                 // Checks the remote identity read back from the local path against Item, so a path
                 // that now holds some other item is not accepted.
-                return engine.IsSameRemoteIdentity(Item, engine.fileSystemPolicy.B(path));
+                return engine.IsSameRemoteIdentity(Item, engine.fileSystemPolicy.GetMetadata(path));
             }
 
             internal void RemoveRecordedPath()
             {
-                Group.Group.Engine.fileSystemPolicy.c(Path);
+                Group.Group.Engine.fileSystemPolicy.Dehydrate(Path);
             }
 
             internal bool IsItemRemoveOperation(PendingOperation op)
@@ -371,7 +371,7 @@ namespace Sync {
 
             internal void RemoveRecord()
             {
-                Engine.fileSystemPolicy.c(Path);
+                Engine.fileSystemPolicy.Dehydrate(Path);
             }
         }
 
@@ -384,7 +384,7 @@ namespace Sync {
 
             internal bool IsLocalPathPresent(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.B(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
             }
         }
 
@@ -731,9 +731,9 @@ namespace Sync {
             /// </summary>
             internal bool IsFilesOnDemandMatch(string path)
             {
-                if (!Engine.fileSystemPolicy.FilesOnDemand || Remote == null || !Engine.fileSystemPolicy.A(path) || Engine.fileSystemPolicy.b(path))
+                if (!Engine.fileSystemPolicy.FilesOnDemand || Remote == null || !Engine.fileSystemPolicy.IsPlaceholder(path) || Engine.fileSystemPolicy.IsHydrated(path))
                     return false;
-                RemoteItem current = Engine.fileSystemPolicy.B(path);
+                RemoteItem current = Engine.fileSystemPolicy.GetMetadata(path);
                 if (current == null)
                     return false;
                 if (current.id == Remote.id && current.etag == Remote.etag)
@@ -784,9 +784,9 @@ namespace Sync {
             {
                 // Placeholders are only checked in files-on-demand mode. Unlike
                 // IsFilesOnDemandMatch, this does not call check b.
-                if (!Engine.fileSystemPolicy.FilesOnDemand || !Engine.fileSystemPolicy.A(path))
+                if (!Engine.fileSystemPolicy.FilesOnDemand || !Engine.fileSystemPolicy.IsPlaceholder(path))
                     return false;
-                RemoteItem current = Engine.fileSystemPolicy.B(path);
+                RemoteItem current = Engine.fileSystemPolicy.GetMetadata(path);
                 return current != null && current.id == Remote.id && current.etag == Remote.etag;
             }
         }
@@ -798,7 +798,7 @@ namespace Sync {
 
             internal bool IsPathRecoverable(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.B(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
             }
         }
 
@@ -810,7 +810,7 @@ namespace Sync {
 
             internal bool IsRecoverableLocalPath(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.B(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
             }
 
             internal bool HasRemoteParentId(SyncNode node) => !node.retired && node.remote?.id == Remote.parentId;
@@ -828,7 +828,7 @@ namespace Sync {
 
             internal void RemovePathRecord()
             {
-                Context.Engine.fileSystemPolicy.c(Path);
+                Context.Engine.fileSystemPolicy.Dehydrate(Path);
             }
         }
 
@@ -851,7 +851,7 @@ namespace Sync {
 
             internal bool IsLocalPathOfItem(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.B(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
             }
 
             internal bool IsOtherItemInFolder(SyncNode node)
@@ -868,7 +868,7 @@ namespace Sync {
 
             internal void RemoveScanPath()
             {
-                Engine.fileSystemPolicy.c(Path.Path);
+                Engine.fileSystemPolicy.Dehydrate(Path.Path);
             }
         }
 
@@ -939,7 +939,7 @@ namespace Sync {
 
             internal bool CanRecoverPath(string path)
             {
-                return Engine.fileSystemPolicy.A(path) && Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.B(path));
+                return Engine.fileSystemPolicy.IsPlaceholder(path) && Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
             }
 
             internal bool TryRecoverPath(string path)
@@ -947,7 +947,7 @@ namespace Sync {
                 // The handler delegate is created once and reused across tree walks.
                 if (Handler == null)
                     Handler = HandleRecovery;
-                return SafeFileOps.WalkTree(Engine.syncState, path, Engine.fileSystemPolicy.a, Engine.fileSystemPolicy.A, Handler, Item.fileId);
+                return SafeFileOps.WalkTree(Engine.syncState, path, Engine.fileSystemPolicy.IsPinned, Engine.fileSystemPolicy.IsPlaceholder, Handler, Item.fileId);
             }
 
             internal bool HandleRecovery(string path, string fileId, bool matched)

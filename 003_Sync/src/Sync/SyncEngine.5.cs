@@ -52,7 +52,7 @@ namespace Sync
                     IFileOperations filesOnDemandWorkspace = fileSystemPolicy as IFileOperations;
                     if (filesOnDemandWorkspace == null)
                         throw new ServiceException(EncodedStringTable.GI(), 0, 0);
-                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, fileSystemPolicy.IsPathAllowed, fileSystemPolicy.IsPlaceholder))
+                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
                     {
                         string tempLocal = filesOnDemandWorkspace.ResolveName(syncState.root, previousCreationTempRelative, previousRemote);
                         // The identity marker is bound to the resolved path so VerifyState can
@@ -64,7 +64,7 @@ namespace Sync
                 }
                 else if (node.folder)
                 {
-                    using (SafeFileOps.FileLease folderApplyTransaction = SafeFileOps.CreateFolderLease(syncState, previousCreationTempRelative, fileSystemPolicy.IsPathAllowed, fileSystemPolicy.IsPlaceholder))
+                    using (SafeFileOps.FileLease folderApplyTransaction = SafeFileOps.CreateFolderLease(syncState, previousCreationTempRelative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
                     {
                         CompleteCreation(node, folderApplyTransaction.fileId);
                         folderApplyTransaction.VerifyState();
@@ -73,10 +73,10 @@ namespace Sync
                 else
                 {
                     string blobLocal = await DownloadAsync(previousRemote, token, false, null);
-                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, fileSystemPolicy.IsPathAllowed, fileSystemPolicy.IsPlaceholder))
+                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
                     using (FileStream localBlobRead = new FileStream(blobLocal, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        var result = SafeFileOps.WriteFileToDirectory(syncState, previousCreationTempRelative, localBlobRead, previousRemote.bytes, previousRemote.sha256, fileSystemPolicy.IsPathAllowed, fileSystemPolicy.IsPlaceholder);
+                        var result = SafeFileOps.WriteFileToDirectory(syncState, previousCreationTempRelative, localBlobRead, previousRemote.bytes, previousRemote.sha256, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder);
                         applyTransaction.Bind(result.Item2, false, null);
                         CompleteCreation(node, result.Item2);
                         applyTransaction.VerifyState();
@@ -102,7 +102,7 @@ namespace Sync
                 // or already-moved location for the call and always restored afterwards, even when
                 // opening throws.
                 node.relative = currentCreationTempRelative;
-                promotion = SafeFileOps.OpenLease(syncState, node, fileSystemPolicy.IsPathAllowed, fileSystemPolicy.IsPlaceholder, CreateIdentityPredicate(previousRemote), true);
+                promotion = SafeFileOps.OpenLease(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, CreateIdentityPredicate(previousRemote), true);
             }
             finally
             {
@@ -155,7 +155,7 @@ namespace Sync
             {
                 try
                 {
-                    SafeFileOps.PrepareRoot(syncState, false, fileSystemPolicy.IsPathAllowed);
+                    SafeFileOps.PrepareRoot(syncState, false, fileSystemPolicy.IsPinned);
                     if (syncState.unregistered)
                     {
                         SetStatus(EncodedStringTable.DB());
@@ -232,10 +232,10 @@ namespace Sync
                     {
                         // Folders are marked in sync only when nothing is queued, orphaned or
                         // awaiting reconcile; the root flag always mirrors that result.
-                        bool inSync = syncState.operations.Count == 0 && syncState.creationOrphans.Count == 0 && !syncState.nodes.Any(NeedsReconcile);
+                        bool inSync = syncState.operations.Count == 0 && syncState.creationOrphans.Count == 0 && !syncState.nodes.Any(DelegateCache.Instance.NeedsReconcile);
                         if (inSync)
                         {
-                            foreach (SyncNode folder in syncState.nodes.Where(IsActiveFolder))
+                            foreach (SyncNode folder in syncState.nodes.Where(DelegateCache.Instance.IsActiveFolder))
                             {
                                 string folderLocal = SafeFileOps.CombineUnderRoot(syncState.root, folder.relative);
                                 if (Directory.Exists(folderLocal) && fileSystemPolicy.IsPlaceholder(folderLocal))
@@ -248,8 +248,8 @@ namespace Sync
 
                     string status;
                     if (!conflictRaised && syncState.creationOrphans.Count <= 0
-                        && !syncState.operations.Any(HasOperationError)
-                        && !syncState.nodes.Any(NeedsReconcileAlt))
+                        && !syncState.operations.Any(DelegateCache.Instance.HasOperationError)
+                        && !syncState.nodes.Any(DelegateCache.Instance.NeedsReconcileAlt))
                         status = syncState.operations.Count <= 0 ? EncodedStringTable.cn() : EncodedStringTable.aZ();
                     else
                         status = EncodedStringTable.cO();
@@ -288,9 +288,9 @@ namespace Sync
                 if (unregister && !syncState.unregistered)
                 {
                     // Unregistering is refused while any trash-related node remains.
-                    if (syncState.nodes.Any(IsTrashRelated))
+                    if (syncState.nodes.Any(DelegateCache.Instance.IsTrashRelated))
                         throw new ServiceException(EncodedStringTable.iW(), 0, 0);
-                    fileSystemPolicy.Unregister(syncState.root);
+                    fileSystemPolicy.Delete(syncState.root);
                     syncState.unregistered = true;
                     SaveState();
                 }
@@ -351,13 +351,13 @@ namespace Sync
                     // looping forever.
                     if (read == 0)
                         throw new ServiceException(EncodedStringTable.iX(), 0, 0);
-                    fileSystemPolicy.TransferData(request, position, buffer, read, 0);
+                    fileSystemPolicy.WriteChunk(request, position, buffer, read, 0);
                     position += read;
                 }
                 // A zero-byte file never enters the copy loop, so one empty transfer at offset 0
                 // is still sent to complete the request.
                 if (remote.bytes == 0L)
-                    fileSystemPolicy.TransferData(request, 0L, new byte[0], 0, 0);
+                    fileSystemPolicy.WriteChunk(request, 0L, new byte[0], 0, 0);
             }
         }
     }

@@ -92,13 +92,13 @@ namespace Sync
             {
               KindProgressReporter reporter = new KindProgressReporter();
               reporter.Context = context;
-              string bodyPath = this.blobStore.A(operation.bodyFile);
+              string bodyPath = this.blobStore.GetStoredPath(operation.bodyFile);
               // The staged body must still exist and match the recorded SHA-256; otherwise the
               // upload fails with a ServiceException and goes through the retry path.
               if (!File.Exists(bodyPath) || Utilities.ComputeFileSha256Hex(bodyPath) != operation.sha256)
                 throw new ServiceException(EncodedStringTable.cw(), 0, 0);
               reporter.Key = node.relative;
-              remote = await this.remoteClient.A((object) new UploadRequest<string, string, string, string, string, string>(operation.opId, operation.id, operation.parentId, operation.name, operation.kind, operation.expectedEtag), bodyPath, operation.sha256, cancelToken, new Action<long, long>(reporter.ReportKindProgress));
+              remote = await this.remoteClient.UploadFileAsync((object) new UploadRequest<string, string, string, string, string, string>(operation.opId, operation.id, operation.parentId, operation.name, operation.kind, operation.expectedEtag), bodyPath, operation.sha256, cancelToken, new Action<long, long>(reporter.ReportKindProgress));
             }
             else
             {
@@ -128,7 +128,7 @@ namespace Sync
                 if (operation.action == EncodedStringTable.fu())
                   request[EncodedStringTable.iZ()] = (object) operation.parentId;
               }
-              remote = await this.remoteClient.A((object) request, cancelToken);
+              remote = await this.remoteClient.PostForItemAsync((object) request, cancelToken);
             }
             SafeFileOps.IndexRemoteItems((IList<RemoteItem>) new RemoteItem[1]
             {
@@ -223,7 +223,7 @@ namespace Sync
               this.SaveState();
             if (completed && operation.bodyFile != null)
             {
-              string blobPath = this.blobStore.A(operation.bodyFile);
+              string blobPath = this.blobStore.GetStoredPath(operation.bodyFile);
               if (File.Exists(blobPath))
                 File.Delete(blobPath);
             }

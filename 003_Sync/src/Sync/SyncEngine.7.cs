@@ -36,7 +36,8 @@ namespace Sync
             var model = fileSystemPolicy as IFileOperations ?? throw new ServiceException("onedrive-required", 0, 0);
             // The lease follows the item's file identity through moves; every Revalidate below
             // checks it still refers to the same file.
-            var climber = SafeFileOps.OpenLease(syncState, frame, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, path => IsRecoverableLocalPath(frame, remote, path), true);
+            var matcher = new ParentFolderMatcher { Engine = this, Item = frame, Remote = remote };
+            var climber = SafeFileOps.OpenLease(syncState, frame, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, matcher.IsRecoverableLocalPath, true);
 
             try
             {
@@ -66,9 +67,9 @@ namespace Sync
                 // an interrupted run still holds the last materialized version.
                 if (frame.materializedRemote == null) frame.materializedRemote = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(frame.remote));
                 frame.remote = remote;
-                // First throws if no node has the parent's remote id, so the parent must already
-                // be tracked before its children are written.
-                frame.parentKey = remote.parentId == null ? null : syncState.nodes.First(e => e.remote.id == remote.parentId).key;
+                // First throws if no live node has the parent's remote id, so the parent must
+                // already be tracked before its children are written.
+                frame.parentKey = remote.parentId == null ? null : syncState.nodes.First(matcher.HasRemoteParentId).key;
 
                 // State is persisted before the placeholder conversion, so a crash after it leaves
                 // a record that the node was moved.
@@ -91,7 +92,7 @@ namespace Sync
                     climber.Close();
                     climber.Revalidate();
                     fileSystemPolicy.SetInSync(folderPath, frame.pinned);
-                    if (frame.pinned) await Task.Run(() => SetAttributes(folderPath), token);
+                    if (frame.pinned) await Task.Run(new LocalPathContext { Path = folderPath, Context = matcher }.RemovePathRecord, token);
 
                     climber.Revalidate();
                     VerifyRemoteState(frame, remote, folderPath, climber.fileId);
@@ -103,9 +104,8 @@ namespace Sync
                 if (frame.restorePending)
                 {
                     frame.restorePending = false;
-                    // This removes every pending restore operation, not only the one for this
-                    // node.
-                    syncState.operations.RemoveAll(e => e.kind == PendingKind.Restore);
+                    // The node's restore operation, kept queued after it succeeded, is done now.
+                    syncState.operations.RemoveAll(matcher.IsDeleteOperation);
                 }
 
                 PersistState();

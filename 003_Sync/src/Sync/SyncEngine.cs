@@ -79,15 +79,14 @@ namespace Sync
 			{
 				throw new ServiceException(EncodedStringTable.Fq(), 0, 0);
 			}
-			// Each creation orphan needs a remote item and a recovery file id, and no two orphans
-			// may share a recovery file id, because RebuildIndexes keys lookups on those values.
-			if (existing.creationOrphans.Any((RecoveryEntry o) => o.remote == null || o.recoveryFileId == null) || existing.creationOrphans.GroupBy((RecoveryEntry o) => o.recoveryFileId, StringComparer.Ordinal).Any((IGrouping<string, RecoveryEntry> group) => group.Count() > 1))
+			// Each creation orphan must be well formed, and no two orphans may share a key.
+			if (existing.creationOrphans.Any(DelegateCache.Instance.IsInvalidOrphan) || existing.creationOrphans.GroupBy(DelegateCache.Instance.GetOrphanKey, StringComparer.Ordinal).Any(DelegateCache.Instance.HasDuplicateOrphans))
 			{
 				throw new ServiceException(EncodedStringTable.bu(), 0, 0);
 			}
-			// Only live nodes must have unique keys; retired nodes may repeat a key and are
-			// ignored here.
-			if (existing.nodes.Where((SyncNode i) => !i.retired).GroupBy((SyncNode i) => i.key, StringComparer.Ordinal).Any((IGrouping<string, SyncNode> group) => group.Count() > 1))
+			// No two live nodes may hold the same remote item, because RebuildIndexes keys the
+			// node index on remote ids; retired nodes may repeat one and are ignored here.
+			if (existing.nodes.Where(DelegateCache.Instance.IsLiveRemoteNode).GroupBy(DelegateCache.Instance.GetRemoteId, StringComparer.Ordinal).Any(DelegateCache.Instance.HasDuplicateOrphans))
 			{
 				throw new ServiceException(EncodedStringTable.bu(), 0, 0);
 			}
@@ -149,11 +148,11 @@ namespace Sync
 				}
 			}
 			CacheEntry[] operationEntries = syncState.operations.Select(builder.BuildRecord).ToArray();
-			builder.Keys = new HashSet<string>(operationEntries.Where((CacheEntry i) => i.state == EncodedStringTable.cN()).Select((CacheEntry i) => i.id));
+			builder.Keys = new HashSet<string>(operationEntries.Where(DelegateCache.Instance.HasPathDirectory).Select(DelegateCache.Instance.GetPathKey));
 			CacheEntry[] issueEntries = issues.Where(builder.IsNotDuplicate).ToArray();
 			// Only the newest 40 conflicts are shown, newest first; for example, with 55 recorded,
 			// the first 15 are skipped and the remaining 40 are reversed.
-			CacheEntry[] conflictEntries = syncState.conflicts.Skip(Math.Max(0, syncState.conflicts.Count - 40)).Reverse().Select((string conflict, int index) => new CacheEntry(EncodedStringTable.fr() + conflict, conflict, EncodedStringTable.T(), EncodedStringTable.cO(), conflict, 0L, DateTime.MinValue, 0L, 0L, DateTime.MinValue))
+			CacheEntry[] conflictEntries = syncState.conflicts.Skip(Math.Max(0, syncState.conflicts.Count - 40)).Reverse().Select(DelegateCache.Instance.CreatePathEntry)
 				.ToArray();
 			statusReporter.SetEntryLists(operationEntries, issueEntries, conflictEntries);
 		}
@@ -171,17 +170,16 @@ namespace Sync
 
 		private void RebuildIndexes()
 		{
-			// nodeIndex holds only settled nodes: live, with a remote item, and with no restore,
-			// materialization, recovery, canonical staging or creation step in flight. A node with
-			// any of those fields set drops out of the index until the step clears it.
-			nodeIndex = new ConcurrentDictionary<string, RemoteItem>(syncState.nodes.Where((SyncNode i) => !i.retired && !i.restorePending && i.presence != EncodedStringTable.DV() && i.materializedRelative == null && i.materializedHash == null && i.recoveryPendingRelative == null && i.recoveryPendingOriginalRelative == null && i.recoveryPendingFileId == null && i.recoveryPendingReason == null && i.recoveryPendingKind == null && i.recoveryPendingBodyFile == null && i.recoveryPendingBodySha256 == null && i.recoveryPendingCopyKey == null && i.recoveryPendingCopyOperationId == null && i.canonicalStagedRelative == null && i.canonicalStagedFileId == null && i.canonicalStagedSha256 == null && i.canonicalStagedOperationId == null && i.creationPendingRelative == null && i.creationPendingFileId == null && i.creationPendingTargetRelative == null && i.creationPendingRemote == null && i.remote != null).ToDictionary((SyncNode i) => i.key, (SyncNode i) => i.remote, StringComparer.Ordinal), StringComparer.Ordinal);
+			// nodeIndex maps the remote id of every live, untrashed file to the remote version its
+			// local copy holds, which is what a hydration request is checked against.
+			nodeIndex = new ConcurrentDictionary<string, RemoteItem>(syncState.nodes.Where(DelegateCache.Instance.IsUploadable).ToDictionary(DelegateCache.Instance.GetNodeRemoteId, DelegateCache.Instance.GetEffectiveRemote, StringComparer.Ordinal), StringComparer.Ordinal);
 			ConcurrentDictionary<string, CachedEntry> concurrentDictionary = new ConcurrentDictionary<string, CachedEntry>(StringComparer.OrdinalIgnoreCase);
 			foreach (RecoveryEntry orphan in syncState.creationOrphans)
 			{
 				CachedEntry cachedEntry = new CachedEntry
 				{
 					Id = Utilities.CloneItem(orphan.remote),
-					iE = orphan.recoveryFileId
+					FileIdentity = orphan.recoveryFileId
 				};
 				// An orphan is reachable by its original path and by its recovery path. Empty
 				// paths are skipped, and when both paths match ignoring case only one key is
@@ -520,7 +518,7 @@ namespace Sync
 						scan.Excluded.Add(entryMatch.Item.key);
 						continue;
 					}
-					LockedSession session;
+					SafeFileOps.LockedSession session;
 					try
 					{
 						// The new path must be in place before the file is opened. If opening
@@ -689,7 +687,7 @@ namespace Sync
 							}
 							try
 							{
-								using (LockedSession fileSession = OpenFileHandle(entryMatch.Item, false, null))
+								using (SafeFileOps.LockedSession fileSession = OpenFileHandle(entryMatch.Item, false, null))
 								{
 									string currentHash = ComputeStreamHash(fileSession);
 									if (entryMatch.Item.localHash == null || currentHash != entryMatch.Item.localHash)

@@ -3,7 +3,7 @@ namespace Sync
     /// <summary>
     /// Each pinned state is odd and follows its unpinned even partner, so the low bit marks pinned.
     /// </summary>
-    internal enum SyncState
+    internal enum SyncSymbol
     {
         Pending = 0,
         PendingPinned = 1,

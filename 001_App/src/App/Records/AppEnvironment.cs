@@ -15,9 +15,10 @@ namespace App.Records {
         internal const string UninstallKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\gardaTra.Windows";
         /// <summary>
         /// Throws if the current identity has no user SID, so every caller depends on a user
-        /// account being present.
+        /// account being present. Mono has no SIDs (NotImplementedException); the user name
+        /// scopes the names there instead.
         /// </summary>
-        internal static string UserSid => WindowsIdentity.GetCurrent().User.Value;
+        internal static string UserSid { get { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return Environment.UserName; } } }
         internal static string DirectoryPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ResourceStrings.CachedString51(), ResourceStrings.CachedString193());
         /// <summary>
         /// Appending the user SID scopes every mutex name to one user, so two users on one machine

@@ -101,7 +101,7 @@ namespace App.Records
             // Automated runs replace the 60 s load timeout with their own value. The timer is
             // restarted by every ShowLoading.
             if(settings!=null)loadTimer.Interval=settings.timeoutMs;loadTimer.Tick+=new EventHandler(OnLoadTimeout);
-            FormClosing+=new FormClosingEventHandler(OnFormClosing);NativeLocale.Apply(this,language);if(NativeLocale.Languages.First(IsCurrentLanguage).IsRtl)buttonPanel.FlowDirection=FlowDirection.RightToLeft;darkMode = IsDarkModePreferred();ApplyTheme();ShowLoading();
+            if(Type.GetType("Mono.Runtime")==null)HookDpiChanged();FormClosing+=new FormClosingEventHandler(OnFormClosing);NativeLocale.Apply(this,language);if(NativeLocale.Languages.First(IsCurrentLanguage).IsRtl)buttonPanel.FlowDirection=FlowDirection.RightToLeft;darkMode = IsDarkModePreferred();ApplyTheme();ShowLoading();
         }
         protected override async void OnShown(EventArgs args) { base.OnShown(args); await InitializeWebViewAsync(); }
         protected override Boolean ShowWithoutActivation {get { return settings!=null; }}
@@ -111,10 +111,11 @@ namespace App.Records
             FitToWorkingArea();
         }
 
-        protected override void OnDpiChanged(DpiChangedEventArgs args)
+        // Mono's Windows Forms has no DpiChanged (an override would stop the class loading), so
+        // the handler is hooked in its own method, only where the runtime is not Mono.
+        void HookDpiChanged()
         {
-            base.OnDpiChanged(args);
-            FitToWorkingArea();
+            DpiChanged+=delegate { FitToWorkingArea(); };
         }
 
         protected override void OnHandleCreated(EventArgs args)
@@ -171,8 +172,9 @@ namespace App.Records
         void ApplyTitleBarTheme()
         {
             // Called from OnHandleCreated before the constructor has built statusPanel, and from
-            // ApplyTheme before any handle exists. Both cases must be skipped.
-            if (statusPanel==null||!IsHandleCreated) return;
+            // ApplyTheme before any handle exists. Both cases must be skipped, and so must Mono,
+            // which has no dwmapi.
+            if (statusPanel==null||!IsHandleCreated||Type.GetType("Mono.Runtime")!=null) return;
             // High contrast always gets the default title bar. ColorDefault hands caption and text
             // colours back to the system, and the dark caption copies the status panel colours so
             // the two match.

@@ -155,7 +155,7 @@ namespace App.Records
             {
                 _updateManager = new UpdateManager(
                     null, null, null, true);
-                _updateManager.OnStateChanged(ShowUpdateBalloon);
+                _updateManager.AddOfferDiscovered(ShowUpdateBalloon);
                 AddMenu("tray.checkForUpdates",
                     "Check for updates",
                     menu, ShowUpdateDialog);
@@ -552,7 +552,7 @@ namespace App.Records
             // dialog does not discard a downloaded update.
             if (!_updateManager.Busy
                 && _updateManager.State != UpdateState.Ready)
-                await _updateManager.CheckAsync(true);
+                await _updateManager.CheckForUpdatesAsync(true);
         }
     }
 

@@ -34,7 +34,7 @@ namespace App.Records
 
         internal SingleInstance(string sessionId = null)
         {
-            string user = sessionId ?? WindowsIdentity.GetCurrent().User.Value;
+            string user = sessionId ?? AppEnvironment.UserSid;
             string scope = ResourceStrings.CachedString138() + user;
 
             RequestEvent = new EventWaitHandle(false, EventResetMode.AutoReset, scope + ResourceStrings.CachedString139());
@@ -63,8 +63,9 @@ namespace App.Records
             for (int i = 0; pid == 0 && i < 100; pid = OwnerProcessId, i++)
                 Thread.Sleep(10);
 
-            // Grants the owner the right to take focus; zero means it never appeared.
-            if (pid > 0)
+            // Grants the owner the right to take focus; zero means it never appeared. Mono has no
+            // user32, so focus is left to the owner there.
+            if (pid > 0 && Type.GetType("Mono.Runtime") == null)
                 AllowSetForegroundWindow((uint)pid);
         }
 

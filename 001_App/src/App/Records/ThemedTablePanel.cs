@@ -100,11 +100,14 @@ namespace App.Records
             }
         }
 
+        // Mono's Windows Forms has no DeviceDpi, so it is read in its own method that Mono never compiles.
+        private int WindowsDpi() { return this.DeviceDpi; }
+
         private void PaintDpiAwareIcon(Graphics graphics, Rectangle rect, bool rightToLeft)
         {
             // Icon geometry is authored at 96 DPI; at 144 DPI the scale is 1.5, so the 148x29 icon
             // becomes 222x44 pixels with a 42-pixel margin.
-            float scale = this.DeviceDpi / 96f;
+            float scale = (Type.GetType("Mono.Runtime") == null ? WindowsDpi() : graphics.DpiX) / 96f;
             int width = (int)Math.Ceiling(148f * scale);
             int height = (int)Math.Ceiling(29f * scale);
             int margin = (int)Math.Ceiling(28f * scale);

@@ -187,14 +187,16 @@ namespace App
         bool disposed;
         internal HotKeyWindow(bool register=true)
         {
-            CreateHandle(new CreateParams());
+            // Mono's NativeWindow needs a caption; an empty one is the same on Windows.
+            CreateHandle(new CreateParams { Caption = "" });
             if(register) TryRegister();
         }
         internal bool TryRegister()
         {
             if(disposed) return false;
-            // A failed registration leaves Registered false, so a later call may try again.
-            if(!Registered) Registered=RegisterHotKey(Handle,Id,Modifiers,Key);
+            // A failed registration leaves Registered false, so a later call may try again. Mono
+            // has no user32, so there the registration counts as refused.
+            if(!Registered&&Type.GetType("Mono.Runtime")==null) Registered=RegisterHotKey(Handle,Id,Modifiers,Key);
             return Registered;
         }
         protected override void WndProc(ref Message message)

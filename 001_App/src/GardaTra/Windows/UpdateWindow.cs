@@ -76,21 +76,21 @@ namespace GardaTra.Windows
                     RefreshState();
                 }
             };
-            _check.Click += async delegate { await _updates.CheckAsync(true).ConfigureAwait(true); };
-            _download.Click += async delegate { await _updates.DownloadAsync().ConfigureAwait(true); };
-            _cancel.Click += delegate { _updates.Shutdown(); };
+            _check.Click += async delegate { await _updates.CheckForUpdatesAsync(true).ConfigureAwait(true); };
+            _download.Click += async delegate { await _updates.DownloadUpdateAsync().ConfigureAwait(true); };
+            _cancel.Click += delegate { _updates.CancelOperation(); };
             _installButton.Click += async delegate { await InstallAsync().ConfigureAwait(true); };
             FormClosing += delegate (object sender, FormClosingEventArgs e)
             {
                 // The window cannot close while an install is running, so the install never
                 // finishes against a disposed form.
                 if (_installing) { e.Cancel = true; return; }
-                // Closing during a download stops it through Shutdown, the same call the cancel
+                // Closing during a download stops it through CancelOperation, the same call the cancel
                 // button makes.
-                if (_updates.State == UpdateState.Downloading) { _updates.Shutdown(); }
+                if (_updates.State == UpdateState.Downloading) { _updates.CancelOperation(); }
             };
-            _updates.Subscribe(RefreshState);
-            FormClosed += delegate { _updates.Unsubscribe(RefreshState); };
+            _updates.AddStateChanged(RefreshState);
+            FormClosed += delegate { _updates.RemoveStateChanged(RefreshState); };
             NativeLocale.Apply(this, _language);
             Shown += delegate
             {
@@ -113,14 +113,14 @@ namespace GardaTra.Windows
             {
                 // The window closes only when the installer reports success and the form still
                 // exists. ConfigureAwait(true) keeps Close and the message box on the UI thread.
-                if (await _install(_updates.Install).ConfigureAwait(true) && !IsDisposed) { Close(); }
+                if (await _install(_updates.LaunchInstaller).ConfigureAwait(true) && !IsDisposed) { Close(); }
             }
             catch (Exception exception)
             {
                 Logger.AppendLog(ResourceStrings.GetString1041(), exception);
                 if (!IsDisposed)
                 {
-                    MessageBox.Show(this, Message(UpdateManager.ErrorCode(exception)), ResourceStrings.CachedString51(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    MessageBox.Show(this, Message(UpdateManager.DescribeError(exception)), ResourceStrings.CachedString51(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
             }
             finally
@@ -200,7 +200,7 @@ namespace GardaTra.Windows
         {
             // Unsubscribing here as well covers a form that is disposed without ever raising
             // FormClosed.
-            if (disposing) { _updates.Unsubscribe(RefreshState); Icon?.Dispose(); }
+            if (disposing) { _updates.RemoveStateChanged(RefreshState); Icon?.Dispose(); }
             base.Dispose(disposing);
         }
     }

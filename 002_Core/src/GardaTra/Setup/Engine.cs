@@ -31,7 +31,7 @@ namespace GardaTra.Setup {
             managedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Int64 total = 0;
             foreach (var f in Config.files) {
-                FileOps.ManagedFile(Plan.InstallDir, f.name);
+                FileOps.ManagedFile(Plan.InstallDirectory, f.name);
                 if (!managedFiles.Add(f.name) || !Regex.IsMatch(f.sha256 ?? Messages.Empty(), Messages.Hashp()) ||
                     f.bytes < 1 || f.bytes > 33554432 || !Regex.IsMatch(f.resource ?? Messages.Empty(), Messages.ResourceRx()))
                     throw new SetupException(Messages.EPayload());
@@ -46,39 +46,39 @@ namespace GardaTra.Setup {
             Messages.DisplayName(), Messages.DisplayVersion(), Messages.GuidValue(), Messages.InstallLocation(), Messages.DisplayIcon(), Messages.UninstallString(), Messages.ModifyPath(), Messages.QuietUninstall(), Messages.PublisherValue(), Messages.NoRepair(), Messages.NoModify(), Messages.EstimatedSize(), Messages.InstallDate()
         };
 
-        internal object ReadStartupValue() { using (var u = FileOps.UserRegistry) using (var c = u.OpenSubKey(Plan.RunKey))
-            return c == null ? null : c.GetValue(Plan.StartupValue, null, RegistryValueOptions.DoNotExpandEnvironmentNames); }
-        internal bool StartupOwned { get { return FileOps.Owns(ReadStartupValue() as string, Plan.Exe); } }
-        internal bool StartupConflict { get { object c = ReadStartupValue(); return c != null && !FileOps.Owns(c as string, Plan.Exe); } }
-        internal bool DesktopOwned { get { return ShortcutManager.Owns(Plan.DesktopLink, Plan.Exe, Messages.Empty()); } }
+        internal object ReadStartupValue() { using (var u = FileOps.UserRegistry) using (var c = u.OpenSubKey(InstallConstants.RunKeyPath))
+            return c == null ? null : c.GetValue(InstallConstants.StartupValueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames); }
+        internal bool StartupOwned { get { return FileOps.Owns(ReadStartupValue() as string, Plan.ExecutablePath); } }
+        internal bool StartupConflict { get { object c = ReadStartupValue(); return c != null && !FileOps.Owns(c as string, Plan.ExecutablePath); } }
+        internal bool DesktopOwned { get { return ShortcutManager.Owns(Plan.DesktopMainLink, Plan.ExecutablePath, Messages.Empty()); } }
 
         // The program counts as in use while its mutex exists or any of its live files cannot be opened exclusively.
         internal Boolean IsInUse() {
-            if (InstallConstants.MutexExists(Plan.MutexName + Messages.CRunning())) return true;
+            if (InstallConstants.MutexExists(Plan.MutexPrefix + Messages.CRunning())) return true;
             foreach (String name in new[] { Messages.Log(), Messages.Terminal(), Messages.SyncName()}) {
-                        String p = Path.Combine(Plan.InstallDir, name);
+                        String p = Path.Combine(Plan.InstallDirectory, name);
                         // A live file that exists but cannot be opened exclusively means another
                         // process holds it.
                         if (File.Exists(p)) try { using (new FileStream(p, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } } catch { return true; } }
-            if (!File.Exists(Plan.Exe)) return false;
-            try { using (new FileStream(Plan.Exe, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return false; } catch { return true; }
+            if (!File.Exists(Plan.ExecutablePath)) return false;
+            try { using (new FileStream(Plan.ExecutablePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return false; } catch { return true; }
         }
 
         void Journaled() {
-            FileOps.Validate(Plan.TransactionDir); FileOps.Validate(Plan.InstallDir);
-            FileOps.Validate(Plan.CommonDir);
+            FileOps.Validate(Plan.LocalDataDirectory); FileOps.Validate(Plan.InstallDirectory);
+            FileOps.Validate(Plan.ParentDirectory);
             foreach (string r in managedFiles) {
-                string t = FileOps.ManagedFile(Plan.InstallDir, r);
+                string t = FileOps.ManagedFile(Plan.InstallDirectory, r);
                 FileOps.Validate(t);
-                for (string p = Path.GetDirectoryName(t); !FileOps.Same(p, Plan.InstallDir); p = Path.GetDirectoryName(p)) FileOps.Validate(p);
+                for (string p = Path.GetDirectoryName(t); !FileOps.Same(p, Plan.InstallDirectory); p = Path.GetDirectoryName(p)) FileOps.Validate(p);
             }
-            using (RegistryKey u = FileOps.UserRegistry) using (RegistryKey r = u.OpenSubKey(Plan.UninstallKey)) if (r != null) { string k = r.GetValue(Messages.InstallLocation()) as string; if (!String.IsNullOrEmpty(k) && !FileOps.Same(k, Plan.InstallDir)) throw new SetupException(Messages.EC()); }
+            using (RegistryKey u = FileOps.UserRegistry) using (RegistryKey r = u.OpenSubKey(InstallConstants.UninstallKeyPath)) if (r != null) { string k = r.GetValue(Messages.InstallLocation()) as string; if (!String.IsNullOrEmpty(k) && !FileOps.Same(k, Plan.InstallDirectory)) throw new SetupException(Messages.EC()); }
         }
         // Reinstalling the same version is allowed; only a newer installed copy is refused.
         void Upgradable() {
-            if (!File.Exists(Plan.Exe)) return;
+            if (!File.Exists(Plan.ExecutablePath)) return;
             Version installed;
-            if (!Version.TryParse(FileVersionInfo.GetVersionInfo(Plan.Exe).FileVersion, out installed))
+            if (!Version.TryParse(FileVersionInfo.GetVersionInfo(Plan.ExecutablePath).FileVersion, out installed))
                 throw new SetupException(Messages.EPr());
             Version target; Version.TryParse(Config.version, out target);
             if (installed > new Version(target.Major, target.Minor, Math.Max(0, target.Build), Math.Max(0, target.Revision)))
@@ -92,15 +92,15 @@ namespace GardaTra.Setup {
         List<ValueBackup> Backup() {
             var values = new List<ValueBackup>();
             using (var r = FileOps.UserRegistry) {
-                foreach (string root in new[] { Messages.IDir(), Messages.IRun() }) using (RegistryKey key = r.OpenSubKey(root == Messages.IRun() ? Plan.RunKey : Plan.UninstallKey))
-                        foreach (string name in root == Messages.IRun() ? new[] { Plan.StartupValue, Messages.Sync() } : UninstallValues) {
+                foreach (string root in new[] { Messages.IDir(), Messages.IRun() }) using (RegistryKey key = r.OpenSubKey(root == Messages.IRun() ? InstallConstants.RunKeyPath : InstallConstants.UninstallKeyPath))
+                        foreach (string name in root == Messages.IRun() ? new[] { InstallConstants.StartupValueName, Messages.Sync() } : UninstallValues) {
                             object value = key == null ? null : key.GetValue(name,null,RegistryValueOptions.DoNotExpandEnvironmentNames);
                             string kind = value == null ? Messages.None() : key.GetValueKind(name).ToString();
                             // Values of any other kind cannot be stored in the journal faithfully;
                             // an uninstall value, or a startup or sync value this product owns, of
                             // such a kind stops the run, while a foreign one is simply left out.
                             if (kind != Messages.None() && kind != Messages.Str() && kind != Messages.Int()) {
-                                bool owned = name == Plan.StartupValue ? StartupOwned : FileOps.Owns(value as string, Plan.SyncExe);
+                                bool owned = name == InstallConstants.StartupValueName ? StartupOwned : FileOps.Owns(value as string, Plan.SyncExe);
                                 if (root != Messages.IRun() || owned) throw new SetupException(Messages.EC()); }
                             else values.Add(new ValueBackup { key=root, name=name, existed=value!=null, kind=kind, value=value }); } } return values; }
         Journal WriteJournal(string d, List<ValueBackup> values) {
@@ -109,7 +109,7 @@ namespace GardaTra.Setup {
             int g = 0;
             // Existing managed files are copied into the transaction folder under numbered names
             // and hashed, with a 64 MiB cap each, so Restore can prove the copy is unchanged.
-            foreach (string r in managedFiles) { string t = FileOps.ManagedFile(Plan.InstallDir, r), b=Messages.FilePrefix() + (g++).ToString(Messages.IndexFormat()); bool e = File.Exists(t); if (e) { if (new FileInfo(t).Length > 67108864) throw new SetupException(Messages.EPr()); File.Copy(t, Path.Combine(d,b)); } journal.files.Add(new FileBackup { name=r, existed=e, backup=b, hash=e ? FileOps.Hash(Path.Combine(d,b)) : null }); }
+            foreach (string r in managedFiles) { string t = FileOps.ManagedFile(Plan.InstallDirectory, r), b=Messages.FilePrefix() + (g++).ToString(Messages.IndexFormat()); bool e = File.Exists(t); if (e) { if (new FileInfo(t).Length > 67108864) throw new SetupException(Messages.EPr()); File.Copy(t, Path.Combine(d,b)); } journal.files.Add(new FileBackup { name=r, existed=e, backup=b, hash=e ? FileOps.Hash(Path.Combine(d,b)) : null }); }
             // Links use the same counter as files, so every backup name in one transaction is
             // unique.
             foreach (string t in Plan.Links.Distinct(StringComparer.OrdinalIgnoreCase)) {
@@ -124,19 +124,19 @@ namespace GardaTra.Setup {
             if (j.schema != 1 || j.product != Messages.AppName() || j.owner != InstallConstants.UserSid || j.files==null || j.files.Count > 64 || j.links==null || j.links.Count > 10 || j.values==null || j.values.Count > 1024) throw new SetupException(Messages.EJ());
             // Each backup must still hash to the value recorded at write time; a mismatch aborts
             // the whole restore rather than copying back altered content.
-            foreach (FileBackup r in j.files) { if (!managedFiles.Contains(r.name) || !Regex.IsMatch(r.backup ?? Messages.Empty(), Messages.Bakp())) throw new SetupException(Messages.EJ()); FileOps.ManagedFile(Plan.InstallDir, r.name); if (r.existed && FileOps.Hash(Path.Combine(d,r.backup)) != r.hash) throw new SetupException(Messages.EJ()); }
+            foreach (FileBackup r in j.files) { if (!managedFiles.Contains(r.name) || !Regex.IsMatch(r.backup ?? Messages.Empty(), Messages.Bakp())) throw new SetupException(Messages.EJ()); FileOps.ManagedFile(Plan.InstallDirectory, r.name); if (r.existed && FileOps.Hash(Path.Combine(d,r.backup)) != r.hash) throw new SetupException(Messages.EJ()); }
             foreach (LinkBackup r in j.links) { if (!Plan.Links.Any(l => FileOps.Same(l, r.path)) || !Regex.IsMatch(r.backup ?? Messages.Empty(), Messages.LinkBakp())) throw new SetupException(Messages.EJ()); if (r.existed && FileOps.Hash(Path.Combine(d,r.backup)) != r.hash) throw new SetupException(Messages.EJ()); }
             // All registry entries are checked before anything is changed, so a bad entry stops
             // the restore with files, links and values untouched.
-            foreach (ValueBackup value in j.values) if (ValueRestorer.IsProtocol(value)) ValueRestorer.Prepare(Plan, value); else { if (value.key != Messages.IRun() || value.name != Plan.StartupValue && value.name != Messages.Sync()) { if (value.key != Messages.IDir() || !UninstallValues.Contains(value.name)) throw new SetupException(Messages.EJ()); } if (!new[]{Messages.None(),Messages.Str(),Messages.Int()}.Contains(value.kind)) throw new SetupException(Messages.EJ()); }
+            foreach (ValueBackup value in j.values) if (ValueRestorer.IsManagedBackup(value)) ValueRestorer.ValidateValueBackup(Plan, value); else { if (value.key != Messages.IRun() || value.name != InstallConstants.StartupValueName && value.name != Messages.Sync()) { if (value.key != Messages.IDir() || !UninstallValues.Contains(value.name)) throw new SetupException(Messages.EJ()); } if (!new[]{Messages.None(),Messages.Str(),Messages.Int()}.Contains(value.kind)) throw new SetupException(Messages.EJ()); }
             // A file that did not exist before the run is deleted, so a rollback removes newly
             // added files as well as undoing overwritten ones.
-            foreach (FileBackup r in j.files) { string t = FileOps.ManagedFile(Plan.InstallDir, r.name); FileOps.Validate(t); if (r.existed) { FileOps.Ensure(Path.GetDirectoryName(t)); File.Copy(Path.Combine(d,r.backup), t, true); } else if (File.Exists(t)) File.Delete(t); }
+            foreach (FileBackup r in j.files) { string t = FileOps.ManagedFile(Plan.InstallDirectory, r.name); FileOps.Validate(t); if (r.existed) { FileOps.Ensure(Path.GetDirectoryName(t)); File.Copy(Path.Combine(d,r.backup), t, true); } else if (File.Exists(t)) File.Delete(t); }
             foreach (LinkBackup r in j.links) { FileOps.Validate(r.path); if (r.existed) { FileOps.Ensure(Path.GetDirectoryName(r.path)); File.Copy(Path.Combine(d,r.backup), r.path, true); } else if (File.Exists(r.path)) File.Delete(r.path); }
             // Values are written back with their original kind, and only string and integer kinds
             // can reach here because Backup refuses the rest; the key is pruned if the restore
             // leaves it empty.
-            using (var r = FileOps.UserRegistry) foreach (ValueBackup value in j.values) if (ValueRestorer.IsProtocol(value)) ValueRestorer.Restore(Plan, r, value); else { string key = value.key == Messages.IRun() ? Plan.RunKey : Plan.UninstallKey; using (RegistryKey k = r.CreateSubKey(key)) { if (value.existed) k.SetValue(value.name, value.kind == Messages.Int() ? (object)Convert.ToInt32(value.value) : Convert.ToString(value.value), (RegistryValueKind)Enum.Parse(typeof(RegistryValueKind),value.kind)); else k.DeleteValue(value.name,false); } Prune(r,key); } }
+            using (var r = FileOps.UserRegistry) foreach (ValueBackup value in j.values) if (ValueRestorer.IsManagedBackup(value)) ValueRestorer.RestoreValueBackup(Plan, r, value); else { string key = value.key == Messages.IRun() ? InstallConstants.RunKeyPath : InstallConstants.UninstallKeyPath; using (RegistryKey k = r.CreateSubKey(key)) { if (value.existed) k.SetValue(value.name, value.kind == Messages.Int() ? (object)Convert.ToInt32(value.value) : Convert.ToString(value.value), (RegistryValueKind)Enum.Parse(typeof(RegistryValueKind),value.kind)); else k.DeleteValue(value.name,false); } Prune(r,key); } }
         static void Prune(RegistryKey r, string key) { using (RegistryKey k=r.OpenSubKey(key)) if (k==null || k.ValueCount!=0 || k.SubKeyCount!=0) return; r.DeleteSubKey(key,false); }
         /// <summary>
         /// Finishes interrupted runs left by a crash: any uncommitted journal is rolled back before
@@ -144,19 +144,19 @@ namespace GardaTra.Setup {
         /// restore.
         /// </summary>
         void Recover() {
-            if (!Directory.Exists(Plan.TransactionDir)) return;
-            foreach (string d in Directory.GetDirectories(Plan.TransactionDir, Messages.JournalPattern())) {
-                FileOps.Validate(d, Plan.TransactionDir); string j=Path.Combine(d, Messages.JournalFile()); if (!File.Exists(j)) continue;
+            if (!Directory.Exists(Plan.LocalDataDirectory)) return;
+            foreach (string d in Directory.GetDirectories(Plan.LocalDataDirectory, Messages.JournalPattern())) {
+                FileOps.Validate(d, Plan.LocalDataDirectory); string j=Path.Combine(d, Messages.JournalFile()); if (!File.Exists(j)) continue;
                 var m=FileOps.Load<Journal>(j); if (m.product != Messages.AppName() || m.owner != InstallConstants.UserSid) throw new SetupException(Messages.EJ());
                 if (!m.committed) { Restore(d,m); FileOps.Log(Plan, Messages.Recovered(), null); }
-                FileOps.Delete(d, Plan.TransactionDir);
+                FileOps.Delete(d, Plan.LocalDataDirectory);
             }
         }
 
         void Stage(string staging, InstallOptions options, Action<int,string> showProgress) {
             int n = 0;
             foreach (PayloadFile f in Config.files) {
-                if (options.Cancelled) throw new SetupException(Messages.ECancelled());
+                if (options.IsResolved) throw new SetupException(Messages.ECancelled());
                 string p = FileOps.ManagedFile(staging, f.name);
                 FileOps.Ensure(Path.GetDirectoryName(p));
                 using (Stream src = Assembly.GetExecutingAssembly().GetManifestResourceStream(f.resource)) {
@@ -180,25 +180,25 @@ namespace GardaTra.Setup {
         }
 
         void Owned(bool startup) { using (RegistryKey u = FileOps.UserRegistry) {
-            using (RegistryKey k = u.CreateSubKey(Plan.UninstallKey)) {
+            using (RegistryKey k = u.CreateSubKey(InstallConstants.UninstallKeyPath)) {
                 k.SetValue(Messages.DisplayName(), Messages.Title()); k.SetValue(Messages.DisplayVersion(), Config.version);
-                k.SetValue(Messages.GuidValue(), Messages.ProductGuid()); k.SetValue(Messages.InstallLocation(), Plan.InstallDir); k.SetValue(Messages.DisplayIcon(), Messages.Quote() + Plan.Exe + Messages.IconSuffix());
+                k.SetValue(Messages.GuidValue(), Messages.ProductGuid()); k.SetValue(Messages.InstallLocation(), Plan.InstallDirectory); k.SetValue(Messages.DisplayIcon(), Messages.Quote() + Plan.ExecutablePath + Messages.IconSuffix());
                 k.SetValue(Messages.UninstallString(), Messages.Quote() + Plan.Uninstaller + Messages.UninSuffix()); k.SetValue(Messages.ModifyPath(), Messages.Quote() + Plan.Uninstaller + Messages.ModSuffix());
                 k.SetValue(Messages.QuietUninstall(), Messages.Quiet()); k.SetValue(Messages.PublisherValue(), Messages.Publisher()); k.SetValue(Messages.NoRepair(),1,RegistryValueKind.DWord); k.SetValue(Messages.NoModify(),1,RegistryValueKind.DWord);
                 // Estimated size is in KiB: payload bytes plus the setup file, divided by 1024.
                 k.SetValue(Messages.EstimatedSize(),(int)((Config.files.Sum(f=>f.bytes)+new FileInfo(SetupLocation).Length)/1024),RegistryValueKind.DWord); k.SetValue(Messages.InstallDate(),DateTime.UtcNow.ToString(Messages.DateFormat())); }
-            if (startup) { if (StartupConflict) throw new SetupException(Messages.ECo()); using (RegistryKey k=u.CreateSubKey(Plan.RunKey)) k.SetValue(Plan.StartupValue,Messages.Quote()+Plan.Exe+Messages.Tray()); }
-            else if (StartupOwned) using (RegistryKey k=u.OpenSubKey(Plan.RunKey,true)) k.DeleteValue(Plan.StartupValue,false);
+            if (startup) { if (StartupConflict) throw new SetupException(Messages.ECo()); using (RegistryKey k=u.CreateSubKey(InstallConstants.RunKeyPath)) k.SetValue(InstallConstants.StartupValueName,Messages.Quote()+Plan.ExecutablePath+Messages.Tray()); }
+            else if (StartupOwned) using (RegistryKey k=u.OpenSubKey(InstallConstants.RunKeyPath,true)) k.DeleteValue(InstallConstants.StartupValueName,false);
         }}
 
         void Links(bool desktop) {
-            ShortcutManager.Link(Plan.MainLink, Plan.Exe, Messages.Empty()); ShortcutManager.Link(Plan.SendLink, Plan.Exe, Messages.SendArg());
+            ShortcutManager.Link(Plan.MainLink, Plan.ExecutablePath, Messages.Empty()); ShortcutManager.Link(Plan.SendLink, Plan.ExecutablePath, Messages.SendArg());
             ShortcutManager.Link(Plan.RemoveLink, Plan.Uninstaller, Messages.UninArg());
             if (Config.files.Any(f=>f.name==Messages.SyncName())) ShortcutManager.Link(Plan.SyncLink, Plan.SyncExe, Messages.Empty());
-            if (!File.Exists(Plan.SendToLink) || ShortcutManager.Owns(Plan.SendToLink, Plan.Exe, Messages.SendDest())) ShortcutManager.Link(Plan.SendToLink, Plan.Exe, Messages.SendDest());
-            if (desktop) ShortcutManager.Link(Plan.DesktopLink, Plan.Exe, Messages.Empty()); else if (DesktopOwned) File.Delete(Plan.DesktopLink);
-            if (ShortcutManager.Owns(Plan.LegacyMain, Plan.Exe, Messages.Empty())) File.Delete(Plan.LegacyMain);
-            if (ShortcutManager.Owns(Plan.LegacySend, Plan.Exe, Messages.SendArg())) File.Delete(Plan.LegacySend);
+            if (!File.Exists(Plan.SendToLink) || ShortcutManager.Owns(Plan.SendToLink, Plan.ExecutablePath, Messages.SendDest())) ShortcutManager.Link(Plan.SendToLink, Plan.ExecutablePath, Messages.SendDest());
+            if (desktop) ShortcutManager.Link(Plan.DesktopMainLink, Plan.ExecutablePath, Messages.Empty()); else if (DesktopOwned) File.Delete(Plan.DesktopMainLink);
+            if (ShortcutManager.Owns(Plan.LegacyMain, Plan.ExecutablePath, Messages.Empty())) File.Delete(Plan.LegacyMain);
+            if (ShortcutManager.Owns(Plan.LegacySend, Plan.ExecutablePath, Messages.SendArg())) File.Delete(Plan.LegacySend);
         }
         void Logo(string step, string logo) { }
         /// <summary>
@@ -208,7 +208,7 @@ namespace GardaTra.Setup {
         string Validate(string staging) {
             if (Plan.DeveloperBuild) return null;
             PayloadFile r = Config.files.FirstOrDefault(f=>f.name==Messages.SyncName());
-            string old = Path.Combine(Plan.InstallDir, Messages.SyncName());
+            string old = Path.Combine(Plan.InstallDirectory, Messages.SyncName());
             if (r == null || !File.Exists(old) || FileOps.Hash(old) != r.sha256) return null;
             string backup = Path.Combine(staging, Messages.Proof()); File.Copy(old,backup,false);
             if (FileOps.Hash(backup) != r.sha256) throw new SetupException(Messages.EPayload());
@@ -221,36 +221,36 @@ namespace GardaTra.Setup {
         void Check(string backup) { if (backup == null) return; try { var p = new ProcessStartInfo(backup,Messages.ValidateArg()){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden}; using (Process x = Process.Start(p)) { if (!x.WaitForExit(30000)) { try { x.Kill(); } catch { } FileOps.Log(Plan,Messages.EValidate(),null); } else if (x.ExitCode != 0) FileOps.Log(Plan,Messages.EValidate(),null); } } catch (Exception ex) { FileOps.Log(Plan,Messages.EValidate(),ex); } }
 
         internal void Install(bool remove, InstallOptions options, string image, string logo, Action<int,string> showProgress) {
-            if (!remove && !Plan.DeveloperBuild && Config.releaseMode == Messages.ReleaseMode()) CodeSigner.Verify(SetupLocation, Config.publisherCertificateSha256, null, Messages.EUnsigned(), false);
+            if (!remove && !Plan.DeveloperBuild && Config.releaseMode == Messages.ReleaseMode()) GardaTra.Windows.PublisherTrust.Validate(SetupLocation, Config.publisherCertificateSha256, null, Messages.EUnsigned(), false);
             using (new InstallLock(Plan)) {
             // Paths are validated both before and after recovery, because a rollback can recreate
             // files and links that the first check never saw.
             Journaled();
             if (IsInUse()) throw new SetupException(Messages.ERun());
-            FileOps.Ensure(Plan.TransactionDir);
+            FileOps.Ensure(Plan.LocalDataDirectory);
             Recover();
             Journaled();
             Logo(Messages.StepStart(), logo);
             if (!remove && !Requirements.Probe(image).Ready) throw new SetupException(Messages.ENet());
             if (!remove) Upgradable();
-            bool startup = options.Startup ?? StartupOwned, desktop = options.Desktop ?? DesktopOwned;
-            if (!remove) { if (startup && StartupConflict) throw new SetupException(Messages.ECo()); Preflight(Plan.MainLink, Plan.Exe, Messages.Empty()); Preflight(Plan.SendLink, Plan.Exe, Messages.SendArg()); Preflight(Plan.RemoveLink, Plan.Uninstaller, Messages.UninArg()); if (Config.files.Any(f=>f.name==Messages.SyncName())) Preflight(Plan.SyncLink, Plan.SyncExe, Messages.Empty()); if (desktop) Preflight(Plan.DesktopLink, Plan.Exe, Messages.Empty()); }
+            bool startup = options.CachedResult ?? StartupOwned, desktop = options.CachedLegacyResult ?? DesktopOwned;
+            if (!remove) { if (startup && StartupConflict) throw new SetupException(Messages.ECo()); Preflight(Plan.MainLink, Plan.ExecutablePath, Messages.Empty()); Preflight(Plan.SendLink, Plan.ExecutablePath, Messages.SendArg()); Preflight(Plan.RemoveLink, Plan.Uninstaller, Messages.UninArg()); if (Config.files.Any(f=>f.name==Messages.SyncName())) Preflight(Plan.SyncLink, Plan.SyncExe, Messages.Empty()); if (desktop) Preflight(Plan.DesktopMainLink, Plan.ExecutablePath, Messages.Empty()); }
             Installed old=null;
             // Removal goes ahead only when the installed manifest matches this setup exactly in
             // user, version, setup hash and file list, so one build never removes another build's
             // files.
-            if (remove) { old=FileOps.Load<Installed>(Path.Combine(Plan.InstallDir, Messages.ManifestFile())); if (old.schema!=1 || old.product!=Messages.AppName() || old.owner!=InstallConstants.UserSid || old.version!=Config.version || old.setupHash!=FileOps.Hash(SetupLocation)) throw new SetupException(Messages.EOwn()); if (old.files==null || old.files.Count != Config.files.Count || old.files.Any(f=>!Config.files.Any(x=>x.name==f.name && x.sha256==f.sha256))) throw new SetupException(Messages.EOwn()); }
-            string transaction = Path.Combine(Plan.TransactionDir, Messages.JPrefix() + Guid.NewGuid());
+            if (remove) { old=FileOps.Load<Installed>(Path.Combine(Plan.InstallDirectory, Messages.ManifestFile())); if (old.schema!=1 || old.product!=Messages.AppName() || old.owner!=InstallConstants.UserSid || old.version!=Config.version || old.setupHash!=FileOps.Hash(SetupLocation)) throw new SetupException(Messages.EOwn()); if (old.files==null || old.files.Count != Config.files.Count || old.files.Any(f=>!Config.files.Any(x=>x.name==f.name && x.sha256==f.sha256))) throw new SetupException(Messages.EOwn()); }
+            string transaction = Path.Combine(Plan.LocalDataDirectory, Messages.JPrefix() + Guid.NewGuid());
             FileOps.Ensure(transaction);
-            var previous = new Version(Config.version) >= new Version(1,9,0) ? ValueRestorer.InspectMachine(Plan,remove) : new List<ValueBackup>();
+            var previous = new Version(Config.version) >= new Version(1,9,0) ? ValueRestorer.CaptureValueBackups(Plan,remove) : new List<ValueBackup>();
             Journal journal=null; string backup=null;
             try {
                 string staging = Path.Combine(transaction,Messages.JStage());
                 FileOps.Ensure(staging);
                 if (remove) backup=Validate(transaction);
                 if (!remove) { Stage(staging,options,showProgress); File.Copy(SetupLocation,Path.Combine(staging,Messages.SetupName())); FileOps.AtomicJson(Path.Combine(staging,Messages.ManifestFile()),new Installed{schema=1,product=Messages.AppName(),version=Config.version,owner=InstallConstants.UserSid,setupHash=FileOps.Hash(SetupLocation),files=Config.files});}
-                if (!remove && !Plan.DeveloperBuild && Config.releaseMode == Messages.ReleaseMode()) CodeSigner.Verify(Path.Combine(staging,Messages.ExeName()), Config.publisherCertificateSha256, null, Messages.EUnsigned(), false);
-                if (options.Cancelled) throw new SetupException(Messages.ECancelled());
+                if (!remove && !Plan.DeveloperBuild && Config.releaseMode == Messages.ReleaseMode()) GardaTra.Windows.PublisherTrust.Validate(Path.Combine(staging,Messages.ExeName()), Config.publisherCertificateSha256, null, Messages.EUnsigned(), false);
+                if (options.IsResolved) throw new SetupException(Messages.ECancelled());
                 if (IsInUse()) throw new SetupException(Messages.ERun());
                 // The journal is written only after staging, the signature check and the in-use
                 // check, so a failure before this point leaves nothing to roll back except the
@@ -259,31 +259,31 @@ namespace GardaTra.Setup {
                 showProgress(50,Messages.Prog());
                 // On removal, a payload file is deleted only if it still matches its expected
                 // hash, so files the user has changed stay in place.
-                foreach(string r in managedFiles){ if (options.Cancelled) throw new SetupException(Messages.ECancelled()); string t=FileOps.ManagedFile(Plan.InstallDir,r); if(remove) { if((r==Messages.ManifestFile() || r==Messages.SetupName() || Config.files.Any(f=>f.name==r && File.Exists(t) && FileOps.Hash(t)==f.sha256)) && File.Exists(t)) File.Delete(t); } else { FileOps.Ensure(Path.GetDirectoryName(t)); string s=FileOps.ManagedFile(staging,r); if(File.Exists(t)) File.Replace(s,t,null); else File.Move(s,t); } }
+                foreach(string r in managedFiles){ if (options.IsResolved) throw new SetupException(Messages.ECancelled()); string t=FileOps.ManagedFile(Plan.InstallDirectory,r); if(remove) { if((r==Messages.ManifestFile() || r==Messages.SetupName() || Config.files.Any(f=>f.name==r && File.Exists(t) && FileOps.Hash(t)==f.sha256)) && File.Exists(t)) File.Delete(t); } else { FileOps.Ensure(Path.GetDirectoryName(t)); string s=FileOps.ManagedFile(staging,r); if(File.Exists(t)) File.Replace(s,t,null); else File.Move(s,t); } }
                 Logo(Messages.Prog(), logo);
                 showProgress(70,Messages.EC());
                 // Uninstall values are removed only when the registration points at this install
                 // folder; the startup and sync entries are removed only when they point at this
                 // product's programs.
-                if (remove) using (var u=FileOps.UserRegistry) { using(RegistryKey k=u.OpenSubKey(Plan.UninstallKey,true)) if (k!=null && FileOps.Same(k.GetValue(Messages.InstallLocation()) as string,Plan.InstallDir)) foreach(string name in UninstallValues) k.DeleteValue(name,false); Prune(u,Plan.UninstallKey); if (StartupOwned) using (RegistryKey k=u.OpenSubKey(Plan.RunKey,true)) k.DeleteValue(Plan.StartupValue,false); using (RegistryKey k=u.OpenSubKey(Plan.RunKey,true)) if (k!=null && FileOps.Owns(k.GetValue(Messages.Sync()) as string, Plan.SyncExe)) k.DeleteValue(Messages.Sync(),false); }
+                if (remove) using (var u=FileOps.UserRegistry) { using(RegistryKey k=u.OpenSubKey(InstallConstants.UninstallKeyPath,true)) if (k!=null && FileOps.Same(k.GetValue(Messages.InstallLocation()) as string,Plan.InstallDirectory)) foreach(string name in UninstallValues) k.DeleteValue(name,false); Prune(u,InstallConstants.UninstallKeyPath); if (StartupOwned) using (RegistryKey k=u.OpenSubKey(InstallConstants.RunKeyPath,true)) k.DeleteValue(InstallConstants.StartupValueName,false); using (RegistryKey k=u.OpenSubKey(InstallConstants.RunKeyPath,true)) if (k!=null && FileOps.Owns(k.GetValue(Messages.Sync()) as string, Plan.SyncExe)) k.DeleteValue(Messages.Sync(),false); }
                 else Owned(startup);
-                ValueRestorer.Migrate(Plan,previous);
+                ValueRestorer.RestoreValueBackups(Plan,previous);
                 Logo(Messages.StepRegistry(), logo);
                 showProgress(85,Messages.Icon());
-                if (remove) { foreach (string r in Plan.Links) if (ShortcutManager.Owns(r, Plan.Exe,r==Plan.SendToLink ? Messages.SendDest() : r==Plan.SendLink || r==Plan.LegacySend ? Messages.SendArg() : Messages.Empty()) || r==Plan.RemoveLink && ShortcutManager.Owns(r,Plan.Uninstaller,Messages.UninArg()) || r==Plan.SyncLink && ShortcutManager.Owns(r,Plan.SyncExe,Messages.Empty())) File.Delete(r); } else Links(desktop);
+                if (remove) { foreach (string r in Plan.Links) if (ShortcutManager.Owns(r, Plan.ExecutablePath,r==Plan.SendToLink ? Messages.SendDest() : r==Plan.SendLink || r==Plan.LegacySend ? Messages.SendArg() : Messages.Empty()) || r==Plan.RemoveLink && ShortcutManager.Owns(r,Plan.Uninstaller,Messages.UninArg()) || r==Plan.SyncLink && ShortcutManager.Owns(r,Plan.SyncExe,Messages.Empty())) File.Delete(r); } else Links(desktop);
                 Logo(Messages.Icon(),logo);
                 // Marking the journal committed and rewriting it atomically is the commit point: a
                 // later Recover deletes a committed transaction without restoring it, so nothing
                 // that must be undoable may run after this.
                 journal.committed=true;
                 FileOps.AtomicJson(Path.Combine(transaction,Messages.JournalFile()),journal);
-                ValueRestorer.CloseProtocol(Plan);
-            } catch { if(journal!=null) try { Restore(transaction,journal); } catch(Exception ex) { FileOps.Log(Plan,Messages.ERollback(),ex); throw new SetupException(Messages.EJ()); } try{ FileOps.Delete(transaction,Plan.TransactionDir); } catch {} throw; }
+                ValueRestorer.NotifyShellAssociationChanged(Plan);
+            } catch { if(journal!=null) try { Restore(transaction,journal); } catch(Exception ex) { FileOps.Log(Plan,Messages.ERollback(),ex); throw new SetupException(Messages.EJ()); } try{ FileOps.Delete(transaction,Plan.LocalDataDirectory); } catch {} throw; }
             if (remove) Check(backup);
-            try { FileOps.Delete(transaction,Plan.TransactionDir); } catch(Exception ex) { FileOps.Log(Plan,Messages.ECl(),ex); }
+            try { FileOps.Delete(transaction,Plan.LocalDataDirectory); } catch(Exception ex) { FileOps.Log(Plan,Messages.ECl(),ex); }
             // Deepest folders are tried first, so parent folders are already empty when their turn
             // comes.
-            if(remove) { foreach(string d in managedFiles.Select(r=>Path.GetDirectoryName(FileOps.ManagedFile(Plan.InstallDir,r))).Distinct().OrderByDescending(x=>x.Length)) FileOps.RemoveEmpty(d); FileOps.RemoveEmpty(Plan.InstallDir); FileOps.RemoveEmpty(Plan.CommonDir); }
+            if(remove) { foreach(string d in managedFiles.Select(r=>Path.GetDirectoryName(FileOps.ManagedFile(Plan.InstallDirectory,r))).Distinct().OrderByDescending(x=>x.Length)) FileOps.RemoveEmpty(d); FileOps.RemoveEmpty(Plan.InstallDirectory); FileOps.RemoveEmpty(Plan.ParentDirectory); }
             showProgress(100,Messages.Done()); FileOps.Log(Plan,remove?Messages.Removed():Messages.Installed(),null);
             }
         }

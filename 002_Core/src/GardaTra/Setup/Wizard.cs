@@ -74,7 +74,7 @@ namespace GardaTra.Setup
 			Icon = Icon.ExtractAssociatedIcon(parameters.SetupLocation);
 			// Fitting to the working area waits for Shown, because the target screen is known only
 			// once the window has a handle and position.
-			Shown += delegate { WindowLayout.Fit(this, Screen.FromControl(this).WorkingArea); WindowLayout.A(panel); };
+			Shown += delegate { WindowLayout.Fit(this, Screen.FromControl(this).WorkingArea); WindowLayout.FitContentWidth(panel); };
 			Controls.Add(panel);
 			panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
@@ -107,7 +107,7 @@ namespace GardaTra.Setup
 			AddFullWidthRow(subtitleText);
 			AddFullWidthRow(requirementsText);
 			AddFullWidthRow(agreementText);
-			agreementText.Text = parameters.Plan.aD;
+			agreementText.Text = parameters.Plan.InstallDirectory;
 			panel.SizeChanged += delegate { ResizeBrandingImage(); };
 
 			var links = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
@@ -131,8 +131,8 @@ namespace GardaTra.Setup
 
 			// An explicit choice from the arguments takes precedence; otherwise the checkboxes
 			// reflect whether the engine already owns a shortcut or startup entry.
-			desktopOption.Checked = arguments.aP.aC ?? parameters.DesktopOwned;
-			startupOption.Checked = arguments.aP.ab ?? parameters.StartupOwned;
+			desktopOption.Checked = arguments.aP.CachedLegacyResult ?? parameters.DesktopOwned;
+			startupOption.Checked = arguments.aP.CachedResult ?? parameters.StartupOwned;
 
 			var footer = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(24, 8, 24, 12), FlowDirection = FlowDirection.RightToLeft };
 			footer.Controls.Add(cancel);
@@ -170,7 +170,7 @@ namespace GardaTra.Setup
 					if (working)
 					{
 						cancelRequested = true;
-						arguments.aP.ac = true;
+						arguments.aP.IsResolved = true;
 					}
 					else
 					{
@@ -192,7 +192,7 @@ namespace GardaTra.Setup
 				if (working)
 				{
 					cancelRequested = true;
-					arguments.aP.ac = true;
+					arguments.aP.IsResolved = true;
 					e.Cancel = true;
 				}
 			};
@@ -299,7 +299,7 @@ namespace GardaTra.Setup
 			// so the null check guards that early call.
 			if (panel != null)
 			{
-				WindowLayout.A(panel);
+				WindowLayout.FitContentWidth(panel);
 				ResizeBrandingImage();
 			}
 		}
@@ -424,7 +424,7 @@ namespace GardaTra.Setup
 
 			try
 			{
-				Process.Start(new ProcessStartInfo(engine.Plan.Exe)
+				Process.Start(new ProcessStartInfo(engine.Plan.ExecutablePath)
 					{ UseShellExecute = true });
 			}
 			catch
@@ -439,11 +439,11 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void Complete()
 		{
-			arguments_.aP.ab = startupOption.Checked;
-			arguments_.aP.aC = desktopOption.Checked;
+			arguments_.aP.CachedResult = startupOption.Checked;
+			arguments_.aP.CachedLegacyResult = desktopOption.Checked;
 			// The cancel flag is cleared so a request left over from an earlier failed run does
 			// not abort this one.
-			arguments_.aP.ac = false;
+			arguments_.aP.IsResolved = false;
 			message = null;
 			working = true;
 			begin.Enabled = false;
