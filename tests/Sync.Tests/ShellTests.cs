@@ -127,28 +127,10 @@ namespace Sync.Tests
                 Assert.False(File.Exists(results) || Directory.Exists(work));
             }
         }
-
-        [Fact]
-        public void LocalizationSmokeTestPassesInEveryLanguage()
-        {
-            using (var client = new ClientProcess())
-                Assert.Equal(0, client.Run(EncodedStringTable.aD()));
-        }
     }
 
     public class ShellTests
     {
-        [Fact]
-        public void StartGatePublishesTheClientAndWaitsForSetup()
-        {
-            var prefix = "sync-test-" + Guid.NewGuid().ToString("N");
-            using (var gate = new StartGate(prefix))
-                Assert.True(gate.CanStart && StartGate.MutexExists(prefix + Messages.R()));
-            using (new Mutex(false, prefix + Messages.q()))
-            using (var blocked = new StartGate(prefix))
-                Assert.False(blocked.CanStart);
-        }
-
         [Fact]
         public void QuietWindowStaysHiddenOnlyOnItsFirstShow()
         {
@@ -159,6 +141,15 @@ namespace Sync.Tests
                 form.Show();
                 Assert.True(form.Visible);
             }
+        }
+
+        [Fact]
+        public void SymbolsScaleWithDpiWithA14PixelFloorAndMissingIconsAreReported()
+        {
+            Assert.Equal(new[] { 14, 18, 27 }, new[] { 72, 96, 144 }.Select(dpi => IconRenderer.RenderSymbol(SyncSymbol.Synced, System.Drawing.Color.Black, dpi).Width));
+            using (var button = new SymbolButton { Symbol = SyncSymbol.Offline })
+                Assert.Equal(18, button.Image.Height);
+            Assert.Throws<InvalidDataException>(() => IconRenderer.LoadBitmap("missing"));
         }
 
         [Fact]

@@ -25,6 +25,8 @@ namespace Core {
     /// <summary>
     /// All paths are fixed at construction. IsPerUserInstall is readonly and set to false, so the
     /// per-user branches that read it never run for this class.
+    /// DeveloperBuild (skip signature checks and the sync proof) and aj (no launch after install)
+    /// stay false the same way.
     /// </summary>
     sealed class InstallPlan {
         internal readonly string InstallDirectory,ParentDirectory,ProgramsFolderPath,DesktopMainLink,StartMenuFolder,MutexPrefix,ProductFolderName,ProductKeyName,ExtraDataPath,LocalDataDirectory,RegistryRootKey,RegistrySubPath,DefaultValueData;

@@ -21,7 +21,7 @@ namespace CloudSync
     static partial class ShellRegistration
     {
         [DllImport("shell32.dll", EntryPoint = "SHChangeNotify")] private static extern void SHChangeNotify(uint eventId, uint flags, IntPtr item1, IntPtr item2);
-        static string Owner { get { return StartGate.UserSid; } }
+        static string Owner { get { return Core.InstallConstants.UserSid; } }
         static RegistryKey User { get { return RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32); } }
         /// <summary>
         /// Derives a stable id from the current user's SID, the account and the upper-cased full

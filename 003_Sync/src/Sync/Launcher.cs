@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using CloudSync;
 using EncodedStringTables;
+using StartGate = Core.SingleInstanceGuard;
 
 namespace Sync
 {
@@ -84,7 +85,7 @@ namespace Sync
                 }
                 // The names include the user SID, so one instance runs per user and different
                 // users do not block each other.
-                var session_id = EncodedStringTable.Ci() + StartGate.UserSid;
+                var session_id = EncodedStringTable.Ci() + Core.InstallConstants.UserSid;
                 using (var signal = new EventWaitHandle(false, EventResetMode.AutoReset,
                     session_id + EncodedStringTable.CJ()))
                 using (var mutex = new Mutex(false, session_id))

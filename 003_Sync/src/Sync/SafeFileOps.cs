@@ -1,4 +1,3 @@
-global using LockedSession = Sync.SafeFileOps.LockedSession;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -54,14 +54,15 @@ namespace Sync
                 // Rooted paths, colons and escapes by dot components never resolve under the root.
                 foreach (var outside in new[] { Path.GetFullPath(work), "a:b", Path.Combine("..", "x") })
                     Check(Fails(() => SafeFileOps.CombineUnderRoot(root, outside)), "combine_confined");
+                // A regular file has one link and no reparse or recall attributes.
+                Check(SafeFileOps.IsValidRegularFile(32u, 0u, 1u, new string('1', 24), new string('1', 24)) && !SafeFileOps.IsValidRegularFile(32u, 0u, 2u, new string('1', 24), new string('1', 24)) &&
+                    !SafeFileOps.IsValidRegularFile(1056u, 0u, 1u, new string('1', 24), new string('1', 24)), "regular_file_rule");
                 // A name that only lost trailing dots and spaces still gets the id suffix, so two
                 // remote names never collapse into one local name.
                 var id = Utilities.NewGuidString();
                 Check(SafeFileOps.SanitizeFileName("report. ", id) == SafeFileOps.AppendNameSuffix("report", id.Substring(0, 8)), "sanitize_suffix");
                 // Over 180 characters the name is cut to 160 with its extension kept: 196 + 4 becomes 156 + 4.
                 Check(SafeFileOps.SanitizeFileName(new string('x', 196) + ".pdf", id) == SafeFileOps.AppendNameSuffix(new string('x', 156) + ".pdf", id.Substring(0, 8)), "sanitize_length");
-                Check(SafeFileOps.IsValidRegularFile(32u, 0u, 1u, new string('1', 24), new string('1', 24)) && !SafeFileOps.IsValidRegularFile(32u, 0u, 2u, new string('1', 24), new string('1', 24)) &&
-                    !SafeFileOps.IsValidRegularFile(1056u, 0u, 1u, new string('1', 24), new string('1', 24)), "regular_file_rule");
                 // The remote index resolves parents and gives the second of two names that differ
                 // only in case the id suffix; a parent loop is refused.
                 var etag = Utilities.ComputeSha256Hex(Encoding.UTF8.GetBytes(id));

@@ -79,11 +79,12 @@ namespace Sync
             trayIcon.DoubleClick += (s, e) => ShowWindow();
             refreshTimer = new System.Windows.Forms.Timer { Interval = 1000 };
             refreshTimer.Tick += (s, e) => UpdateView();
+            // The status is refreshed only while the window shows it.
+            VisibleChanged += (s, e) => { refreshTimer.Enabled = Visible && !test; UpdateView(); };
             UpdateView();
             if (test) return;
             using (var icon = IconRenderer.LoadBitmap("tray")) { Icon = Icon.FromHandle(icon.GetHicon()); trayIcon.Icon = Icon; }
             trayIcon.Visible = true;
-            refreshTimer.Start();
             Resume();
         }
 

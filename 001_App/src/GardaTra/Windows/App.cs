@@ -214,7 +214,9 @@ namespace App
             // this handle.
             if(Registered) UnregisterHotKey(Handle,Id);
             Registered=false;
-            DestroyHandle();
+            // Mono's NativeWindow fails to destroy a handle it created itself (InvalidCastException);
+            // the handle then goes with the process.
+            try { DestroyHandle(); } catch (InvalidCastException) { }
         }
         internal void PostHotKeyMessage()
         {
