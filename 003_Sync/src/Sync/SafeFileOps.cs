@@ -215,7 +215,6 @@ namespace Sync {
             }
         }
 
-        internal static List<FileEntry> A(string Root, Func<string, bool> AllowReparse) => EnumerateEntries(Root, AllowReparse);
         internal static List<FileEntry> EnumerateEntries(string Root, Func<string, bool> AllowReparse) {
             List<FileEntry> Entries = new List<FileEntry>();
             Queue<string> Pending = new Queue<string>();
@@ -1638,11 +1637,6 @@ namespace Sync {
                 Store.Validate();
             }
 
-            internal void Write(string Id, bool Folder, Func<string, bool> Filter) => Bind(Id, Folder, Filter);
-            internal void VerifyState() => Verify();
-            // ReleaseFinal drops the handle (after a last Verify) so the provider can open the file; Release rechecks the folder chain.
-            internal void ReleaseFinal() => Close();
-            internal void Release() => Revalidate();
             internal void Bind(string Id, bool Folder, Func<string, bool> Filter) {
                 Revalidate();
                 Ensure(Handle == null && FileId == null && Utilities.IsValidLength(Id, 24), EncodedStringTable.gH());
@@ -2408,9 +2402,6 @@ namespace Sync {
                 return WalkCore(Visit, RequirePlain);
             }
 
-            internal bool A(Func<string, string, bool, bool> Visit) => WalkPlaceholders(Visit);
-            internal bool A(Func<string, string, bool, bool> Visit, bool RequirePlain) => Walk(Visit, RequirePlain);
-            internal void A() => Verify();
             internal bool WalkPlaceholders(Func<string, string, bool, bool> Visit) {
                 Ensure(PlaceholderMode, EncodedStringTable.Hj());
                 return WalkCore(Visit, false);

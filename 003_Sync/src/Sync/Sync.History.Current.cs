@@ -284,17 +284,17 @@ namespace Sync
                             // The walked tree must hold the leased folder with the entry's identity,
                             // which is detached from the placeholder system; otherwise recovery stops
                             // with an error.
-                            if (!walker.A(new ContentWriter { Name = path, Context = new OrphanContext { Remote = entry, Path = lease, Engine = this } }.TryWriteContent, true))
+                            if (!walker.Walk(new ContentWriter { Name = path, Context = new OrphanContext { Remote = entry, Path = lease, Engine = this } }.TryWriteContent, true))
                             {
                                 throw new ServiceException(EncodedStringTable.Gm(), 0, 0);
                             }
-                            lease.RunWithinLease(walker.A);
+                            lease.RunWithinLease(walker.Verify);
                             // The orphan entry is removed and persisted before lease revalidation
                             // and the final walker step.
                             syncState.creationOrphans.Remove(entry);
                             PersistState();
                             lease.Revalidate();
-                            walker.A();
+                            walker.Verify();
                         }
                         continue;
                     }

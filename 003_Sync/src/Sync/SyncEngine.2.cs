@@ -38,12 +38,12 @@ namespace Sync
                     // The predicate requires the path to still carry the id and etag read above.
                     // If the server item changed in between, the marker is not written under a
                     // stale identity.
-                    marker.Write(entry.Checksum, false, this.CreateIdentityPredicate(remote));
-                    marker.ReleaseFinal();
+                    marker.Bind(entry.Checksum, false, this.CreateIdentityPredicate(remote));
+                    marker.Close();
                     // The final marker release comes before the provider is notified, and the
                     // remaining release after it, so the notify sees the new identity.
                     notifier.NotifyChange(path, remote, entry.Checksum, null);
-                    marker.Release();
+                    marker.Revalidate();
                 }
                 return true;
             }

@@ -195,7 +195,7 @@ namespace Sync
             {
                 // The walker callback defers downloads, so placeholders inside the tree are
                 // dehydrated rather than fetched. A false result aborts the move.
-                if (!walker.A(new Func<string, string, bool, bool>(TryDeferDownload)))
+                if (!walker.WalkPlaceholders(new Func<string, string, bool, bool>(TryDeferDownload)))
                 {
                     throw new ServiceException(EncodedStringTable.Gk(), 0, 0);
                 }
@@ -298,15 +298,15 @@ namespace Sync
             }
             using (SafeFileOps.TreeWalker walker = SafeFileOps.OpenTreeWalker(syncState, path, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, node.recoveryPendingFileId))
             {
-                if (!walker.A(new Func<string, string, bool, bool>(TryDownloadNow), true))
+                if (!walker.Walk(new Func<string, string, bool, bool>(TryDownloadNow), true))
                 {
                     throw new ServiceException(EncodedStringTable.Gm(), 0, 0);
                 }
                 // The walker state is checked before and after ReplayOperations, so the tree
                 // cannot change unnoticed during the replay.
-                walker.A();
+                walker.Verify();
                 ReplayOperations(node, remoteById);
-                walker.A();
+                walker.Verify();
             }
         }
 

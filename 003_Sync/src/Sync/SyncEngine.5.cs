@@ -59,7 +59,7 @@ namespace Sync
                         // detect if the item was replaced while it was being completed.
                         applyTransaction.Bind(tempLocal, node.folder, CreateIdentityPredicate(previousRemote));
                         CompleteCreation(node, tempLocal);
-                        applyTransaction.VerifyState();
+                        applyTransaction.Verify();
                     }
                 }
                 else if (node.folder)
@@ -79,7 +79,7 @@ namespace Sync
                         var result = SafeFileOps.WriteFileToDirectory(syncState, previousCreationTempRelative, localBlobRead, previousRemote.bytes, previousRemote.sha256, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder);
                         applyTransaction.Bind(result.Item2, false, null);
                         CompleteCreation(node, result.Item2);
-                        applyTransaction.VerifyState();
+                        applyTransaction.Verify();
                     }
                 }
             }

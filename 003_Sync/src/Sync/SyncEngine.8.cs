@@ -192,23 +192,12 @@ namespace Sync
                 node.ownTrashOperationId = null;
                 node.ownTrashAcknowledgedEtag = null;
             }
-            if (!present)
+            // Gone locally without a queued delete (moved aside by a recovery): fetched again.
+            // Changed content: the version held locally is kept in the recovery folder and the
+            // new one fetched in its place; a move comes along with the new version.
+            if (!present || contentChanged && !(fileSystemPolicy.FilesOnDemand && fileSystemPolicy.IsPlaceholder(path) && fileSystemPolicy.IsHydrated(path)))
             {
-                // Gone locally without a queued delete (moved aside by a recovery): fetched again.
-                node.restorePending = false;
-                syncState.operations.RemoveAll(context.IsItemRemoveOperation);
-                node.relative = context.RelativeName;
-                node.parentKey = remote.parentId == null ? null : syncState.nodes.FirstOrDefault(context.Group.HasRemoteParentId)?.key;
-                node.remote = remote;
-                node.materializedRemote = null;
-                await HydrateAsync(node, remote, token);
-                return;
-            }
-            if (contentChanged && !(fileSystemPolicy.FilesOnDemand && fileSystemPolicy.IsPlaceholder(path) && fileSystemPolicy.IsHydrated(path)))
-            {
-                // The version held locally is kept in the recovery folder and the new one fetched
-                // in its place; a move comes along with the new version.
-                FinishRecovery(path, node.relative, EncodedStringTable.cR(), node);
+                if (present) FinishRecovery(path, node.relative, EncodedStringTable.cR(), node);
                 node.restorePending = false;
                 syncState.operations.RemoveAll(context.IsItemRemoveOperation);
                 node.relative = context.RelativeName;

@@ -437,7 +437,7 @@ namespace Sync
 		{
 			ScanContext scan = new ScanContext();
 			scan.Engine = this;
-			List<FileEntry> entries = SafeFileOps.A(syncState.root, fileSystemPolicy.IsPlaceholder);
+			List<FileEntry> entries = SafeFileOps.EnumerateEntries(syncState.root, fileSystemPolicy.IsPlaceholder);
 			scan.Excluded = new HashSet<string>(StringComparer.Ordinal);
 			Dictionary<string, SyncNode> nodesByRelative = syncState.nodes.Where((SyncNode i) => !i.retired).GroupBy((SyncNode i) => i.relative, StringComparer.OrdinalIgnoreCase).ToDictionary((IGrouping<string, SyncNode> i) => i.Key, (IGrouping<string, SyncNode> i) => i.First(), StringComparer.OrdinalIgnoreCase);
 			Dictionary<string, SyncNode> nodesByFileId = syncState.nodes.Where((SyncNode i) => !i.retired && i.fileId != null).GroupBy((SyncNode i) => i.fileId, StringComparer.Ordinal).ToDictionary((IGrouping<string, SyncNode> i) => i.Key, (IGrouping<string, SyncNode> i) => i.First(), StringComparer.Ordinal);
