@@ -95,7 +95,6 @@ namespace GardaTra.Setup {
     sealed class Requirements {
         internal bool t, U;
         internal bool Ready { get { return t && U; } }
-        internal static Requirements A(string image) { return Probe(image); }
         internal static Requirements Probe(string image) {
             bool mono = Type.GetType("Mono.Runtime") != null;
             return new Requirements { t = mono || Framework(), U = mono || WebView(image) };

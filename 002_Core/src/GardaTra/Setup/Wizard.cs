@@ -390,7 +390,7 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void EvaluateRequirements()
 		{
-			Requirements requirements = Requirements.A(arguments_.aO);
+			Requirements requirements = Requirements.Probe(arguments_.aO);
 			string language = arguments_.an;
 			checkText.Text = Localizer.A(Messages.Dh(), language) + Messages.Ea() +
 				Localizer.A(requirements.t ? Messages.Dc() : Messages.DG(), language);
