@@ -90,6 +90,9 @@ namespace Sync.Tests
         public void Dispose() { try { Directory.Delete(Folder, true); } catch (IOException) { } }
     }
 
+    // The classes that use the stored secrets share one collection: on Mono the first
+    // protected-data calls made at once from two threads create two user keys, and one is lost.
+    [Collection("Secrets")]
     public class CloudClientTests
     {
         private static LoopbackService.Reply Json(object body, int status = 200) { return new LoopbackService.Reply { Status = status, Json = body }; }
@@ -252,6 +255,7 @@ namespace Sync.Tests
         }
     }
 
+    [Collection("Secrets")]
     public class SecureStoreTests
     {
         private static void Write(string path, object document) { File.WriteAllText(path, Utilities.SerializeJson(document)); }
@@ -345,6 +349,7 @@ namespace Sync.Tests
         }
     }
 
+    [Collection("Secrets")]
     public class SyncEngineTests
     {
         private static SyncNode Node(string remoteId) { return new SyncNode { key = Guid.NewGuid().ToString("N"), relative = remoteId, remote = new RemoteItem { id = remoteId } }; }
