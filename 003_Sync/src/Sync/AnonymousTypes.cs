@@ -51,13 +51,7 @@ namespace Sync
     internal sealed class O<T1, T2, T3> { public O(T1 command, T2 id, T3 name) { this.command = command; this.id = id; this.name = name; } public T1 command { get; } public T2 id { get; } public T3 name { get; } }
     internal sealed class o<T1, T2, T3> { public o(T1 command, T2 id, T3 parentId) { this.command = command; this.id = id; this.parentId = parentId; } public T1 command { get; } public T2 id { get; } public T3 parentId { get; } }
 
-    // SyncHelpers results file: P on success, p on failure.
-    internal sealed class P<T1, T2, T3, T4, T5, T6, T7, T8>
-    {
-        public P(T1 ok, T2 checks, T3 fullSync, T4 recovery, T5 paging, T6 placeholders, T7 skipped, T8 failed)
-        { this.ok = ok; this.checks = checks; this.fullSync = fullSync; this.recovery = recovery; this.paging = paging; this.placeholders = placeholders; this.skipped = skipped; this.failed = failed; }
-        public T1 ok { get; } public T2 checks { get; } public T3 fullSync { get; } public T4 recovery { get; } public T5 paging { get; } public T6 placeholders { get; } public T7 skipped { get; } public T8 failed { get; }
-    }
+    // SyncHelpers results file: SyncSummary (RequestBodies.cs) on success, p on failure.
     internal sealed class p<T1, T2, T3, T4, T5, T6>
     {
         public p(T1 ok, T2 checks, T3 error, T4 errors, T5 skipped, T6 failed) { this.ok = ok; this.checks = checks; this.error = error; this.errors = errors; this.skipped = skipped; this.failed = failed; }

@@ -821,7 +821,7 @@ namespace Sync
 
                     // The result file is written only after every check has passed; exit code 0
                     // follows.
-                    File.WriteAllText(resultsPath, Utilities.SerializeJson(new P<bool, List<string>, bool, bool, bool, bool, bool, bool>(
+                    File.WriteAllText(resultsPath, Utilities.SerializeJson(new SyncSummary<bool, List<string>, bool, bool, bool, bool, bool, bool>(
                         true, Checks, true, true, true, Array.IndexOf(args, EncodedStringTable.Ko()) >= 0, false, false)));
                     return 0;
                 }

@@ -60,8 +60,8 @@ namespace Sync
     /// <summary>A command to the test service and the name it applies to.</summary>
     internal sealed class NamedAction<T1, T2> { public NamedAction(T1 command, T2 name) { this.command = command; this.name = name; } public T1 command { get; } public T2 name { get; } }
 
-    // SyncRunner results file: SyncSummary on success, FailureRecord on failure (named as
-    // SyncHelpers' P and p).
+    // SyncRunner and SyncHelpers results file: SyncSummary on success; FailureRecord on a
+    // SyncRunner failure (SyncHelpers' failure record p also lists the log).
     internal sealed class SyncSummary<T1, T2, T3, T4, T5, T6, T7, T8>
     {
         public SyncSummary(T1 ok, T2 checks, T3 fullSync, T4 recovery, T5 paging, T6 placeholders, T7 skipped, T8 failed)
