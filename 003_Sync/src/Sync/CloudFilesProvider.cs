@@ -580,12 +580,12 @@ namespace Sync
 
         public void SetPinned(string path, bool value)
         {
-            ThrowIfFailed(CfSetInSync(path, value ? 1 : 0));
+            ThrowIfFailed(CfPin(path, value ? 1 : 0));
         }
 
         public void SetInSync(string path, bool value)
         {
-            ThrowIfFailed(CfPin(path, value ? 1 : 0));
+            ThrowIfFailed(CfSetInSync(path, value ? 1 : 0));
         }
 
         public bool Exists(string path)
@@ -597,12 +597,12 @@ namespace Sync
 
         public void Dehydrate(string path)
         {
-            ThrowIfFailed(CfHydrate(path));
+            ThrowIfFailed(CfDehydrate(path));
         }
 
         public void Hydrate(string path)
         {
-            ThrowIfFailed(CfDehydrate(path));
+            ThrowIfFailed(CfHydrate(path));
         }
 
         public void WriteChunk(DownloadRequest request, long offset, byte[] buffer, int count, int status)
@@ -691,12 +691,12 @@ namespace Sync
                         EncodedStringTable.ez(),
                         requestKey.ToString());
                     var relativePath = Marshal.PtrToStringUni(p2);
+                    info.Identity = ReadIdentity(SafeFileOps.CombineUnderRoot(RootPath, relativePath));
+                    info.RelativePath = relativePath;
                     // The source is linked to the shutdown token, so either a platform cancel or
                     // Dispose stops the download.
                     var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(
                         Provider.shutdownSource.Token);
-                    info.Identity = ReadIdentity(SafeFileOps.CombineUnderRoot(RootPath, relativePath));
-                    info.RelativePath = relativePath;
                     info.CancellationToken = linkedSource.Token;
                     // Callbacks for fetch and cancel can run on different threads, so every access
                     // to the dictionary takes this lock.

@@ -829,7 +829,7 @@ namespace Sync
                 {
                     // On any exception the passed checks, the error and the collected log messages
                     // are written and the run exits with 1.
-                    File.WriteAllText(resultsPath, Utilities.SerializeJson(new p<bool, List<string>, string, List<string>, bool, bool>(
+                    lock (Errors) File.WriteAllText(resultsPath, Utilities.SerializeJson(new p<bool, List<string>, string, List<string>, bool, bool>(
                         false, Checks, ex.GetType().Name + EncodedStringTable.ez() + ex.Message, Errors, false, false)));
                     return 1;
                 }

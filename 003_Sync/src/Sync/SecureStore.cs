@@ -159,9 +159,10 @@ namespace Sync
 
         internal string ResolveEntryPath(string blob, string key)
         {
-            // Both parts are length-checked before they join into a file name under the entry
-            // folder.
-            if (!Utilities.IsValidLength(blob, 32) || !Utilities.IsValidLength(key, 64)) throw new ServiceException(EncodedStringTable.bX(), 0, 0);
+            // Both parts are length-checked and must be bare names with no path parts before they
+            // join into a file name under the entry folder.
+            if (!Utilities.IsValidLength(blob, 32) || !Utilities.IsValidLength(key, 64)
+                || blob != Path.GetFileName(blob) || key != Path.GetFileName(key)) throw new ServiceException(EncodedStringTable.bX(), 0, 0);
             return Path.Combine(EntryDirectory, blob + EncodedStringTable.Be() + key + EncodedStringTable.bx());
         }
 

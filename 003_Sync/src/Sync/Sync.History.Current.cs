@@ -36,9 +36,9 @@ namespace Sync
                         continue;
                     }
                     string path = SafeFileOps.CombineUnderRoot(syncState.root, item.relative);
-                    // An existing path or a remote hash that is not exactly 64 characters ends
+                    // A missing path or a remote hash that is not exactly 64 characters ends
                     // this pass for the node, and it is left as is.
-                    if (fileSystemPolicy.Exists(path) || !Utilities.IsValidLength(item.remote.sha256, 64))
+                    if (!fileSystemPolicy.Exists(path) || !Utilities.IsValidLength(item.remote.sha256, 64))
                     {
                         continue;
                     }

@@ -487,9 +487,9 @@ namespace Sync
             HydrateContext context = new HydrateContext();
             context.Item = node;
             checkCancelled();
-            // Cancellation is checked before and after hydration, because hydration may block for
-            // a long time.
-            fileSystemPolicy.Hydrate(path);
+            // Cancellation is checked before and after the local content is dropped, because that
+            // may block for a long time.
+            fileSystemPolicy.Dehydrate(path);
             checkCancelled();
             VerifyRemoteState(context.Item, context.Item.remote, path, relative);
             context.Item.hydrated = false;

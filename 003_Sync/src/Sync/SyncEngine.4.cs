@@ -71,7 +71,7 @@ namespace Sync {
 
             internal void RemovePending()
             {
-                Context.Parent.Engine.fileSystemPolicy.Dehydrate(Path);
+                Context.Parent.Engine.fileSystemPolicy.Hydrate(Path);
             }
         }
 
@@ -285,7 +285,7 @@ namespace Sync {
 
             internal void RemovePath()
             {
-                Group.Group.Engine.fileSystemPolicy.Dehydrate(Path);
+                Group.Group.Engine.fileSystemPolicy.Hydrate(Path);
             }
 
             internal bool IsItemDeleteOperation(PendingOperation op)
@@ -303,7 +303,7 @@ namespace Sync {
 
             internal void RemoveRecordedPath()
             {
-                Group.Group.Engine.fileSystemPolicy.Dehydrate(Path);
+                Group.Group.Engine.fileSystemPolicy.Hydrate(Path);
             }
 
             internal bool IsItemRemoveOperation(PendingOperation op)
@@ -371,7 +371,7 @@ namespace Sync {
 
             internal void RemoveRecord()
             {
-                Engine.fileSystemPolicy.Dehydrate(Path);
+                Engine.fileSystemPolicy.Hydrate(Path);
             }
         }
 
@@ -828,7 +828,7 @@ namespace Sync {
 
             internal void RemovePathRecord()
             {
-                Context.Engine.fileSystemPolicy.Dehydrate(Path);
+                Context.Engine.fileSystemPolicy.Hydrate(Path);
             }
         }
 
@@ -868,7 +868,7 @@ namespace Sync {
 
             internal void RemoveScanPath()
             {
-                Engine.fileSystemPolicy.Dehydrate(Path.Path);
+                Engine.fileSystemPolicy.Hydrate(Path.Path);
             }
         }
 
