@@ -276,9 +276,8 @@ namespace Core {
             }
         }
         internal static void NotifyShellAssociationChanged(InstallPlan d) {
-            // Only sent for a machine-wide install.
             // shell32 is absent outside Windows (Mono), where there is no shell to notify.
-            if(!d.IsPerUserInstall) try { SHChangeNotify(134217728u,0u,IntPtr.Zero,IntPtr.Zero); } catch(DllNotFoundException) { }
+            try { SHChangeNotify(134217728u,0u,IntPtr.Zero,IntPtr.Zero); } catch(DllNotFoundException) { }
         }
         static readonly string AlternateBinaryValue=Convert.ToBase64String(Encoding.UTF8.GetBytes(Messages.CE()));
         /// <summary>

@@ -261,7 +261,7 @@ namespace GardaTra.Setup {
                 // hash, so files the user has changed stay in place.
                 foreach(string r in managedFiles){ if (options.IsResolved) throw new SetupException(Messages.ECancelled()); string t=FileOps.ManagedFile(Plan.InstallDirectory,r); if(remove) { if((r==Messages.ManifestFile() || r==Messages.SetupName() || Config.files.Any(f=>f.name==r && File.Exists(t) && FileOps.Hash(t)==f.sha256)) && File.Exists(t)) File.Delete(t); } else { FileOps.Ensure(Path.GetDirectoryName(t)); string s=FileOps.ManagedFile(staging,r); if(File.Exists(t)) File.Replace(s,t,null); else File.Move(s,t); } }
                 Logo(Messages.Prog(), logo);
-                showProgress(70,Messages.EC());
+                showProgress(70,Messages.StepRegistry());
                 // Uninstall values are removed only when the registration points at this install
                 // folder; the startup and sync entries are removed only when they point at this
                 // product's programs.
