@@ -93,9 +93,9 @@ namespace App
 
         internal static void AddToRecentDocs(string path)
         {
-            // Recent entries are added only while IsRegistrationNeeded returns true; registry read
-            // errors count as false and skip the step.
-            if (!IsRegistrationNeeded() || string.IsNullOrEmpty(path)) return;
+            // Recent entries are added only once the file registration is in place
+            // (IsRegistrationNeeded returns false), as the jump list shows them only then.
+            if (IsRegistrationNeeded() || string.IsNullOrEmpty(path)) return;
             IntPtr item = IntPtr.Zero;
             try
             {

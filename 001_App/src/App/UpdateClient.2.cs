@@ -163,6 +163,7 @@ namespace App
             disk.DeleteStaleFiles();
             string downloadPath = Path.Combine(disk.Folder, ResourceStrings.CachedText661() + Guid.NewGuid().ToString(ResourceStrings.CachedString56()) + ResourceStrings.CachedText662());
             string finalPath = Path.ChangeExtension(downloadPath, ResourceStrings.CachedText663());
+            bool deferred = false;
             try
             {
                 using (var cts = CancellationTokenSource.CreateLinkedTokenSource(new[] { cancellationToken }))
@@ -196,6 +197,7 @@ namespace App
                     {
                         // On timeout the runner may still be reading the file. Deletion is
                         // deferred until it ends, and a fault is logged rather than lost.
+                        deferred = true;
                         var cleanup = runner.ContinueWith(task =>
                         {
                             if (task.IsFaulted)
@@ -219,8 +221,9 @@ namespace App
             }
             catch
             {
-                // Both paths are removed because the failure may come before or after the rename.
-                disk.DeleteOwnedFile(downloadPath);
+                // Both paths are removed because the failure may come before or after the rename;
+                // a download the runner may still read is left to the deferred cleanup.
+                if (!deferred) disk.DeleteOwnedFile(downloadPath);
                 disk.DeleteOwnedFile(finalPath);
                 throw;
             }

@@ -38,6 +38,7 @@ namespace App.Records
         internal static async Task EnsureWebViewAsync(WebView2 webView, CoreWebView2Environment environment)
         {
             CacheEntry holder;
+            bool alreadyAcquired;
             lock (Environments)
             {
                 // Reuses only an entry that has not exited, so a browser process restarted under
@@ -49,11 +50,13 @@ namespace App.Records
                     Holders.Add(holder);
                     Track(environment, holder, null);
                 }
+                alreadyAcquired = holder.acquired;
                 holder.acquired = true;
             }
             // Awaited outside the lock so that exit handlers and other callers are not blocked
-            // during initialisation.
-            await webView.EnsureCoreWebView2Async(environment);
+            // during initialisation. A failed start leaves no process to wait for at shutdown.
+            try { await webView.EnsureCoreWebView2Async(environment); }
+            catch { lock (Environments) { holder.acquired = alreadyAcquired; } throw; }
         }
 
         internal static async Task<CoreWebView2Environment> GetEnvironmentAsync(string environmentKey)

@@ -299,6 +299,7 @@ namespace App.Records
                 // The name of the WebView error status decides the failure step: a matching prefix
                 // means Step3, and anything else means Step2.
                 ShowFailure(status.StartsWith(ResourceStrings.CachedString174(),StringComparison.Ordinal) ? ProcessStep.Step3 : ProcessStep.Step2);
+                if (resultFile!=null) WriteResult(false);
                 return;
             }
             Uri current;
@@ -481,6 +482,7 @@ namespace App.Records
             navigationGeneration++;
             saveResponse?.TrySetResult(null);
             saveButton.Enabled=false;
+            if (resultFile!=null) WriteResult(false);
         }
 
         void OnWebViewKeyDown(Object sender, KeyEventArgs args)
@@ -825,7 +827,8 @@ namespace App.Records
             // With no loaded editor there is no page state to lose, so nothing is asked.
             if (!editorReady||Core==null) return true;
             String answer=ResourceStrings.CachedText577();
-            lifecycleResponse=new TaskCompletionSource<String>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var response=new TaskCompletionSource<String>(TaskCreationOptions.RunContinuationsAsynchronously);
+            lifecycleResponse=response;
             lifecycleRequestId=Guid.NewGuid().ToString();
             try
             {
@@ -834,7 +837,7 @@ namespace App.Records
                     Core.PostWebMessageAsJson(serializer.Serialize(new RequestToken<String,int,String,String>(ResourceStrings.CachedText578(),1,sessionToken,lifecycleRequestId)));
                     // The page gets 4 s. Silence or an error falls through to the host
                     // confirmation dialog.
-                    if (await Task.WhenAny(lifecycleResponse.Task,Task.Delay(4000))==lifecycleResponse.Task) answer=await lifecycleResponse.Task;
+                    if (await Task.WhenAny(response.Task,Task.Delay(4000))==response.Task) answer=await response.Task;
                 }
                 catch (Exception e)
                 {
@@ -843,8 +846,12 @@ namespace App.Records
             }
             finally
             {
-                lifecycleResponse=null;
-                lifecycleRequestId=null;
+                // A newer request that replaced this one keeps its own response and id.
+                if (lifecycleResponse==response)
+                {
+                    lifecycleResponse=null;
+                    lifecycleRequestId=null;
+                }
             }
             if (!Alive) return false;
             // Only these two answers skip the dialog. Every other answer, including a timeout,

@@ -215,6 +215,7 @@ namespace App.Records
                     RunSelfTest();
                     checks.Add(ResourceStrings.GetString848());
                     var sourcePath = Path.Combine(Path.GetDirectoryName(outputPath), ResourceStrings.CachedString328());
+                    Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
                     File.WriteAllText(sourcePath, ResourceStrings.CachedString329(), new UTF8Encoding(false));
                     var mainWindow = OpenRendererWindow(null);
                     await WaitForScript(mainWindow, ResourceStrings.GetString757());
