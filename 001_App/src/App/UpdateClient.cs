@@ -2,128 +2,250 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Records;
 using App.Text;
 using GardaTra.Windows;
 
 namespace App
 {
-    // An update failure carrying its user-facing line.
-    sealed class UpdateException : Exception
+    /// <summary>
+    /// Downloads a manifest and installer, verifies, and hands off to the installer.
+    /// HttpClient is reused across calls; all request/connect timeouts are bounded.
+    /// </summary>
+    internal sealed class UpdateClient : IDisposable
     {
-        internal readonly string Reason;
-        internal UpdateException(string reason) : base(reason) { Reason = reason; }
-    }
+        private readonly HttpClient _httpClient;
+        private readonly string _expectedKey;
+        private readonly string _expectedKeyId;
+        private readonly int _manifestTimeoutMs;
+        private readonly int _downloadTimeoutMs;
+        private readonly Func<string, UpdateOffer, Task> _installerRunner;
+        private readonly bool? _verifyOverride;
 
-    static class UpdateVerifier
-    {
-        internal const string ManifestUrl = "https://updates.example/assets/downloads/addons/windows-updates.json";
-        internal const string DownloadUrlPrefix = "https://updates.example/assets/downloads/addons/setup-";
-        internal const int MaxJsonBytes = 32768;
+        internal UpdateClient(HttpMessageHandler messageHandler = null, string expectedKey = null, string expectedKeyId = null, int manifestTimeoutMs = 15000, int downloadTimeoutMs = 120000, Func<string, UpdateOffer, Task> installerRunner = null, bool? verifyOverride = null)
+        {
+            _verifyOverride = verifyOverride;
+            // The default runner moves the verification onto the thread pool, so the timeout race
+            // below can complete while it runs.
+            _installerRunner = installerRunner ?? ((path, offer) => Task.Run(() => UpdateVerifier.VerifyInstalledFile(path, offer, false)));
+            _manifestTimeoutMs = manifestTimeoutMs;
+            _downloadTimeoutMs = downloadTimeoutMs;
+            _expectedKey = expectedKey ?? ResourceStrings.CachedText520();
+            _expectedKeyId = expectedKeyId ?? ResourceStrings.CachedText521();
+            HttpMessageHandler handler = messageHandler;
+            if (messageHandler == null)
+            {
+                handler = new HttpClientHandler
+                {
+                    AllowAutoRedirect = false,
+                    UseCookies = false,
+                    UseDefaultCredentials = false,
+                    Credentials = null,
+                    AutomaticDecompression = DecompressionMethods.None
+                };
+            }
+
+            _httpClient = new HttpClient(handler);
+            // The client-wide timeout is disabled because every call bounds itself with a linked
+            // token and CancelAfter. The manifest gets 15 s and the installer 120 s by default,
+            // and each limit covers the whole transfer, not just the headers.
+            _httpClient.Timeout = Timeout.InfiniteTimeSpan;
+            _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(ResourceStrings.CachedText522());
+        }
+
+        internal async Task<UpdateOffer> FetchOfferAsync(DateTimeOffset timestamp, CancellationToken cancellationToken)
+        {
+            using (var cts = CancellationTokenSource.CreateLinkedTokenSource(new[] { cancellationToken }))
+            using (var memory = new MemoryStream())
+            {
+                cts.CancelAfter(_manifestTimeoutMs);
+                // The manifest is capped at 0x8000 = 32768 bytes, and no exact length is expected.
+                await DownloadToSinkAsync(new Uri(ResourceStrings.CachedText660()), 0x8000, null, cts.Token, (chunk, count) =>
+                                                                      {
+                                                                          return memory.WriteAsync(chunk, 0, count, cts.Token);
+                                                                      }).ConfigureAwait(false);
+                return UpdateVerifier.VerifyOffer(memory.ToArray(), _expectedKey, _expectedKeyId, DateTimeOffset.UtcNow, timestamp, _verifyOverride);
+            }
+        }
+
         /// <summary>
-        /// 32 MiB: 32 × 1024 × 1024 = 33554432.
+        /// Streams a GET into sink in 32 KB chunks. It throws UpdateException on a bad status,
+        /// encoding, URI or length mismatch, and throws OperationCanceledException on cancellation.
         /// </summary>
-        internal const int MaxInstallerBytes = 33554432;
-
-        internal static JavaScriptSerializer Json
+        private async Task DownloadToSinkAsync(Uri source, long maxLength, long? expectedLength, CancellationToken token, Func<byte[], int, Task> sink)
         {
-            get
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, source))
             {
-                // A new serializer for each use; the length limit is the same number as the raw
-                // byte cap in VerifyOffer.
-                return new JavaScriptSerializer { MaxJsonLength = MaxJsonBytes, RecursionLimit = 12 };
+                request.Headers.CacheControl = new CacheControlHeaderValue
+                {
+                    NoCache = true
+                };
+                HttpResponseMessage response;
+                response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
+                using (response)
+                {
+                    // Redirects are off, so any redirect arrives as a non-200 status. Comparing
+                    // RequestUri to source also rejects a handler that rewrote the target. Encoded
+                    // bodies are refused because decompression is off and the byte limits count
+                    // raw bytes.
+                    if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentEncoding.Count > 0 || response.RequestMessage.RequestUri != source)
+                    {
+                        throw new UpdateException(ResourceStrings.CachedText496());
+                    }
+
+                    long? contentLength = response.Content.Headers.ContentLength;
+                    // A missing Content-Length makes both lifted comparisons false, so such
+                    // responses pass here and are limited only by the counting loop below.
+                    if (contentLength > maxLength || expectedLength != null && contentLength != null && contentLength != expectedLength)
+                    {
+                        throw new UpdateException(ResourceStrings.CachedText493());
+                    }
+
+                    // Disposing the response on cancellation unblocks a ReadAsync that would
+                    // otherwise ignore the token while waiting on the socket.
+                    using (token.Register(response.Dispose))
+                    {
+                        Stream stream;
+                        stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+                        using (stream)
+                        {
+                            byte[] buffer;
+                            long total = 0;
+                            buffer = new byte[0x8000];
+                            int read;
+                            while ((read = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
+                            {
+                                // A read can still complete after the response was disposed by
+                                // cancellation. This check keeps such a chunk from reaching the
+                                // sink.
+                                token.ThrowIfCancellationRequested();
+                                total += read;
+                                // The cap is enforced on bytes actually received, so a response
+                                // that understates its Content-Length still stops at maxLength.
+                                if (total > maxLength)
+                                {
+                                    throw new UpdateException(ResourceStrings.CachedText493());
+                                }
+
+                                await sink(buffer, read).ConfigureAwait(false);
+                            }
+
+                            token.ThrowIfCancellationRequested();
+                            // A body that ends early fails here even when the header matched.
+                            if (expectedLength != null && total != expectedLength)
+                            {
+                                throw new UpdateException(ResourceStrings.CachedText493());
+                            }
+                        }
+                    }
+                }
             }
         }
 
-        internal static Version ParseVersion(string v)
+        /// <summary>
+        /// Downloads, verifies through the runner and renames the installer. It returns the final
+        /// path, and any failure deletes the partial file.
+        /// </summary>
+        internal async Task<string> DownloadInstallerAsync(UpdateOffer offer, UpdateDisk disk, IProgress<int> progress, CancellationToken cancellationToken)
         {
-            Version exact;
-            if (!Regex.IsMatch(v ?? ResourceStrings.CachedString34(), ResourceStrings.CachedText498()) || !Version.TryParse(v, out exact))
-                throw new UpdateException(ResourceStrings.CachedText499());
-            // Only major, minor and build are kept, and the revision is always 0.
-            return new Version(exact.Major, exact.Minor, exact.Build, 0);
-        }
-
-        // Base64url decoding; the alphabet is checked before decoding and the
-        // padding is restored.
-        internal static byte[] DecodeBase64Url(string value)
-        {
-            // A length of 1 mod 4 cannot encode whole bytes, so it is refused before padding.
-            if (string.IsNullOrEmpty(value) || value.Length > 24000 ||
-                !Regex.IsMatch(value, ResourceStrings.CachedText500()) || value.Length % 4 == 1)
-                throw new UpdateException(ResourceStrings.CachedText501());
-            string standard = value.Replace('-', '+').Replace('_', '/');
-            // Example: a 43-character value is padded to 44 with one '='.
-            return Convert.FromBase64String(standard.PadRight((standard.Length + 3) / 4 * 4, '='));
-        }
-
-        // The envelope's key and signature first, then the offer's fields,
-        // dates and installer policy.
-        internal static UpdateOffer VerifyOffer(byte[] raw, string expectedKey, string anchor, DateTimeOffset now, DateTimeOffset lastIssued, bool? distribution = null)
-        {
-            // The size cap is applied before any decoding.
-            if (raw.Length > MaxJsonBytes) throw new UpdateException(ResourceStrings.CachedText499());
-            // throwOnInvalidBytes set to true refuses malformed UTF-8 instead of replacing it.
-            UpdateEnvelope envelope = Json.Deserialize<UpdateEnvelope>(new UTF8Encoding(false, true).GetString(raw));
-            if (envelope == null || envelope.schema != 1 || envelope.keyId != expectedKey) throw new UpdateException(ResourceStrings.CachedText501());
-            byte[] payload = DecodeBase64Url(envelope.payload), signature = DecodeBase64Url(envelope.signature);
-            using (RSACryptoServiceProvider verifier = new RSACryptoServiceProvider())
+            // Expired offers are refused before anything touches the disk.
+            if (DateTimeOffset.Parse(offer.expiresAt, CultureInfo.InvariantCulture) <= DateTimeOffset.UtcNow)
             {
-                // Keeps the imported public key out of the machine's key container store.
-                verifier.PersistKeyInCsp = false;
-                verifier.FromXmlString(anchor);
-                // The signature must be exactly the modulus size in bytes, for example 256 for a
-                // 2048-bit key. The payload is checked as raw bytes before it is parsed.
-                if (signature.Length != verifier.KeySize / 8 || !verifier.VerifyData(payload, CryptoConfig.MapNameToOID(ResourceStrings.CachedText502()), signature)) throw new UpdateException(ResourceStrings.CachedText501());
-            }
-            UpdateOffer offer = Json.Deserialize<UpdateOffer>(new UTF8Encoding(false, true).GetString(payload));
-            if (offer == null || offer.schema != 1 || offer.product != ResourceStrings.CachedText473() || offer.channel != ResourceStrings.CachedText503() || offer.architecture != ResourceStrings.CachedText504() || offer.installer == null) throw new UpdateException(ResourceStrings.CachedText499());
-            ParseVersion(offer.version);
-            DateTimeOffset created, expires;
-            // issuedAt may lead the clock by at most five minutes and must not predate the last
-            // accepted offer, so an earlier manifest is not accepted after a newer one.
-            if (!DateTimeOffset.TryParseExact(offer.issuedAt, ResourceStrings.CachedText505(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out created) || !DateTimeOffset.TryParseExact(offer.expiresAt, ResourceStrings.CachedText505(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out expires) || created > now.AddMinutes(5) || expires <= now || expires <= created || expires - created > TimeSpan.FromDays(31) || created < lastIssued)
                 throw new UpdateException(ResourceStrings.CachedText494());
-            // The URL is rebuilt from the signed version and must match exactly.
-            string expectedUrl = ResourceStrings.CachedText506() + offer.version + ResourceStrings.CachedText507();
-            if (offer.installer.url != expectedUrl || offer.installer.bytes < 1024 || offer.installer.bytes > MaxInstallerBytes || !Regex.IsMatch(offer.installer.sha256 ?? ResourceStrings.CachedString34(), ResourceStrings.CachedString257()))
-                throw new UpdateException(ResourceStrings.CachedText499());
-            UpdatePublisher publisher = offer.installer.authenticode;
-            // A null distribution behaves like false here.
-            if (distribution == true && (publisher == null || publisher.status != ResourceStrings.CachedText508())) throw new UpdateException(ResourceStrings.CachedText509());
-            if (publisher != null && (publisher.status != ResourceStrings.CachedText508() && publisher.status != ResourceStrings.CachedText510() || (publisher.status == ResourceStrings.CachedText508() && (!Regex.IsMatch(publisher.certificateSha256 ?? ResourceStrings.CachedString34(), ResourceStrings.CachedString257()) || !publisher.rfc3161Sha256))))
-                throw new UpdateException(ResourceStrings.CachedText509());
-            return offer;
+            }
+
+            disk.EnsureFolder();
+            disk.DeleteStaleFiles();
+            string downloadPath = Path.Combine(disk.Folder, ResourceStrings.CachedText661() + Guid.NewGuid().ToString(ResourceStrings.CachedString56()) + ResourceStrings.CachedText662());
+            string finalPath = Path.ChangeExtension(downloadPath, ResourceStrings.CachedText663());
+            bool deferred = false;
+            try
+            {
+                using (var cts = CancellationTokenSource.CreateLinkedTokenSource(new[] { cancellationToken }))
+                {
+                    cts.CancelAfter(_downloadTimeoutMs);
+                    long written = 0;
+                    // The file name carries a fresh GUID and CreateNew never overwrites, so two
+                    // downloads cannot share a file.
+                    using (var file = new FileStream(downloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    {
+                        await DownloadToSinkAsync(new Uri(offer.installer.url), offer.installer.bytes, offer.installer.bytes, cts.Token, async (chunk, count) =>
+                                                                                                                    {
+                                                                                                                        await file.WriteAsync(chunk, 0, count, cts.Token).ConfigureAwait(false);
+                                                                                                                        written += count;
+                                                                                                                        // The multiplication is done in long before
+                                                                                                                        // dividing. For example, with 2,000,000 bytes
+                                                                                                                        // expected and 500,000 written, this reports 25.
+                                                                                                                        progress?.Report((int)(written * 100L / offer.installer.bytes));
+                                                                                                                    }).ConfigureAwait(false);
+                        // Flushing to disk before the runner reads the file means it sees every
+                        // written byte.
+                        file.Flush(true);
+                    }
+
+                    cts.Token.ThrowIfCancellationRequested();
+                    Task runner = _installerRunner(downloadPath, offer);
+                    // Task.Delay(-1, token) never completes on its own. It only finishes on
+                    // cancellation or timeout, so this waits for whichever comes first.
+                    Task finished = await Task.WhenAny(runner, Task.Delay(-1, cts.Token)).ConfigureAwait(false);
+                    if (finished != runner)
+                    {
+                        // On timeout the runner may still be reading the file. Deletion is
+                        // deferred until it ends, and a fault is logged rather than lost.
+                        deferred = true;
+                        var cleanup = runner.ContinueWith(task =>
+                        {
+                            if (task.IsFaulted)
+                            {
+                                Logger.AppendLog(ResourceStrings.CachedText659(), task.Exception);
+                            }
+
+                            disk.DeleteOwnedFile(downloadPath);
+                        }, TaskScheduler.Default);
+                        cts.Token.ThrowIfCancellationRequested();
+                        await cleanup.ConfigureAwait(false);
+                    }
+
+                    await runner.ConfigureAwait(false);
+                    cts.Token.ThrowIfCancellationRequested();
+                    // The file is renamed to its final extension only after the runner has
+                    // completed without error or timeout.
+                    File.Move(downloadPath, finalPath);
+                    return finalPath;
+                }
+            }
+            catch
+            {
+                // Both paths are removed because the failure may come before or after the rename;
+                // a download the runner may still read is left to the deferred cleanup.
+                if (!deferred) disk.DeleteOwnedFile(downloadPath);
+                disk.DeleteOwnedFile(finalPath);
+                throw;
+            }
         }
 
-        // Lowercase hexadecimal SHA-256 of the file, the form the signed
-        // offer's installer.sha256 uses.
-        internal static string ComputeSha256(string path)
+        internal static Process LaunchInstaller(string installerPath, UpdateOffer offer, UpdateDisk disk)
         {
-            using (FileStream stream = File.OpenRead(path))
-            using (SHA256 hash = SHA256.Create()) return BitConverter.ToString(hash.ComputeHash(stream)).Replace(ResourceStrings.CachedString245(), ResourceStrings.CachedString34()).ToLowerInvariant();
+            if (!disk.IsOwnedFile(installerPath))
+                throw new UpdateException(ResourceStrings.CachedText497());
+            // Holding a read-share handle blocks writers between verification and process start,
+            // so the bytes checked are the bytes run.
+            using (new FileStream(installerPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                UpdateVerifier.VerifyInstalledFile(installerPath, offer, true);
+                // The current process id is passed on the installer's command line.
+                return Process.Start(new ProcessStartInfo(installerPath, ResourceStrings.CachedText523() + Process.GetCurrentProcess().Id.ToString()) { UseShellExecute = false });
+            }
         }
 
-        // Every check that makes a staged file installable: size, hash, MZ
-        // magic bytes, file version and, for signed offers, the publisher's
-        // certificate.
-        internal static void VerifyInstalledFile(string path, UpdateOffer offer, bool distribution = false)
+        public void Dispose()
         {
-            UpdateDisk.RejectReparsePoints(path);
-            // Length is compared first, so a file of the wrong size is refused without hashing.
-            if (new FileInfo(path).Length != offer.installer.bytes || ComputeSha256(path) != offer.installer.sha256)
-                throw new UpdateException(ResourceStrings.CachedText493());
-            using (FileStream stream = File.OpenRead(path)) if (stream.ReadByte() != 'M' || stream.ReadByte() != 'Z') throw new UpdateException(ResourceStrings.CachedText493());
-            FileVersionInfo executable = FileVersionInfo.GetVersionInfo(path);
-            if (executable.FileVersion != ParseVersion(offer.version).ToString() || executable.OriginalFilename != ResourceStrings.CachedText511()) throw new UpdateException(ResourceStrings.CachedText493());
-            if (offer.installer.authenticode != null && offer.installer.authenticode.status == ResourceStrings.CachedText508())
-                try { PublisherTrust.Validate(path, offer.installer.authenticode.certificateSha256, null, ResourceStrings.CachedText512(), distribution); }
-                catch (CryptographicException) { throw new UpdateException(ResourceStrings.CachedText509()); }
+            _httpClient.Dispose();
         }
     }
 }
