@@ -69,36 +69,36 @@ namespace App.Records {
 			// directories.
 			libraryHandle = LoadLibraryEx(ToExtendedPath(path), IntPtr.Zero, 0x1100);
 			if(libraryHandle == IntPtr.Zero) throw new IOException(ResourceStrings.CachedString349());
-			IntPtr p1 = GetProcAddress(libraryHandle, ResourceStrings.CachedString350());
-			IntPtr p2 = GetProcAddress(libraryHandle, ResourceStrings.CachedString351());
-			if(p1 == IntPtr.Zero || p2 == IntPtr.Zero) throw new IOException(ResourceStrings.CachedString352());
-			trustedDirectoryCheck = (TrustedDirectoryCheck)Marshal.GetDelegateForFunctionPointer(p1, typeof(TrustedDirectoryCheck));
-			readPath = (ReadPathDelegate)Marshal.GetDelegateForFunctionPointer(p2, typeof(ReadPathDelegate));
+			IntPtr checkAddress = GetProcAddress(libraryHandle, ResourceStrings.CachedString350());
+			IntPtr readAddress = GetProcAddress(libraryHandle, ResourceStrings.CachedString351());
+			if(checkAddress == IntPtr.Zero || readAddress == IntPtr.Zero) throw new IOException(ResourceStrings.CachedString352());
+			trustedDirectoryCheck = (TrustedDirectoryCheck)Marshal.GetDelegateForFunctionPointer(checkAddress, typeof(TrustedDirectoryCheck));
+			readPath = (ReadPathDelegate)Marshal.GetDelegateForFunctionPointer(readAddress, typeof(ReadPathDelegate));
 		}
 
 		private static bool VerifyReparsePoint(string path) { // path: reparse point path
-			byte[] by = new byte[4096];
-			int i;
+			byte[] buffer = new byte[4096];
+			int length;
 			// A length of 0 or one that fills the whole buffer counts as failure. This keeps
 			// truncated data from being matched.
-			if(readPath(path, by, by.Length, out i) < 0 || i < 1 || i >= by.Length) return false;
-			string v = Encoding.UTF8.GetString(by, 0, i);
-			return Regex.IsMatch(v, ResourceStrings.CachedString353()) && Regex.IsMatch(v, ResourceStrings.CachedString354());
+			if(readPath(path, buffer, buffer.Length, out length) < 0 || length < 1 || length >= buffer.Length) return false;
+			string text = Encoding.UTF8.GetString(buffer, 0, length);
+			return Regex.IsMatch(text, ResourceStrings.CachedString353()) && Regex.IsMatch(text, ResourceStrings.CachedString354());
 		}
 
 	// Opens file handles at the path and each parent directory, verifying FILE_ATTRIBUTE_REPARSE_POINT.
 		internal static PathGuard Open(string path, bool verifyMonitor = true) { // path: output file
 		// build list of directories from path up to root
-			PathGuard z = new PathGuard();
+			PathGuard guard = new PathGuard();
 			try {
-				List<string> vv = new List<string>();
+				List<string> paths = new List<string>();
 				// Path.GetDirectoryName returns null at the root, which ends the loop. The list
 				// runs from the file up to the drive.
 				for(string v = Path.GetFullPath(path); !String.IsNullOrEmpty(v); v = Path.GetDirectoryName(v))
-					vv.Add(v);
-				List<string> vv2 = new List<string>(); // reparse points to verify
-				foreach(string v in vv) {
-					bool d = Directory.Exists(v);
+					paths.Add(v);
+				List<string> reparsePoints = new List<string>(); // reparse points to verify
+				foreach(string v in paths) {
+					bool isDirectory = Directory.Exists(v);
 					// 0x80 is FILE_READ_ATTRIBUTES. 0x02200000 adds backup semantics, which lets
 					// folders be opened, and FILE_FLAG_OPEN_REPARSE_POINT, so the link itself is
 					// inspected rather than its target.
@@ -113,10 +113,10 @@ namespace App.Records {
 						// walk.
 						if((inf.Attributes & 0x400) != 0) { // FILE_ATTRIBUTE_REPARSE_POINT
 							if(!verifyMonitor || !IsExpectedFileType(inf.ReparseTag)) throw new IOException(ResourceStrings.CachedString356());
-							vv2.Add(v);
+							reparsePoints.Add(v);
 						}
 					}
-					if(d) {
+					if(isDirectory) {
 						// Share mode 3 leaves out FILE_SHARE_DELETE, so while this handle is held,
 						// no other process can delete or rename this folder.
 						SafeFileHandle h2 = CreateFile(ToExtendedPath(v), 0x80u, 3, IntPtr.Zero, 3, 0x02200000, IntPtr.Zero);
@@ -124,27 +124,27 @@ namespace App.Records {
 							h2.Dispose();
 							throw new IOException(ResourceStrings.CachedString357());
 						}
-						z.handles.Add(h2);
+						guard.handles.Add(h2);
 					}
 				}
-				if(vv2.Count > 0) {
+				if(reparsePoints.Count > 0) {
 					LoadMonitorLibrary();
-					string v2 = null;
-					foreach(string v in vv)
+					string trustedFolder = null;
+					foreach(string v in paths)
 						if(Directory.Exists(v) && trustedDirectoryCheck(v) >= 0) {
-							v2 = v;
+							trustedFolder = v;
 							break;
 						}
-					if(v2 == null) throw new IOException(ResourceStrings.CachedString358());
+					if(trustedFolder == null) throw new IOException(ResourceStrings.CachedString358());
 					// Each reparse point must be the confirmed folder itself or lie below it, and
 					// the helper must also vouch for its contents.
-					foreach(string v in vv2)
-						if(!v.Equals(v2, StringComparison.OrdinalIgnoreCase) && (!v.StartsWith(v2.TrimEnd('\\') + ResourceStrings.CachedString359(), StringComparison.OrdinalIgnoreCase) || !VerifyReparsePoint(v)))
+					foreach(string v in reparsePoints)
+						if(!v.Equals(trustedFolder, StringComparison.OrdinalIgnoreCase) && (!v.StartsWith(trustedFolder.TrimEnd('\\') + ResourceStrings.CachedString359(), StringComparison.OrdinalIgnoreCase) || !VerifyReparsePoint(v)))
 							throw new IOException(ResourceStrings.CachedString360());
 				}
-				return z;
+				return guard;
 			} catch {
-				z.Dispose();
+				guard.Dispose();
 				throw;
 			}
 		}
