@@ -624,9 +624,9 @@ namespace App.Records
                     {
                         if (status!=ResourceStrings.CachedText605())
                         {
-                            // On success in an interactive run the temporary package copy is
-                            // deleted. Automated runs keep it.
-                            if (status==ResourceStrings.CachedString143()&&settings==null) package.DeleteTemp();
+                            // On success in an interactive run the document joins the
+                            // recent documents. Automated runs leave it out.
+                            if (status==ResourceStrings.CachedString143()&&settings==null) package.AddToRecentDocuments();
                             package.SetSaveBackAllowed(status==ResourceStrings.CachedString143());
                         }
                         loadTimer.Stop();

@@ -47,15 +47,15 @@ namespace App.Records {
                 Name = ResourceStrings.CachedString232(), IsPtdf = true
             };
         }
-        internal static SetupPackage FromFile(string installerPath) {
+        internal static SetupPackage FromFile(string path) {
             // The path is checked against a pattern, has no ':' after the drive prefix (which
             // blocks alternate data streams) and no quote or NUL, and ends in an allowed suffix.
-            if (string.IsNullOrWhiteSpace(installerPath) || !Regex.IsMatch(installerPath, ResourceStrings.CachedString233()) ||
-                installerPath.IndexOf(':', 2) >= 0 || installerPath.IndexOfAny(new[] { '"', '\0' }) >= 0 ||
-                !Array.Exists(AllowedSuffixes, delegate (string extension) { return installerPath.EndsWith(extension, StringComparison.OrdinalIgnoreCase); })) {
+            if (string.IsNullOrWhiteSpace(path) || !Regex.IsMatch(path, ResourceStrings.CachedString233()) ||
+                path.IndexOf(':', 2) >= 0 || path.IndexOfAny(new[] { '"', '\0' }) >= 0 ||
+                !Array.Exists(AllowedSuffixes, delegate (string extension) { return path.EndsWith(extension, StringComparison.OrdinalIgnoreCase); })) {
                 throw new ArgumentException(ResourceStrings.CachedString234());
             }
-            string fullPath = Path.GetFullPath(installerPath);
+            string fullPath = Path.GetFullPath(path);
             DriveInfo drive = new DriveInfo(Path.GetPathRoot(fullPath));
             // Only fixed and removable drives are read; network, optical and RAM disks are
             // refused.
@@ -96,15 +96,15 @@ namespace App.Records {
             // GUID maps to one directory name.
             Guid guid; if (!Guid.TryParseExact(id, ResourceStrings.CachedString246(), out guid) || guid.ToString(ResourceStrings.CachedString246()) != id) throw new ArgumentException(ResourceStrings.CachedString247());
             string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ResourceStrings.CachedString51(), ResourceStrings.CachedString130(), ResourceStrings.CachedString248(), id);
-            string destination = Path.Combine(local, ResourceStrings.CachedString249());
+            string manifestPath = Path.Combine(local, ResourceStrings.CachedString249());
             // Every ancestor of the installation folder is checked, which stops a junction from
             // redirecting it. GetAttributes throws if the folder is missing.
             for (string walk = local; !string.IsNullOrEmpty(walk); walk = Path.GetDirectoryName(walk))
                 if ((File.GetAttributes(walk) & FileAttributes.ReparsePoint) != 0) throw new ArgumentException(ResourceStrings.CachedString250());
-            FileInfo file = new FileInfo(destination);
+            FileInfo file = new FileInfo(manifestPath);
             // The manifest is 2 to 4096 bytes and must not be a reparse point.
             if (!file.Exists || file.Length < 2 || file.Length > 4096 || (file.Attributes & FileAttributes.ReparsePoint) != 0) throw new ArgumentException(ResourceStrings.CachedString251());
-            Dictionary<string, object> root = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(destination, new UTF8Encoding(false, true)));
+            Dictionary<string, object> root = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(manifestPath, new UTF8Encoding(false, true)));
             string installer = TextHelpers.GetStringValue(root, ResourceStrings.CachedString252()), digest = TextHelpers.GetStringValue(root, ResourceStrings.CachedString253()), engine = TextHelpers.GetStringValue(root, ResourceStrings.CachedString254());
             string mode = TextHelpers.GetStringValue(root, ResourceStrings.CachedString255());
             // installer must be a bare file name so Path.Combine stays inside local; the digest
@@ -117,31 +117,31 @@ namespace App.Records {
             package.IsPerUser = engine == ResourceStrings.CachedString182(); package._sourcePath = null; package._writablePath = null;
             // The one-time installation files are removed after a successful load; a cleanup
             // failure is only logged.
-            try { File.Delete(path); File.Delete(destination); Directory.Delete(local); } catch (Exception exception) { Logger.AppendLog(ResourceStrings.CachedString259(), exception); }
+            try { File.Delete(path); File.Delete(manifestPath); Directory.Delete(local); } catch (Exception exception) { Logger.AppendLog(ResourceStrings.CachedString259(), exception); }
             return package;
         }
-        internal void DeleteTemp() {
+        internal void AddToRecentDocuments() {
             if (_sourcePath != null) TaskbarIntegration.AddToRecentDocs(_sourcePath);
         }
         private static string Hash(string path) {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
             using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace(ResourceStrings.CachedString245(), ResourceStrings.CachedString34()).ToLowerInvariant();
         }
-        internal static byte[] EncodeUtf8Checked(string editedHtml) {
-            if (editedHtml == null || editedHtml.Length > MaxJsonBytes) throw new ArgumentException(ResourceStrings.CachedString260());
-            byte[] bytes = new UTF8Encoding(false, true).GetBytes(editedHtml);
+        internal static byte[] EncodeUtf8Checked(string json) {
+            if (json == null || json.Length > MaxJsonBytes) throw new ArgumentException(ResourceStrings.CachedString260());
+            byte[] bytes = new UTF8Encoding(false, true).GetBytes(json);
             if (bytes.Length > MaxJsonBytes) throw new ArgumentException(ResourceStrings.CachedString260());
-            Dictionary<string, object> root = new JavaScriptSerializer { MaxJsonLength=MaxJsonBytes, RecursionLimit=128 }.DeserializeObject(editedHtml) as Dictionary<string, object>;
+            Dictionary<string, object> root = new JavaScriptSerializer { MaxJsonLength=MaxJsonBytes, RecursionLimit=128 }.DeserializeObject(json) as Dictionary<string, object>;
             object type, schema, raw, scripts;
             // Requires the expected type, schema 1, a document object with a fixed field and a
             // string body, and at most 64 scripts.
             if(root==null||!root.TryGetValue(ResourceStrings.CachedString261(),out type)||Convert.ToString(type)!=ResourceStrings.CachedString262()||!root.TryGetValue(ResourceStrings.CachedString263(),out schema)||!(schema is int)||(int)schema!=1||!root.TryGetValue(ResourceStrings.CachedString197(),out raw)||!(raw is Dictionary<string, object>)||!root.TryGetValue(ResourceStrings.CachedString264(),out scripts)||!(scripts is object[])||((object[])scripts).Length>64) throw new ArgumentException(ResourceStrings.CachedString265());
-            Dictionary<string, object> doc=(Dictionary<string,object>)raw; object d,h; if(!doc.TryGetValue(ResourceStrings.CachedString266(),out d)||Convert.ToString(d)!=ResourceStrings.CachedString51()||!doc.TryGetValue(ResourceStrings.CachedString267(),out h)||!(h is string)) throw new ArgumentException(ResourceStrings.CachedString268());
+            Dictionary<string, object> doc=(Dictionary<string,object>)raw; object field,body; if(!doc.TryGetValue(ResourceStrings.CachedString266(),out field)||Convert.ToString(field)!=ResourceStrings.CachedString51()||!doc.TryGetValue(ResourceStrings.CachedString267(),out body)||!(body is string)) throw new ArgumentException(ResourceStrings.CachedString268());
             return bytes;
         }
-        internal string SaveBack(string editedHtml) {
+        internal string SaveBack(string json) {
             if (!CanSaveBack) return ResourceStrings.CachedString269();
-            byte[] bytes = EncodeUtf8Checked(editedHtml);
+            byte[] bytes = EncodeUtf8Checked(json);
             string temp = null, backup = null;
             // The file is held by PathGuard for the whole save, and the hash is compared to the
             // one read at load so outside edits are not overwritten.
