@@ -18,11 +18,5 @@ namespace App.Records
             Application.Run(new EditorWindow(result, new Uri(ResourceStrings.CachedText452()), Path.GetFullPath(pendingOutput), null, null));
             return Environment.ExitCode;
         }
-
-        /// <summary>The same run in the language Main has just switched to.</summary>
-        internal static int Connect(string pendingOutput, string result)
-        {
-            return Run(pendingOutput, result);
-        }
     }
 }

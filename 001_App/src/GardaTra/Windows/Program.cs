@@ -68,7 +68,7 @@ namespace GardaTra.Windows
             }
             if (Array.IndexOf(arguments, "--native-terminal-localized") >= 0)
             {
-                try { UseLanguage(Array.IndexOf(arguments, "--en-GB") < 0 ? "sk-SK" : "en-GB"); return PrintRunner.Connect(Arg(arguments,"--pending-output"),Arg(arguments,"--result")); }
+                try { UseLanguage(Array.IndexOf(arguments, "--en-GB") < 0 ? "sk-SK" : "en-GB"); return PrintRunner.Run(Arg(arguments,"--pending-output"),Arg(arguments,"--result")); }
                 catch { return 2; }
             }
             if (Array.IndexOf(arguments, "--native-product") >= 0 || Array.IndexOf(arguments, "--standard") >= 0
