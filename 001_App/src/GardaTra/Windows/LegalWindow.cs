@@ -63,7 +63,7 @@ namespace GardaTra.Windows {
             MinimumSize = new Size(520, 380);
             _layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             _layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            // The tab row starts at 180 px; _ApplyLayout resizes it to fill the space left by the
+            // The tab row starts at 180 px; ApplyLayout resizes it to fill the space left by the
             // other two rows.
             _layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 180f));
             _layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -108,16 +108,16 @@ namespace GardaTra.Windows {
             // Apply.
             NativeLocale.Apply(this, _language);
             _tabs.RightToLeftLayout = RightToLeft == RightToLeft.Yes;
-            _layout.Layout += _LayoutChanged;
-            _ApplyLayout();
-            Shown += _Fit;
+            _layout.Layout += OnLayoutChanged;
+            ApplyLayout();
+            Shown += FitToWorkingArea;
         }
         /// <summary>
         /// Sizes the middle row so the three rows fill the client area. The guard stops re-entry,
         /// since setting sizes raises Layout, which calls back in; a zero width (before the handle
         /// or while minimised) is skipped.
         /// </summary>
-        private void _ApplyLayout() {
+        private void ApplyLayout() {
             if (_layoutPending || _layout.ClientSize.Width < 1) return;
             _layoutPending = true;
             try {
@@ -150,17 +150,17 @@ namespace GardaTra.Windows {
                 // pass; _updatePending stops more than one being queued at a time.
                 if (changed && _layout.IsHandleCreated && !_updatePending) {
                     _updatePending = true;
-                    _layout.BeginInvoke(new Action(_EndLayout));
+                    _layout.BeginInvoke(new Action(PerformDeferredLayout));
                 }
             } finally { _layoutPending = false; }
         }
-        private void _LayoutChanged(object sender, LayoutEventArgs e) => _ApplyLayout();
-        private void _Fit(object sender, EventArgs e) => WindowLayout.Fit(this, Screen.FromControl(this).WorkingArea);
+        private void OnLayoutChanged(object sender, LayoutEventArgs e) => ApplyLayout();
+        private void FitToWorkingArea(object sender, EventArgs e) => WindowLayout.Fit(this, Screen.FromControl(this).WorkingArea);
         /// <summary>
         /// The flag is cleared first so a layout during PerformLayout can queue another pass; the
         /// IsDisposed check covers the form closing before the queued call runs.
         /// </summary>
-        private void _EndLayout() {
+        private void PerformDeferredLayout() {
             _updatePending = false;
             if (!_layout.IsDisposed) _layout.PerformLayout();
         }
