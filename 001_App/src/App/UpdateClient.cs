@@ -20,14 +20,14 @@ namespace App
     internal sealed class UpdateClient : IDisposable
     {
         private readonly HttpClient _httpClient;
-        private readonly string _expectedKey;
         private readonly string _expectedKeyId;
+        private readonly string _anchor;
         private readonly int _manifestTimeoutMs;
         private readonly int _downloadTimeoutMs;
         private readonly Func<string, UpdateOffer, Task> _installerRunner;
         private readonly bool? _verifyOverride;
 
-        internal UpdateClient(HttpMessageHandler messageHandler = null, string expectedKey = null, string expectedKeyId = null, int manifestTimeoutMs = 15000, int downloadTimeoutMs = 120000, Func<string, UpdateOffer, Task> installerRunner = null, bool? verifyOverride = null)
+        internal UpdateClient(HttpMessageHandler messageHandler = null, string expectedKeyId = null, string anchor = null, int manifestTimeoutMs = 15000, int downloadTimeoutMs = 120000, Func<string, UpdateOffer, Task> installerRunner = null, bool? verifyOverride = null)
         {
             _verifyOverride = verifyOverride;
             // The default runner moves the verification onto the thread pool, so the timeout race
@@ -35,8 +35,8 @@ namespace App
             _installerRunner = installerRunner ?? ((path, offer) => Task.Run(() => UpdateVerifier.VerifyInstalledFile(path, offer, false)));
             _manifestTimeoutMs = manifestTimeoutMs;
             _downloadTimeoutMs = downloadTimeoutMs;
-            _expectedKey = expectedKey ?? ResourceStrings.CachedText520();
-            _expectedKeyId = expectedKeyId ?? ResourceStrings.CachedText521();
+            _expectedKeyId = expectedKeyId ?? ResourceStrings.CachedText520();
+            _anchor = anchor ?? ResourceStrings.CachedText521();
             HttpMessageHandler handler = messageHandler;
             if (messageHandler == null)
             {
@@ -58,7 +58,7 @@ namespace App
             _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(ResourceStrings.CachedText522());
         }
 
-        internal async Task<UpdateOffer> FetchOfferAsync(DateTimeOffset timestamp, CancellationToken cancellationToken)
+        internal async Task<UpdateOffer> FetchOfferAsync(DateTimeOffset lastIssued, CancellationToken cancellationToken)
         {
             using (var cts = CancellationTokenSource.CreateLinkedTokenSource(new[] { cancellationToken }))
             using (var memory = new MemoryStream())
@@ -69,7 +69,7 @@ namespace App
                                                                       {
                                                                           return memory.WriteAsync(chunk, 0, count, cts.Token);
                                                                       }).ConfigureAwait(false);
-                return UpdateVerifier.VerifyOffer(memory.ToArray(), _expectedKey, _expectedKeyId, DateTimeOffset.UtcNow, timestamp, _verifyOverride);
+                return UpdateVerifier.VerifyOffer(memory.ToArray(), _expectedKeyId, _anchor, DateTimeOffset.UtcNow, lastIssued, _verifyOverride);
             }
         }
 
@@ -85,9 +85,7 @@ namespace App
                 {
                     NoCache = true
                 };
-                HttpResponseMessage response;
-                response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
-                using (response)
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
                 {
                     // Redirects are off, so any redirect arrives as a non-200 status. Comparing
                     // RequestUri to source also rejects a handler that rewrote the target. Encoded
@@ -110,13 +108,10 @@ namespace App
                     // otherwise ignore the token while waiting on the socket.
                     using (token.Register(response.Dispose))
                     {
-                        Stream stream;
-                        stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                        using (stream)
+                        using (Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         {
-                            byte[] buffer;
+                            byte[] buffer = new byte[0x8000];
                             long total = 0;
-                            buffer = new byte[0x8000];
                             int read;
                             while ((read = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                             {

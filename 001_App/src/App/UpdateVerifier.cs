@@ -64,13 +64,13 @@ namespace App
 
         // The envelope's key and signature first, then the offer's fields,
         // dates and installer policy.
-        internal static UpdateOffer VerifyOffer(byte[] raw, string expectedKey, string anchor, DateTimeOffset now, DateTimeOffset lastIssued, bool? distribution = null)
+        internal static UpdateOffer VerifyOffer(byte[] raw, string expectedKeyId, string anchor, DateTimeOffset now, DateTimeOffset lastIssued, bool? distribution = null)
         {
             // The size cap is applied before any decoding.
             if (raw.Length > MaxJsonBytes) throw new UpdateException(ResourceStrings.CachedText499());
             // throwOnInvalidBytes set to true refuses malformed UTF-8 instead of replacing it.
             UpdateEnvelope envelope = Json.Deserialize<UpdateEnvelope>(new UTF8Encoding(false, true).GetString(raw));
-            if (envelope == null || envelope.schema != 1 || envelope.keyId != expectedKey) throw new UpdateException(ResourceStrings.CachedText501());
+            if (envelope == null || envelope.schema != 1 || envelope.keyId != expectedKeyId) throw new UpdateException(ResourceStrings.CachedText501());
             byte[] payload = DecodeBase64Url(envelope.payload), signature = DecodeBase64Url(envelope.signature);
             using (RSACryptoServiceProvider verifier = new RSACryptoServiceProvider())
             {

@@ -205,8 +205,7 @@ namespace GardaTra.Windows
             {
                 // Progress<int> captures the current synchronization context, so OnProgress runs
                 // on the context it was created on.
-                string path = await client.DownloadInstallerAsync(Offer, disk, new Progress<int>(OnProgress), cancel.Token);
-                File = path;
+                File = await client.DownloadInstallerAsync(Offer, disk, new Progress<int>(OnProgress), cancel.Token);
                 // A download that completes after Dispose is deleted, so no staged installer is
                 // left without an owner.
                 if (disposed) { disk.DeleteOwnedFile(File); File = null; return; }
