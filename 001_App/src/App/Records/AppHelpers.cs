@@ -33,7 +33,7 @@ namespace App.Records
         }
 
         internal static string GetErrorMessage(
-            ProcessStep detail, string path = null)
+            ProcessStep detail, string language = null)
         {
             switch (detail)
             {
@@ -41,37 +41,37 @@ namespace App.Records
                     return Program.GetText(
                         "win.error.runtime",
                         "Microsoft Edge WebView2 Runtime is not installed. Please install it and open the app again.",
-                        path);
+                        language);
                 case ProcessStep.Step1:
                     return Program.GetText(
                         "win.error.disk",
                         "The application could not read or write its local files",
-                        path);
+                        language);
                 case ProcessStep.Step3:
                     return Program.GetText(
                         "win.error.config",
                         "The application settings could not be read",
-                        path);
+                        language);
                 case ProcessStep.Step4:
                     return Program.GetText(
                         "win.error.edgeProcess",
                         "The local editor stopped unexpectedly before it was ready.",
-                        path);
+                        language);
                 case ProcessStep.Step2:
                     return Program.GetText(
                         ResourceStrings.CachedString120(),
                         ResourceStrings.CachedString121(),
-                        path);
+                        language);
                 case ProcessStep.Step5:
                     return Program.GetText(
                         ResourceStrings.CachedString122(),
                         ResourceStrings.CachedString123(),
-                        path);
+                        language);
                 default:
                     return Program.GetText(
                         "win.error.unknown",
                         "The application could not start",
-                        path);
+                        language);
             }
         }
 
