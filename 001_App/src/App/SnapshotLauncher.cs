@@ -96,7 +96,7 @@ namespace App
                 var window = new EditorWindow(page, _page, null, new WebViewSettings
                 {
                     browserFolder = Path.Combine(Path.GetDirectoryName(_resultPath), _kind == ResourceStrings.CachedText422() ? ResourceStrings.CachedText651() : ResourceStrings.CachedText650()),
-                    keyFilter = target => false,
+                    confirmHandler = target => false,
                     initializeHandler = ConfigureResourceFilter
                 }, null);
                 // Every window is tracked here so the finally block in OnShown can dispose it,

@@ -149,7 +149,7 @@ namespace App.Records
                 var webView = new EditorWindow(null, startup, null, new WebViewSettings
                 {
                     browserFolder = Path.Combine(Path.GetDirectoryName(outputPath), ResourceStrings.CachedText647()),
-                    keyFilter = delegate(string url) { return false; },
+                    confirmHandler = delegate(string text) { return false; },
                     initializeHandler = ConfigureRenderer,
                     logger = Log
                 }, package);

@@ -85,10 +85,10 @@ namespace App.Records
 
         internal EditorWindow(String text,Uri page,String resultPath,WebViewSettings options = null,SetupPackage setupPackage = null) {
             // With no options but a result path, this is an automated run. Its browser data goes
-            // in a folder next to the result file, and its keyFilter answers every confirmation
+            // in a folder next to the result file, and its confirmHandler answers every confirmation
             // with false, so prompts never block. With neither, settings stays null and the window
             // behaves interactively.
-            pageUri = page;resultFile = resultPath;textBuffer = new TextBuffer(text);package = setupPackage;WebViewSettings effective=options;if(options==null){if(resultPath!=null){effective = new WebViewSettings();effective.browserFolder = Path.Combine(Path.GetDirectoryName(resultPath),ResourceStrings.CachedString154());effective.keyFilter = _ => false;}else effective=null;}settings = effective;
+            pageUri = page;resultFile = resultPath;textBuffer = new TextBuffer(text);package = setupPackage;WebViewSettings effective=options;if(options==null){if(resultPath!=null){effective = new WebViewSettings();effective.browserFolder = Path.Combine(Path.GetDirectoryName(resultPath),ResourceStrings.CachedString154());effective.confirmHandler = _ => false;}else effective=null;}settings = effective;
             Text=ResourceStrings.CachedString51();
 
             // Respect Windows 125/150% settings on the first WinForms pass. DPI changes
@@ -745,8 +745,8 @@ namespace App.Records
         Boolean Confirm(String text)
         {
             // Interactive confirmations default to No, so pressing Enter keeps the current state.
-            if (settings?.keyFilter==null) return MessageBox.Show(this,text,ResourceStrings.CachedString51(),MessageBoxButtons.YesNo,MessageBoxIcon.Exclamation,MessageBoxDefaultButton.Button2)==DialogResult.Yes;
-            return settings.keyFilter(text);
+            if (settings?.confirmHandler==null) return MessageBox.Show(this,text,ResourceStrings.CachedString51(),MessageBoxButtons.YesNo,MessageBoxIcon.Exclamation,MessageBoxDefaultButton.Button2)==DialogResult.Yes;
+            return settings.confirmHandler(text);
         }
 
         Boolean IsPackagePage()

@@ -206,7 +206,7 @@ internal static class Launcher
                 editorWindow = new EditorWindow(null, pageUri, null, new WebViewSettings
                 {
                     browserFolder = Path.Combine(Path.GetDirectoryName(resultPath), ResourceStrings.GetString756()),
-                    keyFilter = delegate (string key)
+                    confirmHandler = delegate (string text)
                     {
                         return false;
                     },

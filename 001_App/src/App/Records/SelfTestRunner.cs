@@ -172,7 +172,7 @@ namespace App.Records
             {
                 // All probe editors share one browser profile, so a draft saved by one editor is
                 // seen by the next.
-                var window = new EditorWindow(text, editorAddress, null, new WebViewSettings { browserFolder = Path.Combine(Path.GetDirectoryName(resultPath), "stage-one-profile"), keyFilter = source => false, environmentFactory = factory }, null);
+                var window = new EditorWindow(text, editorAddress, null, new WebViewSettings { browserFolder = Path.Combine(Path.GetDirectoryName(resultPath), "stage-one-profile"), confirmHandler = source => false, environmentFactory = factory }, null);
                 openWindows.Add(window);
                 window.Show();
                 return window;
@@ -284,7 +284,7 @@ namespace App.Records
                         var timeoutEditor = new EditorWindow(null, editorAddress, null, new WebViewSettings
                         {
                             browserFolder = Path.Combine(Path.GetDirectoryName(resultPath), "timeout-profile"),
-                            keyFilter = source => false,
+                            confirmHandler = source => false,
                             timeoutMs = 1000,
                             environmentFactory = () => ++timeoutCalls == 1
                                 ? stalledEnvironment.Task
@@ -320,7 +320,7 @@ namespace App.Records
                             windowFactory = text =>
                             {
                                 contextEditorCount++;
-                                var editor = new EditorWindow(text, editorAddress, null, new WebViewSettings { browserFolder = Path.Combine(Path.GetDirectoryName(resultPath), "context-profile"), keyFilter = source => false }, null);
+                                var editor = new EditorWindow(text, editorAddress, null, new WebViewSettings { browserFolder = Path.Combine(Path.GetDirectoryName(resultPath), "context-profile"), confirmHandler = source => false }, null);
                                 openWindows.Add(editor);
                                 if (text == null) contextEditor = editor;
                                 else importContextEditor = editor;

@@ -219,7 +219,7 @@ namespace App.Records
         internal string browserFolder;
         internal Func<Task<CoreWebView2Environment>> environmentFactory;
         internal Func<CoreWebView2, Task> initializeHandler;
-        internal Func<string, bool> keyFilter;
+        internal Func<string, bool> confirmHandler;
         internal Action<string> logger;
         /// <summary>
         /// Default timeout in milliseconds is 60 seconds.
