@@ -61,8 +61,8 @@ namespace App.Records
                     ? Clipboard.GetText(TextDataFormat.UnicodeText)
                     : ResourceStrings.CachedString34());
             _createWindow = overrides?.windowFactory
-                ?? (language => new EditorWindow(
-                    language,
+                ?? (text => new EditorWindow(
+                    text,
                     new Uri(ResourceStrings.CachedText452()),
                     null, null, null));
             _dispatcher = new Control();
@@ -228,12 +228,12 @@ namespace App.Records
                 PostToUi(OpenFirstWindow);
         }
 
-        private void ShowUpdateBalloon(string message)
+        private void ShowUpdateBalloon(string version)
         {
             ShowInformation(Program.GetText(
                 ResourceStrings.CachedString107(),
                 ResourceStrings.CachedString108(), null)
-                .Replace(ResourceStrings.CachedString109(), message));
+                .Replace(ResourceStrings.CachedString109(), version));
         }
 
         private void ShowInformation(string message)

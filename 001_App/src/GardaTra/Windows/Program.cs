@@ -42,10 +42,10 @@ namespace GardaTra.Windows
         /// <summary>Opens only absolute web links through the operating system.</summary>
         internal static bool OpenUrl(string url)
         {
-            Uri list;
+            Uri uri;
             // Relative addresses and those rejected by IsSafeWebUri are never passed to the shell.
-            if (!Uri.TryCreate(url, UriKind.Absolute, out list) || !AppHelpers.IsSafeWebUri(list)) return false;
-            try { Process.Start(new ProcessStartInfo(list.AbsoluteUri) { UseShellExecute = true }); return true; }
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !AppHelpers.IsSafeWebUri(uri)) return false;
+            try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); return true; }
             catch (Exception exception) { Logger.AppendLog("An open web request failed.", exception); return false; }
         }
         [STAThread]
@@ -102,10 +102,10 @@ namespace GardaTra.Windows
             Application.ThreadException += (sender, exception) => { Logger.AppendLog("An unhandled UI exception occurred.", exception.Exception); MessageBox.Show(GetText("An unexpected problem occurred.", "Vyskytol sa neočakávaný problém."), ResourceStrings.CachedString51(), MessageBoxButtons.OK, MessageBoxIcon.Warning); };
             try
             {
-                using (var mutex = new InstanceGuard(null))
+                using (var guard = new InstanceGuard(null))
                 {
                     // If the guard is held, this run exits with code 2 and opens no window.
-                    if (!mutex.CanStart) { MessageBox.Show(GetText("GardaTra is already completing its previous update.", "GardaTra už dokončuje predchádzajúcu aktualizáciu."), ResourceStrings.CachedString51(), MessageBoxButtons.OK, MessageBoxIcon.Information); return 2; }
+                    if (!guard.CanStart) { MessageBox.Show(GetText("GardaTra is already completing its previous update.", "GardaTra už dokončuje predchádzajúcu aktualizáciu."), ResourceStrings.CachedString51(), MessageBoxButtons.OK, MessageBoxIcon.Information); return 2; }
                     try
                     {
                         TaskbarIntegration.ApplyJumpList();
