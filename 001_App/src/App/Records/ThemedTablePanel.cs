@@ -128,17 +128,17 @@ namespace App.Records
 
             // Widens the icon area by 8 logical pixels on each side, so the icon is also skipped
             // when text or buttons come merely close to it.
-            Rectangle protected_rect = Rectangle.Inflate(iconRect, (int)Math.Ceiling(8f * scale), 0);
-            if ((titleLabel.Visible && protected_rect.IntersectsWith(titleLabel.Bounds)))
+            Rectangle protectedRect = Rectangle.Inflate(iconRect, (int)Math.Ceiling(8f * scale), 0);
+            if ((titleLabel.Visible && protectedRect.IntersectsWith(titleLabel.Bounds)))
             {
                 return;
             }
             // Button bounds are relative to the button panel, so the protected area is shifted
             // into that panel's coordinates before testing each child.
-            protected_rect.Offset(-buttonPanel.Left, -buttonPanel.Top);
+            protectedRect.Offset(-buttonPanel.Left, -buttonPanel.Top);
             foreach (Control child in buttonPanel.Controls)
             {
-                if (child.Visible && protected_rect.IntersectsWith(child.Bounds))
+                if (child.Visible && protectedRect.IntersectsWith(child.Bounds))
                 {
                     return;
                 }

@@ -101,9 +101,9 @@ namespace GardaTra.Windows
                 if (WinVerifyTrust(new IntPtr(-1), ref action, data) != 0) throw new CryptographicException("signed Authenticode file");
                 var state = WTHelperProvDataFromStateData(data.StateData);
                 if (state == IntPtr.Zero) throw new CryptographicException("signer state");
-                var chain = WTHelperGetProvSignerFromChain(state, 0, false, 0);
-                if (chain == IntPtr.Zero) throw new CryptographicException("signer chain");
-                var signer = (ProviderSignerInfo)Marshal.PtrToStructure(chain, typeof(ProviderSignerInfo));
+                var signerData = WTHelperGetProvSignerFromChain(state, 0, false, 0);
+                if (signerData == IntPtr.Zero) throw new CryptographicException("signer chain");
+                var signer = (ProviderSignerInfo)Marshal.PtrToStructure(signerData, typeof(ProviderSignerInfo));
                 var counterSigner = signer.CounterSignerCount > 0 ? WTHelperGetProvSignerFromChain(state, 0, true, 0) : IntPtr.Zero;
                 // A timestamp countersigner is required and must report no error, so a file signed
                 // without a valid timestamp is refused even when its main chain verifies.

@@ -6,7 +6,7 @@ namespace GardaTra.Windows
     internal sealed class UpdateEnvelope
     {
         /// <summary>
-        /// schema must be 1 and keyId must equal the expected key, or VerifyOffer refuses the
+        /// schema must be 1 and keyId must equal the expected key id, or VerifyOffer refuses the
         /// envelope.
         /// </summary>
         public int schema { get; set; }
