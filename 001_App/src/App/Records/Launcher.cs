@@ -337,13 +337,12 @@ internal static class Launcher
                     await RunCheckedScriptAsync(ResourceStrings.GetString833(), ResourceStrings.GetString834());
                 }
 
-                JavaScriptSerializer resultSerializer = serializer;
                 string resultJson = await editorWindow.Core.ExecuteScriptAsync(ResourceStrings.GetString835());
 
                 // ExecuteScriptAsync returns its value as JSON, so it is decoded into a plain
                 // string here. It stays in result so that a later failure can still report the
                 // data collected so far.
-                result = resultSerializer.Deserialize<string>(resultJson);
+                result = serializer.Deserialize<string>(resultJson);
 
                 // Closing must be confirmed before success is written. A refusal turns the whole
                 // run into an error.
