@@ -64,8 +64,9 @@ namespace App
             using (var memory = new MemoryStream())
             {
                 cts.CancelAfter(_manifestTimeoutMs);
-                // The manifest is capped at 0x8000 = 32768 bytes, and no exact length is expected.
-                await DownloadToSinkAsync(new Uri(ResourceStrings.CachedText660()), 0x8000, null, cts.Token, (chunk, count) =>
+                // The manifest is capped at UpdateVerifier.MaxJsonBytes (32768 bytes), and no exact
+                // length is expected.
+                await DownloadToSinkAsync(new Uri(ResourceStrings.CachedText660()), UpdateVerifier.MaxJsonBytes, null, cts.Token, (chunk, count) =>
                                                                       {
                                                                           return memory.WriteAsync(chunk, 0, count, cts.Token);
                                                                       }).ConfigureAwait(false);

@@ -55,7 +55,7 @@ namespace App.Records
             // 100663297), so the size check is exercised without writing the data. The loader must
             // fail with exactly the ArgumentException whose message matches below; any other
             // exception escapes and fails the whole self-test.
-            using (var stream = File.Create(source)) stream.SetLength((long)(96 * 1024 * 1024) + 1);
+            using (var stream = File.Create(source)) stream.SetLength(SetupPackage.MaxPackageBytes + 1);
             try
             {
                 SetupPackage.FromFile(source);
@@ -244,7 +244,7 @@ namespace App.Records
                     // MaxJsonLength is set to 100663296 bytes, the same 96 MiB figure as the size
                     // limit in RunSelfTest. The default serializer limit is far smaller and would
                     // throw on the 6291456-character image string.
-                    var largeSerializer = new JavaScriptSerializer { MaxJsonLength = 100663296 };
+                    var largeSerializer = new JavaScriptSerializer { MaxJsonLength = SetupPackage.MaxJsonBytes };
                     var largeDocument = new PageDocument<string, string, string, ScriptPage<int, string, string>, ImageComparison<string, string, string, string, string, string>[]>(
                         ResourceStrings.CachedString243(),
                         ResourceStrings.GetString863(),

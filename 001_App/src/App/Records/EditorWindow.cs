@@ -794,7 +794,7 @@ namespace App.Records
                     // below.
                     if (data.Length>134217728) throw new ArgumentException(ResourceStrings.CachedString260());
                     byte[] bytes=Convert.FromBase64String(data);
-                    if (bytes.Length>100663296) throw new ArgumentException(ResourceStrings.CachedString260());
+                    if (bytes.Length>SetupPackage.MaxJsonBytes) throw new ArgumentException(ResourceStrings.CachedString260());
                     // The strict UTF-8 decoder throws on invalid bytes instead of saving
                     // replacement characters.
                     outcome=package.SaveBack(new UTF8Encoding(false,true).GetString(bytes));
