@@ -92,7 +92,7 @@ namespace App.Records
             private readonly Uri startup;
             private readonly string outputPath;
             private readonly string mode;
-            private string token;
+            private string loggedPath;
             private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
             private readonly List<EditorWindow> windows = new List<EditorWindow>();
             private readonly List<string> checks = new List<string>();
@@ -113,18 +113,18 @@ namespace App.Records
 
             protected override bool ShowWithoutActivation { get { return true; } }
 
-            private async Task ConfigureRenderer(CoreWebView2 environment)
+            private async Task ConfigureRenderer(CoreWebView2 core)
             {
                 // Built-in dialogs are turned off so a script alert cannot block the hidden
                 // window. Alerts are accepted automatically and other dialog kinds are left
                 // unanswered.
-                environment.Settings.AreDefaultScriptDialogsEnabled = false;
-                environment.ScriptDialogOpening += delegate(object sender, CoreWebView2ScriptDialogOpeningEventArgs evt)
+                core.Settings.AreDefaultScriptDialogsEnabled = false;
+                core.ScriptDialogOpening += delegate(object sender, CoreWebView2ScriptDialogOpeningEventArgs evt)
                 {
                     if (evt.Kind == CoreWebView2ScriptDialogKind.Alert) evt.Accept();
                 };
-                environment.AddWebResourceRequestedFilter(ResourceStrings.CachedText648(), CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
-                environment.WebResourceRequested += delegate(object sender, CoreWebView2WebResourceRequestedEventArgs request) {
+                core.AddWebResourceRequestedFilter(ResourceStrings.CachedText648(), CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
+                core.WebResourceRequested += delegate(object sender, CoreWebView2WebResourceRequestedEventArgs request) {
                     Uri raw;
                     if (!Uri.TryCreate(request.Request.Uri, UriKind.Absolute, out raw)) return;
                     rendererRequests.Add(raw.PathAndQuery);
@@ -135,12 +135,12 @@ namespace App.Records
                     var sameEndpoint = raw.Host == startup.Host && raw.Port == startup.Port && raw.Scheme == startup.Scheme;
                     // A different endpoint means any mismatch in host, port or scheme. Such a
                     // request gets an empty 403 body instead of reaching the network.
-                    if (!sameEndpoint) request.Response = environment.Environment.CreateWebResourceResponse(new MemoryStream(), 403, ResourceStrings.CachedText746(), ResourceStrings.CachedString34());
+                    if (!sameEndpoint) request.Response = core.Environment.CreateWebResourceResponse(new MemoryStream(), 403, ResourceStrings.CachedText746(), ResourceStrings.CachedString34());
                 };
                 if (mode == ResourceStrings.CachedString60())
                 {
-                    await environment.CallDevToolsProtocolMethodAsync(ResourceStrings.GetString839(), ResourceStrings.CachedString339());
-                    await environment.CallDevToolsProtocolMethodAsync(ResourceStrings.GetString840(), ResourceStrings.GetString847());
+                    await core.CallDevToolsProtocolMethodAsync(ResourceStrings.GetString839(), ResourceStrings.CachedString339());
+                    await core.CallDevToolsProtocolMethodAsync(ResourceStrings.GetString840(), ResourceStrings.GetString847());
                 }
             }
 
@@ -205,7 +205,7 @@ namespace App.Records
             /// Only the last logged message is kept. The scenarios compare it against null or
             /// against sourcePath to tell whether a file path reached the logger.
             /// </summary>
-            private void Log(string message) { token = message; }
+            private void Log(string message) { loggedPath = message; }
 
             protected override async void OnShown(EventArgs args)
             {
@@ -274,7 +274,7 @@ namespace App.Records
                         // wait gives any unwanted log call time to arrive first.
                         await documentWindow.Core.ExecuteScriptAsync(ResourceStrings.GetString877() + serializer.Serialize(documentWindow.TestToken) + ResourceStrings.GetString878() + serializer.Serialize(sourcePath) + ResourceStrings.GetString879());
                         await Task.Delay(200);
-                        if (token != null) throw new InvalidOperationException(ResourceStrings.GetString880());
+                        if (loggedPath != null) throw new InvalidOperationException(ResourceStrings.GetString880());
                         checks.Add(ResourceStrings.GetString881());
                         await documentWindow.Core.ExecuteScriptAsync(ResourceStrings.GetString882());
                         var evaluated = serializer.Deserialize<Dictionary<string, object>>(await documentWindow.Core.CallDevToolsProtocolMethodAsync(ResourceStrings.GetString883(), ResourceStrings.GetString884()));
@@ -283,11 +283,11 @@ namespace App.Records
                         await documentWindow.Core.CallDevToolsProtocolMethodAsync(ResourceStrings.GetString889(), serializer.Serialize(new NodeFiles<object, string[]>(selected[ResourceStrings.GetString887()], new[] { sourcePath })));
                         await documentWindow.Core.ExecuteScriptAsync(ResourceStrings.GetString890() + serializer.Serialize(documentWindow.TestToken) + ResourceStrings.GetString891());
                         var logDeadline = DateTime.UtcNow.AddSeconds(10);
-                        while (token == null && DateTime.UtcNow < logDeadline) await Task.Delay(50);
+                        while (loggedPath == null && DateTime.UtcNow < logDeadline) await Task.Delay(50);
                         // After the file is set on the selected node through DevTools, the logger
                         // must report exactly sourcePath within 10 seconds. Null or any other
                         // value fails the check.
-                        if (token != sourcePath) throw new InvalidOperationException(ResourceStrings.GetString892());
+                        if (loggedPath != sourcePath) throw new InvalidOperationException(ResourceStrings.GetString892());
                         checks.Add(ResourceStrings.GetString893());
                     }
 
