@@ -89,11 +89,11 @@ namespace App
                 }
             }
 
-            private EditorWindow OpenWindow(string page = null)
+            private EditorWindow OpenWindow(string text = null)
             {
                 // The browser data folder sits next to the result file. One scenario gets its own
                 // folder name, so its profile state is kept apart from the other scenarios.
-                var window = new EditorWindow(page, _page, null, new WebViewSettings
+                var window = new EditorWindow(text, _page, null, new WebViewSettings
                 {
                     browserFolder = Path.Combine(Path.GetDirectoryName(_resultPath), _kind == ResourceStrings.CachedText422() ? ResourceStrings.CachedText651() : ResourceStrings.CachedText650()),
                     confirmHandler = target => false,
@@ -111,10 +111,10 @@ namespace App
             /// label as the message. The label goes into _steps only on success, so the report
             /// lists completed steps only.
             /// </summary>
-            private async Task RunScriptStep(string result, string label, EditorWindow window = null)
+            private async Task RunScriptStep(string script, string label, EditorWindow window = null)
             {
                 EditorWindow target = window ?? _editor;
-                string output = await target.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + result + ResourceStrings.GetString748());
+                string output = await target.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + script + ResourceStrings.GetString748());
                 if (output != ResourceStrings.GetString749()) {
                     throw new InvalidOperationException(label);
                 }
@@ -137,9 +137,8 @@ namespace App
 
                     try {
                         if (_editor.Core != null) {
-                            var serializer = _serializer;
                             string json = await _editor.Core.ExecuteScriptAsync(ResourceStrings.GetString1035());
-                            Dictionary<string, object> snapshot = serializer.Deserialize<Dictionary<string, object>>(json);
+                            Dictionary<string, object> snapshot = _serializer.Deserialize<Dictionary<string, object>>(json);
                             // The last snapshot is kept even when it does not match yet, so a
                             // timeout report still shows what the page last returned.
                             _captionHandshake = snapshot;
@@ -165,7 +164,7 @@ namespace App
             /// Same polling rules as AwaitPageResult: 100 ms interval, 75 s limit, failures checked
             /// first and script errors retried. A null Core is treated as not ready yet.
             /// </summary>
-            private async Task AwaitScriptReady(string result, string label, EditorWindow window = null)
+            private async Task AwaitScriptReady(string script, string label, EditorWindow window = null)
             {
                 EditorWindow target = window ?? _editor;
                 var deadline = DateTime.UtcNow.AddSeconds(75);
@@ -175,7 +174,7 @@ namespace App
                     }
 
                     try {
-                        if (target.Core != null && await target.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + result + ResourceStrings.GetString748()) == ResourceStrings.GetString749()) {
+                        if (target.Core != null && await target.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + script + ResourceStrings.GetString748()) == ResourceStrings.GetString749()) {
                             return;
                         }
                     }
