@@ -2,9 +2,8 @@ using System;
 
 namespace App.Records
 {
-    // The anonymous result and message types of the first commit, which are only constructed and
-    // serialized. Their property names were lost with the anonymous types, so each keeps its values
-    // in constructor order as Item1..ItemN, the properties of the Tuple it extends.
+    // The result and message records, which are only constructed and serialized. Each keeps its
+    // values in constructor order as Item1..ItemN, the properties of the Tuple it extends.
     internal sealed class TokenMessage<T1, T2, T3, T4> : Tuple<T1, T2, T3, T4> { internal TokenMessage(T1 item1, T2 item2, T3 item3, T4 item4) : base(item1, item2, item3, item4) { } }
     internal sealed class SourceEntry<T1, T2, T3, T4, T5> : Tuple<T1, T2, T3, T4, T5> { internal SourceEntry(T1 item1, T2 item2, T3 item3, T4 item4, T5 item5) : base(item1, item2, item3, item4, item5) { } }
     // Tuple nests an eighth item and beyond under Rest, so the nine-item record keeps its own properties.
