@@ -116,7 +116,7 @@ namespace App.Records
                     // on another thread would not reach the catch below.
                     Check(race.Join(3000), "launch_race_timeout");
                     if (launchError != null) throw launchError;
-                    Check(primary.RequestEvent.WaitOne(1000) && primary.ForegroundEvent.WaitOne(1000), "signals_before_ui_ready");
+                    Check(primary.OpenEvent.WaitOne(1000) && primary.ImportEvent.WaitOne(1000), "signals_before_ui_ready");
                 }
                 using (var pump = new HotKeyWindow(false))
                 {

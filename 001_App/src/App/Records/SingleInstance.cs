@@ -16,7 +16,7 @@ namespace App.Records
     {
         readonly Mutex mutex;
         readonly MemoryMappedFile map;
-        internal readonly EventWaitHandle RequestEvent, ForegroundEvent;
+        internal readonly EventWaitHandle OpenEvent, ImportEvent;
 
         internal bool IsPrimary { get; private set; }
 
@@ -37,8 +37,8 @@ namespace App.Records
             string user = sessionId ?? AppEnvironment.UserSid;
             string scope = ResourceStrings.CachedString138() + user;
 
-            RequestEvent = new EventWaitHandle(false, EventResetMode.AutoReset, scope + ResourceStrings.CachedString139());
-            ForegroundEvent = new EventWaitHandle(false, EventResetMode.AutoReset, scope + ResourceStrings.CachedString140());
+            OpenEvent = new EventWaitHandle(false, EventResetMode.AutoReset, scope + ResourceStrings.CachedString139());
+            ImportEvent = new EventWaitHandle(false, EventResetMode.AutoReset, scope + ResourceStrings.CachedString140());
             map = MemoryMappedFile.CreateOrOpen(scope + ResourceStrings.CachedString141(), 4);
             mutex = new Mutex(false, scope + ResourceStrings.CachedString142());
 
@@ -71,7 +71,7 @@ namespace App.Records
 
         internal void SignalEvent(bool import)
         {
-            (import ? ForegroundEvent : RequestEvent).Set();
+            (import ? ImportEvent : OpenEvent).Set();
         }
 
         public void Dispose()
@@ -84,8 +84,8 @@ namespace App.Records
             }
             mutex.Dispose();
             map.Dispose();
-            RequestEvent.Dispose();
-            ForegroundEvent.Dispose();
+            OpenEvent.Dispose();
+            ImportEvent.Dispose();
         }
     }
 }

@@ -211,10 +211,10 @@ namespace App.Records
             // Both waits repeat (executeOnlyOnce is false) and run on pool threads, so the
             // callbacks must marshal through PostToUi before touching forms.
             _importWait = ThreadPool.RegisterWaitForSingleObject(
-                instance.ForegroundEvent, OnImportRequested,
+                instance.ImportEvent, OnImportRequested,
                 null, Timeout.Infinite, false);
             _openWait = ThreadPool.RegisterWaitForSingleObject(
-                instance.RequestEvent, OnOpenRequested,
+                instance.OpenEvent, OnOpenRequested,
                 null, Timeout.Infinite, false);
             if (!_hotKey.Registered)
                 ShowInformation(Program.GetText(
