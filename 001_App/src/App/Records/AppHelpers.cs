@@ -11,7 +11,7 @@ namespace App.Records
 {
     internal static class AppHelpers
     {
-        internal static readonly string appDataFolder =
+        internal static readonly string DefaultBrowserFolder =
             Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData),
                 ResourceStrings.CachedString51(),

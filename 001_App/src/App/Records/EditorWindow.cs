@@ -233,7 +233,7 @@ namespace App.Records
                 // Any previous WebView and its handlers are torn down before the new one is
                 // created, so no two controls feed events into this window.
                 DisposeWebView();
-                String folder=settings?.browserFolder ?? AppHelpers.appDataFolder;CoreWebView2Environment environment=settings?.environmentFactory==null ?await WebViewEnvironmentCache.GetEnvironmentAsync(folder):await settings.environmentFactory();if(!Alive||generation!=initGeneration)return;
+                String folder=settings?.browserFolder ?? AppHelpers.DefaultBrowserFolder;CoreWebView2Environment environment=settings?.environmentFactory==null ?await WebViewEnvironmentCache.GetEnvironmentAsync(folder):await settings.environmentFactory();if(!Alive||generation!=initGeneration)return;
                 webView = new WebView2(){Dock=DockStyle.Fill,TabIndex=0};contentPanel.Controls.Add(webView);webView.BringToFront();
                 await WebViewEnvironmentCache.EnsureWebViewAsync(webView,environment);if(!Alive||generation!=initGeneration)return;
                 // Host objects stay off, so the page reaches the host only through web messages.
@@ -946,7 +946,7 @@ namespace App.Records
             {
                 // A timeout during setup abandons that run by bumping the generation, and drops
                 // the cached environment, so Retry starts fully fresh.
-                initGeneration++;initializing=false;needsRecreate=true;retryButton.Enabled=true;WebViewEnvironmentCache.RemoveEnvironment(settings?.browserFolder ?? AppHelpers.appDataFolder);DisposeWebView();
+                initGeneration++;initializing=false;needsRecreate=true;retryButton.Enabled=true;WebViewEnvironmentCache.RemoveEnvironment(settings?.browserFolder ?? AppHelpers.DefaultBrowserFolder);DisposeWebView();
             }
             ShowFailure(ProcessStep.Step4);
             if (resultFile!=null) WriteResult(false);
