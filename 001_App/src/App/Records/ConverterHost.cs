@@ -146,16 +146,16 @@ namespace App.Records
 
             private EditorWindow OpenRendererWindow(SetupPackage package = null)
             {
-                var webView = new EditorWindow(null, startup, null, new WebViewSettings
+                var window = new EditorWindow(null, startup, null, new WebViewSettings
                 {
                     browserFolder = Path.Combine(Path.GetDirectoryName(outputPath), ResourceStrings.CachedText647()),
                     confirmHandler = delegate(string text) { return false; },
                     initializeHandler = ConfigureRenderer,
                     logger = Log
                 }, package);
-                windows.Add(webView);
-                webView.Show();
-                return webView;
+                windows.Add(window);
+                window.Show();
+                return window;
             }
 
             /// <summary>
@@ -163,16 +163,16 @@ namespace App.Records
             /// not-yet-created Core counts as "not ready" and retries, but a recorded window
             /// failure aborts at once. On timeout the script text becomes the exception message.
             /// </summary>
-            private async Task WaitForScript(EditorWindow webView, string script)
+            private async Task WaitForScript(EditorWindow window, string script)
             {
                 var deadline = DateTime.UtcNow.AddSeconds(90);
                 while (true)
                 {
-                    if (webView.HasFailure) throw new InvalidOperationException(ResourceStrings.GetString907() + webView.Failure.ToString());
+                    if (window.HasFailure) throw new InvalidOperationException(ResourceStrings.GetString907() + window.Failure.ToString());
                     try
                     {
-                        var ready = webView.Core != null
-                            && await webView.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + script + ResourceStrings.GetString748()) == ResourceStrings.GetString749();
+                        var ready = window.Core != null
+                            && await window.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + script + ResourceStrings.GetString748()) == ResourceStrings.GetString749();
                         if (ready) return;
                     }
                     catch { }
@@ -185,9 +185,9 @@ namespace App.Records
             /// Unlike WaitForScript, this runs once with no retry. A check name is added to the
             /// report only after its script returns the expected value.
             /// </summary>
-            private async Task RunTest(EditorWindow webView, string body, string check)
+            private async Task RunTest(EditorWindow window, string body, string check)
             {
-                if (await webView.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + body + ResourceStrings.GetString748()) != ResourceStrings.GetString749())
+                if (await window.Core.ExecuteScriptAsync(ResourceStrings.CachedText747() + body + ResourceStrings.GetString748()) != ResourceStrings.GetString749())
                     throw new InvalidOperationException(check);
                 checks.Add(check);
             }
