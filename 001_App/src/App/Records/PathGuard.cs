@@ -41,7 +41,7 @@ namespace App.Records {
 		private static ReadPathDelegate readPath;
 
 		// reparse tag match, ignoring bits 12-15
-		internal static bool IsExpectedFileType(uint tag) {
+		internal static bool IsCloudReparseTag(uint tag) {
 			// The value is IO_REPARSE_TAG_CLOUD (0x9000001A). Masking 0xF000 lets every cloud
 			// subtype match, e.g. 0x9000F01A still matches.
 			return (tag & ~61440u) == 2415919130u;
@@ -112,7 +112,7 @@ namespace App.Records {
 						// tag is a cloud-file tag. Every accepted one is checked again after the
 						// walk.
 						if((inf.Attributes & 0x400) != 0) { // FILE_ATTRIBUTE_REPARSE_POINT
-							if(!verifyMonitor || !IsExpectedFileType(inf.ReparseTag)) throw new IOException(ResourceStrings.CachedString356());
+							if(!verifyMonitor || !IsCloudReparseTag(inf.ReparseTag)) throw new IOException(ResourceStrings.CachedString356());
 							reparsePoints.Add(v);
 						}
 					}
