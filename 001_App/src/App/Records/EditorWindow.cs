@@ -410,7 +410,7 @@ namespace App.Records
             PrintMenuContext context=pendingPrintMenu;
             pendingPrintMenu=null;
             // Events from an older, released menu item are ignored.
-            if (sender!=(Object)printMenuItem||!CanPrintFromMenu(context)) return;
+            if (sender!=printMenuItem||!CanPrintFromMenu(context)) return;
             try
             {
                 // BeginInvoke leaves the WebView event callback before running script. It throws
