@@ -133,22 +133,22 @@ namespace GardaTra.Windows
                                 Application.Run(window);
                             return 0;
                         }
-                        using (var tray = new SingleInstance(null))
+                        using (var instance = new SingleInstance(null))
                         {
-                            if (!tray.IsPrimary)
+                            if (!instance.IsPrimary)
                             {
                                 // A second instance started with plain arguments or with print
                                 // activates the first one; copy on its own only exits.
                                 if (print || !copy)
                                 {
-                                    tray.ActivateOwner();
-                                    tray.SignalEvent(print);
+                                    instance.ActivateOwner();
+                                    instance.SignalEvent(print);
                                 }
                                 return 0;
                             }
                             // The third argument is true only when neither print nor copy was
                             // requested.
-                            Application.Run(new TrayContext(tray, print, !copy && !print, null));
+                            Application.Run(new TrayContext(instance, print, !copy && !print, null));
                         }
                         return 0;
                     }
