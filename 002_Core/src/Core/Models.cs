@@ -14,13 +14,13 @@ namespace Core {
         internal SetupException(string m):base(m) {ErrorText=m;}
     }
     /// <summary>
-    /// A null cached result means not yet computed. IsResolved is volatile so other threads see it
-    /// without a lock.
+    /// A null Startup or Desktop choice keeps what the install already owns. Cancelled is
+    /// volatile so other threads see it without a lock.
     /// </summary>
     sealed class InstallOptions {
-        internal bool? CachedResult;
-        internal bool? CachedLegacyResult;
-        internal volatile bool IsResolved;
+        internal bool? Startup;
+        internal bool? Desktop;
+        internal volatile bool Cancelled;
     }
     /// <summary>
     /// All paths are fixed at construction. IsPerUserInstall is readonly and set to false, so the

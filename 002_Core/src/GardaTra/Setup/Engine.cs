@@ -156,7 +156,7 @@ namespace GardaTra.Setup {
         void Stage(string staging, InstallOptions options, Action<int,string> showProgress) {
             int n = 0;
             foreach (PayloadFile f in Config.files) {
-                if (options.IsResolved) throw new SetupException(Messages.ECancelled());
+                if (options.Cancelled) throw new SetupException(Messages.ECancelled());
                 string p = FileOps.ManagedFile(staging, f.name);
                 FileOps.Ensure(Path.GetDirectoryName(p));
                 using (Stream src = Assembly.GetExecutingAssembly().GetManifestResourceStream(f.resource)) {
@@ -233,7 +233,7 @@ namespace GardaTra.Setup {
             Logo(Messages.StepStart(), logo);
             if (!remove && !Requirements.Probe(image).Ready) throw new SetupException(Messages.ENet());
             if (!remove) Upgradable();
-            bool startup = options.CachedResult ?? StartupOwned, desktop = options.CachedLegacyResult ?? DesktopOwned;
+            bool startup = options.Startup ?? StartupOwned, desktop = options.Desktop ?? DesktopOwned;
             if (!remove) { if (startup && StartupConflict) throw new SetupException(Messages.ECo()); Preflight(Plan.MainLink, Plan.ExecutablePath, Messages.Empty()); Preflight(Plan.SendLink, Plan.ExecutablePath, Messages.SendArg()); Preflight(Plan.RemoveLink, Plan.Uninstaller, Messages.UninArg()); if (Config.files.Any(f=>f.name==Messages.SyncName())) Preflight(Plan.SyncLink, Plan.SyncExe, Messages.Empty()); if (desktop) Preflight(Plan.DesktopMainLink, Plan.ExecutablePath, Messages.Empty()); }
             Installed old=null;
             // Removal goes ahead only when the installed manifest matches this setup exactly in
@@ -250,7 +250,7 @@ namespace GardaTra.Setup {
                 if (remove) backup=Validate(transaction);
                 if (!remove) { Stage(staging,options,showProgress); File.Copy(SetupLocation,Path.Combine(staging,Messages.SetupName())); FileOps.AtomicJson(Path.Combine(staging,Messages.ManifestFile()),new Installed{schema=1,product=Messages.AppName(),version=Config.version,owner=InstallConstants.UserSid,setupHash=FileOps.Hash(SetupLocation),files=Config.files});}
                 if (!remove && !Plan.DeveloperBuild && Config.releaseMode == Messages.ReleaseMode()) GardaTra.Windows.PublisherTrust.Validate(Path.Combine(staging,Messages.ExeName()), Config.publisherCertificateSha256, null, Messages.EUnsigned(), false);
-                if (options.IsResolved) throw new SetupException(Messages.ECancelled());
+                if (options.Cancelled) throw new SetupException(Messages.ECancelled());
                 if (IsInUse()) throw new SetupException(Messages.ERun());
                 // The journal is written only after staging, the signature check and the in-use
                 // check, so a failure before this point leaves nothing to roll back except the
@@ -259,7 +259,7 @@ namespace GardaTra.Setup {
                 showProgress(50,Messages.Prog());
                 // On removal, a payload file is deleted only if it still matches its expected
                 // hash, so files the user has changed stay in place.
-                foreach(string r in managedFiles){ if (options.IsResolved) throw new SetupException(Messages.ECancelled()); string t=FileOps.ManagedFile(Plan.InstallDirectory,r); if(remove) { if((r==Messages.ManifestFile() || r==Messages.SetupName() || Config.files.Any(f=>f.name==r && File.Exists(t) && FileOps.Hash(t)==f.sha256)) && File.Exists(t)) File.Delete(t); } else { FileOps.Ensure(Path.GetDirectoryName(t)); string s=FileOps.ManagedFile(staging,r); if(File.Exists(t)) File.Replace(s,t,null); else File.Move(s,t); } }
+                foreach(string r in managedFiles){ if (options.Cancelled) throw new SetupException(Messages.ECancelled()); string t=FileOps.ManagedFile(Plan.InstallDirectory,r); if(remove) { if((r==Messages.ManifestFile() || r==Messages.SetupName() || Config.files.Any(f=>f.name==r && File.Exists(t) && FileOps.Hash(t)==f.sha256)) && File.Exists(t)) File.Delete(t); } else { FileOps.Ensure(Path.GetDirectoryName(t)); string s=FileOps.ManagedFile(staging,r); if(File.Exists(t)) File.Replace(s,t,null); else File.Move(s,t); } }
                 Logo(Messages.Prog(), logo);
                 showProgress(70,Messages.StepRegistry());
                 // Uninstall values are removed only when the registration points at this install

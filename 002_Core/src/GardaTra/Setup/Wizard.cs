@@ -131,8 +131,8 @@ namespace GardaTra.Setup
 
 			// An explicit choice from the arguments takes precedence; otherwise the checkboxes
 			// reflect whether the engine already owns a shortcut or startup entry.
-			desktopOption.Checked = arguments.aP.CachedLegacyResult ?? parameters.DesktopOwned;
-			startupOption.Checked = arguments.aP.CachedResult ?? parameters.StartupOwned;
+			desktopOption.Checked = arguments.aP.Desktop ?? parameters.DesktopOwned;
+			startupOption.Checked = arguments.aP.Startup ?? parameters.StartupOwned;
 
 			var footer = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(24, 8, 24, 12), FlowDirection = FlowDirection.RightToLeft };
 			footer.Controls.Add(cancel);
@@ -170,7 +170,7 @@ namespace GardaTra.Setup
 					if (working)
 					{
 						cancelRequested = true;
-						arguments.aP.IsResolved = true;
+						arguments.aP.Cancelled = true;
 					}
 					else
 					{
@@ -192,7 +192,7 @@ namespace GardaTra.Setup
 				if (working)
 				{
 					cancelRequested = true;
-					arguments.aP.IsResolved = true;
+					arguments.aP.Cancelled = true;
 					e.Cancel = true;
 				}
 			};
@@ -439,11 +439,11 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void Complete()
 		{
-			arguments_.aP.CachedResult = startupOption.Checked;
-			arguments_.aP.CachedLegacyResult = desktopOption.Checked;
+			arguments_.aP.Startup = startupOption.Checked;
+			arguments_.aP.Desktop = desktopOption.Checked;
 			// The cancel flag is cleared so a request left over from an earlier failed run does
 			// not abort this one.
-			arguments_.aP.IsResolved = false;
+			arguments_.aP.Cancelled = false;
 			message = null;
 			working = true;
 			begin.Enabled = false;
