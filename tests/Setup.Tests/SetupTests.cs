@@ -22,7 +22,7 @@ namespace Setup.Tests
             Assert.True(arguments.Quiet);
             Assert.True(arguments.Uninstall);
             Assert.Equal(4242, arguments.Parent);
-            Assert.NotNull(arguments.aP);
+            Assert.NotNull(arguments.Options);
             var modify = new Arguments(new[] { Messages.ModSuffix() });
             Assert.False(modify.Uninstall || modify.Quiet || modify.Validate);
         }
@@ -41,7 +41,7 @@ namespace Setup.Tests
                 string error = process.StandardError.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(8, process.ExitCode);
-                Assert.Equal(Localizer.a(Messages.cY(), new Arguments(new string[0]).an), error.Trim());
+                Assert.Equal(Localizer.a(Messages.cY(), new Arguments(new string[0]).Language), error.Trim());
             }
         }
 

@@ -26,10 +26,10 @@ namespace GardaTra.Setup {
             } catch (Exception e) {
                 Installer.ap = e is SetupException ? ((SetupException)e).ErrorText : null;
                 Environment.ExitCode = e is SetupException ? 1 : 8;
-                string text = Localizer.a(Installer.ap ?? Messages.cY(), arguments.an);
+                string text = Localizer.a(Installer.ap ?? Messages.cY(), arguments.Language);
                 if (arguments.Quiet) Console.Error.WriteLine(text); else MessageBox.Show(text, Messages.l(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            if (arguments.am) NativeLocale.SavePreference(arguments.an);
+            if (arguments.LanguageChosen) NativeLocale.SavePreference(arguments.Language);
             return Environment.ExitCode;
         }
     }
@@ -40,12 +40,12 @@ namespace GardaTra.Setup {
     /// the program appends to its own switch when it starts an update.
     /// </summary>
     sealed class Arguments {
-        /// <summary>an: the UI language; am: the user picked it in the wizard.</summary>
-        internal string an = NativeLocale.Current;
-        internal bool am;
-        /// <summary>aP: desktop, startup and cancel choices; aO: the image given to the requirement check.</summary>
-        internal InstallOptions aP = new InstallOptions();
-        internal string aO;
+        /// <summary>The UI language, and whether the user picked it in the wizard.</summary>
+        internal string Language = NativeLocale.Current;
+        internal bool LanguageChosen;
+        /// <summary>The desktop, startup and cancel choices, and the image given to the requirement check.</summary>
+        internal InstallOptions Options = new InstallOptions();
+        internal string Image;
         internal bool Uninstall, Quiet, Validate;
         internal int Parent;
         internal Arguments(string[] args) {
@@ -68,7 +68,7 @@ namespace GardaTra.Setup {
         /// </summary>
         internal static int A(Engine engine, Arguments arguments, Action<int, string> progress) {
             ap = null;
-            try { engine.Install(arguments.Uninstall, arguments.aP, arguments.aO, null, progress); return 0; }
+            try { engine.Install(arguments.Uninstall, arguments.Options, arguments.Image, null, progress); return 0; }
             catch (SetupException e) { ap = e.ErrorText; return 1; }
         }
         /// <summary>Records a failed run in the setup log.</summary>

@@ -81,7 +81,7 @@ namespace GardaTra.Setup
 			foreach (Localization.NativeLocale.Language language in Localization.NativeLocale.Languages)
 			{
 				languageList.Items.Add(language);
-				if (language.Code == arguments.an)
+				if (language.Code == arguments.Language)
 					languageList.SelectedItem = language;
 			}
 			languageList.SelectedIndexChanged += delegate(object sender, EventArgs e)
@@ -90,8 +90,8 @@ namespace GardaTra.Setup
 				if (language == null)
 					return;
 
-				arguments.an = language.Code;
-				arguments.am = true;
+				arguments.Language = language.Code;
+				arguments.LanguageChosen = true;
 				Localization.NativeLocale.Current = language.Code;
 				Render();
 				// Requirements are re-evaluated only while idle. During or after setup, the result
@@ -125,14 +125,14 @@ namespace GardaTra.Setup
 			AddFullWidthRow(resultText);
 			legalDocumentButton.Click += delegate
 			{
-				using (LegalWindow window = new LegalWindow(arguments_.an))
+				using (LegalWindow window = new LegalWindow(arguments_.Language))
 					window.ShowDialog(this);
 			};
 
 			// An explicit choice from the arguments takes precedence; otherwise the checkboxes
 			// reflect whether the engine already owns a shortcut or startup entry.
-			desktopOption.Checked = arguments.aP.Desktop ?? parameters.DesktopOwned;
-			startupOption.Checked = arguments.aP.Startup ?? parameters.StartupOwned;
+			desktopOption.Checked = arguments.Options.Desktop ?? parameters.DesktopOwned;
+			startupOption.Checked = arguments.Options.Startup ?? parameters.StartupOwned;
 
 			var footer = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(24, 8, 24, 12), FlowDirection = FlowDirection.RightToLeft };
 			footer.Controls.Add(cancel);
@@ -170,7 +170,7 @@ namespace GardaTra.Setup
 					if (working)
 					{
 						cancelRequested = true;
-						arguments.aP.Cancelled = true;
+						arguments.Options.Cancelled = true;
 					}
 					else
 					{
@@ -192,7 +192,7 @@ namespace GardaTra.Setup
 				if (working)
 				{
 					cancelRequested = true;
-					arguments.aP.Cancelled = true;
+					arguments.Options.Cancelled = true;
 					e.Cancel = true;
 				}
 			};
@@ -351,7 +351,7 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void Render()
 		{
-			string language = arguments_.an;
+			string language = arguments_.Language;
 			Text = Localizer.A(arguments_.Uninstall ? Messages.Dd() : Messages.cy(), language);
 			// Text is assigned first, as the title is built from the localized window caption.
 			titleText.Text = Text + Messages.cP() + engine.Config.version;
@@ -390,8 +390,8 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void EvaluateRequirements()
 		{
-			Requirements requirements = Requirements.Probe(arguments_.aO);
-			string language = arguments_.an;
+			Requirements requirements = Requirements.Probe(arguments_.Image);
+			string language = arguments_.Language;
 			checkText.Text = Localizer.A(Messages.Dh(), language) + Messages.Ea() +
 				Localizer.A(requirements.t ? Messages.Dc() : Messages.DG(), language);
 			optionsText.Text = Localizer.A(Messages.Df(), language) + Messages.Ea() +
@@ -429,7 +429,7 @@ namespace GardaTra.Setup
 			}
 			catch
 			{
-				MessageBox.Show(Localizer.a(Messages.cY(), arguments_.an), Messages.l(),
+				MessageBox.Show(Localizer.a(Messages.cY(), arguments_.Language), Messages.l(),
 					MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 		}
@@ -439,11 +439,11 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void Complete()
 		{
-			arguments_.aP.Startup = startupOption.Checked;
-			arguments_.aP.Desktop = desktopOption.Checked;
+			arguments_.Options.Startup = startupOption.Checked;
+			arguments_.Options.Desktop = desktopOption.Checked;
 			// The cancel flag is cleared so a request left over from an earlier failed run does
 			// not abort this one.
-			arguments_.aP.Cancelled = false;
+			arguments_.Options.Cancelled = false;
 			message = null;
 			working = true;
 			begin.Enabled = false;
@@ -463,7 +463,7 @@ namespace GardaTra.Setup
 				// ProgressChanged runs on the UI thread, so controls can be updated here. The
 				// percent must be within 0 to 100 or the assignment throws.
 				progressBar.Value = e.ProgressPercentage;
-				resultText.Text = Localizer.A(Convert.ToString(e.UserState), arguments_.an);
+				resultText.Text = Localizer.A(Convert.ToString(e.UserState), arguments_.Language);
 			};
 			worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
 			{
@@ -477,7 +477,7 @@ namespace GardaTra.Setup
 				{
 					complete = true;
 					progressBar.Value = 100;
-					resultText.Text = Localizer.A(Messages.By(), arguments_.an);
+					resultText.Text = Localizer.A(Messages.By(), arguments_.Language);
 					cleanUpOption.Visible = !arguments_.Uninstall;
 					cancel.Visible = false;
 					Render();
@@ -488,7 +488,7 @@ namespace GardaTra.Setup
 				else
 				{
 					message = Installer.ap ?? Messages.cY();
-					resultText.Text = Localizer.a(message, arguments_.an);
+					resultText.Text = Localizer.a(message, arguments_.Language);
 					begin.Enabled = true;
 					languageList.Enabled = true;
 					desktopOption.Enabled = startupOption.Enabled = privacyLink.Enabled = true;
