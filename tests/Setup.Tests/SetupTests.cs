@@ -41,7 +41,7 @@ namespace Setup.Tests
                 string error = process.StandardError.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(8, process.ExitCode);
-                Assert.Equal(Localizer.a(Messages.cY(), new Arguments(new string[0]).Language), error.Trim());
+                Assert.Equal(Localizer.Text(Messages.cY(), new Arguments(new string[0]).Language), error.Trim());
             }
         }
 

@@ -21,12 +21,12 @@ namespace GardaTra.Setup {
             try {
                 Engine engine = new Engine();
                 if (arguments.Validate) return 0;
-                if (arguments.Quiet) { Environment.ExitCode = Installer.A(engine, arguments, delegate { }); Installer.A(engine, Environment.ExitCode, Installer.ap); }
+                if (arguments.Quiet) { Environment.ExitCode = Installer.Run(engine, arguments, delegate { }); Installer.LogFailure(engine, Environment.ExitCode, Installer.LastError); }
                 else { Application.EnableVisualStyles(); Application.Run(new Wizard(engine, arguments)); }
             } catch (Exception e) {
-                Installer.ap = e is SetupException ? ((SetupException)e).ErrorText : null;
+                Installer.LastError = e is SetupException ? ((SetupException)e).ErrorText : null;
                 Environment.ExitCode = e is SetupException ? 1 : 8;
-                string text = Localizer.a(Installer.ap ?? Messages.cY(), arguments.Language);
+                string text = Localizer.Text(Installer.LastError ?? Messages.cY(), arguments.Language);
                 if (arguments.Quiet) Console.Error.WriteLine(text); else MessageBox.Show(text, Messages.l(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             if (arguments.LanguageChosen) NativeLocale.SavePreference(arguments.Language);
@@ -61,43 +61,41 @@ namespace GardaTra.Setup {
 
     static class Installer {
         /// <summary>The message of the last refused run, or null.</summary>
-        internal static string ap;
+        internal static string LastError;
         /// <summary>
-        /// Runs the install or removal; a refusal by the engine gives 1 and its message in ap, any
-        /// other exception is left to the caller.
+        /// Runs the install or removal; a refusal by the engine gives 1 and its message in
+        /// LastError, any other exception is left to the caller.
         /// </summary>
-        internal static int A(Engine engine, Arguments arguments, Action<int, string> progress) {
-            ap = null;
+        internal static int Run(Engine engine, Arguments arguments, Action<int, string> progress) {
+            LastError = null;
             try { engine.Install(arguments.Uninstall, arguments.Options, arguments.Image, null, progress); return 0; }
-            catch (SetupException e) { ap = e.ErrorText; return 1; }
+            catch (SetupException e) { LastError = e.ErrorText; return 1; }
         }
         /// <summary>Records a failed run in the setup log.</summary>
-        internal static void A(Engine engine, int exitCode, string message) {
+        internal static void LogFailure(Engine engine, int exitCode, string message) {
             if (exitCode != 0) FileOps.Log(engine.Plan, message ?? Messages.cY(), null);
         }
         /// <summary>Opens a link through the shell; a failure to open it is ignored.</summary>
-        internal static void a(string link) {
+        internal static void OpenLink(string link) {
             try { using (Process.Start(new ProcessStartInfo(link) { UseShellExecute = true })) { } } catch (Exception) { }
         }
     }
 
     static class Localizer {
         /// <summary>A catalogue text in the language, or the text itself when the catalogue lacks it.</summary>
-        internal static string A(string text, string language) { return NativeLocale.Text(text, text, language); }
-        /// <summary>A runtime message (error or progress) in the language.</summary>
-        internal static string a(string message, string language) { return A(message, language); }
+        internal static string Text(string text, string language) { return NativeLocale.Text(text, text, language); }
     }
 
     /// <summary>
-    /// The two prerequisites: t the .NET Framework 4.8 runtime, U the WebView2 runtime (in the image
+    /// The two prerequisites: the .NET Framework 4.8 runtime and the WebView2 runtime (in the image
     /// folder when one is given). A Mono runtime, which has neither registration, counts as both.
     /// </summary>
     sealed class Requirements {
-        internal bool t, U;
-        internal bool Ready { get { return t && U; } }
+        internal bool FrameworkReady, WebViewReady;
+        internal bool Ready { get { return FrameworkReady && WebViewReady; } }
         internal static Requirements Probe(string image) {
             bool mono = Type.GetType("Mono.Runtime") != null;
-            return new Requirements { t = mono || Framework(), U = mono || WebView(image) };
+            return new Requirements { FrameworkReady = mono || Framework(), WebViewReady = mono || WebView(image) };
         }
         static bool Framework() {
             using (RegistryKey h = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) using (RegistryKey k = h.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))

@@ -113,8 +113,8 @@ namespace GardaTra.Setup
 			var links = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
 			links.Controls.AddRange(new Control[] { checkText, checkLink, optionsText, legalLink, privacyLink });
 			AddFullWidthRow(links);
-			checkLink.Click += (EventHandler)delegate { Installer.a(Messages.Da()); };
-			legalLink.Click += (EventHandler)delegate { Installer.a(Messages.DA()); };
+			checkLink.Click += (EventHandler)delegate { Installer.OpenLink(Messages.Da()); };
+			legalLink.Click += (EventHandler)delegate { Installer.OpenLink(Messages.DA()); };
 			privacyLink.Click += delegate { EvaluateRequirements(); };
 
 			AddFullWidthRow(desktopOption);
@@ -352,7 +352,7 @@ namespace GardaTra.Setup
 		private void Render()
 		{
 			string language = arguments_.Language;
-			Text = Localizer.A(arguments_.Uninstall ? Messages.Dd() : Messages.cy(), language);
+			Text = Localizer.Text(arguments_.Uninstall ? Messages.Dd() : Messages.cy(), language);
 			// Text is assigned first, as the title is built from the localized window caption.
 			titleText.Text = Text + Messages.cP() + engine.Config.version;
 			Localization.NativeLocale.Apply(this, language);
@@ -361,23 +361,23 @@ namespace GardaTra.Setup
 			appImage.RightToLeft = RightToLeft.No;
 			languageList.AccessibleName = Localization.NativeLocale.Text(Messages.dw(), Messages.dX(), language);
 			appImage.AccessibleDescription = Localization.NativeLocale.Text(Messages.dx(), Messages.dY(), language);
-			subtitleText.Text = Localizer.A(arguments_.Uninstall ? Messages.DE() : Messages.DC(), language);
-			requirementsText.Text = Localizer.A(Messages.De(), language);
-			desktopOption.Text = Localizer.A(Messages.DF(), language);
-			startupOption.Text = Localizer.A(Messages.Bo(), language);
-			cleanUpOption.Text = Localizer.A(Messages.Dk(), language);
-			checkLink.Text = Localizer.A(Messages.DI(), language);
-			legalLink.Text = Localizer.A(Messages.Di(), language);
-			privacyLink.Text = Localizer.A(Messages.Dg(), language);
-			legalText.Text = Localizer.A(Messages.DD(), language) + Environment.NewLine +
-				Environment.NewLine + Localizer.A(Messages.DL(), language);
+			subtitleText.Text = Localizer.Text(arguments_.Uninstall ? Messages.DE() : Messages.DC(), language);
+			requirementsText.Text = Localizer.Text(Messages.De(), language);
+			desktopOption.Text = Localizer.Text(Messages.DF(), language);
+			startupOption.Text = Localizer.Text(Messages.Bo(), language);
+			cleanUpOption.Text = Localizer.Text(Messages.Dk(), language);
+			checkLink.Text = Localizer.Text(Messages.DI(), language);
+			legalLink.Text = Localizer.Text(Messages.Di(), language);
+			privacyLink.Text = Localizer.Text(Messages.Dg(), language);
+			legalText.Text = Localizer.Text(Messages.DD(), language) + Environment.NewLine +
+				Environment.NewLine + Localizer.Text(Messages.DL(), language);
 			// This release mode replaces the second legal paragraph set just above.
 			if (engine.Config.releaseMode == Messages.Bs())
-				legalText.Text = Localizer.A(Messages.DD(), language) + Environment.NewLine +
+				legalText.Text = Localizer.Text(Messages.DD(), language) + Environment.NewLine +
 					Environment.NewLine + Localization.NativeLocale.Text(Messages.dy(), Messages.dZ(), language);
 			legalDocumentButton.Text = Localization.NativeLocale.Text(Messages.dz(), Messages.EA(), language);
-			begin.Text = Localizer.A(complete ? Messages.DK() : arguments_.Uninstall ? Messages.DJ() : Messages.DH(), language);
-			cancel.Text = Localizer.A(Messages.Dj(), language);
+			begin.Text = Localizer.Text(complete ? Messages.DK() : arguments_.Uninstall ? Messages.DJ() : Messages.DH(), language);
+			cancel.Text = Localizer.Text(Messages.Dj(), language);
 			desktopOption.Visible = startupOption.Visible = !arguments_.Uninstall && !complete;
 			checkText.Visible = optionsText.Visible = checkLink.Visible = legalLink.Visible = privacyLink.Visible = !arguments_.Uninstall && !complete;
 			// Changing the text changes control widths, so the width constraints and image size
@@ -392,23 +392,23 @@ namespace GardaTra.Setup
 		{
 			Requirements requirements = Requirements.Probe(arguments_.Image);
 			string language = arguments_.Language;
-			checkText.Text = Localizer.A(Messages.Dh(), language) + Messages.Ea() +
-				Localizer.A(requirements.t ? Messages.Dc() : Messages.DG(), language);
-			optionsText.Text = Localizer.A(Messages.Df(), language) + Messages.Ea() +
-				Localizer.A(requirements.U ? Messages.Dc() : Messages.DG(), language);
-			checkText.ForeColor = requirements.t ? Color.DarkGreen : Color.DarkRed;
-			optionsText.ForeColor = requirements.U ? Color.DarkGreen : Color.DarkRed;
+			checkText.Text = Localizer.Text(Messages.Dh(), language) + Messages.Ea() +
+				Localizer.Text(requirements.FrameworkReady ? Messages.Dc() : Messages.DG(), language);
+			optionsText.Text = Localizer.Text(Messages.Df(), language) + Messages.Ea() +
+				Localizer.Text(requirements.WebViewReady ? Messages.Dc() : Messages.DG(), language);
+			checkText.ForeColor = requirements.FrameworkReady ? Color.DarkGreen : Color.DarkRed;
+			optionsText.ForeColor = requirements.WebViewReady ? Color.DarkGreen : Color.DarkRed;
 			// Uninstall never depends on the requirement checks.
 			begin.Enabled = arguments_.Uninstall || requirements.Ready;
 			// A failure message from the last run takes priority over the status lines.
 			if (message != null)
-				resultText.Text = Localizer.a(message, language);
+				resultText.Text = Localizer.Text(message, language);
 			else if (!arguments_.Uninstall && !requirements.Ready)
-				resultText.Text = Localizer.a(Messages.Bu(), language);
+				resultText.Text = Localizer.Text(Messages.Bu(), language);
 			else if (engine.IsInUse())
-				resultText.Text = Localizer.a(Messages.Bt(), language);
+				resultText.Text = Localizer.Text(Messages.Bt(), language);
 			else if (engine.StartupConflict)
-				resultText.Text = Localizer.a(Messages.Bo(), language);
+				resultText.Text = Localizer.Text(Messages.Bo(), language);
 			else
 				resultText.Text = Messages.D();
 		}
@@ -429,7 +429,7 @@ namespace GardaTra.Setup
 			}
 			catch
 			{
-				MessageBox.Show(Localizer.a(Messages.cY(), arguments_.Language), Messages.l(),
+				MessageBox.Show(Localizer.Text(Messages.cY(), arguments_.Language), Messages.l(),
 					MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 		}
@@ -455,7 +455,7 @@ namespace GardaTra.Setup
 			BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
 			worker.DoWork += delegate(object sender, DoWorkEventArgs e)
 			{
-				e.Result = Installer.A(engine, arguments_,
+				e.Result = Installer.Run(engine, arguments_,
 					delegate(int percent, string text) { worker.ReportProgress(percent, text); });
 			};
 			worker.ProgressChanged += delegate(object sender, ProgressChangedEventArgs e)
@@ -463,7 +463,7 @@ namespace GardaTra.Setup
 				// ProgressChanged runs on the UI thread, so controls can be updated here. The
 				// percent must be within 0 to 100 or the assignment throws.
 				progressBar.Value = e.ProgressPercentage;
-				resultText.Text = Localizer.A(Convert.ToString(e.UserState), arguments_.Language);
+				resultText.Text = Localizer.Text(Convert.ToString(e.UserState), arguments_.Language);
 			};
 			worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
 			{
@@ -471,13 +471,13 @@ namespace GardaTra.Setup
 				// An exception in DoWork maps to exit code 8; otherwise the installer's result
 				// code is used, with 0 meaning success.
 				int exitCode = e.Error == null ? (int)e.Result : 8;
-				Installer.A(engine, exitCode, Installer.ap);
+				Installer.LogFailure(engine, exitCode, Installer.LastError);
 				Environment.ExitCode = exitCode;
 				if (exitCode == 0)
 				{
 					complete = true;
 					progressBar.Value = 100;
-					resultText.Text = Localizer.A(Messages.By(), arguments_.Language);
+					resultText.Text = Localizer.Text(Messages.By(), arguments_.Language);
 					cleanUpOption.Visible = !arguments_.Uninstall;
 					cancel.Visible = false;
 					Render();
@@ -487,8 +487,8 @@ namespace GardaTra.Setup
 				}
 				else
 				{
-					message = Installer.ap ?? Messages.cY();
-					resultText.Text = Localizer.a(message, arguments_.Language);
+					message = Installer.LastError ?? Messages.cY();
+					resultText.Text = Localizer.Text(message, arguments_.Language);
 					begin.Enabled = true;
 					languageList.Enabled = true;
 					desktopOption.Enabled = startupOption.Enabled = privacyLink.Enabled = true;
