@@ -18,9 +18,9 @@ namespace GardaTra.Setup
 		/// <summary>
 		/// Constructs the wizard.
 		/// </summary>
-		/// <param name="parameters">The runtime parameters.</param>
+		/// <param name="engine">The setup engine.</param>
 		/// <param name="arguments">The setup arguments.</param>
-		internal Wizard(Engine parameters, Arguments arguments)
+		internal Wizard(Engine engine, Arguments arguments)
 		{
 			panel = new TableLayoutPanel
 			{
@@ -45,25 +45,25 @@ namespace GardaTra.Setup
 			titleText = new Label { AutoSize = true, Font = new Font(SystemFonts.MessageBoxFont.FontFamily, 18, FontStyle.Bold) };
 			subtitleText = new Label { AutoSize = true };
 			requirementsText = new Label { AutoSize = true };
-			checkText = new Label { AutoSize = true };
-			optionsText = new Label { AutoSize = true };
+			frameworkStatus = new Label { AutoSize = true };
+			webViewStatus = new Label { AutoSize = true };
 			legalText = new Label { AutoSize = true };
 			resultText = new Label { AutoSize = true };
-			agreementText = new TextBox { ReadOnly = true, Dock = DockStyle.Fill, RightToLeft = RightToLeft.No };
+			installFolderText = new TextBox { ReadOnly = true, Dock = DockStyle.Fill, RightToLeft = RightToLeft.No };
 			desktopOption = new CheckBox { AutoSize = true };
 			startupOption = new CheckBox { AutoSize = true };
-			cleanUpOption = new CheckBox { AutoSize = true, Checked = true, Visible = false };
+			launchOption = new CheckBox { AutoSize = true, Checked = true, Visible = false };
 			languageList = new ComboBox { Name = Messages.dv(), DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, Width = 220, MaxDropDownItems = 16 };
 			checkLink = new Button { AutoSize = true };
 			legalLink = new Button { AutoSize = true };
-			privacyLink = new Button { AutoSize = true };
+			recheckButton = new Button { AutoSize = true };
 			legalDocumentButton = new Button { AutoSize = true };
 			begin = new Button { AutoSize = true, MinimumSize = new Size(130, 36) };
 			cancel = new Button { AutoSize = true, MinimumSize = new Size(100, 36) };
 			progressBar = new ProgressBar { Dock = DockStyle.Fill, Visible = false };
 
-			engine = parameters;
-			arguments_ = arguments;
+			this.engine = engine;
+			this.arguments = arguments;
 
 			this.Font = SystemFonts.MessageBoxFont;
 			this.AutoScaleMode = AutoScaleMode.Dpi;
@@ -71,7 +71,7 @@ namespace GardaTra.Setup
 			Size = new Size(690, 660);
 			MinimumSize = new Size(560, 480);
 			MaximizeBox = false;
-			Icon = Icon.ExtractAssociatedIcon(parameters.SetupLocation);
+			Icon = Icon.ExtractAssociatedIcon(engine.SetupLocation);
 			// Fitting to the working area waits for Shown, because the target screen is known only
 			// once the window has a handle and position.
 			Shown += delegate { WindowLayout.Fit(this, Screen.FromControl(this).WorkingArea); WindowLayout.FitContentWidth(panel); };
@@ -106,16 +106,16 @@ namespace GardaTra.Setup
 			AddFullWidthRow(titleText);
 			AddFullWidthRow(subtitleText);
 			AddFullWidthRow(requirementsText);
-			AddFullWidthRow(agreementText);
-			agreementText.Text = parameters.Plan.InstallDirectory;
+			AddFullWidthRow(installFolderText);
+			installFolderText.Text = engine.Plan.InstallDirectory;
 			panel.SizeChanged += delegate { ResizeBrandingImage(); };
 
 			var links = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
-			links.Controls.AddRange(new Control[] { checkText, checkLink, optionsText, legalLink, privacyLink });
+			links.Controls.AddRange(new Control[] { frameworkStatus, checkLink, webViewStatus, legalLink, recheckButton });
 			AddFullWidthRow(links);
 			checkLink.Click += (EventHandler)delegate { Installer.OpenLink(Messages.Da()); };
 			legalLink.Click += (EventHandler)delegate { Installer.OpenLink(Messages.DA()); };
-			privacyLink.Click += delegate { EvaluateRequirements(); };
+			recheckButton.Click += delegate { EvaluateRequirements(); };
 
 			AddFullWidthRow(desktopOption);
 			AddFullWidthRow(startupOption);
@@ -125,19 +125,19 @@ namespace GardaTra.Setup
 			AddFullWidthRow(resultText);
 			legalDocumentButton.Click += delegate
 			{
-				using (LegalWindow window = new LegalWindow(arguments_.Language))
+				using (LegalWindow window = new LegalWindow(arguments.Language))
 					window.ShowDialog(this);
 			};
 
 			// An explicit choice from the arguments takes precedence; otherwise the checkboxes
 			// reflect whether the engine already owns a shortcut or startup entry.
-			desktopOption.Checked = arguments.Options.Desktop ?? parameters.DesktopOwned;
-			startupOption.Checked = arguments.Options.Startup ?? parameters.StartupOwned;
+			desktopOption.Checked = arguments.Options.Desktop ?? engine.DesktopOwned;
+			startupOption.Checked = arguments.Options.Startup ?? engine.StartupOwned;
 
 			var footer = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(24, 8, 24, 12), FlowDirection = FlowDirection.RightToLeft };
 			footer.Controls.Add(cancel);
 			footer.Controls.Add(begin);
-			footer.Controls.Add(cleanUpOption);
+			footer.Controls.Add(launchOption);
 			Controls.Add(footer);
 			footer.SizeChanged += delegate { FitControlsToClientWidth(); };
 			begin.Click += (EventHandler)delegate
@@ -148,7 +148,7 @@ namespace GardaTra.Setup
 					{
 						// The optional launch runs only after an install, never after an
 						// uninstall. A failure to launch must not stop the window from closing.
-						if (!arguments.Uninstall && cleanUpOption.Checked)
+						if (!arguments.Uninstall && launchOption.Checked)
 						{
 							try
 							{
@@ -161,7 +161,7 @@ namespace GardaTra.Setup
 						Close();
 						return;
 					}
-					Complete();
+					RunSetup();
 				};
 			cancel.Click += (EventHandler)delegate
 				{
@@ -305,15 +305,15 @@ namespace GardaTra.Setup
 		}
 
 		/// <summary>
-		/// Keeps WFlowLayout controls independent of their initial calculated width.
+		/// Keeps the footer controls independent of their initial calculated width.
 		/// </summary>
 		private void FitControlsToClientWidth()
 		{
 			// Also reached before construction finishes; both the field and its parent may still
 			// be null then.
-			if (cleanUpOption == null)
+			if (launchOption == null)
 				return;
-			Control host = cleanUpOption.Parent;
+			Control host = launchOption.Parent;
 			if (host == null)
 				return;
 
@@ -351,8 +351,8 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void Render()
 		{
-			string language = arguments_.Language;
-			Text = Localizer.Text(arguments_.Uninstall ? Messages.Dd() : Messages.cy(), language);
+			string language = arguments.Language;
+			Text = Localizer.Text(arguments.Uninstall ? Messages.Dd() : Messages.cy(), language);
 			// Text is assigned first, as the title is built from the localized window caption.
 			titleText.Text = Text + Messages.cP() + engine.Config.version;
 			Localization.NativeLocale.Apply(this, language);
@@ -361,14 +361,14 @@ namespace GardaTra.Setup
 			appImage.RightToLeft = RightToLeft.No;
 			languageList.AccessibleName = Localization.NativeLocale.Text(Messages.dw(), Messages.dX(), language);
 			appImage.AccessibleDescription = Localization.NativeLocale.Text(Messages.dx(), Messages.dY(), language);
-			subtitleText.Text = Localizer.Text(arguments_.Uninstall ? Messages.DE() : Messages.DC(), language);
+			subtitleText.Text = Localizer.Text(arguments.Uninstall ? Messages.DE() : Messages.DC(), language);
 			requirementsText.Text = Localizer.Text(Messages.De(), language);
 			desktopOption.Text = Localizer.Text(Messages.DF(), language);
 			startupOption.Text = Localizer.Text(Messages.Bo(), language);
-			cleanUpOption.Text = Localizer.Text(Messages.Dk(), language);
+			launchOption.Text = Localizer.Text(Messages.Dk(), language);
 			checkLink.Text = Localizer.Text(Messages.DI(), language);
 			legalLink.Text = Localizer.Text(Messages.Di(), language);
-			privacyLink.Text = Localizer.Text(Messages.Dg(), language);
+			recheckButton.Text = Localizer.Text(Messages.Dg(), language);
 			legalText.Text = Localizer.Text(Messages.DD(), language) + Environment.NewLine +
 				Environment.NewLine + Localizer.Text(Messages.DL(), language);
 			// This release mode replaces the second legal paragraph set just above.
@@ -376,10 +376,10 @@ namespace GardaTra.Setup
 				legalText.Text = Localizer.Text(Messages.DD(), language) + Environment.NewLine +
 					Environment.NewLine + Localization.NativeLocale.Text(Messages.dy(), Messages.dZ(), language);
 			legalDocumentButton.Text = Localization.NativeLocale.Text(Messages.dz(), Messages.EA(), language);
-			begin.Text = Localizer.Text(complete ? Messages.DK() : arguments_.Uninstall ? Messages.DJ() : Messages.DH(), language);
+			begin.Text = Localizer.Text(complete ? Messages.DK() : arguments.Uninstall ? Messages.DJ() : Messages.DH(), language);
 			cancel.Text = Localizer.Text(Messages.Dj(), language);
-			desktopOption.Visible = startupOption.Visible = !arguments_.Uninstall && !complete;
-			checkText.Visible = optionsText.Visible = checkLink.Visible = legalLink.Visible = privacyLink.Visible = !arguments_.Uninstall && !complete;
+			desktopOption.Visible = startupOption.Visible = !arguments.Uninstall && !complete;
+			frameworkStatus.Visible = webViewStatus.Visible = checkLink.Visible = legalLink.Visible = recheckButton.Visible = !arguments.Uninstall && !complete;
 			// Changing the text changes control widths, so the width constraints and image size
 			// are reapplied.
 			OnResize(EventArgs.Empty);
@@ -390,20 +390,20 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void EvaluateRequirements()
 		{
-			Requirements requirements = Requirements.Probe(arguments_.Image);
-			string language = arguments_.Language;
-			checkText.Text = Localizer.Text(Messages.Dh(), language) + Messages.Ea() +
+			Requirements requirements = Requirements.Probe(arguments.Image);
+			string language = arguments.Language;
+			frameworkStatus.Text = Localizer.Text(Messages.Dh(), language) + Messages.Ea() +
 				Localizer.Text(requirements.FrameworkReady ? Messages.Dc() : Messages.DG(), language);
-			optionsText.Text = Localizer.Text(Messages.Df(), language) + Messages.Ea() +
+			webViewStatus.Text = Localizer.Text(Messages.Df(), language) + Messages.Ea() +
 				Localizer.Text(requirements.WebViewReady ? Messages.Dc() : Messages.DG(), language);
-			checkText.ForeColor = requirements.FrameworkReady ? Color.DarkGreen : Color.DarkRed;
-			optionsText.ForeColor = requirements.WebViewReady ? Color.DarkGreen : Color.DarkRed;
+			frameworkStatus.ForeColor = requirements.FrameworkReady ? Color.DarkGreen : Color.DarkRed;
+			webViewStatus.ForeColor = requirements.WebViewReady ? Color.DarkGreen : Color.DarkRed;
 			// Uninstall never depends on the requirement checks.
-			begin.Enabled = arguments_.Uninstall || requirements.Ready;
+			begin.Enabled = arguments.Uninstall || requirements.Ready;
 			// A failure message from the last run takes priority over the status lines.
 			if (message != null)
 				resultText.Text = Localizer.Text(message, language);
-			else if (!arguments_.Uninstall && !requirements.Ready)
+			else if (!arguments.Uninstall && !requirements.Ready)
 				resultText.Text = Localizer.Text(Messages.Bu(), language);
 			else if (engine.IsInUse())
 				resultText.Text = Localizer.Text(Messages.Bt(), language);
@@ -429,7 +429,7 @@ namespace GardaTra.Setup
 			}
 			catch
 			{
-				MessageBox.Show(Localizer.Text(Messages.cY(), arguments_.Language), Messages.l(),
+				MessageBox.Show(Localizer.Text(Messages.cY(), arguments.Language), Messages.l(),
 					MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 		}
@@ -437,25 +437,25 @@ namespace GardaTra.Setup
 		/// <summary>
 		/// Performs setup on a background thread.
 		/// </summary>
-		private void Complete()
+		private void RunSetup()
 		{
-			arguments_.Options.Startup = startupOption.Checked;
-			arguments_.Options.Desktop = desktopOption.Checked;
+			arguments.Options.Startup = startupOption.Checked;
+			arguments.Options.Desktop = desktopOption.Checked;
 			// The cancel flag is cleared so a request left over from an earlier failed run does
 			// not abort this one.
-			arguments_.Options.Cancelled = false;
+			arguments.Options.Cancelled = false;
 			message = null;
 			working = true;
 			begin.Enabled = false;
 			languageList.Enabled = false;
-			desktopOption.Enabled = startupOption.Enabled = privacyLink.Enabled = false;
+			desktopOption.Enabled = startupOption.Enabled = recheckButton.Enabled = false;
 			progressBar.Visible = true;
 			progressBar.Value = 0;
 
 			BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
 			worker.DoWork += delegate(object sender, DoWorkEventArgs e)
 			{
-				e.Result = Installer.Run(engine, arguments_,
+				e.Result = Installer.Run(engine, arguments,
 					delegate(int percent, string text) { worker.ReportProgress(percent, text); });
 			};
 			worker.ProgressChanged += delegate(object sender, ProgressChangedEventArgs e)
@@ -463,7 +463,7 @@ namespace GardaTra.Setup
 				// ProgressChanged runs on the UI thread, so controls can be updated here. The
 				// percent must be within 0 to 100 or the assignment throws.
 				progressBar.Value = e.ProgressPercentage;
-				resultText.Text = Localizer.Text(Convert.ToString(e.UserState), arguments_.Language);
+				resultText.Text = Localizer.Text(Convert.ToString(e.UserState), arguments.Language);
 			};
 			worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
 			{
@@ -477,8 +477,8 @@ namespace GardaTra.Setup
 				{
 					complete = true;
 					progressBar.Value = 100;
-					resultText.Text = Localizer.Text(Messages.By(), arguments_.Language);
-					cleanUpOption.Visible = !arguments_.Uninstall;
+					resultText.Text = Localizer.Text(Messages.By(), arguments.Language);
+					launchOption.Visible = !arguments.Uninstall;
 					cancel.Visible = false;
 					Render();
 					// After success the begin button is re-enabled with its finish text from
@@ -488,10 +488,10 @@ namespace GardaTra.Setup
 				else
 				{
 					message = Installer.LastError ?? Messages.cY();
-					resultText.Text = Localizer.Text(message, arguments_.Language);
+					resultText.Text = Localizer.Text(message, arguments.Language);
 					begin.Enabled = true;
 					languageList.Enabled = true;
-					desktopOption.Enabled = startupOption.Enabled = privacyLink.Enabled = true;
+					desktopOption.Enabled = startupOption.Enabled = recheckButton.Enabled = true;
 				}
 				worker.Dispose();
 				// A cancel or close made during the run is carried out only now, after the result
@@ -503,24 +503,24 @@ namespace GardaTra.Setup
 		}
 
 		private readonly Engine engine;
-		private readonly Arguments arguments_;
+		private readonly Arguments arguments;
 		private readonly TableLayoutPanel panel;
 		private readonly PictureBox appImage;
 		private readonly Label titleText;
 		private readonly Label subtitleText;
 		private readonly Label requirementsText;
-		private readonly Label checkText;
-		private readonly Label optionsText;
+		private readonly Label frameworkStatus;
+		private readonly Label webViewStatus;
 		private readonly Label legalText;
 		private readonly Label resultText;
-		private readonly TextBox agreementText;
+		private readonly TextBox installFolderText;
 		private readonly CheckBox desktopOption;
 		private readonly CheckBox startupOption;
-		private readonly CheckBox cleanUpOption;
+		private readonly CheckBox launchOption;
 		private readonly ComboBox languageList;
 		private readonly Button checkLink;
 		private readonly Button legalLink;
-		private readonly Button privacyLink;
+		private readonly Button recheckButton;
 		private readonly Button legalDocumentButton;
 		private readonly Button begin;
 		private readonly Button cancel;
