@@ -113,8 +113,8 @@ namespace GardaTra.Setup
 			var links = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
 			links.Controls.AddRange(new Control[] { frameworkStatus, checkLink, webViewStatus, legalLink, recheckButton });
 			AddFullWidthRow(links);
-			checkLink.Click += (EventHandler)delegate { Installer.OpenLink(Messages.Da()); };
-			legalLink.Click += (EventHandler)delegate { Installer.OpenLink(Messages.DA()); };
+			checkLink.Click += delegate { Installer.OpenLink(Messages.Da()); };
+			legalLink.Click += delegate { Installer.OpenLink(Messages.DA()); };
 			recheckButton.Click += delegate { EvaluateRequirements(); };
 
 			AddFullWidthRow(desktopOption);
@@ -140,7 +140,7 @@ namespace GardaTra.Setup
 			footer.Controls.Add(launchOption);
 			Controls.Add(footer);
 			footer.SizeChanged += delegate { FitControlsToClientWidth(); };
-			begin.Click += (EventHandler)delegate
+			begin.Click += delegate
 				{
 					// Once setup has finished, this button closes the wizard. Before that it
 					// starts setup.
@@ -163,7 +163,7 @@ namespace GardaTra.Setup
 					}
 					RunSetup();
 				};
-			cancel.Click += (EventHandler)delegate
+			cancel.Click += delegate
 				{
 					// During setup, cancel only raises flags; the worker's completion handler
 					// closes the form once the background work has stopped.
