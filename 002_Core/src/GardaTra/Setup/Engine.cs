@@ -64,7 +64,7 @@ namespace GardaTra.Setup {
             try { using (new FileStream(Plan.ExecutablePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return false; } catch { return true; }
         }
 
-        void Journaled() {
+        void ValidatePaths() {
             FileOps.Validate(Plan.LocalDataDirectory); FileOps.Validate(Plan.InstallDirectory);
             FileOps.Validate(Plan.ParentDirectory);
             foreach (string r in managedFiles) {
@@ -75,7 +75,7 @@ namespace GardaTra.Setup {
             using (RegistryKey u = FileOps.UserRegistry) using (RegistryKey r = u.OpenSubKey(InstallConstants.UninstallKeyPath)) if (r != null) { string k = r.GetValue(Messages.InstallLocation()) as string; if (!String.IsNullOrEmpty(k) && !FileOps.Same(k, Plan.InstallDirectory)) throw new SetupException(Messages.EC()); }
         }
         // Reinstalling the same version is allowed; only a newer installed copy is refused.
-        void Upgradable() {
+        void RefuseDowngrade() {
             if (!File.Exists(Plan.ExecutablePath)) return;
             Version installed;
             if (!Version.TryParse(FileVersionInfo.GetVersionInfo(Plan.ExecutablePath).FileVersion, out installed))
@@ -179,7 +179,7 @@ namespace GardaTra.Setup {
             }
         }
 
-        void Owned(bool startup) { using (RegistryKey u = FileOps.UserRegistry) {
+        void Register(bool startup) { using (RegistryKey u = FileOps.UserRegistry) {
             using (RegistryKey k = u.CreateSubKey(InstallConstants.UninstallKeyPath)) {
                 k.SetValue(Messages.DisplayName(), Messages.Title()); k.SetValue(Messages.DisplayVersion(), Config.version);
                 k.SetValue(Messages.GuidValue(), Messages.ProductGuid()); k.SetValue(Messages.InstallLocation(), Plan.InstallDirectory); k.SetValue(Messages.DisplayIcon(), Messages.Quote() + Plan.ExecutablePath + Messages.IconSuffix());
@@ -191,7 +191,7 @@ namespace GardaTra.Setup {
             else if (StartupOwned) using (RegistryKey k=u.OpenSubKey(InstallConstants.RunKeyPath,true)) k.DeleteValue(InstallConstants.StartupValueName,false);
         }}
 
-        void Links(bool desktop) {
+        void CreateLinks(bool desktop) {
             ShortcutManager.Link(Plan.MainLink, Plan.ExecutablePath, Messages.Empty()); ShortcutManager.Link(Plan.SendLink, Plan.ExecutablePath, Messages.SendArg());
             ShortcutManager.Link(Plan.RemoveLink, Plan.Uninstaller, Messages.UninArg());
             if (Config.files.Any(f=>f.name==Messages.SyncName())) ShortcutManager.Link(Plan.SyncLink, Plan.SyncExe, Messages.Empty());
@@ -205,7 +205,7 @@ namespace GardaTra.Setup {
         /// For a removal, keeps a hash-verified copy of the installed sync program inside the
         /// transaction folder so it can still be run after the live file is gone.
         /// </summary>
-        string Validate(string staging) {
+        string CopySyncProgram(string staging) {
             if (Plan.DeveloperBuild) return null;
             PayloadFile r = Config.files.FirstOrDefault(f=>f.name==Messages.SyncName());
             string old = Path.Combine(Plan.InstallDirectory, Messages.SyncName());
@@ -218,21 +218,21 @@ namespace GardaTra.Setup {
         /// Runs that copy with the validate argument for at most 30 seconds; a timeout, a non-zero
         /// exit or a start failure is only logged and never fails the removal.
         /// </summary>
-        void Check(string backup) { if (backup == null) return; try { var p = new ProcessStartInfo(backup,Messages.ValidateArg()){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden}; using (Process x = Process.Start(p)) { if (!x.WaitForExit(30000)) { try { x.Kill(); } catch { } FileOps.Log(Plan,Messages.EValidate(),null); } else if (x.ExitCode != 0) FileOps.Log(Plan,Messages.EValidate(),null); } } catch (Exception ex) { FileOps.Log(Plan,Messages.EValidate(),ex); } }
+        void RunSyncCopy(string backup) { if (backup == null) return; try { using (Process x = Process.Start(new ProcessStartInfo(backup,Messages.ValidateArg()){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden})) { if (!x.WaitForExit(30000)) { try { x.Kill(); } catch { } FileOps.Log(Plan,Messages.EValidate(),null); } else if (x.ExitCode != 0) FileOps.Log(Plan,Messages.EValidate(),null); } } catch (Exception ex) { FileOps.Log(Plan,Messages.EValidate(),ex); } }
 
         internal void Install(bool remove, InstallOptions options, string image, string logo, Action<int,string> showProgress) {
             if (!remove && !Plan.DeveloperBuild && Config.releaseMode == Messages.ReleaseMode()) GardaTra.Windows.PublisherTrust.Validate(SetupLocation, Config.publisherCertificateSha256, null, Messages.EUnsigned(), false);
             using (new InstallLock(Plan)) {
             // Paths are validated both before and after recovery, because a rollback can recreate
             // files and links that the first check never saw.
-            Journaled();
+            ValidatePaths();
             if (IsInUse()) throw new SetupException(Messages.ERun());
             FileOps.Ensure(Plan.LocalDataDirectory);
             Recover();
-            Journaled();
+            ValidatePaths();
             Logo(Messages.StepStart(), logo);
             if (!remove && !Requirements.Probe(image).Ready) throw new SetupException(Messages.ENet());
-            if (!remove) Upgradable();
+            if (!remove) RefuseDowngrade();
             bool startup = options.Startup ?? StartupOwned, desktop = options.Desktop ?? DesktopOwned;
             if (!remove) { if (startup && StartupConflict) throw new SetupException(Messages.ECo()); Preflight(Plan.MainLink, Plan.ExecutablePath, Messages.Empty()); Preflight(Plan.SendLink, Plan.ExecutablePath, Messages.SendArg()); Preflight(Plan.RemoveLink, Plan.Uninstaller, Messages.UninArg()); if (Config.files.Any(f=>f.name==Messages.SyncName())) Preflight(Plan.SyncLink, Plan.SyncExe, Messages.Empty()); if (desktop) Preflight(Plan.DesktopMainLink, Plan.ExecutablePath, Messages.Empty()); }
             Installed old=null;
@@ -247,7 +247,7 @@ namespace GardaTra.Setup {
             try {
                 string staging = Path.Combine(transaction,Messages.JStage());
                 FileOps.Ensure(staging);
-                if (remove) backup=Validate(transaction);
+                if (remove) backup=CopySyncProgram(transaction);
                 if (!remove) { Stage(staging,options,showProgress); File.Copy(SetupLocation,Path.Combine(staging,Messages.SetupName())); FileOps.AtomicJson(Path.Combine(staging,Messages.ManifestFile()),new Installed{schema=1,product=Messages.AppName(),version=Config.version,owner=InstallConstants.UserSid,setupHash=FileOps.Hash(SetupLocation),files=Config.files});}
                 if (!remove && !Plan.DeveloperBuild && Config.releaseMode == Messages.ReleaseMode()) GardaTra.Windows.PublisherTrust.Validate(Path.Combine(staging,Messages.ExeName()), Config.publisherCertificateSha256, null, Messages.EUnsigned(), false);
                 if (options.Cancelled) throw new SetupException(Messages.ECancelled());
@@ -266,11 +266,11 @@ namespace GardaTra.Setup {
                 // folder; the startup and sync entries are removed only when they point at this
                 // product's programs.
                 if (remove) using (var u=FileOps.UserRegistry) { using(RegistryKey k=u.OpenSubKey(InstallConstants.UninstallKeyPath,true)) if (k!=null && FileOps.Same(k.GetValue(Messages.InstallLocation()) as string,Plan.InstallDirectory)) foreach(string name in UninstallValues) k.DeleteValue(name,false); Prune(u,InstallConstants.UninstallKeyPath); if (StartupOwned) using (RegistryKey k=u.OpenSubKey(InstallConstants.RunKeyPath,true)) k.DeleteValue(InstallConstants.StartupValueName,false); using (RegistryKey k=u.OpenSubKey(InstallConstants.RunKeyPath,true)) if (k!=null && FileOps.Owns(k.GetValue(Messages.Sync()) as string, Plan.SyncExe)) k.DeleteValue(Messages.Sync(),false); }
-                else Owned(startup);
+                else Register(startup);
                 ValueRestorer.RestoreValueBackups(Plan,previous);
                 Logo(Messages.StepRegistry(), logo);
                 showProgress(85,Messages.Icon());
-                if (remove) { foreach (string r in Plan.Links) if (ShortcutManager.Owns(r, Plan.ExecutablePath,r==Plan.SendToLink ? Messages.SendDest() : r==Plan.SendLink || r==Plan.LegacySend ? Messages.SendArg() : Messages.Empty()) || r==Plan.RemoveLink && ShortcutManager.Owns(r,Plan.Uninstaller,Messages.UninArg()) || r==Plan.SyncLink && ShortcutManager.Owns(r,Plan.SyncExe,Messages.Empty())) File.Delete(r); } else Links(desktop);
+                if (remove) { foreach (string r in Plan.Links) if (ShortcutManager.Owns(r, Plan.ExecutablePath,r==Plan.SendToLink ? Messages.SendDest() : r==Plan.SendLink || r==Plan.LegacySend ? Messages.SendArg() : Messages.Empty()) || r==Plan.RemoveLink && ShortcutManager.Owns(r,Plan.Uninstaller,Messages.UninArg()) || r==Plan.SyncLink && ShortcutManager.Owns(r,Plan.SyncExe,Messages.Empty())) File.Delete(r); } else CreateLinks(desktop);
                 Logo(Messages.Icon(),logo);
                 // Marking the journal committed and rewriting it atomically is the commit point: a
                 // later Recover deletes a committed transaction without restoring it, so nothing
@@ -279,7 +279,7 @@ namespace GardaTra.Setup {
                 FileOps.AtomicJson(Path.Combine(transaction,Messages.JournalFile()),journal);
                 ValueRestorer.NotifyShellAssociationChanged(Plan);
             } catch { if(journal!=null) try { Restore(transaction,journal); } catch(Exception ex) { FileOps.Log(Plan,Messages.ERollback(),ex); throw new SetupException(Messages.EJ()); } try{ FileOps.Delete(transaction,Plan.LocalDataDirectory); } catch {} throw; }
-            if (remove) Check(backup);
+            if (remove) RunSyncCopy(backup);
             try { FileOps.Delete(transaction,Plan.LocalDataDirectory); } catch(Exception ex) { FileOps.Log(Plan,Messages.ECl(),ex); }
             // Deepest folders are tried first, so parent folders are already empty when their turn
             // comes.
