@@ -25,12 +25,12 @@ namespace Core {
     /// <summary>
     /// All paths are fixed at construction. IsPerUserInstall is readonly and set to false, so the
     /// per-user branches that read it never run for this class.
-    /// DeveloperBuild (skip signature checks and the sync proof) and aj (no launch after install)
-    /// stay false the same way.
+    /// DeveloperBuild (skip signature checks and the sync proof) and SkipLaunch (no launch after
+    /// install) stay false the same way.
     /// </summary>
     sealed class InstallPlan {
-        internal readonly string InstallDirectory,ParentDirectory,ProgramsFolderPath,DesktopMainLink,StartMenuFolder,MutexPrefix,ProductFolderName,ProductKeyName,ExtraDataPath,LocalDataDirectory,RegistryRootKey,RegistrySubPath,DefaultValueData;
-        internal readonly bool IsPerUserInstall,DeveloperBuild,aj;
+        internal readonly string InstallDirectory,ParentDirectory,ProgramsFolderPath,DesktopMainLink,StartMenuFolder,MutexPrefix,ProductFolderName,ProductKeyName,ExtraDataPath,LocalDataDirectory,RegistryRootKey,RegistrySubPath,UnrootedValueKey;
+        internal readonly bool IsPerUserInstall,DeveloperBuild,SkipLaunch;
         internal InstallPlan(Payload d) {
             IsPerUserInstall=false;
             // A payload with a test root is refused outright.
@@ -46,7 +46,7 @@ namespace Core {
             ExtraDataPath=Messages.cg();
             RegistryRootKey=Messages.cH();
             RegistrySubPath=Messages.cH();
-            DefaultValueData=Messages.ch();
+            UnrootedValueKey=Messages.ch();
             LocalDataDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),Messages.l(),Messages.cI(),Messages.ci());
         }
         /// <summary>

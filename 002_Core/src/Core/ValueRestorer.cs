@@ -57,7 +57,7 @@ namespace Core {
                 values.Add(Expected(progId+Messages.bS(),Messages.D(),Messages.aY(),Messages.bn()));
             }
             // Built without Expected, so this key has no prefix. ResolveBackupKey maps it to
-            // DefaultValueData, and IsManagedBackup accepts it by exact match.
+            // UnrootedValueKey, and IsManagedBackup accepts it by exact match.
             values.Add(new ValueBackup{key=Messages.bs(),name=Messages.bN(),afterExisted=true,afterKind=Messages.aY(),after=PrimaryVerbText()});
             // Each managed key adds six records: its own value, a name under r, and four values
             // under the key built from it.
@@ -74,7 +74,7 @@ namespace Core {
         }
         internal static string ResolveBackupKey(InstallPlan d,ValueBackup v) {
             if(v==null||!BuildExpectedValues(d).Any(x=>x.key==v.key&&x.name==v.name)) throw new SetupException(Messages.Bb());
-            if(v.key==Messages.bs()) return d.DefaultValueData;
+            if(v.key==Messages.bs()) return d.UnrootedValueKey;
             // Drops the first 8 characters of the stored key and rebases the rest under
             // RegistryRootKey. The prefix added by Expected must stay exactly 8 characters long.
             return d.RegistryRootKey+Messages.bY()+v.key.Substring(8);

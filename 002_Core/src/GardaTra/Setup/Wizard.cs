@@ -418,8 +418,8 @@ namespace GardaTra.Setup
 		/// </summary>
 		private void Launch()
 		{
-			// When the plan sets aj, no launch is attempted.
-			if (engine.Plan.aj)
+			// When the plan sets SkipLaunch, no launch is attempted.
+			if (engine.Plan.SkipLaunch)
 				return;
 
 			try
