@@ -25,7 +25,7 @@ internal static class InstallConstants {
 }
 
 internal sealed class SingleInstanceGuard : System.IDisposable {
-	private readonly System.Threading.Mutex Mutex;
+	private readonly System.Threading.Mutex mutex;
 	private bool canStart;
 	internal bool CanStart { get { return canStart; } private set { canStart = value; } }
 	/// <summary>
@@ -33,6 +33,6 @@ internal sealed class SingleInstanceGuard : System.IDisposable {
 	/// only reflects whether a differently suffixed mutex already exists, so the two names must
 	/// stay distinct.
 	/// </summary>
-	internal SingleInstanceGuard(string sessionKey = null) { sessionKey = sessionKey ?? InstallConstants.MutexPrefix; Mutex = new System.Threading.Mutex(false, sessionKey + Messages.q()); CanStart = !InstallConstants.MutexExists(sessionKey + Messages.R()); }
-	public void Dispose() { Mutex.Dispose(); }
+	internal SingleInstanceGuard(string mutexPrefix = null) { mutexPrefix = mutexPrefix ?? InstallConstants.MutexPrefix; mutex = new System.Threading.Mutex(false, mutexPrefix + Messages.q()); CanStart = !InstallConstants.MutexExists(mutexPrefix + Messages.R()); }
+	public void Dispose() { mutex.Dispose(); }
 }

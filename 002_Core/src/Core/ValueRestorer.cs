@@ -20,7 +20,7 @@ namespace Core {
         internal const string DocumentProgId="gardaTra.Document.1",DocumentClassId="{9A84DE41-A5EA-44C3-B895-56673E346B90}",SecondaryClassId="{38C4DACF-4BFD-46F3-A83F-1652D19E4762}",DocumentTemplateV2="{\"schemaVersion\":\"ptp.document/2\",\"paper\":{\"size\":\"A4\",\"orientation\":\"portrait\"},\"blocks\":[{\"type\":\"spacer\",\"size\":\"small\"}]}\n";
         const string DocumentTemplateV1="{\"schemaVersion\":\"ptp.document/1\",\"paper\":{\"size\":\"A4\",\"orientation\":\"portrait\"},\"blocks\":[{\"type\":\"spacer\",\"size\":\"small\"}]}\n";
         [DllImport("shell32.dll")]
-        static extern void SHChangeNotify(uint i,uint j,IntPtr p,IntPtr q);
+        static extern void SHChangeNotify(uint eventId,uint flags,IntPtr item1,IntPtr item2);
         /// <summary>
         /// Builds the record of a value the install writes. The key gets the Messages.bA() prefix,
         /// which ResolveBackupKey later strips and IsManagedBackup looks for.

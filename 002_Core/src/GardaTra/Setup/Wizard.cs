@@ -100,7 +100,7 @@ namespace GardaTra.Setup
 					EvaluateRequirements();
 			};
 
-			appImage.Image = LoadIcon();
+			appImage.Image = LoadBrandingImage();
 			AddFullWidthRow(appImage);
 			AddFullWidthRow(languageList);
 			AddFullWidthRow(titleText);
@@ -216,7 +216,7 @@ namespace GardaTra.Setup
 		/// Loads the compact icon-derived branding image.
 		/// </summary>
 		/// <returns>The image.</returns>
-		private static Image LoadIcon()
+		private static Image LoadBrandingImage()
 		{
 			using (Stream resource = typeof(Wizard).Assembly.GetManifestResourceStream(Messages.dW()))
 			{
