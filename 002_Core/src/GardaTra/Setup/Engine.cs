@@ -89,7 +89,7 @@ namespace GardaTra.Setup {
             if (File.Exists(t) && !ShortcutManager.Owns(t, e, d)) throw new SetupException(Messages.EV());
         }
 
-        List<ValueBackup> Backup() {
+        List<ValueBackup> BackupRegistryValues() {
             var values = new List<ValueBackup>();
             using (var r = FileOps.UserRegistry) {
                 foreach (string root in new[] { Messages.IDir(), Messages.IRun() }) using (RegistryKey key = r.OpenSubKey(root == Messages.IRun() ? InstallConstants.RunKeyPath : InstallConstants.UninstallKeyPath))
@@ -104,7 +104,7 @@ namespace GardaTra.Setup {
                                 if (root != Messages.IRun() || owned) throw new SetupException(Messages.EC()); }
                             else values.Add(new ValueBackup { key=root, name=name, existed=value!=null, kind=kind, value=value }); } } return values; }
         Journal WriteJournal(string d, List<ValueBackup> values) {
-            var journal = new Journal { schema = 1, product = Messages.AppName(), owner = InstallConstants.UserSid, files = new List<FileBackup>(), links = new List<LinkBackup>(), values = Backup() };
+            var journal = new Journal { schema = 1, product = Messages.AppName(), owner = InstallConstants.UserSid, files = new List<FileBackup>(), links = new List<LinkBackup>(), values = BackupRegistryValues() };
             journal.values.AddRange(values);
             int g = 0;
             // Existing managed files are copied into the transaction folder under numbered names
@@ -134,8 +134,8 @@ namespace GardaTra.Setup {
             foreach (FileBackup r in j.files) { string t = FileOps.ManagedFile(Plan.InstallDirectory, r.name); FileOps.Validate(t); if (r.existed) { FileOps.Ensure(Path.GetDirectoryName(t)); File.Copy(Path.Combine(d,r.backup), t, true); } else if (File.Exists(t)) File.Delete(t); }
             foreach (LinkBackup r in j.links) { FileOps.Validate(r.path); if (r.existed) { FileOps.Ensure(Path.GetDirectoryName(r.path)); File.Copy(Path.Combine(d,r.backup), r.path, true); } else if (File.Exists(r.path)) File.Delete(r.path); }
             // Values are written back with their original kind, and only string and integer kinds
-            // can reach here because Backup refuses the rest; the key is pruned if the restore
-            // leaves it empty.
+            // can reach here because BackupRegistryValues refuses the rest; the key is pruned if
+            // the restore leaves it empty.
             using (var r = FileOps.UserRegistry) foreach (ValueBackup value in j.values) if (ValueRestorer.IsManagedBackup(value)) ValueRestorer.RestoreValueBackup(Plan, r, value); else { string key = value.key == Messages.IRun() ? InstallConstants.RunKeyPath : InstallConstants.UninstallKeyPath; using (RegistryKey k = r.CreateSubKey(key)) { if (value.existed) k.SetValue(value.name, value.kind == Messages.Int() ? (object)Convert.ToInt32(value.value) : Convert.ToString(value.value), (RegistryValueKind)Enum.Parse(typeof(RegistryValueKind),value.kind)); else k.DeleteValue(value.name,false); } Prune(r,key); } }
         static void Prune(RegistryKey r, string key) { using (RegistryKey k=r.OpenSubKey(key)) if (k==null || k.ValueCount!=0 || k.SubKeyCount!=0) return; r.DeleteSubKey(key,false); }
         /// <summary>
