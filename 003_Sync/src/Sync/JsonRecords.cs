@@ -1,7 +1,7 @@
 namespace Sync
 {
-    // Serialized bodies and records (decompiled anonymous types). Where the code reads a key back,
-    // the property carries that key's table entry; the other names are free.
+    // Serialized bodies and records. Where the code reads a key back, the property carries that
+    // key's table entry; the other names are free.
 
     /// <summary>Deployment settings printed by the CC switch.</summary>
     internal sealed class DeploymentProfile<T1, T2, T3, T4, T5, T6, T7, T8, T9>
@@ -42,19 +42,19 @@ namespace Sync
     }
 
     // Bodies that SyncHelpers posts to the test service: a command and its operands.
-    internal sealed class L<T1, T2, T3> { public L(T1 command, T2 id, T3 content) { this.command = command; this.id = id; this.content = content; } public T1 command { get; } public T2 id { get; } public T3 content { get; } }
-    internal sealed class l<T1> { public l(T1 command) { this.command = command; } public T1 command { get; } }
-    internal sealed class M<T1, T2> { public M(T1 command, T2 fault) { this.command = command; this.fault = fault; } public T1 command { get; } public T2 fault { get; } }
-    internal sealed class m<T1, T2, T3, T4> { public m(T1 command, T2 name, T3 kind, T4 content) { this.command = command; this.name = name; this.kind = kind; this.content = content; } public T1 command { get; } public T2 name { get; } public T3 kind { get; } public T4 content { get; } }
-    internal sealed class N<T1, T2, T3> { public N(T1 command, T2 name, T3 content) { this.command = command; this.name = name; this.content = content; } public T1 command { get; } public T2 name { get; } public T3 content { get; } }
-    internal sealed class n<T1, T2> { public n(T1 command, T2 id) { this.command = command; this.id = id; } public T1 command { get; } public T2 id { get; } }
-    internal sealed class O<T1, T2, T3> { public O(T1 command, T2 id, T3 name) { this.command = command; this.id = id; this.name = name; } public T1 command { get; } public T2 id { get; } public T3 name { get; } }
-    internal sealed class o<T1, T2, T3> { public o(T1 command, T2 id, T3 parentId) { this.command = command; this.id = id; this.parentId = parentId; } public T1 command { get; } public T2 id { get; } public T3 parentId { get; } }
+    internal sealed class ContentEditCommand<T1, T2, T3> { public ContentEditCommand(T1 command, T2 id, T3 content) { this.command = command; this.id = id; this.content = content; } public T1 command { get; } public T2 id { get; } public T3 content { get; } }
+    internal sealed class ServiceCommand<T1> { public ServiceCommand(T1 command) { this.command = command; } public T1 command { get; } }
+    internal sealed class FaultCommand<T1, T2> { public FaultCommand(T1 command, T2 fault) { this.command = command; this.fault = fault; } public T1 command { get; } public T2 fault { get; } }
+    internal sealed class CreateItemCommand<T1, T2, T3, T4> { public CreateItemCommand(T1 command, T2 name, T3 kind, T4 content) { this.command = command; this.name = name; this.kind = kind; this.content = content; } public T1 command { get; } public T2 name { get; } public T3 kind { get; } public T4 content { get; } }
+    internal sealed class CreateFileCommand<T1, T2, T3> { public CreateFileCommand(T1 command, T2 name, T3 content) { this.command = command; this.name = name; this.content = content; } public T1 command { get; } public T2 name { get; } public T3 content { get; } }
+    internal sealed class ItemCommand<T1, T2> { public ItemCommand(T1 command, T2 id) { this.command = command; this.id = id; } public T1 command { get; } public T2 id { get; } }
+    internal sealed class RenameCommand<T1, T2, T3> { public RenameCommand(T1 command, T2 id, T3 name) { this.command = command; this.id = id; this.name = name; } public T1 command { get; } public T2 id { get; } public T3 name { get; } }
+    internal sealed class MoveCommand<T1, T2, T3> { public MoveCommand(T1 command, T2 id, T3 parentId) { this.command = command; this.id = id; this.parentId = parentId; } public T1 command { get; } public T2 id { get; } public T3 parentId { get; } }
 
-    // SyncHelpers results file: SyncSummary (RequestBodies.cs) on success, p on failure.
-    internal sealed class p<T1, T2, T3, T4, T5, T6>
+    // SyncHelpers results file: SyncSummary (RequestBodies.cs) on success, FailureSummary on failure.
+    internal sealed class FailureSummary<T1, T2, T3, T4, T5, T6>
     {
-        public p(T1 ok, T2 checks, T3 error, T4 errors, T5 skipped, T6 failed) { this.ok = ok; this.checks = checks; this.error = error; this.errors = errors; this.skipped = skipped; this.failed = failed; }
+        public FailureSummary(T1 ok, T2 checks, T3 error, T4 errors, T5 skipped, T6 failed) { this.ok = ok; this.checks = checks; this.error = error; this.errors = errors; this.skipped = skipped; this.failed = failed; }
         public T1 ok { get; } public T2 checks { get; } public T3 error { get; } public T4 errors { get; } public T5 skipped { get; } public T6 failed { get; }
     }
 }

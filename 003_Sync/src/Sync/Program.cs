@@ -150,7 +150,7 @@ namespace Sync
                         File.ReadAllText(Path.Combine(renamedFolder, EncodedStringTable.Fj())) == EncodedStringTable.Jy(), EncodedStringTable.Jz());
 
                     SyncNode noteNode = state.nodes.Single(node => node.remote?.name == EncodedStringTable.JC());
-                    await post(new L<string, string, string>(EncodedStringTable.jA(), noteNode.remote.id, EncodedStringTable.ja()));
+                    await post(new ContentEditCommand<string, string, string>(EncodedStringTable.jA(), noteNode.remote.id, EncodedStringTable.ja()));
                     File.WriteAllText(notePath, EncodedStringTable.Jc());
                     await engine.RunAsync(CancellationToken.None);
                     // Two runs are needed: the first meets the remote change, the second settles
@@ -158,10 +158,10 @@ namespace Sync
                     await engine.RunAsync(CancellationToken.None);
                     Require(File.ReadAllText(notePath) == EncodedStringTable.ja() &&
                         Directory.GetFiles(state.root, EncodedStringTable.jB()).Any(file => File.ReadAllText(file) == EncodedStringTable.Jc()), EncodedStringTable.jb());
-                    Dictionary<string, object> stats = await post(new l<string>(EncodedStringTable.jC()));
+                    Dictionary<string, object> stats = await post(new ServiceCommand<string>(EncodedStringTable.jC()));
                     Require(Convert.ToInt32(stats[EncodedStringTable.jc()]) > 0, EncodedStringTable.jD());
 
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.cm()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.cm()));
                     File.WriteAllText(notePath, EncodedStringTable.jE());
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                     Require(state.operations.Any(op => op.action == EncodedStringTable.Eq()) && File.ReadAllText(notePath) == EncodedStringTable.jE(), EncodedStringTable.je());
@@ -171,14 +171,14 @@ namespace Sync
                     state = store.LoadDocument();
                     engine = new SyncEngine(store, client, state, new FullSyncMode());
                     Require(state.operations.Count > 0, EncodedStringTable.jF());
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
                     // Clearing the backoff time makes the queued operations due now; without this
                     // the next run would skip them and the count check would fail.
                     foreach (PendingOperation operation in state.operations) operation.nextAttempt = DateTime.MinValue;
                     await engine.RunAsync(CancellationToken.None);
                     Require(state.operations.Count == 0, EncodedStringTable.jG());
 
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
                     File.WriteAllText(notePath, EncodedStringTable.jH());
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                     // First() throws if no operation with this action was queued, which fails the
@@ -187,12 +187,12 @@ namespace Sync
                     Require(state.operations.Any(op => op.opId == startedOpId && op.started), EncodedStringTable.jh());
                     foreach (PendingOperation operation in state.operations) operation.nextAttempt = DateTime.MinValue;
                     await engine.RunAsync(CancellationToken.None);
-                    stats = await post(new l<string>(EncodedStringTable.jC()));
+                    stats = await post(new ServiceCommand<string>(EncodedStringTable.jC()));
                     Require(Convert.ToInt32(stats[EncodedStringTable.jI()]) == 0 && Convert.ToInt32(stats[EncodedStringTable.ji()]) > 0, EncodedStringTable.jJ());
 
                     string uploadPath = Path.Combine(state.root, EncodedStringTable.JD());
                     File.WriteAllText(uploadPath, EncodedStringTable.jj());
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                     PendingOperation upload = state.operations.Single(op => op.action == EncodedStringTable.Eq() && op.name == EncodedStringTable.JD());
                     string uploadOpId = upload.opId;
@@ -214,7 +214,7 @@ namespace Sync
                     string draftPath = Path.Combine(state.root, EncodedStringTable.Jd());
                     string movedPath = Path.Combine(state.root, EncodedStringTable.JE());
                     File.WriteAllText(draftPath, EncodedStringTable.jl());
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                     PendingOperation draftUpload = state.operations.Single(op => op.name == EncodedStringTable.Jd());
                     string draftOpId = draftUpload.opId;
@@ -238,7 +238,7 @@ namespace Sync
                     string rejectedPath = Path.Combine(state.root, EncodedStringTable.Je());
                     string acceptedPath = Path.Combine(state.root, EncodedStringTable.JF());
                     File.WriteAllText(rejectedPath, EncodedStringTable.jN());
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                     PendingOperation rejected = state.operations.Single(op => op.name == EncodedStringTable.Je());
                     string rejectedOpId = rejected.opId;
@@ -246,20 +246,20 @@ namespace Sync
                     // run retries the old operation against the renamed file.
                     File.Move(rejectedPath, acceptedPath);
                     rejected.nextAttempt = DateTime.MinValue;
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jn()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jn()));
                     await engine.RunAsync(CancellationToken.None);
                     // After this run the operation keeps its id, has no remote id yet and carries
                     // the rejection error, and no node may exist under the rejected name.
                     Require(rejected.opId == rejectedOpId && rejected.id == null && rejected.error == EncodedStringTable.cu() &&
                         state.nodes.All(node => node.remote?.name != EncodedStringTable.Je()), EncodedStringTable.jO());
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
                     rejected.nextAttempt = DateTime.MinValue;
                     await engine.RunAsync(CancellationToken.None);
                     await engine.RunAsync(CancellationToken.None);
                     Require(state.operations.Count == 0 && File.ReadAllText(acceptedPath) == EncodedStringTable.jN() &&
                         state.nodes.Count(node => !node.retired && node.remote?.name == EncodedStringTable.JF()) == 1, EncodedStringTable.jo());
 
-                    await post(new m<string, string, string, string>(EncodedStringTable.jP(), EncodedStringTable.jp(), EncodedStringTable.bh(), EncodedStringTable.jQ()));
+                    await post(new CreateItemCommand<string, string, string, string>(EncodedStringTable.jP(), EncodedStringTable.jp(), EncodedStringTable.bh(), EncodedStringTable.jQ()));
                     await engine.RunAsync(CancellationToken.None);
                     string lockedPath = Path.Combine(state.root, EncodedStringTable.jp(), EncodedStringTable.Jf());
                     string restoredPath = Path.Combine(state.root, EncodedStringTable.JG());
@@ -317,7 +317,7 @@ namespace Sync
                         string faultPath = Path.Combine(state.root, EncodedStringTable.jp(), faultName);
                         string faultTarget = Path.Combine(state.root, EncodedStringTable.Jn() + fault + EncodedStringTable.Fa());
                         File.WriteAllText(faultPath, EncodedStringTable.ju() + fault);
-                        await post(new M<string, string>(EncodedStringTable.jd(), fault));
+                        await post(new FaultCommand<string, string>(EncodedStringTable.jd(), fault));
                         try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                         PendingOperation faulted = state.operations.Single(op => op.name == faultName);
                         string faultOpId = faulted.opId;
@@ -330,7 +330,7 @@ namespace Sync
                         try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                         Require(faulted.opId == faultOpId && faulted.name == faultName && faulted.parentId == faultParent &&
                             faulted.bodyFile == faultBody && faulted.sha256 == faultSha, EncodedStringTable.jV() + fault + EncodedStringTable.jv());
-                        await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
+                        await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
                         // Some fault modes drop the credentials, so the client signs in again
                         // before the retry; otherwise the retry would fail for lack of a token.
                         if (client.Credentials == null)
@@ -350,7 +350,7 @@ namespace Sync
 
                     string editedPath = Path.Combine(state.root, EncodedStringTable.jX());
                     File.WriteAllText(editedPath, EncodedStringTable.Jg());
-                    await post(new N<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.jX(), EncodedStringTable.jx()));
+                    await post(new CreateFileCommand<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.jX(), EncodedStringTable.jx()));
                     await engine.RunAsync(CancellationToken.None);
                     await engine.RunAsync(CancellationToken.None);
                     Require(File.ReadAllText(editedPath) == EncodedStringTable.jx() &&
@@ -364,7 +364,7 @@ namespace Sync
                     // transfer entry below must report exactly this offset and size.
                     File.WriteAllText(largePath, new string('x', 200000));
                     string largeSha = Utilities.ComputeFileSha256Hex(largePath);
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.KA()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.KA()));
                     // Only a 503 is tolerated here; any other service error propagates and fails
                     // the run.
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException ex) when (ex.statusCode == 503) { }
@@ -376,13 +376,13 @@ namespace Sync
                     // ahead, and the stored body must still hash to the original content.
                     Require(retryEntry.Message == EncodedStringTable.el() && retryEntry.Code == 503 && retryEntry.ModifiedUtc > DateTime.UtcNow.AddSeconds(60d) &&
                         Utilities.ComputeFileSha256Hex(store.GetStoredPath(largeUpload.bodyFile)) == largeSha, EncodedStringTable.Ka());
-                    stats = await post(new l<string>(EncodedStringTable.jC()));
+                    stats = await post(new ServiceCommand<string>(EncodedStringTable.jC()));
                     int uploadCount = Convert.ToInt32(stats[EncodedStringTable.KB()]);
                     // A sync request before the retry time must not upload again: the service
                     // upload count and the attempt count of 1 must stay unchanged.
                     engine.RequestSync();
                     await engine.RunAsync(CancellationToken.None);
-                    stats = await post(new l<string>(EncodedStringTable.jC()));
+                    stats = await post(new ServiceCommand<string>(EncodedStringTable.jC()));
                     Require(Convert.ToInt32(stats[EncodedStringTable.KB()]) == uploadCount && largeUpload.attempts == 1, EncodedStringTable.Kb());
                     string largeOpId = largeUpload.opId;
                     engine.Dispose();
@@ -411,7 +411,7 @@ namespace Sync
                     // 180000 characters of 'y' are 180000 UTF-8 bytes, the size the download entry
                     // must report.
                     string downloadText = new string('y', 180000);
-                    await post(new N<string, string, string>(EncodedStringTable.jP(), downloadName, downloadText));
+                    await post(new CreateFileCommand<string, string, string>(EncodedStringTable.jP(), downloadName, downloadText));
                     await engine.RunAsync(CancellationToken.None);
                     // The local file hash is compared with the hash of the UTF-8 bytes the service
                     // was given, so any re-encoding on download fails the check.
@@ -419,26 +419,26 @@ namespace Sync
                         engine.statusReporter.A(-1L).RecentEntries.Any(entry => entry.ParentKey == downloadName && entry.Etag == EncodedStringTable.ER() &&
                             entry.Name == EncodedStringTable.EN() && entry.Size == 180000L && entry.Size == entry.Offset), EncodedStringTable.Kd());
 
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.js()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.js()));
                     File.WriteAllText(notePath, EncodedStringTable.KE());
                     // While the fault is active, a second run must not send another upload: the
                     // count taken after the first run must match after the second.
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
-                    stats = await post(new l<string>(EncodedStringTable.jC()));
+                    stats = await post(new ServiceCommand<string>(EncodedStringTable.jC()));
                     int blockedCount = Convert.ToInt32(stats[EncodedStringTable.KB()]);
                     await engine.RunAsync(CancellationToken.None);
-                    stats = await post(new l<string>(EncodedStringTable.jC()));
+                    stats = await post(new ServiceCommand<string>(EncodedStringTable.jC()));
                     Require(Convert.ToInt32(stats[EncodedStringTable.KB()]) == blockedCount, EncodedStringTable.Ke());
                     // All backoff times are cleared so the queue drains before the next scenario
                     // starts.
                     foreach (PendingOperation operation in state.operations) operation.nextAttempt = DateTime.MinValue;
                     await engine.RunAsync(CancellationToken.None);
 
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.KF()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.KF()));
                     File.WriteAllText(notePath, EncodedStringTable.Jh());
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                     Require(state.operations.Count > 0 && File.ReadAllText(notePath) == EncodedStringTable.Jh(), EncodedStringTable.Kf());
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
                     foreach (PendingOperation operation in state.operations) operation.nextAttempt = DateTime.MinValue;
                     await engine.RunAsync(CancellationToken.None);
 
@@ -449,7 +449,7 @@ namespace Sync
                         Directory.GetFiles(Path.Combine(state.root, EncodedStringTable.BL()), EncodedStringTable.KH(), SearchOption.AllDirectories)
                             .Any(file => File.ReadAllText(file) == EncodedStringTable.JH()), EncodedStringTable.Kh());
                     noteNode = state.nodes.Single(node => !node.retired && node.remote?.name == EncodedStringTable.JC());
-                    await post(new n<string, string>(EncodedStringTable.KI(), noteNode.remote.id));
+                    await post(new ItemCommand<string, string>(EncodedStringTable.KI(), noteNode.remote.id));
                     await engine.RunAsync(CancellationToken.None);
                     Require(!File.Exists(notePath) &&
                         Directory.GetFiles(Path.Combine(state.root, EncodedStringTable.BL()), EncodedStringTable.JC(), SearchOption.AllDirectories)
@@ -461,7 +461,7 @@ namespace Sync
                     await engine.RunAsync(CancellationToken.None);
                     Require(state.nodes.Any(node => node.remote?.name == EncodedStringTable.Jb() && node.retired), EncodedStringTable.Kj());
 
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jt()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jt()));
                     File.WriteAllText(Path.Combine(state.root, EncodedStringTable.KK()), EncodedStringTable.Kk());
                     try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                     // This fault leaves the client without credentials, yet queued work and the
@@ -471,7 +471,7 @@ namespace Sync
                     client.Dispose();
                     // The fault is cleared before the new client signs in, so the device flow is
                     // not affected by it.
-                    await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
+                    await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
                     client = new CloudClient(store, baseUri, true);
                     authorization = await client.StartDeviceFlowAsync(EncodedStringTable.Kl(), CancellationToken.None);
                     await client.PollTokenAsync(authorization, CancellationToken.None);
@@ -522,7 +522,7 @@ namespace Sync
                     // file records whether they ran.
                     if (Array.IndexOf(args, EncodedStringTable.Ko()) >= 0)
                     {
-                        await post(new l<string>(EncodedStringTable.KP()));
+                        await post(new ServiceCommand<string>(EncodedStringTable.KP()));
                         var placeholderStore = new SecureStore(Path.Combine(workDir, EncodedStringTable.Kp()));
                         // The second store reuses the signed-in credentials so no further device
                         // flow is needed.
@@ -552,7 +552,7 @@ namespace Sync
                             // engine can tell the two apart.
                             Require(replacedMetadata?.id == emptyRemote.id && replacedMetadata.etag == emptyRemote.etag && !provider.IsHydrated(replacedPath) &&
                                 SafeFileOps.ReadFileIdentity(replacedPath) != SafeFileOps.ReadFileIdentity(emptyPath), EncodedStringTable.KR());
-                            await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
+                            await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jg()));
                             try { await engine.RunAsync(CancellationToken.None); } catch (ServiceException) { }
                             PendingOperation replaceUpload = placeholderState.operations.SingleOrDefault(op => op.name == EncodedStringTable.Ji());
                             // The engine must treat the replaced file as a new upload of its own
@@ -669,7 +669,7 @@ namespace Sync
                                 treeNode.remote.id == treeId && treeChild.remote.id == treeChildId && placeholderState.operations.Count == 0 &&
                                 File.ReadAllText(Path.Combine(treeFolder, EncodedStringTable.Ky())) == EncodedStringTable.ka(), EncodedStringTable.kB());
 
-                            await post(new N<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.Jl(), EncodedStringTable.kb()));
+                            await post(new CreateFileCommand<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.Jl(), EncodedStringTable.kb()));
                             await engine.RunAsync(CancellationToken.None);
                             SyncNode trackedNode = placeholderState.nodes.Single(node => !node.retired && node.remote?.name == EncodedStringTable.Jl());
                             string trackedId = trackedNode.remote.id;
@@ -702,9 +702,9 @@ namespace Sync
                             await engine.ScanAsync(CancellationToken.None);
                             // Three remote edits to one item (path, parent, content) are made
                             // before a single run, which must apply all of them together.
-                            await post(new O<string, string, string>(EncodedStringTable.ke(), trackedId, EncodedStringTable.kF()));
-                            await post(new o<string, string, string>(EncodedStringTable.kf(), trackedId, null));
-                            await post(new L<string, string, string>(EncodedStringTable.jA(), trackedId, EncodedStringTable.kG()));
+                            await post(new RenameCommand<string, string, string>(EncodedStringTable.ke(), trackedId, EncodedStringTable.kF()));
+                            await post(new MoveCommand<string, string, string>(EncodedStringTable.kf(), trackedId, null));
+                            await post(new ContentEditCommand<string, string, string>(EncodedStringTable.jA(), trackedId, EncodedStringTable.kG()));
                             await engine.RunAsync(CancellationToken.None);
                             trackedPath = SafeFileOps.CombineUnderRoot(placeholderState.root, trackedNode.relative);
                             Require(trackedNode.relative == EncodedStringTable.kF() && provider.GetMetadata(trackedPath).etag == trackedNode.remote.etag &&
@@ -752,14 +752,14 @@ namespace Sync
                             await engine.SyncAsync(false, CancellationToken.None);
                             await engine.ScanAsync(CancellationToken.None);
                             Require((File.GetAttributes(writablePath) & RecallAttributes) != 0, EncodedStringTable.kk());
-                            await post(new N<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.Jm(), EncodedStringTable.kL()));
-                            await post(new N<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.JN(), EncodedStringTable.kl()));
+                            await post(new CreateFileCommand<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.Jm(), EncodedStringTable.kL()));
+                            await post(new CreateFileCommand<string, string, string>(EncodedStringTable.jP(), EncodedStringTable.JN(), EncodedStringTable.kl()));
                             await engine.RunAsync(CancellationToken.None);
                             SyncNode changedNode = placeholderState.nodes.Single(node => !node.retired && node.remote?.name == EncodedStringTable.Jm());
                             SyncNode removedNode = placeholderState.nodes.Single(node => !node.retired && node.remote?.name == EncodedStringTable.JN());
                             Require((File.GetAttributes(SafeFileOps.CombineUnderRoot(placeholderState.root, changedNode.relative)) & RecallAttributes) != 0, EncodedStringTable.kM());
-                            await post(new L<string, string, string>(EncodedStringTable.jA(), changedNode.remote.id, EncodedStringTable.km()));
-                            await post(new n<string, string>(EncodedStringTable.KI(), removedNode.remote.id));
+                            await post(new ContentEditCommand<string, string, string>(EncodedStringTable.jA(), changedNode.remote.id, EncodedStringTable.km()));
+                            await post(new ItemCommand<string, string>(EncodedStringTable.KI(), removedNode.remote.id));
                             await engine.RunAsync(CancellationToken.None);
 
                             string strayRelative = EncodedStringTable.kN();
@@ -786,7 +786,7 @@ namespace Sync
                             }
                             Require(firstRunFailed && placeholderClient.Credentials != null && provider.IsPinned(placeholderState.root), EncodedStringTable.kO());
                             Require(provider.TryUpdateMetadata(strayPath, stray), EncodedStringTable.ko());
-                            await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.kP()));
+                            await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.kP()));
                             bool secondRunFailed = false;
                             try
                             {
@@ -807,7 +807,7 @@ namespace Sync
                             engine = new SyncEngine(placeholderStore, placeholderClient, placeholderState, provider);
                             await engine.RunAsync(CancellationToken.None);
                             Require(placeholderState.unregistered && !provider.IsPinned(placeholderState.root) && engine.Status == EncodedStringTable.DB(), EncodedStringTable.kQ());
-                            await post(new M<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
+                            await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.jf()));
                             // With the fault cleared, a forced run must leave the file as plain
                             // text and end with no credentials.
                             await engine.RunAsync(true, CancellationToken.None);
@@ -829,7 +829,7 @@ namespace Sync
                 {
                     // On any exception the passed checks, the error and the collected log messages
                     // are written and the run exits with 1.
-                    lock (Errors) File.WriteAllText(resultsPath, Utilities.SerializeJson(new p<bool, List<string>, string, List<string>, bool, bool>(
+                    lock (Errors) File.WriteAllText(resultsPath, Utilities.SerializeJson(new FailureSummary<bool, List<string>, string, List<string>, bool, bool>(
                         false, Checks, ex.GetType().Name + EncodedStringTable.ez() + ex.Message, Errors, false, false)));
                     return 1;
                 }

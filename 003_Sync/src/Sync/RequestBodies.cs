@@ -1,8 +1,8 @@
 namespace Sync
 {
-    // Request bodies and result records (decompiled anonymous types). Keys the engine also sends
-    // through the operation dictionary carry the same table entries (iY action, iy operation id,
-    // hr item id, iZ parent id, iz name, JA expected etag); the other names are free.
+    // Request bodies and result records. Keys the engine also sends through the operation
+    // dictionary carry the same table entries (iY action, iy operation id, hr item id, iZ parent
+    // id, iz name, JA expected etag); the other names are free.
 
     /// <summary>Sign-in start: the device's name and the client version.</summary>
     internal sealed class ClientInfoBody<T1, T2>
