@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using i = System.Web.Script.Serialization.JavaScriptSerializer;
 
 namespace Sync
 {
@@ -55,8 +54,8 @@ namespace Sync
     }
     sealed class FileEntry
     {
-        internal string Name, Path, Hash, Checksum;
-        internal bool IsFolder, IsShared, IsDeleted;
+        internal string Relative, ParentRelative, LeafName, FileId;
+        internal bool IsFolder, IsPlaceholder, IsDeleted;
         internal long Size;
     }
 }

@@ -236,21 +236,20 @@ namespace Sync {
                     string Relative = Parent == EncodedStringTable.T() ? Name : Parent + EncodedStringTable.av() + Name;
                     FileAttributes Attributes = File.GetAttributes(FullPath);
                     bool IsFolder = (Attributes & FileAttributes.Directory) != 0;
-                    bool IsShared = false;
+                    bool IsPlaceholder = false;
                     // A reparse entry without the expected tag or the caller's approval stops the
                     // whole enumeration.
                     if ((Attributes & FileAttributes.ReparsePoint) != 0) {
-                        IsShared = HasExpectedReparseTag(FullPath) && AllowReparse(FullPath);
-                        if (!IsShared) {
+                        IsPlaceholder = HasExpectedReparseTag(FullPath) && AllowReparse(FullPath);
+                        if (!IsPlaceholder) {
                             throw new ServiceException(EncodedStringTable.BV(), 0, 0);
                         }
                     }
                     // Deletion is inferred only for approved reparse entries that carry the
                     // offline attribute or bit 0x400000.
-                    bool IsDeleted = IsShared && (Attributes & (FileAttributes.Offline | (FileAttributes)0x400000)) != 0;
-                    // Hash holds the leaf name and Checksum the volume-serial plus file-index
-                    // identity.
-                    Entries.Add(new FileEntry { Name = Relative, Path = Parent, Hash = Name, IsFolder = IsFolder, IsShared = IsShared, IsDeleted = IsDeleted, Size = IsFolder ? 0L : new FileInfo(FullPath).Length, Checksum = ReadFileIdentity(FullPath) });
+                    bool IsDeleted = IsPlaceholder && (Attributes & (FileAttributes.Offline | (FileAttributes)0x400000)) != 0;
+                    // FileId holds the volume-serial plus file-index identity.
+                    Entries.Add(new FileEntry { Relative = Relative, ParentRelative = Parent, LeafName = Name, IsFolder = IsFolder, IsPlaceholder = IsPlaceholder, IsDeleted = IsDeleted, Size = IsFolder ? 0L : new FileInfo(FullPath).Length, FileId = ReadFileIdentity(FullPath) });
                     if (IsFolder) {
                         Pending.Enqueue(Relative);
                     }

@@ -118,8 +118,8 @@ namespace Sync
                 // Enumeration hides the marker and reports each entry with its file identity.
                 File.WriteAllText(Path.Combine(root, "a.txt"), id);
                 var entries = SafeFileOps.EnumerateEntries(root, null);
-                Check(entries.Count == 1 && entries[0].Hash == "a.txt" && entries[0].Size == id.Length && entries[0].Checksum.Length == 24 &&
-                    entries[0].Checksum == SafeFileOps.ReadFileIdentity(Path.Combine(root, "a.txt")), "enumerate_entries");
+                Check(entries.Count == 1 && entries[0].LeafName == "a.txt" && entries[0].Size == id.Length && entries[0].FileId.Length == 24 &&
+                    entries[0].FileId == SafeFileOps.ReadFileIdentity(Path.Combine(root, "a.txt")), "enumerate_entries");
             });
         }
 
@@ -144,7 +144,7 @@ namespace Sync
                 Directory.CreateDirectory(Path.GetDirectoryName(full));
                 File.WriteAllText(full, state.accountId);
                 var entries = SafeFileOps.EnumerateEntries(root, null);
-                Check(entries.Count == 2 && entries.Any(entry => !entry.IsFolder && entry.Size == state.accountId.Length && entry.Checksum.Length == 24), "long_enumerate");
+                Check(entries.Count == 2 && entries.Any(entry => !entry.IsFolder && entry.Size == state.accountId.Length && entry.FileId.Length == 24), "long_enumerate");
             });
         }
     }

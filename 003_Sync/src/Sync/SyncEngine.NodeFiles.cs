@@ -18,37 +18,37 @@ namespace Sync
         {
             if (entry.IsFolder || entry.IsDeleted)
             {
-                this.RecordConflict(EncodedStringTable.fW(), entry.Name);
+                this.RecordConflict(EncodedStringTable.fW(), entry.Relative);
                 return false;
             }
-            if (!(fileSystemPolicy is IFileNotifier notifier)) { this.RecordConflict(EncodedStringTable.fW(), entry.Name); return false; }
-            string path = SafeFileOps.CombineUnderRoot(syncState.root, entry.Name);
+            if (!(fileSystemPolicy is IFileNotifier notifier)) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
+            string path = SafeFileOps.CombineUnderRoot(syncState.root, entry.Relative);
             RemoteItem remote = fileSystemPolicy.GetMetadata(path);
             // Looks for a node bound to this remote id whose file id differs from this entry's
             // checksum. That node's file id points to the entry the change is taken from.
-            SyncNode node = remote == null ? null : syncState.nodes.FirstOrDefault(candidate => candidate.remote != null && candidate.remote.id == remote.id && candidate.fileId != entry.Checksum);
-            FileEntry other = node == null ? null : entries.FirstOrDefault(candidate => candidate.Checksum == node.fileId);
+            SyncNode node = remote == null ? null : syncState.nodes.FirstOrDefault(candidate => candidate.remote != null && candidate.remote.id == remote.id && candidate.fileId != entry.FileId);
+            FileEntry other = node == null ? null : entries.FirstOrDefault(candidate => candidate.FileId == node.fileId);
             // Both paths must resolve to the same remote id at this moment. If the other entry is
             // missing or now maps elsewhere, nothing is written.
-            if (other == null || fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, other.Name))?.id != remote.id) { this.RecordConflict(EncodedStringTable.fW(), entry.Name); return false; }
+            if (other == null || fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, other.Relative))?.id != remote.id) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
             try
             {
-                using (SafeFileOps.IdentityMarker marker = SafeFileOps.CreateIdentityMarker(syncState, entry.Name, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
+                using (SafeFileOps.IdentityMarker marker = SafeFileOps.CreateIdentityMarker(syncState, entry.Relative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
                 {
                     // The predicate requires the path to still carry the id and etag read above.
                     // If the server item changed in between, the marker is not written under a
                     // stale identity.
-                    marker.Bind(entry.Checksum, false, this.CreateIdentityPredicate(remote));
+                    marker.Bind(entry.FileId, false, this.CreateIdentityPredicate(remote));
                     marker.Close();
                     // The final marker release comes before the provider is notified, and the
                     // remaining release after it, so the notify sees the new identity.
-                    notifier.NotifyChange(path, remote, entry.Checksum, null);
+                    notifier.NotifyChange(path, remote, entry.FileId, null);
                     marker.Revalidate();
                 }
                 return true;
             }
-            catch (ServiceException error) { this.RecordConflict(error.description, entry.Name); return false; }
-            catch (IOException) { this.RecordConflict(EncodedStringTable.co(), entry.Name); return false; }
+            catch (ServiceException error) { this.RecordConflict(error.description, entry.Relative); return false; }
+            catch (IOException) { this.RecordConflict(EncodedStringTable.co(), entry.Relative); return false; }
         }
 
         /// <summary>

@@ -532,7 +532,7 @@ namespace Sync {
             /// </summary>
             internal bool IsRenameFailure(PendingOperation op)
             {
-                return op.nodeKey == Item.key && op.started && op.action == EncodedStringTable.fS() && op.name != Context.Hash
+                return op.nodeKey == Item.key && op.started && op.action == EncodedStringTable.fS() && op.name != Context.LeafName
                     && (op.error == EncodedStringTable.Da() || op.error == EncodedStringTable.iu() || op.error == EncodedStringTable.GA());
             }
         }
@@ -557,7 +557,7 @@ namespace Sync {
             internal bool IsTrashedRemoteMatch(SyncNode node)
             {
                 return node.retired && node.remote != null && node.remote.trashed && node.remote.role == EncodedStringTable.GN()
-                    && node.remote.canWrite && node.fileId == Context.Checksum && node.folder == Context.IsFolder;
+                    && node.remote.canWrite && node.fileId == Context.FileId && node.folder == Context.IsFolder;
             }
         }
 
@@ -640,10 +640,10 @@ namespace Sync {
                     return false;
                 // Finds another live file mapped to the same remote id but holding different local
                 // content, judged by file id against the checksum.
-                return node.remote?.id == Remote.id && node.fileId != Context.Checksum;
+                return node.remote?.id == Remote.id && node.fileId != Context.FileId;
             }
 
-            internal bool MatchesFileId(FileEntry entry) => entry.IsShared && !entry.IsFolder && entry.Checksum == Item.fileId;
+            internal bool MatchesFileId(FileEntry entry) => entry.IsPlaceholder && !entry.IsFolder && entry.FileId == Item.fileId;
         }
 
         private sealed class OperationSignatureMatcher

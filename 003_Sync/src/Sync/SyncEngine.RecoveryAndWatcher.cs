@@ -723,7 +723,7 @@ namespace Sync
 
             internal int CountSeparators(FileEntry entry)
             {
-                return entry.Name.Count(IsBackslash);
+                return entry.Relative.Count(IsBackslash);
             }
 
             internal bool IsBackslash(char value)

@@ -404,7 +404,7 @@ namespace Sync
 				// A rename operation is matched on the new file name; any other operation is
 				// matched when the on-disk parent folder's remote id equals the node's remote
 				// parent id.
-				if ((operation.action == EncodedStringTable.fS()) ? (metadata.Hash == SafeFileOps.SanitizeFileName(node.remote.name, node.remote.id)) : (FindNodeByPath(metadata.Path)?.remote?.id == node.remote.parentId))
+				if ((operation.action == EncodedStringTable.fS()) ? (metadata.LeafName == SafeFileOps.SanitizeFileName(node.remote.name, node.remote.id)) : (FindNodeByPath(metadata.ParentRelative)?.remote?.id == node.remote.parentId))
 				{
 					// A request refused with status 403 is dropped and journaled; other failures
 					// are retried at once by clearing nextAttempt.
@@ -443,7 +443,7 @@ namespace Sync
 			Dictionary<string, SyncNode> nodesByFileId = syncState.nodes.Where((SyncNode i) => !i.retired && i.fileId != null).GroupBy((SyncNode i) => i.fileId, StringComparer.Ordinal).ToDictionary((IGrouping<string, SyncNode> i) => i.Key, (IGrouping<string, SyncNode> i) => i.First(), StringComparer.Ordinal);
 			// Entries are sorted by path depth, counted by backslashes, so parents are processed
 			// and found by FindNodeByPath before their children.
-			foreach (FileEntry metadata in entries.OrderBy((FileEntry i) => i.Name.Count((char c) => c == '\\')))
+			foreach (FileEntry metadata in entries.OrderBy((FileEntry i) => i.Relative.Count((char c) => c == '\\')))
 			{
 				EntryContext entry = new EntryContext();
 				entry.Exclusion = scan;
@@ -452,7 +452,7 @@ namespace Sync
 				entryMatch.Context = entry;
 				// A path match wins. A file id match is used only when that node has not already
 				// been claimed during this scan, which keeps one node from pairing with two files.
-				bool match = nodesByRelative.TryGetValue(metadata.Name, out entryMatch.Item) || (nodesByFileId.TryGetValue(metadata.Checksum, out entryMatch.Item) && !scan.Excluded.Contains(entryMatch.Item.key));
+				bool match = nodesByRelative.TryGetValue(metadata.Relative, out entryMatch.Item) || (nodesByFileId.TryGetValue(metadata.FileId, out entryMatch.Item) && !scan.Excluded.Contains(entryMatch.Item.key));
 				// Nodes with work in flight are left untouched and marked as seen, so the
 				// missing-node pass below does not delete them.
 				if (match && HasActiveWork(entryMatch.Item))
@@ -471,11 +471,11 @@ namespace Sync
 					entryMatch.Item = syncState.nodes.FirstOrDefault(entry.IsTrashedRemoteMatch);
 					if (entryMatch.Item != null)
 					{
-						RemoteItem sharedItem = (metadata.IsShared ? fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Name)) : null);
+						RemoteItem sharedItem = (metadata.IsPlaceholder ? fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
 						// For a shared entry, a trashed node is reused only when the provider
 						// metadata names the same remote id, has an etag of valid length 64, and
 						// matches any etag already recorded.
-						if (metadata.IsShared && (sharedItem == null || sharedItem.id != entryMatch.Item.remote.id || !Utilities.IsValidLength(sharedItem.etag, 64) || (entryMatch.Item.retiredIdentityEtag != null && sharedItem.etag != entryMatch.Item.retiredIdentityEtag)))
+						if (metadata.IsPlaceholder && (sharedItem == null || sharedItem.id != entryMatch.Item.remote.id || !Utilities.IsValidLength(sharedItem.etag, 64) || (entryMatch.Item.retiredIdentityEtag != null && sharedItem.etag != entryMatch.Item.retiredIdentityEtag)))
 						{
 							entryMatch.Item = null;
 						}
@@ -487,8 +487,8 @@ namespace Sync
 							}
 							entryMatch.Item.retired = false;
 							entryMatch.Item.restorePending = true;
-							entryMatch.Item.relative = metadata.Name;
-							entryMatch.Item.parentKey = FindNodeByPath(metadata.Path)?.key;
+							entryMatch.Item.relative = metadata.Relative;
+							entryMatch.Item.parentKey = FindNodeByPath(metadata.ParentRelative)?.key;
 							// A restore is queued only when no related node already has one
 							// pending, so a restore covering this node is not repeated.
 							if (!syncState.nodes.Any(entryMatch.IsRestorePendingParent))
@@ -499,22 +499,22 @@ namespace Sync
 						}
 					}
 				}
-				if (match && fileSystemPolicy.FilesOnDemand && !metadata.IsFolder && entryMatch.Item.remote != null && !fileSystemPolicy.IsPlaceholder(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Name)))
+				if (match && fileSystemPolicy.FilesOnDemand && !metadata.IsFolder && entryMatch.Item.remote != null && !fileSystemPolicy.IsPlaceholder(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)))
 				{
 					// A hydrated file must keep the file id the node recorded; a different id
 					// stops the scan instead of being paired.
-					if (entryMatch.Item.fileId != metadata.Checksum)
+					if (entryMatch.Item.fileId != metadata.FileId)
 					{
 						throw new ServiceException(EncodedStringTable.bg(), 0, 0);
 					}
 					string relative = entryMatch.Item.relative;
 					string parentKey = entryMatch.Item.parentKey;
-					SyncNode parentNode = FindNodeByPath(metadata.Path);
+					SyncNode parentNode = FindNodeByPath(metadata.ParentRelative);
 					// A file whose parent folder is not known cannot be placed remotely, so it
 					// becomes a conflict and is skipped.
-					if (!(metadata.Path == EncodedStringTable.T()) && parentNode == null)
+					if (!(metadata.ParentRelative == EncodedStringTable.T()) && parentNode == null)
 					{
-						RecordConflict(EncodedStringTable.fU(), metadata.Name);
+						RecordConflict(EncodedStringTable.fU(), metadata.Relative);
 						scan.Excluded.Add(entryMatch.Item.key);
 						continue;
 					}
@@ -524,7 +524,7 @@ namespace Sync
 						// The new path must be in place before the file is opened. If opening
 						// fails, the old path is restored so the node is not left pointing at a
 						// file it never opened.
-						entryMatch.Item.relative = metadata.Name;
+						entryMatch.Item.relative = metadata.Relative;
 						session = SafeFileOps.OpenFile(syncState, entryMatch.Item, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, false);
 					}
 					catch
@@ -550,11 +550,11 @@ namespace Sync
 						}
 						// A path change can be both a rename and a move; each is queued only for
 						// the part that actually changed.
-						if (relative != metadata.Name)
+						if (relative != metadata.Relative)
 						{
-							if (Path.GetFileName(relative) != metadata.Hash)
+							if (Path.GetFileName(relative) != metadata.LeafName)
 							{
-								QueueOperation(entryMatch.Item, EncodedStringTable.fS(), metadata.Hash, entryMatch.Item.parentKey);
+								QueueOperation(entryMatch.Item, EncodedStringTable.fS(), metadata.LeafName, entryMatch.Item.parentKey);
 							}
 							if (parentKey != entryMatch.Item.parentKey)
 							{
@@ -578,10 +578,10 @@ namespace Sync
 				}
 				else if (match && HasOwnTrashLocation(entryMatch.Item))
 				{
-					if (entryMatch.Item.fileId == metadata.Checksum && entryMatch.Item.folder == metadata.IsFolder)
+					if (entryMatch.Item.fileId == metadata.FileId && entryMatch.Item.folder == metadata.IsFolder)
 					{
-						RemoteItem sharedItem2 = (metadata.IsShared ? fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Name)) : null);
-						if (!metadata.IsShared || (sharedItem2 != null && sharedItem2.id == entryMatch.Item.remote.id && sharedItem2.etag == (entryMatch.Item.materializedRemote ?? entryMatch.Item.remote).etag))
+						RemoteItem sharedItem2 = (metadata.IsPlaceholder ? fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
+						if (!metadata.IsPlaceholder || (sharedItem2 != null && sharedItem2.id == entryMatch.Item.remote.id && sharedItem2.etag == (entryMatch.Item.materializedRemote ?? entryMatch.Item.remote).etag))
 						{
 							entryMatch.Item.restorePending = true;
 							if (!syncState.nodes.Any(entryMatch.IsRestorePendingDirectory))
@@ -603,35 +603,35 @@ namespace Sync
 					{
 						// A new file is only taken up when its name passes IsReservedName; any
 						// other new file is recorded as a conflict and skipped.
-						if (!metadata.IsFolder && !IsReservedName(metadata.Hash))
+						if (!metadata.IsFolder && !IsReservedName(metadata.LeafName))
 						{
-							RecordConflict(EncodedStringTable.Da(), metadata.Name);
+							RecordConflict(EncodedStringTable.Da(), metadata.Relative);
 							continue;
 						}
-						SyncNode parent = FindNodeByPath(metadata.Path);
-						if (!(metadata.Path == EncodedStringTable.T()) && parent == null)
+						SyncNode parent = FindNodeByPath(metadata.ParentRelative);
+						if (!(metadata.ParentRelative == EncodedStringTable.T()) && parent == null)
 						{
-							RecordConflict(EncodedStringTable.fU(), metadata.Name);
+							RecordConflict(EncodedStringTable.fU(), metadata.Relative);
 							continue;
 						}
 						// A shared entry that TryApplyChange does not accept is skipped without
 						// creating a node.
-						if (metadata.IsShared && !TryApplyChange(metadata, entries))
+						if (metadata.IsPlaceholder && !TryApplyChange(metadata, entries))
 						{
 							continue;
 						}
 						syncState.nodes.Add(entryMatch.Item = new SyncNode
 						{
 							key = Utilities.NewGuidString(),
-							relative = metadata.Name,
+							relative = metadata.Relative,
 							parentKey = parent?.key,
 							folder = metadata.IsFolder,
-							fileId = metadata.Checksum,
+							fileId = metadata.FileId,
 							hydrated = !metadata.IsFolder
 						});
 						if (metadata.IsFolder)
 						{
-							QueueOperation(entryMatch.Item, EncodedStringTable.fV(), metadata.Hash, entryMatch.Item.parentKey);
+							QueueOperation(entryMatch.Item, EncodedStringTable.fV(), metadata.LeafName, entryMatch.Item.parentKey);
 						}
 						else
 						{
@@ -644,9 +644,9 @@ namespace Sync
 						// rename and move checks below compare against them.
 						string previousRelative = entryMatch.Item.relative;
 						string previousParentKey = entryMatch.Item.parentKey;
-						SyncNode newParent = FindNodeByPath(metadata.Path);
-						entryMatch.Item.relative = metadata.Name;
-						entryMatch.Item.fileId = metadata.Checksum;
+						SyncNode newParent = FindNodeByPath(metadata.ParentRelative);
+						entryMatch.Item.relative = metadata.Relative;
+						entryMatch.Item.fileId = metadata.FileId;
 						entryMatch.Item.parentKey = newParent?.key;
 						// Pending operations for this node are rebased onto its new location, and
 						// failed creates are made due again at once.
@@ -660,11 +660,11 @@ namespace Sync
 						{
 							failed[j].nextAttempt = DateTime.MinValue;
 						}
-						if (previousRelative != metadata.Name && entryMatch.Item.remote != null)
+						if (previousRelative != metadata.Relative && entryMatch.Item.remote != null)
 						{
-							if (Path.GetFileName(previousRelative) != metadata.Hash)
+							if (Path.GetFileName(previousRelative) != metadata.LeafName)
 							{
-								QueueOperation(entryMatch.Item, EncodedStringTable.fS(), metadata.Hash, entryMatch.Item.parentKey);
+								QueueOperation(entryMatch.Item, EncodedStringTable.fS(), metadata.LeafName, entryMatch.Item.parentKey);
 							}
 							if (previousParentKey != entryMatch.Item.parentKey)
 							{
