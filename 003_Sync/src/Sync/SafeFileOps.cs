@@ -599,7 +599,7 @@ namespace Sync {
                 };
                 int RenameCount = 0;
                 Action<string> Rename = null;
-                Func<string, string, string> WriteTempFile = null;
+                Func<string, string, string> CreateRecoveryPath = null;
                 Func<Stream, long, string, Tuple<string, string>> WriteTempStream = null;
                 SafeFileHandle RootHandle = null;
                 // The root handle is opened lazily, only by writers. It must carry the same file
@@ -618,14 +618,14 @@ namespace Sync {
                     return RootHandle;
                 };
                 if (Writable) {
-                    int TempFileCount = 0;
+                    int RecoveryPathCount = 0;
                     int TempStreamCount = 0;
                     // Each writer function may run at most once per session. The counter is bumped
                     // before the check, so a second call throws even if the first one failed
                     // partway.
-                    WriteTempFile = (TargetRelative, Reason) => {
-                        int Count = TempFileCount;
-                        TempFileCount = Count + 1;
+                    CreateRecoveryPath = (TargetRelative, Reason) => {
+                        int Count = RecoveryPathCount;
+                        RecoveryPathCount = Count + 1;
                         Ensure(Count == 0, EncodedStringTable.Hr());
                         Revalidate();
                         string LeafName = Path.GetFileName(CombineUnderRoot(Root, TargetRelative));
@@ -841,7 +841,7 @@ namespace Sync {
                 }
                 // The session takes ownership of every handle and stream opened here. On any
                 // failure the catch below disposes them all in reverse order and rethrows.
-                return new LockedSession(Handles, Streams, ContentStream, MarkerStream, FilePath, FileId, ContentLength, Revalidate, ValidateChain, Finish, () => FilePath, Rename, WriteTempFile, WriteTempStream);
+                return new LockedSession(Handles, Streams, ContentStream, MarkerStream, FilePath, FileId, ContentLength, Revalidate, ValidateChain, Finish, () => FilePath, Rename, CreateRecoveryPath, WriteTempStream);
             } catch {
                 if (ContentStream != null) {
                     ContentStream.Dispose();
@@ -946,7 +946,7 @@ namespace Sync {
                 // The store is attached to the session, so its checks run around every release and
                 // it is disposed with the session.
                 Session.Attach(Store, Store.Validate);
-                Session.Release();
+                Session.Revalidate();
                 return Session;
             } catch {
                 Session?.Dispose();
@@ -1224,7 +1224,7 @@ namespace Sync {
             private readonly Action FinishAction;
             private readonly Action<string> RenameAction;
             private readonly Func<string> PathGetter;
-            private readonly Func<string, string, string> TempFileWriter;
+            private readonly Func<string, string, string> RecoveryPathCreator;
             private readonly Func<Stream, long, string, Tuple<string, string>> TempStreamWriter;
             private IDisposable Attached;
             private Action AttachedCheck;
@@ -1244,7 +1244,7 @@ namespace Sync {
                 }
             }
 
-            internal LockedSession(List<SafeFileHandle> Handles, List<FileStream> Streams, FileStream ContentStream, FileStream MarkerStream, string FilePath, string FileId, long Length, Action Revalidate, Action ValidateChain, Action Finish, Func<string> PathGetter, Action<string> Rename, Func<string, string, string> TempFileWriter, Func<Stream, long, string, Tuple<string, string>> TempStreamWriter) {
+            internal LockedSession(List<SafeFileHandle> Handles, List<FileStream> Streams, FileStream ContentStream, FileStream MarkerStream, string FilePath, string FileId, long Length, Action Revalidate, Action ValidateChain, Action Finish, Func<string> PathGetter, Action<string> Rename, Func<string, string, string> RecoveryPathCreator, Func<Stream, long, string, Tuple<string, string>> TempStreamWriter) {
                 this.Handles = Handles;
                 this.Streams = Streams;
                 this.ContentStream = ContentStream;
@@ -1257,7 +1257,7 @@ namespace Sync {
                 FinishAction = Finish;
                 this.PathGetter = PathGetter;
                 RenameAction = Rename;
-                this.TempFileWriter = TempFileWriter;
+                this.RecoveryPathCreator = RecoveryPathCreator;
                 this.TempStreamWriter = TempStreamWriter;
             }
 
@@ -1272,36 +1272,36 @@ namespace Sync {
             /// The attached check runs before and after the session's own validation, so the
             /// attached resource is covered on both sides.
             /// </summary>
-            internal void Release() {
+            internal void Revalidate() {
                 AttachedCheck?.Invoke();
                 RevalidateAction();
                 AttachedCheck?.Invoke();
             }
 
-            internal void ReleaseAll() {
+            internal void Finish() {
                 AttachedCheck?.Invoke();
                 FinishAction();
                 AttachedCheck?.Invoke();
             }
 
-            internal void ReleaseFinal() {
+            internal void ValidateChain() {
                 AttachedCheck?.Invoke();
                 ValidateChainAction();
                 AttachedCheck?.Invoke();
             }
 
-            internal void ReportError(string NewRelative) {
+            internal void Rename(string NewRelative) {
                 if (RenameAction == null) {
                     throw new ServiceException(EncodedStringTable.GU(), 0, 0);
                 }
                 RenameAction(NewRelative);
             }
 
-            internal string ResolveNameOf(string TargetRelative, string Reason) {
-                if (TempFileWriter == null) {
+            internal string CreateRecoveryPath(string TargetRelative, string Reason) {
+                if (RecoveryPathCreator == null) {
                     throw new ServiceException(EncodedStringTable.Gu(), 0, 0);
                 }
-                return TempFileWriter(TargetRelative, Reason);
+                return RecoveryPathCreator(TargetRelative, Reason);
             }
 
             internal Tuple<string, string> WriteToStore(Stream Source, long Length, string Sha256) {

@@ -78,10 +78,10 @@ namespace Sync
         /// </summary>
         private string ComputeStreamHash(SafeFileOps.LockedSession session)
         {
-            session.Release();
+            session.Revalidate();
             session.ReadStream.Position = 0;
             string hash = Utilities.ComputeStreamSha256Hex(session.ReadStream);
-            session.Release();
+            session.Revalidate();
             return hash;
         }
 
@@ -144,7 +144,7 @@ namespace Sync
             }
             // The new operation is added only after the session is released, so it is never queued
             // while the file is still held.
-            session.Release();
+            session.Revalidate();
             if (created != null)
             {
                 this.syncState.operations.Add(created);
@@ -197,10 +197,10 @@ namespace Sync
                 this.EvictIfPlaceholder(session);
                 string bodyFile = this.ReadVerifiedBody(session, out storedHash);
                 string target = keepCopy ? SafeFileOps.CombineUnderRoot(syncState.root, conflictRelative) :
-                    session.ResolveNameOf(node.relative, reason);
+                    session.CreateRecoveryPath(node.relative, reason);
                 this.MarkRecoveryPending(node, target, reason, keepCopy ? EncodedStringTable.fY() : EncodedStringTable.fx(), bodyFile, storedHash);
-                session.ReportError(node.recoveryPendingRelative);
-                session.Release();
+                session.Rename(node.recoveryPendingRelative);
+                session.Revalidate();
                 this.EnsureHydrated(session);
             }
             // Passes null remotes. A recovery kind that needs replay would throw here, so only the
@@ -236,7 +236,7 @@ namespace Sync
                     {
                         fileSystemPolicy.SetPinned(session.Path, false);
                     }
-                    session.Release();
+                    session.Revalidate();
                 }
             }
             catch (ServiceException error)
@@ -437,7 +437,7 @@ namespace Sync
             if (IsOnDemandFile(session.Path))
             {
                 fileSystemPolicy.SetInSync(session.Path, true);
-                session.Release();
+                session.Revalidate();
             }
         }
 
@@ -462,10 +462,10 @@ namespace Sync
                 {
                     // All handles are released before the placeholder is recreated, and the result
                     // is checked against the remote right after.
-                    session.ReleaseAll();
-                    session.ReleaseFinal();
+                    session.Finish();
+                    session.ValidateChain();
                     fileSystemPolicy.CreatePlaceholder(syncState.root, node.relative, remote, hash, node.fileId);
-                    session.ReleaseFinal();
+                    session.ValidateChain();
                     this.VerifyRemoteState(node, remote, path, node.fileId);
                 }
                 // hydrated is set and materializedRemote cleared only after verification passes.
@@ -494,11 +494,11 @@ namespace Sync
                 throw new ServiceException(EncodedStringTable.GB(), 0, 0);
             }
             // Releases run in this order before the notify, and a final release follows it.
-            session.Release();
-            session.ReleaseAll();
-            session.ReleaseFinal();
+            session.Revalidate();
+            session.Finish();
+            session.ValidateChain();
             notifier.NotifyChange(session.Path, metadata, session.FileId, null);
-            session.ReleaseFinal();
+            session.ValidateChain();
         }
 
         /// <summary>
@@ -581,8 +581,8 @@ namespace Sync
                         {
                             this.RecordConflict(EncodedStringTable.cV(), relative);
                         }
-                        current.ReportError(node.canonicalBackup);
-                        current.Release();
+                        current.Rename(node.canonicalBackup);
+                        current.Revalidate();
                         this.EnsureHydrated(current);
                     }
                 }
@@ -592,10 +592,10 @@ namespace Sync
                     this.EnsureHydrated(target);
                     if (stagedExists)
                     {
-                        staged.ReportError(relative);
+                        staged.Rename(relative);
                     }
-                    staged.Release();
-                    target.ReleaseFinal();
+                    staged.Revalidate();
+                    target.ValidateChain();
                     // The node takes the staged identity, and staging is cleared only after the
                     // move, in one persisted step.
                     node.fileId = stagedFileId;
@@ -861,8 +861,8 @@ namespace Sync
                 using (SafeFileOps.LockedSession current = this.OpenFileHandle(node, true))
                 {
                     this.EvictIfPlaceholder(current);
-                    current.ReportError(node.recoveryPendingRelative);
-                    current.Release();
+                    current.Rename(node.recoveryPendingRelative);
+                    current.Revalidate();
                     this.EnsureHydrated(current);
                 }
             }
@@ -939,7 +939,7 @@ namespace Sync
                     ClearRecoveryPending(node);
                     this.PersistState();
                 }
-                recovered.Release();
+                recovered.Revalidate();
                 return recoveryPath;
             }
         }
@@ -1117,10 +1117,10 @@ namespace Sync
                         this.RecordConflict(EncodedStringTable.cV(), node.relative);
                         return;
                     }
-                    session.ReleaseAll();
-                    session.ReleaseFinal();
+                    session.Finish();
+                    session.ValidateChain();
                     fileSystemPolicy.CreatePlaceholder(syncState.root, node.relative, remote, hash, session.FileId);
-                    session.ReleaseFinal();
+                    session.ValidateChain();
                     this.VerifyRemoteState(node, remote, path, session.FileId);
                 }
             }

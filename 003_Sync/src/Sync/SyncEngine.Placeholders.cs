@@ -91,15 +91,15 @@ namespace Sync
                             await DownloadAsync(item.remote, b, false, null);
                         }
                         // Handles are released before CreatePlaceholder, which works on the path;
-                        // ReleaseFinal is called again afterwards for the session.FileId handle.
-                        session.ReleaseAll();
-                        session.ReleaseFinal();
+                        // ValidateChain is called again afterwards for the session.FileId handle.
+                        session.Finish();
+                        session.ValidateChain();
                         fileSystemPolicy.CreatePlaceholder(syncState.root, item.relative, item.remote, hash, session.FileId);
-                        session.ReleaseFinal();
+                        session.ValidateChain();
                         VerifyRemoteState(item, item.remote, path, session.FileId);
                         item.materializedRemote = null;
                         item.localHash = hash;
-                        HydrateFile(item, path, session.FileId, session.ReleaseFinal);
+                        HydrateFile(item, path, session.FileId, session.ValidateChain);
                     }
                 }
             }
@@ -215,7 +215,7 @@ namespace Sync
                             return;
                         }
                         EvictIfPlaceholder(session);
-                        string backup = session.ResolveNameOf(node.relative, EncodedStringTable.Db());
+                        string backup = session.CreateRecoveryPath(node.relative, EncodedStringTable.Db());
                         // The backup is stored relative to the root. TrimEnd plus 1 skips the
                         // separator, so root "C:\r\" and backup "C:\r\a" give "a".
                         node.canonicalBackup = backup.Substring(syncState.root.TrimEnd(new char[]
@@ -226,8 +226,8 @@ namespace Sync
                         {
                             RecordCanonicalStage(node, operation, remote, session.WriteToStore(stream, remote.bytes, remote.sha256));
                         }
-                        session.ReportError(node.canonicalBackup);
-                        session.Release();
+                        session.Rename(node.canonicalBackup);
+                        session.Revalidate();
                         EnsureHydrated(session);
                     }
                 }

@@ -335,13 +335,13 @@ namespace Sync
                 {
                     RecordConflict(EncodedStringTable.cV(), relative);
                 }
-                string recoveryRelative = session.ResolveNameOf(relative, reason);
+                string recoveryRelative = session.CreateRecoveryPath(relative, reason);
                 // The kind of pending recovery depends on the reason. Only the kind chosen for
                 // that one reason returns the pending path directly. Every other kind continues
                 // through RecoverPendingChange.
                 MarkRecoveryPending(node, recoveryRelative, reason, reason == EncodedStringTable.cY() ? EncodedStringTable.GF() : EncodedStringTable.Gf(), null, null);
-                session.ReportError(node.recoveryPendingRelative);
-                session.Release();
+                session.Rename(node.recoveryPendingRelative);
+                session.Revalidate();
                 EnsureHydrated(session);
             }
             if (!(node.recoveryPendingKind == EncodedStringTable.GF()))

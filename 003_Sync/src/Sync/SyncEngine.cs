@@ -568,7 +568,7 @@ namespace Sync
 						{
 							RecordUploadedBody(entryMatch.Item, session, hash);
 						}
-						session.Release();
+						session.Revalidate();
 					}
 					scan.Excluded.Add(entryMatch.Item.key);
 				}
