@@ -386,17 +386,17 @@ namespace Sync.Tests
         {
             var journal = new ChangeJournal();
             journal.SetEntryLists(new[] { new CacheEntry("op-1", "a.txt", EncodedStringTable.Eq(), EncodedStringTable.aZ(), null, 0, DateTime.MinValue, 0, 0, DateTime.MinValue) }, new CacheEntry[0], new CacheEntry[0]);
-            journal.A("op-1", "a.txt", EncodedStringTable.Eq(), 10, 20);
-            journal.A("item-2", "b.txt", EncodedStringTable.ER(), 5, 20);
-            Assert.Equal(new[] { "op-1", "op-1", "item-2" }, journal.A(-1L).Entries.Select(entry => entry.Key));
+            journal.ReportTransfer("op-1", "a.txt", EncodedStringTable.Eq(), 10, 20);
+            journal.ReportTransfer("item-2", "b.txt", EncodedStringTable.ER(), 5, 20);
+            Assert.Equal(new[] { "op-1", "op-1", "item-2" }, journal.GetSnapshot(-1L).Entries.Select(entry => entry.Key));
 
-            journal.A("op-1", "a.txt", EncodedStringTable.Eq(), 20, 20);
-            journal.A("op-1", true, null, 0);
-            journal.A("item-2", false, null, 0);
-            CacheSnapshot snapshot = journal.A(-1L);
+            journal.ReportTransfer("op-1", "a.txt", EncodedStringTable.Eq(), 20, 20);
+            journal.EndTransfer("op-1", true, null, 0);
+            journal.EndTransfer("item-2", false, null, 0);
+            CacheSnapshot snapshot = journal.GetSnapshot(-1L);
             Assert.Equal(new[] { "op-1" }, snapshot.Entries.Select(entry => entry.Key));
             CacheEntry done = snapshot.RecentEntries.Single();
-            Assert.Equal(EncodedStringTable.EN(), done.Name);
+            Assert.Equal(EncodedStringTable.EN(), done.Status);
             Assert.Equal(20L, done.Offset);
             Assert.Equal(done.Offset, done.Size);
         }

@@ -4,21 +4,21 @@ namespace Sync
 {
     /// <summary>
     /// One status row: a queued operation, an issue, a conflict or a transfer. Key identifies the
-    /// row (an operation id for operations and transfers), ParentKey is the relative path, Etag
-    /// the action or transfer kind, Name the row's status and Message its error or reason.
+    /// row (an operation id for operations and transfers), Kind is the action or transfer kind
+    /// and Message the row's error or reason.
     /// </summary>
     internal sealed class CacheEntry
     {
-        internal CacheEntry(string key, string parentKey, string etag, string name, string message, long code, DateTime modifiedUtc, long offset, long size, DateTime updatedUtc)
+        internal CacheEntry(string key, string relative, string kind, string status, string message, long code, DateTime modifiedUtc, long offset, long size, DateTime updatedUtc)
         {
-            Key = key; ParentKey = parentKey; Etag = etag; Name = name; Message = message; Code = code;
+            Key = key; Relative = relative; Kind = kind; Status = status; Message = message; Code = code;
             ModifiedUtc = modifiedUtc; Offset = offset; Size = size; UpdatedUtc = updatedUtc;
         }
 
         internal string Key { get; }
-        internal string ParentKey { get; }
-        internal string Etag { get; }
-        internal string Name { get; }
+        internal string Relative { get; }
+        internal string Kind { get; }
+        internal string Status { get; }
         internal string Message { get; }
         /// <summary>
         /// The rejection status of the operation, e.g. 503.

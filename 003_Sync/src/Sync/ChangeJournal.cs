@@ -17,11 +17,11 @@ namespace Sync
         private readonly Dictionary<string, CacheEntry> active = new Dictionary<string, CacheEntry>(StringComparer.Ordinal);
         private readonly List<CacheEntry> recent = new List<CacheEntry>();
         private CacheEntry[] operations = new CacheEntry[0], issues = new CacheEntry[0], conflicts = new CacheEntry[0];
-        private string cursor;
+        private string status;
 
-        internal void SetCursor(string status)
+        internal void SetStatus(string status)
         {
-            lock (gate) cursor = status;
+            lock (gate) this.status = status;
         }
 
         internal void SetEntryLists(CacheEntry[] operationEntries, CacheEntry[] issueEntries, CacheEntry[] conflictEntries)
@@ -37,7 +37,7 @@ namespace Sync
         /// <summary>
         /// Adds or updates the row of a transfer in flight.
         /// </summary>
-        internal void A(string key, string relative, string kind, long done, long total)
+        internal void ReportTransfer(string key, string relative, string kind, long done, long total)
         {
             if (key == null) return;
             lock (gate) active[key] = new CacheEntry(key, relative, kind, EncodedStringTable.cM(), null, 0L, DateTime.UtcNow, done, total, DateTime.UtcNow);
@@ -48,7 +48,7 @@ namespace Sync
         /// one stays there only when it names its error. At most 40 recent rows are kept, newest
         /// first.
         /// </summary>
-        internal void A(string key, bool ok, string error, int code)
+        internal void EndTransfer(string key, bool ok, string error, int code)
         {
             if (key == null) return;
             lock (gate)
@@ -57,7 +57,7 @@ namespace Sync
                 if (!active.TryGetValue(key, out row)) return;
                 active.Remove(key);
                 if (!ok && error == null) return;
-                recent.Insert(0, new CacheEntry(key, row.ParentKey, row.Etag, ok ? EncodedStringTable.EN() : EncodedStringTable.cO(), error, code, row.ModifiedUtc, row.Offset, row.Size, DateTime.UtcNow));
+                recent.Insert(0, new CacheEntry(key, row.Relative, row.Kind, ok ? EncodedStringTable.EN() : EncodedStringTable.cO(), error, code, row.ModifiedUtc, row.Offset, row.Size, DateTime.UtcNow));
                 if (recent.Count > 40) recent.RemoveRange(40, recent.Count - 40);
             }
         }
@@ -66,7 +66,7 @@ namespace Sync
         /// A snapshot for the window: the queued operations followed by the transfers in flight,
         /// and the recent rows. sinceVersion -1 asks for everything, which is all this keeps.
         /// </summary>
-        internal CacheSnapshot A(long sinceVersion)
+        internal CacheSnapshot GetSnapshot(long sinceVersion)
         {
             lock (gate) return new CacheSnapshot { Entries = operations.Concat(active.Values).ToList(), RecentEntries = recent.ToList() };
         }

@@ -371,7 +371,7 @@ namespace Sync
                     PendingOperation largeUpload = state.operations.Single(op => op.name == largeName);
                     // A(-1L) is taken as a full snapshot of the status entries; Single() demands
                     // exactly one entry keyed by this operation id.
-                    CacheEntry retryEntry = engine.statusReporter.A(-1L).Entries.Single(entry => entry.Key == largeUpload.opId);
+                    CacheEntry retryEntry = engine.statusReporter.GetSnapshot(-1L).Entries.Single(entry => entry.Key == largeUpload.opId);
                     // The retry entry must carry the 503 code and a time more than 60 seconds
                     // ahead, and the stored body must still hash to the original content.
                     Require(retryEntry.Message == EncodedStringTable.el() && retryEntry.Code == 503 && retryEntry.ModifiedUtc > DateTime.UtcNow.AddSeconds(60d) &&
@@ -392,19 +392,19 @@ namespace Sync
                     // The retry time must survive a save and reload to within one millisecond, so
                     // a restart does not retry early or lose the server-given delay.
                     Require((reloaded.serverRetryAt - largeUpload.serverRetryAt).Duration() < TimeSpan.FromMilliseconds(1d) && reloaded.sha256 == largeSha &&
-                        engine.statusReporter.A(-1L).Entries.Any(entry => entry.Key == largeOpId && entry.Message == retryEntry.Message), EncodedStringTable.KC());
+                        engine.statusReporter.GetSnapshot(-1L).Entries.Any(entry => entry.Key == largeOpId && entry.Message == retryEntry.Message), EncodedStringTable.KC());
                     // Moving the retry time one second into the past makes the upload due on the
                     // next run.
                     reloaded.serverRetryAt = DateTime.UtcNow.AddSeconds(-1d);
                     engine.RequestSync();
                     await engine.RunAsync(CancellationToken.None);
                     SyncNode largeNode = state.nodes.Single(node => node.remote?.name == largeName);
-                    CacheSnapshot snapshot = engine.statusReporter.A(-1L);
+                    CacheSnapshot snapshot = engine.statusReporter.GetSnapshot(-1L);
                     // The finished upload must leave the pending entries and appear among recent
                     // entries with offset equal to size, both 200000.
                     Require(largeNode.remote.sha256 == largeSha && Utilities.ComputeFileSha256Hex(largePath) == largeSha &&
                         !snapshot.Entries.Any(entry => entry.Key == largeOpId) &&
-                        snapshot.RecentEntries.Any(entry => entry.Key == largeOpId && entry.Etag == EncodedStringTable.Eq() && entry.Name == EncodedStringTable.EN() &&
+                        snapshot.RecentEntries.Any(entry => entry.Key == largeOpId && entry.Kind == EncodedStringTable.Eq() && entry.Status == EncodedStringTable.EN() &&
                             entry.Offset == 200000L && entry.Size == entry.Offset), EncodedStringTable.Kc());
 
                     string downloadName = EncodedStringTable.KD();
@@ -416,8 +416,8 @@ namespace Sync
                     // The local file hash is compared with the hash of the UTF-8 bytes the service
                     // was given, so any re-encoding on download fails the check.
                     Require(Utilities.ComputeFileSha256Hex(Path.Combine(state.root, downloadName)) == Utilities.ComputeSha256Hex(Encoding.UTF8.GetBytes(downloadText)) &&
-                        engine.statusReporter.A(-1L).RecentEntries.Any(entry => entry.ParentKey == downloadName && entry.Etag == EncodedStringTable.ER() &&
-                            entry.Name == EncodedStringTable.EN() && entry.Size == 180000L && entry.Size == entry.Offset), EncodedStringTable.Kd());
+                        engine.statusReporter.GetSnapshot(-1L).RecentEntries.Any(entry => entry.Relative == downloadName && entry.Kind == EncodedStringTable.ER() &&
+                            entry.Status == EncodedStringTable.EN() && entry.Size == 180000L && entry.Size == entry.Offset), EncodedStringTable.Kd());
 
                     await post(new FaultCommand<string, string>(EncodedStringTable.jd(), EncodedStringTable.js()));
                     File.WriteAllText(notePath, EncodedStringTable.KE());

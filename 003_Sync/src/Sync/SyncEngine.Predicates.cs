@@ -360,7 +360,7 @@ namespace Sync {
             {
                 // When no display name is set, the remote item's name is reported instead, so
                 // Remote must be non-null whenever Name is null.
-                Engine.statusReporter.A(Path, Name ?? Remote.name, EncodedStringTable.ER(), transferred, total);
+                Engine.statusReporter.ReportTransfer(Path, Name ?? Remote.name, EncodedStringTable.ER(), transferred, total);
             }
         }
 
@@ -424,9 +424,9 @@ namespace Sync {
 
             internal bool IsNotDuplicate(CacheEntry entry)
             {
-                // The duplicate key is Message and ParentKey joined by a separator; it has to be
+                // The duplicate key is Message and Relative joined by a separator; it has to be
                 // built the same way wherever Keys is filled.
-                return !Keys.Contains(entry.Message + EncodedStringTable.aI() + entry.ParentKey);
+                return !Keys.Contains(entry.Message + EncodedStringTable.aI() + entry.Relative);
             }
         }
 
@@ -445,7 +445,7 @@ namespace Sync {
             public string FirstKey;
             public string SecondKey;
 
-            internal bool MatchesKeys(CacheEntry entry) => entry.Message == FirstKey && entry.ParentKey == SecondKey;
+            internal bool MatchesKeys(CacheEntry entry) => entry.Message == FirstKey && entry.Relative == SecondKey;
         }
 
         private sealed class FolderPathMatcher
@@ -712,7 +712,7 @@ namespace Sync {
 
             internal void ReportKindProgress(long transferred, long total)
             {
-                Context.Context.Engine.statusReporter.A(Context.Key, Key, EncodedStringTable.Eq(), transferred, total);
+                Context.Context.Engine.statusReporter.ReportTransfer(Context.Key, Key, EncodedStringTable.Eq(), transferred, total);
             }
         }
 

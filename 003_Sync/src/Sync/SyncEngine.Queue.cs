@@ -102,7 +102,7 @@ namespace Sync
             }
             else
             {
-              this.statusReporter.A(context.Key, node.relative, operation.action, 0L, 0L);
+              this.statusReporter.ReportTransfer(context.Key, node.relative, operation.action, 0L, 0L);
               Dictionary<string, object> request = new Dictionary<string, object>()
               {
                 {
@@ -291,7 +291,7 @@ namespace Sync
             // Runs for every attempted operation, including continue paths, so the snapshot and
             // status always reflect the result; flag is true only for a completed operation.
             this.PublishSnapshot();
-            this.statusReporter.A(context.Key, flag, (string) null, 0);
+            this.statusReporter.EndTransfer(context.Key, flag, (string) null, 0);
           }
         }
       }

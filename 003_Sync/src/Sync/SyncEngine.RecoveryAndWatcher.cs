@@ -632,7 +632,7 @@ namespace Sync
 
             internal string GetPathKey(CacheEntry entry)
             {
-                return entry.Message + EncodedStringTable.aI() + entry.ParentKey;
+                return entry.Message + EncodedStringTable.aI() + entry.Relative;
             }
 
             internal CacheEntry CreatePathEntry(string line, int index)

@@ -48,7 +48,7 @@ namespace Sync
             finally
             {
                 gate.Release();
-                statusReporter.A(remote.id, ok, failure?.description, failure?.statusCode ?? 0);
+                statusReporter.EndTransfer(remote.id, ok, failure?.description, failure?.statusCode ?? 0);
             }
         }
 

@@ -128,7 +128,7 @@ namespace Sync
 		private void SetStatus(string value)
 		{
 			Status = value;
-			statusReporter.SetCursor(value);
+			statusReporter.SetStatus(value);
 		}
 
 		private void PublishSnapshot()
