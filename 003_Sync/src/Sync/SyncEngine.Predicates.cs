@@ -12,27 +12,26 @@ namespace Sync {
             /// A node counts as having a trash location if any one of the three location fields is
             /// set; a partly filled location still counts.
             /// </summary>
-            internal bool HasTrashLocation(SyncNode am) => am.ownTrashLocationAncestorId != null || am.ownTrashLocationAncestorEtag != null || am.ownTrashLocationItemEtag != null;
-            internal bool IsRetiredRemote(SyncNode am) => am.retired && am.remote != null;
+            internal bool HasTrashLocation(SyncNode node) => node.ownTrashLocationAncestorId != null || node.ownTrashLocationAncestorEtag != null || node.ownTrashLocationItemEtag != null;
+            internal bool IsRetiredRemote(SyncNode node) => node.retired && node.remote != null;
             /// <summary>
             /// Retired nodes are always excluded, but a node with no remote item still counts while
             /// a recovery is pending for it.
             /// </summary>
-            internal bool IsActiveSyncable(SyncNode am) => !am.retired && (am.remote != null || SyncEngine.HasRecoveryPending(am));
-            internal int RelativePathLength(SyncNode am) => am.relative.Length;
-            internal bool IsBackslash2(char am) => am == '\\';
+            internal bool IsActiveSyncable(SyncNode node) => !node.retired && (node.remote != null || SyncEngine.HasRecoveryPending(node));
+            internal int RelativePathLength(SyncNode node) => node.relative.Length;
             /// <summary>
             /// Every call returns a new single-slot semaphore, so callers that want one lock per
             /// key have to cache the result themselves.
             /// </summary>
-            internal System.Threading.SemaphoreSlim CreateLock(string am) => new System.Threading.SemaphoreSlim(1, 1);
-            internal bool IsActiveFileRemote(SyncNode am) => !am.retired && !am.folder && am.remote != null;
-            internal bool IsActiveUnpinnedFile(SyncNode am) => !am.retired && !am.folder && !am.pinned && am.remote != null;
+            internal System.Threading.SemaphoreSlim CreateLock(string key) => new System.Threading.SemaphoreSlim(1, 1);
+            internal bool IsActiveFileRemote(SyncNode node) => !node.retired && !node.folder && node.remote != null;
+            internal bool IsActiveUnpinnedFile(SyncNode node) => !node.retired && !node.folder && !node.pinned && node.remote != null;
             /// <summary>
-            /// True if the node is in any of the three trash states: canonical staging, recovery
+            /// True if the node is in any of the three pending transitions: canonical staging, recovery
             /// pending or creation pending.
             /// </summary>
-            internal bool IsTrashRelated(SyncNode am) => SyncEngine.HasCanonicalStaging(am) || SyncEngine.HasRecoveryPending(am) || SyncEngine.HasCreationPending(am);
+            internal bool HasPendingTransition(SyncNode node) => SyncEngine.HasCanonicalStaging(node) || SyncEngine.HasRecoveryPending(node) || SyncEngine.HasCreationPending(node);
         }
 
         private sealed class ChildItemMatcher
@@ -69,7 +68,7 @@ namespace Sync {
             public string Path;
             public FileContext Context;
 
-            internal void RemovePending()
+            internal void HydratePath()
             {
                 Context.Parent.Engine.fileSystemPolicy.Hydrate(Path);
             }
@@ -220,7 +219,7 @@ namespace Sync {
                 return op.error == EncodedStringTable.iU() || op.error == EncodedStringTable.cu();
             }
 
-            internal bool IsNotInFiles(RemoteItem remote) => !SyncEngine.IsInTrash(remote, Files);
+            internal bool IsNotInTrash(RemoteItem remote) => !SyncEngine.IsInTrash(remote, Files);
 
             internal int CountNameChars(RemoteItem remote)
             {
@@ -283,12 +282,12 @@ namespace Sync {
                 return Group.Group.Engine.syncState.operations.Any(matcher.IsPendingItemAction);
             }
 
-            internal void RemovePath()
+            internal void HydratePath()
             {
                 Group.Group.Engine.fileSystemPolicy.Hydrate(Path);
             }
 
-            internal bool IsItemDeleteOperation(PendingOperation op)
+            internal bool IsRestoreOperation(PendingOperation op)
             {
                 return op.nodeKey == Item.key && op.action == EncodedStringTable.ft();
             }
@@ -299,16 +298,6 @@ namespace Sync {
                 // Checks the remote identity read back from the local path against Item, so a path
                 // that now holds some other item is not accepted.
                 return engine.IsSameRemoteIdentity(Item, engine.fileSystemPolicy.GetMetadata(path));
-            }
-
-            internal void RemoveRecordedPath()
-            {
-                Group.Group.Engine.fileSystemPolicy.Hydrate(Path);
-            }
-
-            internal bool IsItemRemoveOperation(PendingOperation op)
-            {
-                return op.nodeKey == Item.key && op.action == EncodedStringTable.ft();
             }
         }
 
@@ -323,7 +312,7 @@ namespace Sync {
         {
             public SyncNode Item;
 
-            internal bool IsVersionOperation(PendingOperation op)
+            internal bool IsTrashOperation(PendingOperation op)
             {
                 return op.nodeKey == Item.key && op.action == EncodedStringTable.fv();
             }
@@ -364,12 +353,12 @@ namespace Sync {
             }
         }
 
-        private sealed class ItemContext2
+        private sealed class HydratePathContext
         {
             public string Path;
             public SyncEngine Engine;
 
-            internal void RemoveRecord()
+            internal void HydratePath()
             {
                 Engine.fileSystemPolicy.Hydrate(Path);
             }
@@ -815,7 +804,7 @@ namespace Sync {
 
             internal bool HasRemoteParentId(SyncNode node) => !node.retired && node.remote?.id == Remote.parentId;
 
-            internal bool IsDeleteOperation(PendingOperation op)
+            internal bool IsRestoreOperation(PendingOperation op)
             {
                 return op.nodeKey == Item.key && op.action == EncodedStringTable.ft();
             }
@@ -826,7 +815,7 @@ namespace Sync {
             public string Path;
             public ParentFolderMatcher Context;
 
-            internal void RemovePathRecord()
+            internal void HydratePath()
             {
                 Context.Engine.fileSystemPolicy.Hydrate(Path);
             }
@@ -866,7 +855,7 @@ namespace Sync {
             public SafeFileOps.FileLease Path;
             public SyncEngine Engine;
 
-            internal void RemoveScanPath()
+            internal void HydratePath()
             {
                 Engine.fileSystemPolicy.Hydrate(Path.Path);
             }

@@ -741,7 +741,7 @@ namespace Sync
                 return item.id;
             }
 
-            internal bool IsActiveSyncable2(SyncNode node)
+            internal bool IsLiveCreationPending(SyncNode node)
             {
                 return !node.retired && SyncEngine.HasCreationPending(node);
             }

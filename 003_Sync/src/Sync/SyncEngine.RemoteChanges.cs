@@ -63,7 +63,7 @@ namespace Sync
         {
             PendingUploadFilter filter = new PendingUploadFilter { Engine = this, Names = pathsById };
             filter.Files = page.items.ToDictionary(DelegateCache.Instance.GetRemoteItemId, StringComparer.Ordinal);
-            foreach (SyncNode node in syncState.nodes.Where(DelegateCache.Instance.IsActiveSyncable2).OrderBy(DelegateCache.Instance.CountTargetSeparators).ToArray())
+            foreach (SyncNode node in syncState.nodes.Where(DelegateCache.Instance.IsLiveCreationPending).OrderBy(DelegateCache.Instance.CountTargetSeparators).ToArray())
             {
                 token.ThrowIfCancellationRequested();
                 await ApplyStepAsync(node.creationPendingTargetRelative ?? node.relative, () => ProcessCreationAsync(node, token));
@@ -76,7 +76,7 @@ namespace Sync
                     await ApplyStepAsync(node.relative, () => RetireRemovedAsync(node, filter, pathsById));
             }
             // Trashed items are never brought down; parents come before their children.
-            foreach (RemoteItem remote in page.items.Where(filter.IsNotInFiles).OrderBy(filter.CountNameChars).ToArray())
+            foreach (RemoteItem remote in page.items.Where(filter.IsNotInTrash).OrderBy(filter.CountNameChars).ToArray())
             {
                 token.ThrowIfCancellationRequested();
                 ChildContext context = new ChildContext { RelativeName = pathsById[remote.id], Group = new ChildSession { Remote = remote, Group = filter } };
@@ -199,7 +199,7 @@ namespace Sync
             {
                 if (present) FinishRecovery(path, node.relative, EncodedStringTable.cR(), node);
                 node.restorePending = false;
-                syncState.operations.RemoveAll(context.IsItemRemoveOperation);
+                syncState.operations.RemoveAll(context.IsRestoreOperation);
                 node.relative = context.RelativeName;
                 node.parentKey = remote.parentId == null ? null : syncState.nodes.FirstOrDefault(context.Group.HasRemoteParentId)?.key;
                 node.remote = remote;
@@ -220,7 +220,7 @@ namespace Sync
             if (node.restorePending)
             {
                 node.restorePending = false;
-                syncState.operations.RemoveAll(context.IsItemRemoveOperation);
+                syncState.operations.RemoveAll(context.IsRestoreOperation);
             }
             if (context.RelativeName != node.relative)
                 RenameNode(node, context.RelativeName);

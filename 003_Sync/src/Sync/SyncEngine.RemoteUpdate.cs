@@ -92,7 +92,7 @@ namespace Sync
                     climber.Close();
                     climber.Revalidate();
                     fileSystemPolicy.SetInSync(folderPath, frame.pinned);
-                    if (frame.pinned) await Task.Run(new LocalPathContext { Path = folderPath, Context = matcher }.RemovePathRecord, token);
+                    if (frame.pinned) await Task.Run(new LocalPathContext { Path = folderPath, Context = matcher }.HydratePath, token);
 
                     climber.Revalidate();
                     VerifyRemoteState(frame, remote, folderPath, climber.fileId);
@@ -105,7 +105,7 @@ namespace Sync
                 {
                     frame.restorePending = false;
                     // The node's restore operation, kept queued after it succeeded, is done now.
-                    syncState.operations.RemoveAll(matcher.IsDeleteOperation);
+                    syncState.operations.RemoveAll(matcher.IsRestoreOperation);
                 }
 
                 PersistState();

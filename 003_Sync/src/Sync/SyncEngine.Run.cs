@@ -288,7 +288,7 @@ namespace Sync
                 if (unregister && !syncState.unregistered)
                 {
                     // Unregistering is refused while any trash-related node remains.
-                    if (syncState.nodes.Any(DelegateCache.Instance.IsTrashRelated))
+                    if (syncState.nodes.Any(DelegateCache.Instance.HasPendingTransition))
                         throw new ServiceException(EncodedStringTable.iW(), 0, 0);
                     fileSystemPolicy.Delete(syncState.root);
                     syncState.unregistered = true;
