@@ -514,7 +514,7 @@ namespace Sync
                     Require(!engine.syncState.applyingRemote, EncodedStringTable.KO());
                     // The queue is drained before disposal so nothing is still running when the
                     // engine is replaced.
-                    await engine.ProcessQueueAsync();
+                    await engine.PersistStateAsync();
                     engine.Dispose();
                     engine = null;
 
@@ -562,7 +562,7 @@ namespace Sync
                                 replaceUpload.sha256 == replacementSha && Utilities.ComputeFileSha256Hex(placeholderStore.GetStoredPath(replaceUpload.bodyFile)) == replacementSha &&
                                 File.ReadAllBytes(replacedPath).SequenceEqual(replacement), EncodedStringTable.Kr());
                             string replaceOpId = replaceUpload.opId;
-                            await engine.ProcessQueueAsync();
+                            await engine.PersistStateAsync();
                             engine.Dispose();
                             placeholderState = placeholderStore.LoadDocument();
                             provider = new CloudFilesProvider();
@@ -735,7 +735,7 @@ namespace Sync
                             await engine.RunAsync(CancellationToken.None);
                             longPath = Path.Combine(movedLongFolder, new string('b', 100), EncodedStringTable.Fj());
                             Require(provider.GetMetadata(longPath).id == longNode.remote.id && File.ReadAllText(longPath) == EncodedStringTable.kh(), EncodedStringTable.kJ());
-                            await engine.ProcessQueueAsync();
+                            await engine.PersistStateAsync();
                             engine.Dispose();
                             placeholderState = placeholderStore.LoadDocument();
                             provider = new CloudFilesProvider();
@@ -800,7 +800,7 @@ namespace Sync
                             // file is left a plain file with its last written text.
                             Require(secondRunFailed && placeholderState.unregistered && placeholderClient.Credentials != null &&
                                 !SafeFileOps.HasExpectedReparseTag(writablePath) && File.ReadAllText(writablePath) == EncodedStringTable.KW(), EncodedStringTable.kp());
-                            await engine.ProcessQueueAsync();
+                            await engine.PersistStateAsync();
                             engine.Dispose();
                             placeholderState = placeholderStore.LoadDocument();
                             provider = new CloudFilesProvider();

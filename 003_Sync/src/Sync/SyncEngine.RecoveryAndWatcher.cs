@@ -586,7 +586,7 @@ namespace Sync
 
         private sealed class CachedEntry
         {
-            internal RemoteItem Id;
+            internal RemoteItem Remote;
             internal string FileIdentity;
         }
 

@@ -15,7 +15,7 @@ namespace Sync
         /// Lets any pass still in flight finish, then saves the state with its backup, so the
         /// engine can be disposed and its document reloaded with nothing left running.
         /// </summary>
-        public async Task ProcessQueueAsync()
+        public async Task PersistStateAsync()
         {
             await runLock.WaitAsync();
             try { PersistState(); }
@@ -212,7 +212,7 @@ namespace Sync
                 // Placeholders take the new name, place and identity through the provider.
                 if (node.restorePending || context.RelativeName != node.relative || remote.etag != previous.etag)
                 {
-                    if (await TryWriteAsync(node, remote, context.RelativeName, token) && node.folder)
+                    if (await TryApplyRemoteUpdateAsync(node, remote, context.RelativeName, token) && node.folder)
                         await RefreshPlaceholdersAsync(node, token);
                 }
                 return;

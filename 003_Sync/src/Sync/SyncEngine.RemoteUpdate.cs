@@ -27,7 +27,7 @@ namespace Sync
             finally { runLock.Release(); }
         }
 
-        private async Task<bool> TryWriteAsync(SyncNode frame, RemoteItem remote, string relative, CancellationToken token)
+        private async Task<bool> TryApplyRemoteUpdateAsync(SyncNode frame, RemoteItem remote, string relative, CancellationToken token)
         {
             // Items that can't be deferred are downloaded in full before any local move or
             // conversion.

@@ -314,7 +314,7 @@ namespace Sync
             CachedEntry entry;
             if (creationRecords.TryGetValue(request.relative ?? EncodedStringTable.T(), out entry))
             {
-                remote = entry.Id;
+                remote = entry.Remote;
                 // A request for an item still being created is only served when its id, etag and
                 // recorded 24-length file identity all still match the file on disk.
                 if (requested == null || !Utilities.IsValidLength(entry.FileIdentity, 24) || remote == null

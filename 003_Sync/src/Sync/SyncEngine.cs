@@ -178,7 +178,7 @@ namespace Sync
 			{
 				CachedEntry cachedEntry = new CachedEntry
 				{
-					Id = Utilities.CloneItem(orphan.remote),
+					Remote = Utilities.CloneItem(orphan.remote),
 					FileIdentity = orphan.recoveryFileId
 				};
 				// An orphan is reachable by its original path and by its recovery path. Empty
