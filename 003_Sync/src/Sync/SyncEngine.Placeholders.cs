@@ -15,20 +15,20 @@ namespace Sync
         /// when it is a folder-kind remote, is pinned, or has staging, creation, children or queued
         /// operations, so only settled leaf files are touched.
         /// </summary>
-        public async Task ScanAsync(CancellationToken b)
+        public async Task ScanAsync(CancellationToken token)
         {
             if (!fileSystemPolicy.FilesOnDemand)
             {
                 throw new ServiceException(EncodedStringTable.cW(), 0, 0);
             }
             // Holds runLock for the whole pass so this pass never interleaves with
-            // ProcessQueueAsync, which takes the same lock.
-            await runLock.WaitAsync(b);
+            // a sync pass, which takes the same lock.
+            await runLock.WaitAsync(token);
             try
             {
                 foreach (var item in syncState.nodes.Where((SyncNode i) => i.remote != null && i.remote.kind != EncodedStringTable.bh() && !i.pinned))
                 {
-                    b.ThrowIfCancellationRequested();
+                    token.ThrowIfCancellationRequested();
                     // Any queued operation for the same node key means local state may still
                     // change, so converting it now could discard pending work.
                     if (item.pendingCanonical || item.restorePending || HasCreationPending(item) || HasChildren(item) || syncState.operations.Any((PendingOperation operation) => operation.nodeKey == item.key))
@@ -60,7 +60,7 @@ namespace Sync
                             // the placeholder is applied.
                             if (!item.remote.canDeferDownload)
                             {
-                                await DownloadAsync(item.remote, b, false, null);
+                                await DownloadAsync(item.remote, token, false, null);
                             }
                             ApplyProviderPlaceholder(item, item.remote, lease);
                             // State is cleared and persisted before the lease closes, so a restart
@@ -88,7 +88,7 @@ namespace Sync
                         }
                         if (!item.remote.canDeferDownload)
                         {
-                            await DownloadAsync(item.remote, b, false, null);
+                            await DownloadAsync(item.remote, token, false, null);
                         }
                         // Handles are released before CreatePlaceholder, which works on the path;
                         // ValidateChain is called again afterwards for the session.FileId handle.
@@ -113,19 +113,19 @@ namespace Sync
         /// Re-applies pinned state to every non-folder remote node. With keepPinned, orphan
         /// recovery runs first; otherwise orphans are only retried.
         /// </summary>
-        public async Task SyncAsync(bool keepPinned, CancellationToken b)
+        public async Task SyncAsync(bool keepPinned, CancellationToken token)
         {
             // Unregistered sync roots are left untouched.
             if (syncState.unregistered)
             {
                 return;
             }
-            await runLock.WaitAsync(b);
+            await runLock.WaitAsync(token);
             try
             {
                 if (keepPinned)
                 {
-                    await RunRecoveryLoopAsync(b);
+                    await RunRecoveryLoopAsync(token);
                 }
                 else
                 {
@@ -167,7 +167,7 @@ namespace Sync
                         {
                             fileSystemPolicy.SetPinned(path, false);
                             fileSystemPolicy.SetPinned(path, true);
-                        }, b);
+                        }, token);
                     }
                 }
             }
@@ -181,9 +181,9 @@ namespace Sync
         /// Downloads the server content first and then writes it over the local file only when that
         /// file still matches the hash the operation was based on.
         /// </summary>
-        private async Task StageCanonicalAsync(SyncNode node, PendingOperation operation, RemoteItem remote, CancellationToken b)
+        private async Task StageCanonicalAsync(SyncNode node, PendingOperation operation, RemoteItem remote, CancellationToken token)
         {
-            string stagedPath = await DownloadAsync(remote, b, false, null);
+            string stagedPath = await DownloadAsync(remote, token, false, null);
             string path = SafeFileOps.CombineUnderRoot(syncState.root, node.relative);
             try
             {
@@ -261,14 +261,14 @@ namespace Sync
             }
         }
 
-        private async Task RunRecoveryLoopAsync(CancellationToken b)
+        private async Task RunRecoveryLoopAsync(CancellationToken token)
         {
             RetryCreationOrphans();
             // Entries are copied to an array because the loop removes them from creationOrphans.
             RecoveryEntry[] array = syncState.creationOrphans.ToArray();
             foreach (RecoveryEntry entry in array)
             {
-                b.ThrowIfCancellationRequested();
+                token.ThrowIfCancellationRequested();
                 if (TryResolveOrphan(entry))
                 {
                     continue;
@@ -305,12 +305,12 @@ namespace Sync
                         fileSystemPolicy.SetInSync(lease.Path, true);
                         if (fileSystemPolicy.IsHydrated(lease.Path))
                         {
-                            await DownloadAsync(entry.remote, b, false, null);
+                            await DownloadAsync(entry.remote, token, false, null);
                             await Task.Run(() =>
                             {
                                 fileSystemPolicy.SetPinned(lease.Path, false);
                                 fileSystemPolicy.SetPinned(lease.Path, true);
-                            }, b);
+                            }, token);
                         }
                         // The file must be dehydrated after the pin cycle, or recovery fails
                         // rather than leaving a full copy in sync.
@@ -339,7 +339,7 @@ namespace Sync
             }
         }
 
-        private async Task RefreshPlaceholdersAsync(SyncNode target, CancellationToken b)
+        private async Task RefreshPlaceholdersAsync(SyncNode target, CancellationToken token)
         {
             if (!fileSystemPolicy.FilesOnDemand)
             {
@@ -368,12 +368,12 @@ namespace Sync
                 fileSystemPolicy.SetInSync(path, true);
                 if (hydrated)
                 {
-                    await DownloadAsync(node.materializedRemote ?? node.remote, b, true, null);
+                    await DownloadAsync(node.materializedRemote ?? node.remote, token, true, null);
                     await Task.Run(() =>
                     {
                         fileSystemPolicy.SetPinned(path, false);
                         fileSystemPolicy.SetPinned(path, true);
-                    }, b);
+                    }, token);
                 }
                 // Ends with a check that the file is no longer hydrated, the same as recovery.
                 if (fileSystemPolicy.IsHydrated(path))
