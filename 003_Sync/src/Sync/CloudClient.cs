@@ -20,13 +20,13 @@ namespace Sync {
         internal Credentials Credentials { get { return credentials; } private set { credentials = value; } }
         internal event Action AuthInvalidated;
         private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
-        internal CloudClient(SecureStore store, Uri uri = null, bool dual = false) {
+        internal CloudClient(SecureStore store, Uri uri = null, bool localMode = false) {
             this.store = store;
             baseUri = uri ?? new Uri(EncodedStringTable.FL());
             if (baseUri.AbsoluteUri != EncodedStringTable.FL()) {
-                // Any base other than the built-in one is accepted only in dual mode, and only as
+                // Any base other than the built-in one is accepted only in local mode, and only as
                 // a bare http loopback root with no user info, query or fragment.
-                if (!dual || !baseUri.IsLoopback || baseUri.Scheme != "http" || baseUri.AbsolutePath != "/" || baseUri.UserInfo != "" || baseUri.Query != "" || baseUri.Fragment != "") throw new ServiceException("Android Local mode requires exactly the loopback URL http://127.0.0.1:47324/.", 0, 0);
+                if (!localMode || !baseUri.IsLoopback || baseUri.Scheme != "http" || baseUri.AbsolutePath != "/" || baseUri.UserInfo != "" || baseUri.Query != "" || baseUri.Fragment != "") throw new ServiceException("Android Local mode requires exactly the loopback URL http://127.0.0.1:47324/.", 0, 0);
             }
             // Redirects and cookies are off, so bearer tokens are sent only to the configured
             // host.
@@ -36,13 +36,13 @@ namespace Sync {
             http.DefaultRequestHeaders.UserAgent.ParseAdd("GardaTraPro/" + Utilities.ClientVersion);
             try { Credentials = store.LoadSecrets(); } catch (ServiceException) { Credentials = null; }
         }
-        private static HttpRequestMessage request(Uri u, object body) {
+        private static HttpRequestMessage JsonPost(Uri u, object body) {
             return new HttpRequestMessage(HttpMethod.Post, u) { Content = new StringContent(Utilities.SerializeJson(body), Encoding.UTF8, "application/json") };
         }
         private Uri AuthUri(string p) { return new Uri(baseUri, EncodedStringTable.FO() + p); }
         private Uri Api(string p) { return new Uri(baseUri, EncodedStringTable.Fo() + p); }
         internal async Task<DeviceAuthorization> StartDeviceFlowAsync(string deviceName, CancellationToken cancel) {
-            using (HttpResponseMessage response = await Raw(() => request(AuthUri("device/authorize"), new ClientInfoBody<string, string>(deviceName, Utilities.ClientVersion)), false, cancel)) {
+            using (HttpResponseMessage response = await SendAsync(() => JsonPost(AuthUri("device/authorize"), new ClientInfoBody<string, string>(deviceName, Utilities.ClientVersion)), false, cancel)) {
                 DeviceAuthorization d = await ReadJsonAsync<DeviceAuthorization>(response, cancel);
                 // The verification link must point at the same scheme, host, port and path as the
                 // service. Its query must be exactly ?code= plus the user code. The code is eight
@@ -58,7 +58,7 @@ namespace Sync {
                 // each poll, so the first request waits too.
                 await Task.Delay(TimeSpan.FromSeconds(device.interval < 2 || device.interval > 10 ? 5 : device.interval), cancel);
                 try {
-                    using (HttpResponseMessage response = await Raw(() => request(AuthUri("device/token"), new DeviceCodeBody<string>(device.deviceCode)), false, cancel)) {
+                    using (HttpResponseMessage response = await SendAsync(() => JsonPost(AuthUri("device/token"), new DeviceCodeBody<string>(device.deviceCode)), false, cancel)) {
                         AuthSession t = await ReadJsonAsync<AuthSession>(response, cancel);
                         object account = null, email = null; if (t.User != null) { t.User.TryGetValue(EncodedStringTable.hr(), out account); t.User.TryGetValue(EncodedStringTable.hS(), out email); }
                         // The new session is saved before it is used, as on a refresh.
@@ -75,10 +75,10 @@ namespace Sync {
         private static Credentials Validate(AuthSession t, string accountId, string email) {
             // Tokens must be 32 to 128 URL-safe characters. Lifetime must be 60 to 86400 seconds,
             // and the account id must be non-blank and at most 128 characters.
-            if (!t.Succeeded || !Utilities.IsValidLength(t.deviceId, 32) || !Token(t.accessToken) || !Token(t.refreshToken) || t.expiresIn < 60 || t.expiresIn > 86400 || string.IsNullOrWhiteSpace(accountId) || accountId.Length > 128) throw new ServiceException(EncodedStringTable.FP(), 0, 0);
+            if (!t.Succeeded || !Utilities.IsValidLength(t.deviceId, 32) || !IsValidToken(t.accessToken) || !IsValidToken(t.refreshToken) || t.expiresIn < 60 || t.expiresIn > 86400 || string.IsNullOrWhiteSpace(accountId) || accountId.Length > 128) throw new ServiceException(EncodedStringTable.FP(), 0, 0);
             return new Credentials { accountId = accountId, email = email, deviceId = t.deviceId, accessToken = t.accessToken, refreshToken = t.refreshToken, expiresAt = DateTime.UtcNow.AddSeconds(t.expiresIn) };
         }
-        private static bool Token(string s) { return s != null && s.Length >= 32 && s.Length <= 128 && Regex.IsMatch(s, "^[A-Za-z0-9._-]{32,128}$"); }
+        private static bool IsValidToken(string s) { return s != null && s.Length >= 32 && s.Length <= 128 && Regex.IsMatch(s, "^[A-Za-z0-9._-]{32,128}$"); }
         internal async Task EnsureFreshCredentialsAsync(CancellationToken cancel, bool force = false) {
             // Only one refresh runs at a time, so parallel callers don't each spend the same
             // refresh token. Waiters then see the new expiry and skip the refresh.
@@ -89,7 +89,7 @@ namespace Sync {
                 // flight.
                 if (force || Credentials.expiresAt <= DateTime.UtcNow.AddMinutes(2)) {
                     Credentials old = Credentials;
-                    using (HttpResponseMessage response = await Raw(() => request(AuthUri("auth/token"), new RefreshTokenBody<string>(old.refreshToken)), false, cancel)) {
+                    using (HttpResponseMessage response = await SendAsync(() => JsonPost(AuthUri("auth/token"), new RefreshTokenBody<string>(old.refreshToken)), false, cancel)) {
                         Credentials next = Validate(await ReadJsonAsync<AuthSession>(response, cancel), old.accountId, old.email);
                         // The refreshed session must belong to the same device registration.
                         // Otherwise it is rejected before anything is saved.
@@ -107,10 +107,10 @@ namespace Sync {
         internal async Task SignOutAsync(CancellationToken cancel) {
             // Signs the device out on the server first. Local secrets are deleted afterwards even
             // when there were no credentials to send.
-            if (Credentials != null) using (HttpResponseMessage response = await Raw(() => request(AuthUri("auth/signout"), new DeviceIdBody<string>(Credentials.deviceId)), true, cancel)) await ReadJsonAsync<Dictionary<string, object>>(response, cancel);
+            if (Credentials != null) using (HttpResponseMessage response = await SendAsync(() => JsonPost(AuthUri("auth/signout"), new DeviceIdBody<string>(Credentials.deviceId)), true, cancel)) await ReadJsonAsync<Dictionary<string, object>>(response, cancel);
             store.DeleteSecretFiles(); Credentials = null;
         }
-        private async Task<HttpResponseMessage> Raw(Func<HttpRequestMessage> factory, bool authenticate, CancellationToken cancel) {
+        private async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> factory, bool authenticate, CancellationToken cancel) {
             if (authenticate) await EnsureFreshCredentialsAsync(cancel, false);
             // Two attempts at most: the original send plus one resend after a forced refresh.
             for (int attempt = 0; attempt < 2; attempt++) {
@@ -192,7 +192,7 @@ namespace Sync {
                 // the generation from the first page.
                 string path = "files" + (cursor == null ? "" : "?cursor=" + Uri.EscapeDataString(cursor) + "&generation=" + Uri.EscapeDataString(generation));
                 ItemPage r;
-                using (HttpResponseMessage response = await Raw(() => new HttpRequestMessage(HttpMethod.Get, Api(path)), true, cancel)) r = await ReadJsonAsync<ItemPage>(response, cancel);
+                using (HttpResponseMessage response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, Api(path)), true, cancel)) r = await ReadJsonAsync<ItemPage>(response, cancel);
                 // Every page must carry the same generation as the first. A change means the
                 // listing moved mid-walk, and the whole listing fails rather than mixing
                 // snapshots.
@@ -208,15 +208,15 @@ namespace Sync {
             return new ItemPage { Succeeded = true, items = all, generation = generation };
         }
         internal async Task<RemoteItem> PostForItemAsync(object body, CancellationToken cancel) {
-            using (HttpResponseMessage response = await Raw(() => request(Api(""), body), true, cancel)) {
+            using (HttpResponseMessage response = await SendAsync(() => JsonPost(Api(""), body), true, cancel)) {
                 ItemResult result = await ReadJsonAsync<ItemResult>(response, cancel);
                 if (!result.Succeeded || result.Item == null) throw new ServiceException(EncodedStringTable.@in(), 0, 0);
                 return result.Item;
             }
         }
-        internal async Task<RemoteItem> UploadFileAsync(object metadata, string filePath, string destinationName, CancellationToken cancel, Action<long, long> progress = null) {
+        internal async Task<RemoteItem> UploadFileAsync(object metadata, string filePath, string sha256, CancellationToken cancel, Action<long, long> progress = null) {
             string encodedMetadata = Utilities.ToBase64Url(Encoding.UTF8.GetBytes(Utilities.SerializeJson(metadata)));
-            using (HttpResponseMessage response = await Raw(() => new HttpRequestMessage(HttpMethod.Post, Api(EncodedStringTable.ih())) { Headers = { { EncodedStringTable.iI(), encodedMetadata }, { EncodedStringTable.ii(), destinationName } }, Content = new FileUploadContent(filePath, cancel, progress) }, true, cancel)) {
+            using (HttpResponseMessage response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, Api(EncodedStringTable.ih())) { Headers = { { EncodedStringTable.iI(), encodedMetadata }, { EncodedStringTable.ii(), sha256 } }, Content = new FileUploadContent(filePath, cancel, progress) }, true, cancel)) {
                 ItemResult result = await ReadJsonAsync<ItemResult>(response, cancel);
                 if (!result.Succeeded || result.Item == null) throw new ServiceException(EncodedStringTable.@in(), 0, 0);
                 return result.Item;
@@ -230,7 +230,7 @@ namespace Sync {
                     if (Utilities.DeserializeJson<Dictionary<string, object>>(File.ReadAllText(cache + ".json", Encoding.UTF8)).TryGetValue("size_bytes", out stored) && Utilities.IsValidLength(Convert.ToString(stored), 64) && Utilities.ComputeFileSha256Hex(cache) == Convert.ToString(stored) && (f.sha256 == null || f.sha256 == Convert.ToString(stored)) && new FileInfo(cache).Length == f.bytes) return cache;
                 } catch { }
             }
-            using (HttpResponseMessage response = await Raw(() => new HttpRequestMessage(HttpMethod.Get, Api("files/" + f.id + EncodedStringTable.ij() + f.etag + (signed ? EncodedStringTable.iK() : ""))), true, cancel)) {
+            using (HttpResponseMessage response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, Api("files/" + f.id + EncodedStringTable.ij() + f.etag + (signed ? EncodedStringTable.iK() : ""))), true, cancel)) {
                 IEnumerable<string> values; string actual = response.Headers.TryGetValues(EncodedStringTable.ik(), out values) ? string.Join("", values) : null;
                 string expected = response.Headers.TryGetValues(EncodedStringTable.ii(), out values) ? string.Join("", values) : null;
                 // The etag header, the HTTP ETag and the item's etag must all agree. The announced

@@ -21,10 +21,10 @@ namespace Sync
         }
 
         // === RETURNS: localized UI text ===
-        internal static string LocalizedText(string en, string sk, string en2 = null)
+        internal static string LocalizedText(string sk, string en, string language = null)
         {
-            // The lookup is passed to NativeLocale unchanged. The optional en2 defaults to null.
-            return NativeLocale.Text(en, sk, en2);
+            // The lookup is passed to NativeLocale unchanged. The optional language defaults to null.
+            return NativeLocale.Text(sk, en, language);
         }
 
         // === RETURNS: true when the normalized UI language has RTL layout ===
