@@ -20,15 +20,15 @@ namespace CloudSync
         public bool IsHydrated(string path) => true;
         public bool TryUpdateMetadata(string path, RemoteItem item) => false;
         public void UpdateMetadata(string path, RemoteItem item) { }
-        public void MoveItem(string sourcePath, string targetPath, RemoteItem item) { }
+        public void EnsurePlaceholder(string root, string relativePath, RemoteItem item) { }
         public void SetPinned(string path, bool pinned) { }
-        public void CreatePlaceholder(string path, string name, RemoteItem item, string identity, string target = null) { }
+        public void CommitUploaded(string root, string relativePath, RemoteItem item, string acceptedId, string expectedEtag = null) { }
         public void SetInSync(string path, bool inSync) { }
         public bool Exists(string path) => false;
         public void Dehydrate(string path) { }
         public void Hydrate(string path) { }
         public void WriteChunk(DownloadRequest request, long offset, byte[] buffer, int count, int status) { }
-        public void Delete(string path) { }
+        public void Unregister(string rootPath) { }
         public void Dispose() { }
     }
 }

@@ -3,10 +3,10 @@ namespace CloudSync
     internal interface IFileNotifier
     {
         /// <summary>
-        /// PreviousPath defaults to null, so a plain change can leave it out.
+        /// ExpectedEtag defaults to null, so an unconditional detach can leave it out.
         /// </summary>
-        void NotifyChange(string id, RemoteItem item, string path, string previousPath = null);
+        void DetachRecoveryFile(string path, RemoteItem item, string acceptedId, string expectedEtag = null);
 
-        void NotifyRemoval(string id, RemoteItem item, string path);
+        void DetachRecoveryDirectory(string path, RemoteItem item, string acceptedId);
     }
 }

@@ -2,11 +2,12 @@ namespace CloudSync
 {
     internal interface IFileOperations
     {
-        string ResolveName(string directory, string name, RemoteItem item);
+        string CreateAcceptedPlaceholder(string root, string relativePath, RemoteItem item);
 
         /// <summary>
-        /// Carries both the local and the remote item, with the revision.
+        /// Updates an existing placeholder from the previous identity, or converts the file at
+        /// the path, to the item with the accepted id.
         /// </summary>
-        void ReportConflict(string path, string conflictPath, RemoteItem localItem, string revision, RemoteItem remoteItem);
+        void ConvertToAcceptedPlaceholder(string root, string relativePath, RemoteItem item, string acceptedId, RemoteItem previous);
     }
 }

@@ -24,12 +24,12 @@ namespace CloudSync
         /// </summary>
         bool TryUpdateMetadata(string path, RemoteItem item);
         void UpdateMetadata(string path, RemoteItem item);
-        void MoveItem(string sourcePath, string targetPath, RemoteItem item);
+        void EnsurePlaceholder(string root, string relativePath, RemoteItem item);
         void SetPinned(string path, bool pinned);
         /// <summary>
-        /// Target is optional and defaults to null.
+        /// ExpectedEtag is optional and defaults to null.
         /// </summary>
-        void CreatePlaceholder(string path, string name, RemoteItem item, string identity, string target = null);
+        void CommitUploaded(string root, string relativePath, RemoteItem item, string acceptedId, string expectedEtag = null);
         void SetInSync(string path, bool inSync);
         bool Exists(string path);
         void Dehydrate(string path);
@@ -39,6 +39,6 @@ namespace CloudSync
         /// them (0 = success). For example, offset 4096 and count 1024 fill file bytes 4096 to 5119.
         /// </summary>
         void WriteChunk(DownloadRequest request, long offset, byte[] buffer, int count, int status);
-        void Delete(string path);
+        void Unregister(string rootPath);
     }
 }

@@ -423,7 +423,7 @@ namespace Sync
             return modified.ToUniversalTime().ToFileTimeUtc();
         }
 
-        public string ResolveName(string root, string relativePath, RemoteItem item)
+        public string CreateAcceptedPlaceholder(string root, string relativePath, RemoteItem item)
         {
             var fileTime = GetValidatedFileTime(root, item);
             // Called only for its validation: it throws if the relative path escapes the root, and
@@ -451,7 +451,7 @@ namespace Sync
             return acceptedId;
         }
 
-        public void ReportConflict(
+        public void ConvertToAcceptedPlaceholder(
             string root,
             string relativePath,
             RemoteItem item,
@@ -496,7 +496,7 @@ namespace Sync
                 item.kind == EncodedStringTable.bh() ? 1 : 0));
         }
 
-        public void MoveItem(
+        public void EnsurePlaceholder(
             string root, string relativePath, RemoteItem item)
         {
             // Unlike the accepted-id paths, moving does not validate the root, the id, the etag or
@@ -546,7 +546,7 @@ namespace Sync
                 item.etag));
         }
 
-        public void CreatePlaceholder(
+        public void CommitUploaded(
             string root, string relativePath, RemoteItem item, string acceptedId, string expectedEtag = null)
         {
             var fullPath = SafeFileOps.CombineUnderRoot(root, relativePath);
@@ -557,7 +557,7 @@ namespace Sync
                 CfCommitUploadedAccepted(fullPath, item.id, item.etag, acceptedId, expectedEtag));
         }
 
-        public void NotifyChange(
+        public void DetachRecoveryFile(
             string path, RemoteItem item, string acceptedId, string expectedEtag = null)
         {
             // The etag is optional, but when present it must be exactly 64 characters. The
@@ -571,7 +571,7 @@ namespace Sync
             ThrowIfFailed(CfDetachRecoveryFileAccepted(path, item.id, item.etag, expectedEtag, acceptedId));
         }
 
-        public void NotifyRemoval(string path, RemoteItem item, string acceptedId)
+        public void DetachRecoveryDirectory(string path, RemoteItem item, string acceptedId)
         {
             if (item == null || !Utilities.IsValidLength(acceptedId, 24))
                 throw new ServiceException(EncodedStringTable.GB(), 0, 0);
@@ -613,7 +613,7 @@ namespace Sync
                 ThrowIfFailed(CfTransfer(connectionKey, request.TransferKey, request.RequestKey, offset, buffer, count, status));
         }
 
-        public void Delete(string rootPath)
+        public void Unregister(string rootPath)
         {
             // Checks first that the root can be unregistered, so a root that cannot be removed is
             // never disconnected for nothing.

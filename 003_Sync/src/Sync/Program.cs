@@ -543,7 +543,7 @@ namespace Sync
                             File.WriteAllBytes(replacedPath, replacement);
                             // The new file is turned into a placeholder that claims the empty
                             // file's remote identity while holding different local bytes.
-                            provider.MoveItem(placeholderState.root, EncodedStringTable.Ji(), emptyRemote);
+                            provider.EnsurePlaceholder(placeholderState.root, EncodedStringTable.Ji(), emptyRemote);
                             provider.SetPinned(replacedPath, false);
                             RemoteItem replacedMetadata = provider.GetMetadata(replacedPath);
                             string replacementSha = Utilities.ComputeFileSha256Hex(replacedPath);
@@ -594,8 +594,8 @@ namespace Sync
                             foreign.etag = new string('e', 64);
                             foreign.kind = EncodedStringTable.bi();
                             File.WriteAllBytes(foreignPath, replacement);
-                            provider.MoveItem(placeholderState.root, EncodedStringTable.JJ(), foreign);
-                            provider.MoveItem(placeholderState.root, EncodedStringTable.Jj(), writableFile.remote);
+                            provider.EnsurePlaceholder(placeholderState.root, EncodedStringTable.JJ(), foreign);
+                            provider.EnsurePlaceholder(placeholderState.root, EncodedStringTable.Jj(), writableFile.remote);
                             // The foreign identity must read as not hydrated and the alias of a
                             // real item as hydrated before the run, so the run's handling can be
                             // checked after.
@@ -774,7 +774,7 @@ namespace Sync
                             // A stray placeholder with an identity the service does not know is
                             // placed under the root; the forced run must then fail while keeping
                             // credentials.
-                            provider.MoveItem(placeholderState.root, strayRelative, stray);
+                            provider.EnsurePlaceholder(placeholderState.root, strayRelative, stray);
                             bool firstRunFailed = false;
                             try
                             {

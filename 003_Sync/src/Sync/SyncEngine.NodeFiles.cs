@@ -42,7 +42,7 @@ namespace Sync
                     marker.Close();
                     // The final marker release comes before the provider is notified, and the
                     // remaining release after it, so the notify sees the new identity.
-                    notifier.NotifyChange(path, remote, entry.FileId, null);
+                    notifier.DetachRecoveryFile(path, remote, entry.FileId, null);
                     marker.Revalidate();
                 }
                 return true;
@@ -464,7 +464,7 @@ namespace Sync
                     // is checked against the remote right after.
                     session.Finish();
                     session.ValidateChain();
-                    fileSystemPolicy.CreatePlaceholder(syncState.root, node.relative, remote, hash, node.fileId);
+                    fileSystemPolicy.CommitUploaded(syncState.root, node.relative, remote, hash, node.fileId);
                     session.ValidateChain();
                     this.VerifyRemoteState(node, remote, path, node.fileId);
                 }
@@ -497,7 +497,7 @@ namespace Sync
             session.Revalidate();
             session.Finish();
             session.ValidateChain();
-            notifier.NotifyChange(session.Path, metadata, session.FileId, null);
+            notifier.DetachRecoveryFile(session.Path, metadata, session.FileId, null);
             session.ValidateChain();
         }
 
@@ -1005,7 +1005,7 @@ namespace Sync
             RemoteItem existing = SafeFileOps.HasExpectedReparseTag(lease.Path) ? fileSystemPolicy.GetMetadata(lease.Path) : null;
             lease.Close();
             lease.Revalidate();
-            operations.ReportConflict(syncState.root, node.relative, remote, lease.fileId, existing);
+            operations.ConvertToAcceptedPlaceholder(syncState.root, node.relative, remote, lease.fileId, existing);
             lease.SetFilter(this.CreateIdentityPredicate(remote));
         }
 
@@ -1087,7 +1087,7 @@ namespace Sync
                     lease.Revalidate();
                     try
                     {
-                        operations.ReportConflict(syncState.root, node.relative, remote, lease.fileId, existing);
+                        operations.ConvertToAcceptedPlaceholder(syncState.root, node.relative, remote, lease.fileId, existing);
                         lease.SetFilter(this.CreateIdentityPredicate(remote));
                         return;
                     }
@@ -1119,7 +1119,7 @@ namespace Sync
                     }
                     session.Finish();
                     session.ValidateChain();
-                    fileSystemPolicy.CreatePlaceholder(syncState.root, node.relative, remote, hash, session.FileId);
+                    fileSystemPolicy.CommitUploaded(syncState.root, node.relative, remote, hash, session.FileId);
                     session.ValidateChain();
                     this.VerifyRemoteState(node, remote, path, session.FileId);
                 }

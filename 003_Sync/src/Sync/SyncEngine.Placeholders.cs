@@ -90,11 +90,11 @@ namespace Sync
                         {
                             await DownloadAsync(item.remote, token, false, null);
                         }
-                        // Handles are released before CreatePlaceholder, which works on the path;
+                        // Handles are released before CommitUploaded, which works on the path;
                         // ValidateChain is called again afterwards for the session.FileId handle.
                         session.Finish();
                         session.ValidateChain();
-                        fileSystemPolicy.CreatePlaceholder(syncState.root, item.relative, item.remote, hash, session.FileId);
+                        fileSystemPolicy.CommitUploaded(syncState.root, item.relative, item.remote, hash, session.FileId);
                         session.ValidateChain();
                         VerifyRemoteState(item, item.remote, path, session.FileId);
                         item.materializedRemote = null;
@@ -325,10 +325,10 @@ namespace Sync
                             throw new ServiceException(EncodedStringTable.Ga(), 0, 0);
                         }
                         string localPath = lease.Path;
-                        // The lease is closed before NotifyChange, which is passed the saved path
+                        // The lease is closed before DetachRecoveryFile, which is passed the saved path
                         // and the lease's file id.
                         lease.Close();
-                        notifier.NotifyChange(localPath, entry.remote, lease.fileId, null);
+                        notifier.DetachRecoveryFile(localPath, entry.remote, lease.fileId, null);
                         lease.SetFilter(null);
                     }
                     lease.MarkRecovered();

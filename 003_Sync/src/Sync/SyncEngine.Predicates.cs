@@ -878,10 +878,10 @@ namespace Sync {
                     return false;
                 // Throws if the file system policy cannot send removal notices. The check comes
                 // after all the matching tests, so a path that does not match never throws.
-                IFileNotifier notifier = (object)Context.Engine.fileSystemPolicy as IFileNotifier;
+                IFileNotifier notifier = Context.Engine.fileSystemPolicy as IFileNotifier;
                 if (notifier == null)
                     throw new ServiceException(EncodedStringTable.Ga(), 0, 0);
-                notifier.NotifyRemoval(path, Context.Remote.remote, fileId);
+                notifier.DetachRecoveryDirectory(path, Context.Remote.remote, fileId);
                 return true;
             }
         }

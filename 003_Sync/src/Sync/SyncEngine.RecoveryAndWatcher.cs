@@ -179,11 +179,11 @@ namespace Sync
                 }
                 if (context.IsFolder)
                 {
-                    notifier.NotifyRemoval(path, context.Remote, context.FileId);
+                    notifier.DetachRecoveryDirectory(path, context.Remote, context.FileId);
                 }
                 else
                 {
-                    notifier.NotifyChange(path, context.Remote, context.FileId, null);
+                    notifier.DetachRecoveryFile(path, context.Remote, context.FileId, null);
                 }
             }
             return true;

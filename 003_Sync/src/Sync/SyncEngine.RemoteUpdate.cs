@@ -27,21 +27,21 @@ namespace Sync
             finally { runLock.Release(); }
         }
 
-        private async Task<bool> TryApplyRemoteUpdateAsync(SyncNode frame, RemoteItem remote, string relative, CancellationToken token)
+        private async Task<bool> TryApplyRemoteUpdateAsync(SyncNode node, RemoteItem remote, string relative, CancellationToken token)
         {
             // Items that can't be deferred are downloaded in full before any local move or
             // conversion.
             if (!remote.canDeferDownload) await DownloadAsync(remote, token, false, null);
 
-            var model = fileSystemPolicy as IFileOperations ?? throw new ServiceException("onedrive-required", 0, 0);
+            var operations = fileSystemPolicy as IFileOperations ?? throw new ServiceException("onedrive-required", 0, 0);
             // The lease follows the item's file identity through moves; every Revalidate below
             // checks it still refers to the same file.
-            var matcher = new ParentFolderMatcher { Engine = this, Item = frame, Remote = remote };
-            var climber = SafeFileOps.OpenLease(syncState, frame, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, matcher.IsRecoverableLocalPath, true);
+            var matcher = new ParentFolderMatcher { Engine = this, Item = node, Remote = remote };
+            var lease = SafeFileOps.OpenLease(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, matcher.IsRecoverableLocalPath, true);
 
             try
             {
-                var folder = frame.relative;
+                var folder = node.relative;
                 var folderPath = SafeFileOps.CombineUnderRoot(syncState.root, relative);
 
                 if (folder != relative)
@@ -51,68 +51,68 @@ namespace Sync
                         // An existing target blocks the move unless it is the same path under
                         // case-insensitive comparison and the same file identity, which allows a
                         // case-only rename of this item.
-                        if (!(string.Equals(SafeFileOps.CombineUnderRoot(syncState.root, folder), folderPath, StringComparison.OrdinalIgnoreCase) && SafeFileOps.ReadFileIdentity(folderPath) == climber.fileId))
+                        if (!(string.Equals(SafeFileOps.CombineUnderRoot(syncState.root, folder), folderPath, StringComparison.OrdinalIgnoreCase) && SafeFileOps.ReadFileIdentity(folderPath) == lease.fileId))
                         {
                             RecordConflict("restore-conflict", relative);
                             return false;
                         }
                     }
 
-                    climber.MoveTo(relative);
-                    climber.VerifyState();
-                    frame.relative = relative;
+                    lease.MoveTo(relative);
+                    lease.VerifyState();
+                    node.relative = relative;
                 }
 
                 // The previous remote metadata is copied through JSON before it is overwritten, so
                 // an interrupted run still holds the last materialized version.
-                if (frame.materializedRemote == null) frame.materializedRemote = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(frame.remote));
-                frame.remote = remote;
+                if (node.materializedRemote == null) node.materializedRemote = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(node.remote));
+                node.remote = remote;
                 // First throws if no live node has the parent's remote id, so the parent must
                 // already be tracked before its children are written.
-                frame.parentKey = remote.parentId == null ? null : syncState.nodes.First(matcher.HasRemoteParentId).key;
+                node.parentKey = remote.parentId == null ? null : syncState.nodes.First(matcher.HasRemoteParentId).key;
 
                 // State is persisted before the placeholder conversion, so a crash after it leaves
                 // a record that the node was moved.
                 PersistState();
-                var source = fileSystemPolicy.GetMetadata(climber.Path);
-                // The handle is closed before reporting to the file system model, then
+                var source = fileSystemPolicy.GetMetadata(lease.Path);
+                // The handle is closed before reporting to the file system operations, then
                 // revalidated, so the item is still checked to be the same file.
-                climber.Close();
-                climber.Revalidate();
-                model.ReportConflict(syncState.root, frame.relative, remote, climber.fileId, source);
-                climber.SetFilter(CreateIdentityPredicate(remote));
+                lease.Close();
+                lease.Revalidate();
+                operations.ConvertToAcceptedPlaceholder(syncState.root, node.relative, remote, lease.fileId, source);
+                lease.SetFilter(CreateIdentityPredicate(remote));
 
-                frame.materializedRemote = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(remote));
+                node.materializedRemote = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(remote));
                 PersistState();
 
                 // The in-sync mark and the pinned attributes are applied only for pinned items or
                 // items being restored.
-                if (frame.pinned || frame.restorePending)
+                if (node.pinned || node.restorePending)
                 {
-                    climber.Close();
-                    climber.Revalidate();
-                    fileSystemPolicy.SetInSync(folderPath, frame.pinned);
-                    if (frame.pinned) await Task.Run(new LocalPathContext { Path = folderPath, Context = matcher }.HydratePath, token);
+                    lease.Close();
+                    lease.Revalidate();
+                    fileSystemPolicy.SetInSync(folderPath, node.pinned);
+                    if (node.pinned) await Task.Run(new LocalPathContext { Path = folderPath, Context = matcher }.HydratePath, token);
 
-                    climber.Revalidate();
-                    VerifyRemoteState(frame, remote, folderPath, climber.fileId);
+                    lease.Revalidate();
+                    VerifyRemoteState(node, remote, folderPath, lease.fileId);
                 }
 
                 // Clearing the snapshot marks the conversion as finished; while it is set, the
                 // node counts as half-written.
-                frame.materializedRemote = null;
-                if (frame.restorePending)
+                node.materializedRemote = null;
+                if (node.restorePending)
                 {
-                    frame.restorePending = false;
+                    node.restorePending = false;
                     // The node's restore operation, kept queued after it succeeded, is done now.
                     syncState.operations.RemoveAll(matcher.IsRestoreOperation);
                 }
 
                 PersistState();
-                climber.Revalidate();
+                lease.Revalidate();
                 return true;
             }
-            finally { climber.Dispose(); }
+            finally { lease.Dispose(); }
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Sync
                         throw new ServiceException(EncodedStringTable.GI(), 0, 0);
                     using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
                     {
-                        string tempLocal = filesOnDemandWorkspace.ResolveName(syncState.root, previousCreationTempRelative, previousRemote);
+                        string tempLocal = filesOnDemandWorkspace.CreateAcceptedPlaceholder(syncState.root, previousCreationTempRelative, previousRemote);
                         // The identity marker is bound to the resolved path so VerifyState can
                         // detect if the item was replaced while it was being completed.
                         applyTransaction.Bind(tempLocal, node.folder, CreateIdentityPredicate(previousRemote));
@@ -290,7 +290,7 @@ namespace Sync
                     // Unregistering is refused while any trash-related node remains.
                     if (syncState.nodes.Any(DelegateCache.Instance.HasPendingTransition))
                         throw new ServiceException(EncodedStringTable.iW(), 0, 0);
-                    fileSystemPolicy.Delete(syncState.root);
+                    fileSystemPolicy.Unregister(syncState.root);
                     syncState.unregistered = true;
                     SaveState();
                 }
