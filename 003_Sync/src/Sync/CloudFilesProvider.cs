@@ -666,7 +666,7 @@ namespace Sync
                 IntPtr p0,
                 IntPtr p1,
                 IntPtr p2,
-                long fileTime,
+                long offset,
                 long length,
                 long transferKey,
                 long requestKey)
@@ -677,7 +677,7 @@ namespace Sync
 
                 var info = new DownloadRequest
                 {
-                    FileTime = fileTime,
+                    Offset = offset,
                     Length = length,
                     TransferKey = transferKey,
                     RequestKey = requestKey
@@ -731,7 +731,7 @@ namespace Sync
                                 // Reports the failure to the platform as an empty transfer at the
                                 // request's offset, so the open does not hang. Errors from this
                                 // report are ignored because nothing further can be done.
-                                Provider.WriteChunk(info, fileTime, new byte[0], 0, -1073688812);
+                                Provider.WriteChunk(info, offset, new byte[0], 0, -1073688812);
                             }
                             catch
                             {
@@ -761,7 +761,7 @@ namespace Sync
                     LogHandler?.Invoke(EncodedStringTable.kR() + (exception is ServiceException serviceError ? serviceError.description : exception.GetType().Name));
                     try
                     {
-                        Provider.WriteChunk(info, fileTime, new byte[0], 0, -1073688812);
+                        Provider.WriteChunk(info, offset, new byte[0], 0, -1073688812);
                     }
                     catch
                     {

@@ -309,17 +309,17 @@ namespace Sync
 
         private async Task ProcessItemAsync(DownloadRequest request)
         {
-            RemoteItem requested = Utilities.DeserializeJson<RemoteItem>(request.remoteJson);
+            RemoteItem requested = Utilities.DeserializeJson<RemoteItem>(request.Identity);
             RemoteItem remote;
             CachedEntry entry;
-            if (creationRecords.TryGetValue(request.relative ?? EncodedStringTable.T(), out entry))
+            if (creationRecords.TryGetValue(request.RelativePath ?? EncodedStringTable.T(), out entry))
             {
                 remote = entry.Remote;
                 // A request for an item still being created is only served when its id, etag and
                 // recorded 24-length file identity all still match the file on disk.
                 if (requested == null || !Utilities.IsValidLength(entry.FileIdentity, 24) || remote == null
                     || requested.id != remote.id || requested.etag != remote.etag
-                    || SafeFileOps.ReadFileIdentity(SafeFileOps.CombineUnderRoot(syncState.root, request.relative)) != entry.FileIdentity)
+                    || SafeFileOps.ReadFileIdentity(SafeFileOps.CombineUnderRoot(syncState.root, request.RelativePath)) != entry.FileIdentity)
                     throw new ServiceException(EncodedStringTable.iw(), 0, 0);
             }
             else if (requested == null || !nodeIndex.TryGetValue(requested.id ?? EncodedStringTable.T(), out remote) || remote.etag != requested.etag)
@@ -329,23 +329,23 @@ namespace Sync
 
             // An offset equal to remote.bytes is allowed and yields an empty range; only offsets
             // beyond the end are rejected.
-            if (request.offset < 0L || request.length < 0L || request.offset > remote.bytes)
+            if (request.Offset < 0L || request.Length < 0L || request.Offset > remote.bytes)
                 throw new ServiceException(EncodedStringTable.iw(), 0, 0);
 
-            string blobLocal = await DownloadAsync(remote, request.cancellation, false, request.relative);
+            string blobLocal = await DownloadAsync(remote, request.CancellationToken, false, request.RelativePath);
             // checked makes an offset plus length past long.MaxValue throw instead of wrapping;
             // the end is then clamped to the blob size, so offset 100 and length 50 on a 120-byte
             // blob copies bytes 100 to 119.
-            long end = Math.Min(remote.bytes, checked(request.offset + request.length));
+            long end = Math.Min(remote.bytes, checked(request.Offset + request.Length));
             using (FileStream blobRead = new FileStream(blobLocal, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                blobRead.Position = request.offset;
+                blobRead.Position = request.Offset;
                 byte[] buffer = new byte[4194304];
-                long position = request.offset;
+                long position = request.Offset;
                 while (position < end)
                 {
-                    request.cancellation.ThrowIfCancellationRequested();
-                    int read = await blobRead.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, end - position), request.cancellation);
+                    request.CancellationToken.ThrowIfCancellationRequested();
+                    int read = await blobRead.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, end - position), request.CancellationToken);
                     // A zero read before reaching end means the downloaded blob is shorter than
                     // the remote size it was checked against, so the request fails rather than
                     // looping forever.
