@@ -102,11 +102,11 @@ namespace Sync
 
         /// <summary>
         /// Queues an upload of the locked file's body unless an identical one is already queued for
-        /// this node. The name must pass IsReservedName first.
+        /// this node. The name must pass HasAllowedSuffix first.
         /// </summary>
         private void RecordUploadedBody(SyncNode node, SafeFileOps.LockedSession session, string hash)
         {
-            if (!IsReservedName(session.FileName))
+            if (!HasAllowedSuffix(session.FileName))
             {
                 throw new ServiceException(EncodedStringTable.Da(), 0, 0);
             }
@@ -219,7 +219,7 @@ namespace Sync
                 this.RecordConflict(EncodedStringTable.cs(), node.relative);
                 return;
             }
-            if (!IsReservedName(node.relative))
+            if (!HasAllowedSuffix(node.relative))
             {
                 this.RecordConflict(EncodedStringTable.Da(), node.relative);
                 return;

@@ -419,22 +419,22 @@ namespace Sync {
             }
         }
 
-        private sealed class ReservedNameFilter
+        private sealed class AllowedSuffixFilter
         {
-            public string Suffix;
+            public string Name;
 
             /// <summary>
-            /// This checks whether Suffix ends with value, not whether value ends with Suffix.
+            /// This checks whether Name ends with value, not whether value ends with Name.
             /// </summary>
-            internal bool EndsWithSuffix(string value) => Suffix.EndsWith(value, StringComparison.OrdinalIgnoreCase);
+            internal bool EndsWithSuffix(string value) => Name.EndsWith(value, StringComparison.OrdinalIgnoreCase);
         }
 
         private sealed class ConflictKey
         {
-            public string FirstKey;
-            public string SecondKey;
+            public string Reason;
+            public string Relative;
 
-            internal bool MatchesKeys(CacheEntry entry) => entry.Message == FirstKey && entry.Relative == SecondKey;
+            internal bool MatchesKeys(CacheEntry entry) => entry.Message == Reason && entry.Relative == Relative;
         }
 
         private sealed class FolderPathMatcher

@@ -270,10 +270,10 @@ namespace Sync
 			SignalWake();
 		}
 
-		private static bool IsReservedName(string segment)
+		private static bool HasAllowedSuffix(string name)
 		{
-			ReservedNameFilter filter = new ReservedNameFilter();
-			filter.Suffix = segment;
+			AllowedSuffixFilter filter = new AllowedSuffixFilter();
+			filter.Name = name;
 			return new string[]
 			{
 				EncodedStringTable.by(), EncodedStringTable.Fr(), EncodedStringTable.FS(), EncodedStringTable.Fs(), EncodedStringTable.FT(), EncodedStringTable.Ft(), EncodedStringTable.Fa(), EncodedStringTable.FU(), EncodedStringTable.Fu(), EncodedStringTable.FV(),
@@ -285,13 +285,13 @@ namespace Sync
 			}.Any(filter.EndsWithSuffix);
 		}
 
-		private void RecordConflict(string folderRelative, string original)
+		private void RecordConflict(string reason, string relative)
 		{
 			ConflictKey conflictKey = new ConflictKey();
-			conflictKey.FirstKey = folderRelative;
-			conflictKey.SecondKey = original;
+			conflictKey.Reason = reason;
+			conflictKey.Relative = relative;
 			conflictRaised = true;
-			string text = conflictKey.FirstKey + EncodedStringTable.fR() + conflictKey.SecondKey;
+			string text = conflictKey.Reason + EncodedStringTable.fR() + conflictKey.Relative;
 			if (!syncState.conflicts.Contains(text))
 			{
 				syncState.conflicts.Add(text);
@@ -300,7 +300,7 @@ namespace Sync
 			// syncState.conflicts keeps every distinct conflict text.
 			if (issues.Count < 40 && !issues.Any(conflictKey.MatchesKeys))
 			{
-				issues.Add(new CacheEntry(EncodedStringTable.fr() + text, conflictKey.SecondKey, EncodedStringTable.T(), EncodedStringTable.cO(), conflictKey.FirstKey, 0L, DateTime.MinValue, 0L, 0L, DateTime.MinValue));
+				issues.Add(new CacheEntry(EncodedStringTable.fr() + text, conflictKey.Relative, EncodedStringTable.T(), EncodedStringTable.cO(), conflictKey.Reason, 0L, DateTime.MinValue, 0L, 0L, DateTime.MinValue));
 			}
 		}
 
@@ -601,9 +601,9 @@ namespace Sync
 					}
 					if (!match)
 					{
-						// A new file is only taken up when its name passes IsReservedName; any
+						// A new file is only taken up when its name passes HasAllowedSuffix; any
 						// other new file is recorded as a conflict and skipped.
-						if (!metadata.IsFolder && !IsReservedName(metadata.LeafName))
+						if (!metadata.IsFolder && !HasAllowedSuffix(metadata.LeafName))
 						{
 							RecordConflict(EncodedStringTable.Da(), metadata.Relative);
 							continue;
