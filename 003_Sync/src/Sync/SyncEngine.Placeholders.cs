@@ -284,7 +284,7 @@ namespace Sync
                             // The walked tree must hold the leased folder with the entry's identity,
                             // which is detached from the placeholder system; otherwise recovery stops
                             // with an error.
-                            if (!walker.Walk(new ContentWriter { Name = path, Context = new OrphanContext { Remote = entry, Path = lease, Engine = this } }.TryWriteContent, true))
+                            if (!walker.Walk(new RecoveryDirectoryDetacher { Name = path, Context = new OrphanContext { Entry = entry, Lease = lease, Engine = this } }.TryDetach, true))
                             {
                                 throw new ServiceException(EncodedStringTable.Gm(), 0, 0);
                             }

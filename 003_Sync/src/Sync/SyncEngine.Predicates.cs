@@ -714,8 +714,8 @@ namespace Sync {
             public string Etag;
 
             /// <summary>
-            /// Requires files-on-demand mode, a known remote, a path that passes check A, and a
-            /// path that fails check b. It then accepts the current placeholder if it matches the
+            /// Requires files-on-demand mode, a known remote, a path that passes IsPlaceholder, and
+            /// a path that fails IsHydrated. It then accepts the current placeholder if it matches the
             /// remote, the second remote, or the expected id with the supplied etag.
             /// </summary>
             internal bool IsFilesOnDemandMatch(string path)
@@ -772,7 +772,7 @@ namespace Sync {
             internal bool IsRemoteFileMatch(string path)
             {
                 // Placeholders are only checked in files-on-demand mode. Unlike
-                // IsFilesOnDemandMatch, this does not call check b.
+                // IsFilesOnDemandMatch, this does not call IsHydrated.
                 if (!Engine.fileSystemPolicy.FilesOnDemand || !Engine.fileSystemPolicy.IsPlaceholder(path))
                     return false;
                 RemoteItem current = Engine.fileSystemPolicy.GetMetadata(path);
@@ -851,17 +851,17 @@ namespace Sync {
 
         private sealed class OrphanContext
         {
-            public RecoveryEntry Remote;
-            public SafeFileOps.FileLease Path;
+            public RecoveryEntry Entry;
+            public SafeFileOps.FileLease Lease;
             public SyncEngine Engine;
 
             internal void HydratePath()
             {
-                Engine.fileSystemPolicy.Hydrate(Path.Path);
+                Engine.fileSystemPolicy.Hydrate(Lease.Path);
             }
         }
 
-        private sealed class ContentWriter
+        private sealed class RecoveryDirectoryDetacher
         {
             public string Name;
             public OrphanContext Context;
@@ -871,17 +871,17 @@ namespace Sync {
             /// whose identity still matches the recovery entry's remote item. Any other path is
             /// left alone and false is returned.
             /// </summary>
-            internal bool TryWriteContent(string path, string fileId, bool matched)
+            internal bool TryDetach(string path, string fileId, bool matched)
             {
-                if (!matched || !path.Equals(Name, StringComparison.OrdinalIgnoreCase) || fileId != Context.Path.fileId
-                    || !Context.Engine.CreateIdentityPredicate(Context.Remote.remote).Invoke(path))
+                if (!matched || !path.Equals(Name, StringComparison.OrdinalIgnoreCase) || fileId != Context.Lease.fileId
+                    || !Context.Engine.CreateIdentityPredicate(Context.Entry.remote).Invoke(path))
                     return false;
                 // Throws if the file system policy cannot send removal notices. The check comes
                 // after all the matching tests, so a path that does not match never throws.
                 IFileNotifier notifier = Context.Engine.fileSystemPolicy as IFileNotifier;
                 if (notifier == null)
                     throw new ServiceException(EncodedStringTable.Ga(), 0, 0);
-                notifier.DetachRecoveryDirectory(path, Context.Remote.remote, fileId);
+                notifier.DetachRecoveryDirectory(path, Context.Entry.remote, fileId);
                 return true;
             }
         }
