@@ -403,21 +403,21 @@ namespace Sync {
             return OpenFileCore(State, Node, AllowRootReparse, AllowChildReparse, Writable, false, null, false, false, false);
         }
 
-        internal static LockedSession OpenFileWithAncestorCheck(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, bool Writable = false) {
+        internal static LockedSession OpenUnpublishedFile(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, bool Writable = false) {
             return OpenFileCore(State, Node, AllowRootReparse, AllowChildReparse, Writable, false, null, false, true, false);
         }
 
-        internal static LockedSession OpenFileChecked(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowFileReparse, bool Writable = true) {
+        internal static LockedSession OpenPlaceholder(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowFileReparse, bool Writable = true) {
             Ensure(AllowFileReparse != null, EncodedStringTable.bB());
             return OpenFileCore(State, Node, AllowRootReparse, AllowChildReparse, Writable, false, AllowFileReparse, true, false, false);
         }
 
-        internal static LockedSession OpenFileCheckedLoose(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowFileReparse, bool Writable = false) {
+        internal static LockedSession OpenUnpublishedPlaceholder(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowFileReparse, bool Writable = false) {
             Ensure(AllowFileReparse != null, EncodedStringTable.bB());
             return OpenFileCore(State, Node, AllowRootReparse, AllowChildReparse, Writable, false, AllowFileReparse, true, true, false);
         }
 
-        internal static LockedSession OpenFileForWrite(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowFileReparse = null, bool Writable = false) {
+        internal static LockedSession OpenCanonicalBackup(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowFileReparse = null, bool Writable = false) {
             return OpenFileCore(State, Node, AllowRootReparse, AllowChildReparse, Writable, true, AllowFileReparse, false, false, false);
         }
 
@@ -1016,7 +1016,7 @@ namespace Sync {
             }
         }
 
-        internal static string WriteFile(SyncState State, string Relative, string Reason, Stream Source, long Length, string Sha256, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse) {
+        internal static string WriteRecoveryFile(SyncState State, string Relative, string Reason, Stream Source, long Length, string Sha256, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse) {
             using (VaultStore Store = new VaultStore(State, AllowRootReparse, AllowChildReparse)) {
                 Tuple<SafeFileHandle, string> Folder = Store.CreateRecoveryFolder(Relative, Reason);
                 string Name = Path.GetFileName(CombineUnderRoot(Store.rootPath, Relative));
@@ -1196,9 +1196,9 @@ namespace Sync {
             }
         }
 
-        internal static string WriteNamedFile(SyncState State, string Relative, string Reason, Stream Source, long Length, string Sha256, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, string RemoteId) {
+        internal static string WriteStoredFile(SyncState State, string Relative, string Reason, Stream Source, long Length, string Sha256, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, string RemoteId) {
             if (RemoteId == null) {
-                return WriteFile(State, Relative, Reason, Source, Length, Sha256, AllowRootReparse, AllowChildReparse);
+                return WriteRecoveryFile(State, Relative, Reason, Source, Length, Sha256, AllowRootReparse, AllowChildReparse);
             }
             Ensure(Source != null && Source.CanRead && Source.CanSeek && Source.Length == Length, EncodedStringTable.bR());
             using (VaultStore Store = new VaultStore(State, AllowRootReparse, AllowChildReparse)) {

@@ -418,15 +418,15 @@ namespace Sync
             {
                 if (!onDemand)
                 {
-                    return SafeFileOps.OpenFileWithAncestorCheck(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, forWrite);
+                    return SafeFileOps.OpenUnpublishedFile(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, forWrite);
                 }
-                return SafeFileOps.OpenFileCheckedLoose(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
+                return SafeFileOps.OpenUnpublishedPlaceholder(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
             }
             if (!onDemand)
             {
                 return SafeFileOps.OpenFile(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, forWrite);
             }
-            return SafeFileOps.OpenFileChecked(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
+            return SafeFileOps.OpenPlaceholder(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
         }
 
         /// <summary>
@@ -586,7 +586,7 @@ namespace Sync
                         this.EnsureHydrated(current);
                     }
                 }
-                using (SafeFileOps.LockedSession target = SafeFileOps.OpenFileForWrite(
+                using (SafeFileOps.LockedSession target = SafeFileOps.OpenCanonicalBackup(
                     syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node), false))
                 {
                     this.EnsureHydrated(target);
@@ -694,7 +694,7 @@ namespace Sync
                 }
                 else
                 {
-                    SafeFileOps.WriteFile(
+                    SafeFileOps.WriteRecoveryFile(
                         this.syncState, conflictRelative, reason, stream, stream.Length, bodyOperation.sha256, fileSystemPolicy.IsPinned,
                         fileSystemPolicy.IsPlaceholder);
                 }

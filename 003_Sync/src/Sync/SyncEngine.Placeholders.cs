@@ -233,7 +233,7 @@ namespace Sync
                 }
                 else if (node.canonicalBackup != null)
                 {
-                    using (var session = SafeFileOps.OpenFileForWrite(syncState, node, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), CreateMatchPredicate(node, null), true))
+                    using (var session = SafeFileOps.OpenCanonicalBackup(syncState, node, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), CreateMatchPredicate(node, null), true))
                     {
                         EvictIfPlaceholder(session);
                         using (var stream = new FileStream(stagedPath, FileMode.Open, FileAccess.Read, FileShare.Read))

@@ -251,7 +251,7 @@ namespace Sync
                             throw new ServiceException(EncodedStringTable.cw(), 0, 0);
                         }
                         stream.Position = 0L;
-                        SafeFileOps.WriteNamedFile(syncState, bodyMatcher.Item.relative, EncodedStringTable.Gl() + operation.opId, stream, stream.Length, operation.sha256, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, operation.opId);
+                        SafeFileOps.WriteStoredFile(syncState, bodyMatcher.Item.relative, EncodedStringTable.Gl() + operation.opId, stream, stream.Length, operation.sha256, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, operation.opId);
                     }
                 }
             }
