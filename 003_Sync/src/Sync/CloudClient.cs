@@ -239,7 +239,7 @@ namespace Sync {
                 if (actual != f.etag || response.Headers.ETag?.Tag?.Trim('"') != f.etag || !Utilities.IsValidLength(expected, 64) || (f.sha256 != null && f.sha256 != expected)) throw new ServiceException("Server file identity is invalid.", 0, 0);
                 // Size caps: 96 MiB (100663296 bytes) for pdf items, 40 MiB (41943040 bytes) for
                 // all others.
-                long limit = f.kind == "pdf" ? 100663296L : 41943040L;
+                long limit = f.kind == "pdf" ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes;
                 if (response.Content.Headers.ContentLength > limit) throw new ServiceException("Download exceeds the plan limit.", 0, 0);
                 // A unique part-file name keeps parallel downloads of the same entry from writing
                 // to one file. CreateNew fails instead of overwriting.

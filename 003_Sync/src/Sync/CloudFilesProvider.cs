@@ -406,7 +406,7 @@ namespace Sync
                 !Utilities.IsValidLength(item.id, 32) ||
                 !Utilities.IsValidLength(item.etag, 64) ||
                 item.bytes < 0 ||
-                item.bytes > 100663296L)
+                item.bytes > Utilities.MaxSessionBytes)
                 throw new ServiceException(EncodedStringTable.GR(), 0, 0);
             if (!System.DateTime.TryParse(
                 item.modifiedAt,

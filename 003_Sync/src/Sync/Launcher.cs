@@ -34,7 +34,7 @@ namespace Sync
                 // as the store.
                 Console.WriteLine(Utilities.SerializeJson(new DeploymentProfile<string, string, string, string, bool, long, long, string, bool>(
                     EncodedStringTable.Cc(), typeof(Launcher).Assembly.GetName().Version.ToString(),
-                    EncodedStringTable.bv(), EncodedStringTable.CD(), true, 41943040L, 100663296L, EncodedStringTable.Cd(), true)));
+                    EncodedStringTable.bv(), EncodedStringTable.CD(), true, Utilities.MaxPayloadBytes, Utilities.MaxSessionBytes, EncodedStringTable.Cd(), true)));
                 return 0;
             }
             if (args.Length == 4 && args[0] == EncodedStringTable.CE() && args[2] == EncodedStringTable.Ce())
@@ -53,7 +53,7 @@ namespace Sync
                     // Exit code 2 means the target lies outside that ancestor, no such ancestor
                     // exists, or the source is larger than 96 MiB.
                     if (store == null || !target.StartsWith(store + Path.DirectorySeparatorChar,
-                        StringComparison.OrdinalIgnoreCase) || new FileInfo(source).Length > 100663296L) return 2;
+                        StringComparison.OrdinalIgnoreCase) || new FileInfo(source).Length > Utilities.MaxSessionBytes) return 2;
                     File.WriteAllText(target, Utilities.SerializeJson(new StatusMessage<bool, string>(true, File.ReadAllText(source))));
                     return 0;
                 }

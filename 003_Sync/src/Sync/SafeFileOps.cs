@@ -671,7 +671,7 @@ namespace Sync {
                         // Input is capped at 100663296 bytes (96 MiB). The stream must be
                         // seekable, because it is rewound to 0 and its total length is checked
                         // against the declared one.
-                        Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= 100663296L && Utilities.IsValidLength(Sha256, 64) && Source.Length == Length, EncodedStringTable.HT());
+                        Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= Utilities.MaxSessionBytes && Utilities.IsValidLength(Sha256, 64) && Source.Length == Length, EncodedStringTable.HT());
                         Source.Position = 0L;
                         Revalidate();
                         string TempName = EncodedStringTable.gS() + Utilities.NewGuidString() + EncodedStringTable.ae();
@@ -907,7 +907,7 @@ namespace Sync {
             foreach (RemoteItem Item in Items.OrderBy(Candidate => Candidate.id, StringComparer.Ordinal)) {
                 // Limits depend on the kind: 100663296 bytes (96 MiB) for the bI kind and 41943040
                 // (40 MiB) otherwise. Ids, etags and hashes must all have their fixed lengths.
-                if (!Utilities.IsValidLength(Item.id, 32) || !Utilities.IsValidLength(Item.etag, 64) || Item.parentId != null && !Utilities.IsValidLength(Item.parentId, 32) || !new[] { EncodedStringTable.bh(), EncodedStringTable.bI(), EncodedStringTable.bi() }.Contains(Item.kind) || Item.bytes < 0L || Item.bytes > (Item.kind == EncodedStringTable.bI() ? 100663296L : 41943040L) || Item.sha256 != null && !Utilities.IsValidLength(Item.sha256, 64)) {
+                if (!Utilities.IsValidLength(Item.id, 32) || !Utilities.IsValidLength(Item.etag, 64) || Item.parentId != null && !Utilities.IsValidLength(Item.parentId, 32) || !new[] { EncodedStringTable.bh(), EncodedStringTable.bI(), EncodedStringTable.bi() }.Contains(Item.kind) || Item.bytes < 0L || Item.bytes > (Item.kind == EncodedStringTable.bI() ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes) || Item.sha256 != null && !Utilities.IsValidLength(Item.sha256, 64)) {
                     throw new ServiceException(EncodedStringTable.bJ(), 0, 0);
                 }
                 ResolveName(Item);
@@ -1958,7 +1958,7 @@ namespace Sync {
             }
 
             internal Tuple<string, string> WriteStream(SafeFileHandle Folder, string FolderPath, string Name, Stream Source, long Length, string Sha256) {
-                Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= 100663296L && Source.Length == Length && Utilities.IsValidLength(Sha256, 64), EncodedStringTable.bR());
+                Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= Utilities.MaxSessionBytes && Source.Length == Length && Utilities.IsValidLength(Sha256, 64), EncodedStringTable.bR());
                 Validate();
                 ValidateLeafName(Name);
                 string TempName = EncodedStringTable.gS() + Utilities.NewGuidString() + EncodedStringTable.ae();
@@ -2016,7 +2016,7 @@ namespace Sync {
             }
 
             internal Tuple<SafeFileHandle, string> OpenStoredFolder(string OriginalRelative, string Reason, string RemoteId, long Length, string Sha256) {
-                Ensure(Utilities.IsValidLength(RemoteId, 32) && Utilities.IsValidLength(Sha256, 64) && Length >= 0L && Length <= 100663296L && !string.IsNullOrWhiteSpace(Reason) && Reason.Length <= 1024, EncodedStringTable.gu());
+                Ensure(Utilities.IsValidLength(RemoteId, 32) && Utilities.IsValidLength(Sha256, 64) && Length >= 0L && Length <= Utilities.MaxSessionBytes && !string.IsNullOrWhiteSpace(Reason) && Reason.Length <= 1024, EncodedStringTable.gu());
                 CombineUnderRoot(rootPath, OriginalRelative);
                 Validate();
                 SafeFileHandle RecoveryRoot = OpenRelative(RootHandle, EncodedStringTable.BL(), 1048736u, 3u, 3u, true);

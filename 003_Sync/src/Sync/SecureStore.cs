@@ -181,7 +181,7 @@ namespace Sync
                 throw new ServiceException(EncodedStringTable.bY(), 0, 0);
             // Names with the matching extension may be up to 96 MiB (100663296 bytes); all others
             // up to 40 MiB (41943040 bytes).
-            var limit = name.EndsWith(EncodedStringTable.by(), StringComparison.OrdinalIgnoreCase) ? 100663296L : 41943040L;
+            var limit = name.EndsWith(EncodedStringTable.by(), StringComparison.OrdinalIgnoreCase) ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes;
             if (source.Length > limit) throw new ServiceException(EncodedStringTable.bZ(), 0, 0);
             source.Position = 0;
             var key = Utilities.NewGuidString() + EncodedStringTable.bx();
