@@ -157,13 +157,13 @@ namespace Sync
             }
         }
 
-        internal string ResolveEntryPath(string blob, string key)
+        internal string ResolveEntryPath(string id, string etag)
         {
             // Both parts are length-checked and must be bare names with no path parts before they
             // join into a file name under the entry folder.
-            if (!Utilities.IsValidLength(blob, 32) || !Utilities.IsValidLength(key, 64)
-                || blob != Path.GetFileName(blob) || key != Path.GetFileName(key)) throw new ServiceException(EncodedStringTable.bX(), 0, 0);
-            return Path.Combine(EntryDirectory, blob + EncodedStringTable.Be() + key + EncodedStringTable.bx());
+            if (!Utilities.IsValidLength(id, 32) || !Utilities.IsValidLength(etag, 64)
+                || id != Path.GetFileName(id) || etag != Path.GetFileName(etag)) throw new ServiceException(EncodedStringTable.bX(), 0, 0);
+            return Path.Combine(EntryDirectory, id + EncodedStringTable.Be() + etag + EncodedStringTable.bx());
         }
 
         internal string StoreFile(string source, out string hash)
