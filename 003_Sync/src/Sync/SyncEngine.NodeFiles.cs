@@ -21,19 +21,19 @@ namespace Sync
                 this.RecordConflict(EncodedStringTable.fW(), entry.Relative);
                 return false;
             }
-            if (!(fileSystemPolicy is IFileNotifier notifier)) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
+            if (!(provider is IFileNotifier notifier)) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
             string path = SafeFileOps.CombineUnderRoot(syncState.root, entry.Relative);
-            RemoteItem remote = fileSystemPolicy.GetMetadata(path);
+            RemoteItem remote = provider.GetMetadata(path);
             // Looks for a node bound to this remote id whose file id differs from this entry's
             // checksum. That node's file id points to the entry the change is taken from.
             SyncNode node = remote == null ? null : syncState.nodes.FirstOrDefault(candidate => candidate.remote != null && candidate.remote.id == remote.id && candidate.fileId != entry.FileId);
             FileEntry other = node == null ? null : entries.FirstOrDefault(candidate => candidate.FileId == node.fileId);
             // Both paths must resolve to the same remote id at this moment. If the other entry is
             // missing or now maps elsewhere, nothing is written.
-            if (other == null || fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, other.Relative))?.id != remote.id) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
+            if (other == null || provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, other.Relative))?.id != remote.id) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
             try
             {
-                using (SafeFileOps.IdentityMarker marker = SafeFileOps.CreateIdentityMarker(syncState, entry.Relative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
+                using (SafeFileOps.IdentityMarker marker = SafeFileOps.CreateIdentityMarker(syncState, entry.Relative, provider.IsPinned, provider.IsPlaceholder))
                 {
                     // The predicate requires the path to still carry the id and etag read above.
                     // If the server item changed in between, the marker is not written under a
@@ -173,8 +173,8 @@ namespace Sync
         /// </summary>
         private void VerifyRemoteState(SyncNode node, RemoteItem remote, string path, string fileId)
         {
-            RemoteItem metadata = fileSystemPolicy.GetMetadata(path);
-            if (SafeFileOps.ReadFileIdentity(path) != fileId || !fileSystemPolicy.IsPlaceholder(path) || metadata == null || metadata.id != remote.id ||
+            RemoteItem metadata = provider.GetMetadata(path);
+            if (SafeFileOps.ReadFileIdentity(path) != fileId || !provider.IsPlaceholder(path) || metadata == null || metadata.id != remote.id ||
                 metadata.etag != remote.etag)
             {
                 throw new ServiceException(EncodedStringTable.fX(), 0, 0);
@@ -232,9 +232,9 @@ namespace Sync
                     this.RecordUploadedBody(node, session, hash);
                     // After its body is queued, an on-demand placeholder is unpinned so the
                     // provider may dehydrate it.
-                    if (fileSystemPolicy.FilesOnDemand && fileSystemPolicy.IsPlaceholder(session.Path))
+                    if (provider.FilesOnDemand && provider.IsPlaceholder(session.Path))
                     {
-                        fileSystemPolicy.SetPinned(session.Path, false);
+                        provider.SetPinned(session.Path, false);
                     }
                     session.Revalidate();
                 }
@@ -388,7 +388,7 @@ namespace Sync
             string retiredEtag = node.restorePending ? node.retiredIdentityEtag : null;
             return path =>
             {
-                RemoteItem metadata = this.fileSystemPolicy.GetMetadata(path);
+                RemoteItem metadata = this.provider.GetMetadata(path);
                 if (metadata == null)
                 {
                     // A path with no metadata never matches.
@@ -403,7 +403,7 @@ namespace Sync
 
         private bool IsOnDemandFile(string path)
         {
-            return fileSystemPolicy.FilesOnDemand && SafeFileOps.HasExpectedReparseTag(path) && fileSystemPolicy.IsPlaceholder(path);
+            return provider.FilesOnDemand && SafeFileOps.HasExpectedReparseTag(path) && provider.IsPlaceholder(path);
         }
 
         /// <summary>
@@ -418,15 +418,15 @@ namespace Sync
             {
                 if (!onDemand)
                 {
-                    return SafeFileOps.OpenUnpublishedFile(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, forWrite);
+                    return SafeFileOps.OpenUnpublishedFile(syncState, node, provider.IsPinned, provider.IsPlaceholder, forWrite);
                 }
-                return SafeFileOps.OpenUnpublishedPlaceholder(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
+                return SafeFileOps.OpenUnpublishedPlaceholder(syncState, node, provider.IsPinned, provider.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
             }
             if (!onDemand)
             {
-                return SafeFileOps.OpenFile(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, forWrite);
+                return SafeFileOps.OpenFile(syncState, node, provider.IsPinned, provider.IsPlaceholder, forWrite);
             }
-            return SafeFileOps.OpenPlaceholder(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
+            return SafeFileOps.OpenPlaceholder(syncState, node, provider.IsPinned, provider.IsPlaceholder, this.CreateMatchPredicate(node, expected), forWrite);
         }
 
         /// <summary>
@@ -436,7 +436,7 @@ namespace Sync
         {
             if (IsOnDemandFile(session.Path))
             {
-                fileSystemPolicy.SetInSync(session.Path, true);
+                provider.SetInSync(session.Path, true);
                 session.Revalidate();
             }
         }
@@ -448,7 +448,7 @@ namespace Sync
         private void HydrateFile(SyncNode node, RemoteItem remote, string hash)
         {
             string path = SafeFileOps.CombineUnderRoot(syncState.root, node.relative);
-            if (fileSystemPolicy.FilesOnDemand && !fileSystemPolicy.IsPlaceholder(path))
+            if (provider.FilesOnDemand && !provider.IsPlaceholder(path))
             {
                 return;
             }
@@ -458,13 +458,13 @@ namespace Sync
                 {
                     return;
                 }
-                if (fileSystemPolicy.FilesOnDemand)
+                if (provider.FilesOnDemand)
                 {
                     // All handles are released before the placeholder is recreated, and the result
                     // is checked against the remote right after.
                     session.Finish();
                     session.ValidateChain();
-                    fileSystemPolicy.CommitUploaded(syncState.root, node.relative, remote, hash, node.fileId);
+                    provider.CommitUploaded(syncState.root, node.relative, remote, hash, node.fileId);
                     session.ValidateChain();
                     this.VerifyRemoteState(node, remote, path, node.fileId);
                 }
@@ -484,11 +484,11 @@ namespace Sync
             {
                 return;
             }
-            if (!(fileSystemPolicy is IFileNotifier notifier))
+            if (!(provider is IFileNotifier notifier))
             {
                 throw new ServiceException(EncodedStringTable.Ga(), 0, 0);
             }
-            RemoteItem metadata = fileSystemPolicy.GetMetadata(session.Path);
+            RemoteItem metadata = provider.GetMetadata(session.Path);
             if (metadata == null)
             {
                 throw new ServiceException(EncodedStringTable.GB(), 0, 0);
@@ -587,7 +587,7 @@ namespace Sync
                     }
                 }
                 using (SafeFileOps.LockedSession target = SafeFileOps.OpenCanonicalBackup(
-                    syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node), false))
+                    syncState, node, provider.IsPinned, provider.IsPlaceholder, this.CreateMatchPredicate(node), false))
                 {
                     this.EnsureHydrated(target);
                     if (stagedExists)
@@ -639,7 +639,7 @@ namespace Sync
             string conflictRelative = this.BuildConflictName(node.relative);
             if (File.Exists(path))
             {
-                if (fileSystemPolicy.FilesOnDemand && fileSystemPolicy.IsPlaceholder(path) && fileSystemPolicy.IsHydrated(path))
+                if (provider.FilesOnDemand && provider.IsPlaceholder(path) && provider.IsHydrated(path))
                 {
                     this.RecordConflict(reason, node.relative);
                     return;
@@ -670,7 +670,7 @@ namespace Sync
                 if (keepCopy)
                 {
                     Tuple<string, string> written =
-                        SafeFileOps.WriteFileToDirectory(syncState, conflictRelative, stream, stream.Length, bodyOperation.sha256, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder);
+                        SafeFileOps.WriteFileToDirectory(syncState, conflictRelative, stream, stream.Length, bodyOperation.sha256, provider.IsPinned, provider.IsPlaceholder);
                     SyncNode copy = new SyncNode
                     {
                         key = Utilities.NewGuidString(),
@@ -695,8 +695,8 @@ namespace Sync
                 else
                 {
                     SafeFileOps.WriteRecoveryFile(
-                        this.syncState, conflictRelative, reason, stream, stream.Length, bodyOperation.sha256, fileSystemPolicy.IsPinned,
-                        fileSystemPolicy.IsPlaceholder);
+                        this.syncState, conflictRelative, reason, stream, stream.Length, bodyOperation.sha256, provider.IsPinned,
+                        provider.IsPlaceholder);
                 }
             }
             // The original node is reset to unhydrated with no local hash.
@@ -827,7 +827,7 @@ namespace Sync
             if (node.recoveryPendingKind != EncodedStringTable.fY())
             {
                 return SafeFileOps.OpenRecoverySession(
-                    syncState, node, this.fileSystemPolicy.IsPinned, this.fileSystemPolicy.IsPlaceholder, this.CreateMatchPredicate(node), false);
+                    syncState, node, this.provider.IsPinned, this.provider.IsPlaceholder, this.CreateMatchPredicate(node), false);
             }
             string relative = node.relative;
             try
@@ -970,7 +970,7 @@ namespace Sync
             RemoteItem expected = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson((object)remote));
             return path =>
             {
-                RemoteItem metadata = this.fileSystemPolicy.GetMetadata(path);
+                RemoteItem metadata = this.provider.GetMetadata(path);
                 return metadata != null && expected != null && metadata.id == expected.id && metadata.etag == expected.etag;
             };
         }
@@ -980,12 +980,12 @@ namespace Sync
         /// </summary>
         private void ReleasePlaceholder(SyncNode node, RemoteItem remote)
         {
-            if (!fileSystemPolicy.FilesOnDemand)
+            if (!provider.FilesOnDemand)
             {
                 return;
             }
-            using (SafeFileOps.FileLease lease = SafeFileOps.OpenLease(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder,
-                path => this.IsSameRemoteIdentity(node, this.fileSystemPolicy.GetMetadata(path)), false))
+            using (SafeFileOps.FileLease lease = SafeFileOps.OpenLease(syncState, node, provider.IsPinned, provider.IsPlaceholder,
+                path => this.IsSameRemoteIdentity(node, this.provider.GetMetadata(path)), false))
             {
                 this.ApplyProviderPlaceholder(node, remote, lease);
                 this.PersistState();
@@ -998,11 +998,11 @@ namespace Sync
             // Existing metadata is read only from a file with the expected reparse tag. The lease
             // is closed and revalidated before the provider call, and the filter then expects the
             // new identity.
-            if (!(fileSystemPolicy is IFileOperations operations))
+            if (!(provider is IFileOperations operations))
             {
                 throw new ServiceException(EncodedStringTable.GI(), 0, 0);
             }
-            RemoteItem existing = SafeFileOps.HasExpectedReparseTag(lease.Path) ? fileSystemPolicy.GetMetadata(lease.Path) : null;
+            RemoteItem existing = SafeFileOps.HasExpectedReparseTag(lease.Path) ? provider.GetMetadata(lease.Path) : null;
             lease.Close();
             lease.Revalidate();
             operations.ConvertToAcceptedPlaceholder(syncState.root, node.relative, remote, lease.fileId, existing);
@@ -1075,13 +1075,13 @@ namespace Sync
             string path = lease.Path;
             try
             {
-                if (fileSystemPolicy.IsHydrated(path))
+                if (provider.IsHydrated(path))
                 {
-                    if (!(fileSystemPolicy is IFileOperations operations))
+                    if (!(provider is IFileOperations operations))
                     {
                         throw new ServiceException(EncodedStringTable.GI(), 0, 0);
                     }
-                    RemoteItem existing = fileSystemPolicy.GetMetadata(path);
+                    RemoteItem existing = provider.GetMetadata(path);
                     lease.Close();
                     closed = true;
                     lease.Revalidate();
@@ -1093,7 +1093,7 @@ namespace Sync
                     }
                     catch (ServiceException error)
                     {
-                        if (fileSystemPolicy.IsHydrated(path))
+                        if (provider.IsHydrated(path))
                         {
                             this.RecordConflict(error.description, node.relative);
                             return;
@@ -1119,7 +1119,7 @@ namespace Sync
                     }
                     session.Finish();
                     session.ValidateChain();
-                    fileSystemPolicy.CommitUploaded(syncState.root, node.relative, remote, hash, session.FileId);
+                    provider.CommitUploaded(syncState.root, node.relative, remote, hash, session.FileId);
                     session.ValidateChain();
                     this.VerifyRemoteState(node, remote, path, session.FileId);
                 }

@@ -17,7 +17,7 @@ namespace Sync
         /// </summary>
         public async Task ScanAsync(CancellationToken token)
         {
-            if (!fileSystemPolicy.FilesOnDemand)
+            if (!provider.FilesOnDemand)
             {
                 throw new ServiceException(EncodedStringTable.cW(), 0, 0);
             }
@@ -38,13 +38,13 @@ namespace Sync
                     string path = SafeFileOps.CombineUnderRoot(syncState.root, item.relative);
                     // A missing path or a remote hash that is not exactly 64 characters ends
                     // this pass for the node, and it is left as is.
-                    if (!fileSystemPolicy.Exists(path) || !Utilities.IsValidLength(item.remote.sha256, 64))
+                    if (!provider.Exists(path) || !Utilities.IsValidLength(item.remote.sha256, 64))
                     {
                         continue;
                     }
                     // Hydrated items take the lease path, which never rehashes the file and relies
                     // on recorded hashes.
-                    if (fileSystemPolicy.IsHydrated(path))
+                    if (provider.IsHydrated(path))
                     {
                         var expected = item.materializedRemote ?? item.remote;
                         // The materialized remote must agree with the current remote on kind, size
@@ -54,7 +54,7 @@ namespace Sync
                         {
                             continue;
                         }
-                        using (var lease = SafeFileOps.OpenLease(syncState, item, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), (string candidate) => candidate == SafeFileOps.CombineUnderRoot(syncState.root, item.relative), false))
+                        using (var lease = SafeFileOps.OpenLease(syncState, item, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), (string candidate) => candidate == SafeFileOps.CombineUnderRoot(syncState.root, item.relative), false))
                         {
                             // When the remote cannot defer download, the content is fetched before
                             // the placeholder is applied.
@@ -94,7 +94,7 @@ namespace Sync
                         // ValidateChain is called again afterwards for the session.FileId handle.
                         session.Finish();
                         session.ValidateChain();
-                        fileSystemPolicy.CommitUploaded(syncState.root, item.relative, item.remote, hash, session.FileId);
+                        provider.CommitUploaded(syncState.root, item.relative, item.remote, hash, session.FileId);
                         session.ValidateChain();
                         VerifyRemoteState(item, item.remote, path, session.FileId);
                         item.materializedRemote = null;
@@ -145,9 +145,9 @@ namespace Sync
                     // A full file that is not a placeholder is hashed, and its body is recorded
                     // when it differs from the remote or the remote has no hash. It is never
                     // marked in sync here.
-                    if (fileSystemPolicy.FilesOnDemand && File.Exists(path) && !fileSystemPolicy.IsPlaceholder(path))
+                    if (provider.FilesOnDemand && File.Exists(path) && !provider.IsPlaceholder(path))
                     {
-                        using (var session = SafeFileOps.OpenFile(syncState, item, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), false))
+                        using (var session = SafeFileOps.OpenFile(syncState, item, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), false))
                         {
                             string hash = ComputeStreamHash(session);
                             if (item.remote.sha256 == null || hash != item.remote.sha256)
@@ -157,16 +157,16 @@ namespace Sync
                         }
                         continue;
                     }
-                    fileSystemPolicy.SetInSync(path, keepPinned);
+                    provider.SetInSync(path, keepPinned);
                     SaveState();
                     // Unpinning then pinning makes the platform re-evaluate hydration for an
                     // already pinned file. This runs on the thread pool and honours the token.
-                    if (keepPinned && fileSystemPolicy.FilesOnDemand)
+                    if (keepPinned && provider.FilesOnDemand)
                     {
                         await Task.Run(() =>
                         {
-                            fileSystemPolicy.SetPinned(path, false);
-                            fileSystemPolicy.SetPinned(path, true);
+                            provider.SetPinned(path, false);
+                            provider.SetPinned(path, true);
                         }, token);
                     }
                 }
@@ -233,7 +233,7 @@ namespace Sync
                 }
                 else if (node.canonicalBackup != null)
                 {
-                    using (var session = SafeFileOps.OpenCanonicalBackup(syncState, node, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), CreateMatchPredicate(node, null), true))
+                    using (var session = SafeFileOps.OpenCanonicalBackup(syncState, node, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), CreateMatchPredicate(node, null), true))
                     {
                         EvictIfPlaceholder(session);
                         using (var stream = new FileStream(stagedPath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -273,13 +273,13 @@ namespace Sync
                 {
                     continue;
                 }
-                using (var lease = SafeFileOps.OpenOrphanLease(syncState, entry, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), CreateIdentityPredicate(entry.remote)))
+                using (var lease = SafeFileOps.OpenOrphanLease(syncState, entry, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), CreateIdentityPredicate(entry.remote)))
                 {
                     if (entry.remote.kind == EncodedStringTable.bh())
                     {
                         string path = lease.Path;
                         lease.Close();
-                        using (var walker = SafeFileOps.OpenTreeWalker(syncState, path, new Func<string, bool>(fileSystemPolicy.IsPinned), new Func<string, bool>(fileSystemPolicy.IsPlaceholder), lease.fileId))
+                        using (var walker = SafeFileOps.OpenTreeWalker(syncState, path, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), lease.fileId))
                         {
                             // The walked tree must hold the leased folder with the entry's identity,
                             // which is detached from the placeholder system; otherwise recovery stops
@@ -302,24 +302,24 @@ namespace Sync
                     // placeholders; others are just marked recovered.
                     if (SafeFileOps.HasExpectedReparseTag(lease.Path))
                     {
-                        fileSystemPolicy.SetInSync(lease.Path, true);
-                        if (fileSystemPolicy.IsHydrated(lease.Path))
+                        provider.SetInSync(lease.Path, true);
+                        if (provider.IsHydrated(lease.Path))
                         {
                             await DownloadAsync(entry.remote, token, false, null);
                             await Task.Run(() =>
                             {
-                                fileSystemPolicy.SetPinned(lease.Path, false);
-                                fileSystemPolicy.SetPinned(lease.Path, true);
+                                provider.SetPinned(lease.Path, false);
+                                provider.SetPinned(lease.Path, true);
                             }, token);
                         }
                         // The file must be dehydrated after the pin cycle, or recovery fails
                         // rather than leaving a full copy in sync.
-                        if (fileSystemPolicy.IsHydrated(lease.Path))
+                        if (provider.IsHydrated(lease.Path))
                         {
                             throw new ServiceException(EncodedStringTable.DD(), 0, 0);
                         }
                         lease.VerifyState();
-                        IFileNotifier notifier = fileSystemPolicy as IFileNotifier;
+                        IFileNotifier notifier = provider as IFileNotifier;
                         if (notifier == null)
                         {
                             throw new ServiceException(EncodedStringTable.Ga(), 0, 0);
@@ -341,7 +341,7 @@ namespace Sync
 
         private async Task RefreshPlaceholdersAsync(SyncNode target, CancellationToken token)
         {
-            if (!fileSystemPolicy.FilesOnDemand)
+            if (!provider.FilesOnDemand)
             {
                 return;
             }
@@ -351,32 +351,32 @@ namespace Sync
             foreach (SyncNode node in nodes)
             {
                 string path = SafeFileOps.CombineUnderRoot(syncState.root, node.relative);
-                if (!File.Exists(path) || !fileSystemPolicy.IsPlaceholder(path))
+                if (!File.Exists(path) || !provider.IsPlaceholder(path))
                 {
                     continue;
                 }
-                bool hydrated = fileSystemPolicy.IsHydrated(path);
+                bool hydrated = provider.IsHydrated(path);
                 // An unpinned hydrated file with no queued operations only gets its metadata
                 // updated when possible, so its local content stays as it is.
                 if (hydrated && !node.pinned && !syncState.operations.Any((PendingOperation operation) => operation.nodeKey == node.key))
                 {
-                    if (fileSystemPolicy.TryUpdateMetadata(path, node.materializedRemote ?? node.remote))
+                    if (provider.TryUpdateMetadata(path, node.materializedRemote ?? node.remote))
                     {
                         continue;
                     }
                 }
-                fileSystemPolicy.SetInSync(path, true);
+                provider.SetInSync(path, true);
                 if (hydrated)
                 {
                     await DownloadAsync(node.materializedRemote ?? node.remote, token, true, null);
                     await Task.Run(() =>
                     {
-                        fileSystemPolicy.SetPinned(path, false);
-                        fileSystemPolicy.SetPinned(path, true);
+                        provider.SetPinned(path, false);
+                        provider.SetPinned(path, true);
                     }, token);
                 }
                 // Ends with a check that the file is no longer hydrated, the same as recovery.
-                if (fileSystemPolicy.IsHydrated(path))
+                if (provider.IsHydrated(path))
                 {
                     throw new ServiceException(EncodedStringTable.DD(), 0, 0);
                 }

@@ -70,7 +70,7 @@ namespace Sync {
 
             internal void HydratePath()
             {
-                Context.Parent.Engine.fileSystemPolicy.Hydrate(Path);
+                Context.Parent.Engine.provider.Hydrate(Path);
             }
         }
 
@@ -284,7 +284,7 @@ namespace Sync {
 
             internal void HydratePath()
             {
-                Group.Group.Engine.fileSystemPolicy.Hydrate(Path);
+                Group.Group.Engine.provider.Hydrate(Path);
             }
 
             internal bool IsRestoreOperation(PendingOperation op)
@@ -297,7 +297,7 @@ namespace Sync {
                 SyncEngine engine = Group.Group.Engine;
                 // Checks the remote identity read back from the local path against Item, so a path
                 // that now holds some other item is not accepted.
-                return engine.IsSameRemoteIdentity(Item, engine.fileSystemPolicy.GetMetadata(path));
+                return engine.IsSameRemoteIdentity(Item, engine.provider.GetMetadata(path));
             }
         }
 
@@ -360,7 +360,7 @@ namespace Sync {
 
             internal void HydratePath()
             {
-                Engine.fileSystemPolicy.Hydrate(Path);
+                Engine.provider.Hydrate(Path);
             }
         }
 
@@ -373,7 +373,7 @@ namespace Sync {
 
             internal bool IsLocalPathPresent(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.provider.GetMetadata(path));
             }
         }
 
@@ -720,9 +720,9 @@ namespace Sync {
             /// </summary>
             internal bool IsFilesOnDemandMatch(string path)
             {
-                if (!Engine.fileSystemPolicy.FilesOnDemand || Remote == null || !Engine.fileSystemPolicy.IsPlaceholder(path) || Engine.fileSystemPolicy.IsHydrated(path))
+                if (!Engine.provider.FilesOnDemand || Remote == null || !Engine.provider.IsPlaceholder(path) || Engine.provider.IsHydrated(path))
                     return false;
-                RemoteItem current = Engine.fileSystemPolicy.GetMetadata(path);
+                RemoteItem current = Engine.provider.GetMetadata(path);
                 if (current == null)
                     return false;
                 if (current.id == Remote.id && current.etag == Remote.etag)
@@ -773,9 +773,9 @@ namespace Sync {
             {
                 // Placeholders are only checked in files-on-demand mode. Unlike
                 // IsFilesOnDemandMatch, this does not call IsHydrated.
-                if (!Engine.fileSystemPolicy.FilesOnDemand || !Engine.fileSystemPolicy.IsPlaceholder(path))
+                if (!Engine.provider.FilesOnDemand || !Engine.provider.IsPlaceholder(path))
                     return false;
-                RemoteItem current = Engine.fileSystemPolicy.GetMetadata(path);
+                RemoteItem current = Engine.provider.GetMetadata(path);
                 return current != null && current.id == Remote.id && current.etag == Remote.etag;
             }
         }
@@ -787,7 +787,7 @@ namespace Sync {
 
             internal bool IsPathRecoverable(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.provider.GetMetadata(path));
             }
         }
 
@@ -799,7 +799,7 @@ namespace Sync {
 
             internal bool IsRecoverableLocalPath(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.provider.GetMetadata(path));
             }
 
             internal bool HasRemoteParentId(SyncNode node) => !node.retired && node.remote?.id == Remote.parentId;
@@ -817,7 +817,7 @@ namespace Sync {
 
             internal void HydratePath()
             {
-                Context.Engine.fileSystemPolicy.Hydrate(Path);
+                Context.Engine.provider.Hydrate(Path);
             }
         }
 
@@ -840,7 +840,7 @@ namespace Sync {
 
             internal bool IsLocalPathOfItem(string path)
             {
-                return Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
+                return Engine.IsSameRemoteIdentity(Item, Engine.provider.GetMetadata(path));
             }
 
             internal bool IsOtherItemInFolder(SyncNode node)
@@ -857,7 +857,7 @@ namespace Sync {
 
             internal void HydratePath()
             {
-                Engine.fileSystemPolicy.Hydrate(Lease.Path);
+                Engine.provider.Hydrate(Lease.Path);
             }
         }
 
@@ -876,9 +876,9 @@ namespace Sync {
                 if (!matched || !path.Equals(Name, StringComparison.OrdinalIgnoreCase) || fileId != Context.Lease.fileId
                     || !Context.Engine.CreateIdentityPredicate(Context.Entry.remote).Invoke(path))
                     return false;
-                // Throws if the file system policy cannot send removal notices. The check comes
+                // Throws if the provider cannot send removal notices. The check comes
                 // after all the matching tests, so a path that does not match never throws.
-                IFileNotifier notifier = Context.Engine.fileSystemPolicy as IFileNotifier;
+                IFileNotifier notifier = Context.Engine.provider as IFileNotifier;
                 if (notifier == null)
                     throw new ServiceException(EncodedStringTable.Ga(), 0, 0);
                 notifier.DetachRecoveryDirectory(path, Context.Entry.remote, fileId);
@@ -928,7 +928,7 @@ namespace Sync {
 
             internal bool CanRecoverPath(string path)
             {
-                return Engine.fileSystemPolicy.IsPlaceholder(path) && Engine.IsSameRemoteIdentity(Item, Engine.fileSystemPolicy.GetMetadata(path));
+                return Engine.provider.IsPlaceholder(path) && Engine.IsSameRemoteIdentity(Item, Engine.provider.GetMetadata(path));
             }
 
             internal bool TryRecoverPath(string path)
@@ -936,7 +936,7 @@ namespace Sync {
                 // The handler delegate is created once and reused across tree walks.
                 if (Handler == null)
                     Handler = HandleRecovery;
-                return SafeFileOps.WalkTree(Engine.syncState, path, Engine.fileSystemPolicy.IsPinned, Engine.fileSystemPolicy.IsPlaceholder, Handler, Item.fileId);
+                return SafeFileOps.WalkTree(Engine.syncState, path, Engine.provider.IsPinned, Engine.provider.IsPlaceholder, Handler, Item.fileId);
             }
 
             internal bool HandleRecovery(string path, string fileId, bool matched)

@@ -151,7 +151,7 @@ namespace Sync
               node.retiredIdentityEtag = node.remote.etag;
             // The prior remote state is kept in materializedRemote only if none is stored yet, so
             // repeated operations keep the earliest one.
-            if (operation.action == EncodedStringTable.fS() || operation.action == EncodedStringTable.fu() || operation.action == EncodedStringTable.Eq() && this.fileSystemPolicy.FilesOnDemand)
+            if (operation.action == EncodedStringTable.fS() || operation.action == EncodedStringTable.fu() || operation.action == EncodedStringTable.Eq() && this.provider.FilesOnDemand)
             {
               if (node.materializedRemote == null)
                 node.materializedRemote = node.remote;

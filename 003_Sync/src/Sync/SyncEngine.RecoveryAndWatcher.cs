@@ -17,7 +17,7 @@ namespace Sync
             matcher.Item = node;
             matcher.RelativeFolder = matcher.Item.relative;
             SafeFileOps.CombineUnderRoot(syncState.root, newRelative);
-            using (SafeFileOps.FileLease lease = SafeFileOps.OpenLease(syncState, matcher.Item, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, matcher.IsLocalPathOfItem, true))
+            using (SafeFileOps.FileLease lease = SafeFileOps.OpenLease(syncState, matcher.Item, provider.IsPinned, provider.IsPlaceholder, matcher.IsLocalPathOfItem, true))
             {
                 // A case-only rename (same path ignoring case, different exact text) resolves to
                 // the same entry on a case-insensitive file system. The target then only counts as
@@ -64,7 +64,7 @@ namespace Sync
                     }
                     // A failure for one orphan is recorded as a conflict and the loop moves on, so
                     // one bad entry does not block the others.
-                    using (SafeFileOps.FileLease lease = SafeFileOps.OpenOrphanLease(syncState, orphan, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, CreateIdentityPredicate(orphan.remote)))
+                    using (SafeFileOps.FileLease lease = SafeFileOps.OpenOrphanLease(syncState, orphan, provider.IsPinned, provider.IsPlaceholder, CreateIdentityPredicate(orphan.remote)))
                     {
                         // The recovery path and file identity are persisted before the recovery is
                         // committed. After a crash the same destination is reused rather than
@@ -102,7 +102,7 @@ namespace Sync
         {
             // A null recovery means this orphan cannot be resolved here, and the caller falls back
             // to a full recovery move.
-            using (SafeFileOps.OrphanRecovery recovery = SafeFileOps.OpenOrphanRecovery(syncState, orphan, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
+            using (SafeFileOps.OrphanRecovery recovery = SafeFileOps.OpenOrphanRecovery(syncState, orphan, provider.IsPinned, provider.IsPlaceholder))
             {
                 if (recovery == null)
                 {
@@ -140,11 +140,11 @@ namespace Sync
             context.Engine = this;
             // Only placeholders handled by files-on-demand are processed here. Returning false
             // tells the caller this path needs normal handling.
-            if (!fileSystemPolicy.FilesOnDemand || !fileSystemPolicy.IsPlaceholder(path))
+            if (!provider.FilesOnDemand || !provider.IsPlaceholder(path))
             {
                 return false;
             }
-            context.Remote = fileSystemPolicy.GetMetadata(path);
+            context.Remote = provider.GetMetadata(path);
             // The placeholder must match a known node. An unknown placeholder is left alone.
             if (syncState.nodes.FirstOrDefault(context.MatchesSameFile) == null)
             {
@@ -155,23 +155,23 @@ namespace Sync
                 if (dehydrate)
                 {
                     // Dehydration marks the file in sync first and only then drops its contents.
-                    fileSystemPolicy.SetInSync(path, true);
-                    if (fileSystemPolicy.IsHydrated(path))
+                    provider.SetInSync(path, true);
+                    if (provider.IsHydrated(path))
                     {
-                        fileSystemPolicy.Dehydrate(path);
+                        provider.Dehydrate(path);
                     }
                 }
                 // A file that is still hydrated holds local data, so it cannot be treated as an
                 // on-demand placeholder.
-                if (fileSystemPolicy.IsHydrated(path))
+                if (provider.IsHydrated(path))
                 {
                     return false;
                 }
             }
             if (notify)
             {
-                IFileNotifier notifier = fileSystemPolicy as IFileNotifier;
-                // Notification is required in this mode. A policy without IFileNotifier is an
+                IFileNotifier notifier = provider as IFileNotifier;
+                // Notification is required in this mode. A provider without IFileNotifier is an
                 // error and is never silently skipped.
                 if (notifier == null)
                 {
@@ -191,7 +191,7 @@ namespace Sync
 
         private void MoveWithCheck(SyncNode node, string path, string fileId)
         {
-            using (SafeFileOps.TreeWalker walker = SafeFileOps.OpenTreeWalkerUnchecked(syncState, path, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, fileId))
+            using (SafeFileOps.TreeWalker walker = SafeFileOps.OpenTreeWalkerUnchecked(syncState, path, provider.IsPinned, provider.IsPlaceholder, fileId))
             {
                 // The walker callback defers downloads, so placeholders inside the tree are
                 // dehydrated rather than fetched. A false result aborts the move.
@@ -225,7 +225,7 @@ namespace Sync
             // starts there. Otherwise it starts from the original path.
             string sourcePath = pendingPath != null && Directory.Exists(pendingPath) ? pendingPath : SafeFileOps.CombineUnderRoot(syncState.root, marker.OriginalRelative);
             MoveWithCheck(marker.Item, sourcePath, marker.Item.fileId);
-            return SafeFileOps.EnsureFolder(syncState, marker.Item, marker.OriginalRelative, marker.Reason, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, marker.Item.recoveryPendingRelative, marker.SetRecoveryPath, marker.CanRecoverPath, marker.TryRecoverPath);
+            return SafeFileOps.EnsureFolder(syncState, marker.Item, marker.OriginalRelative, marker.Reason, provider.IsPinned, provider.IsPlaceholder, marker.Item.recoveryPendingRelative, marker.SetRecoveryPath, marker.CanRecoverPath, marker.TryRecoverPath);
         }
 
         private void ReplayOperations(SyncNode node, Dictionary<string, RemoteItem> remoteById)
@@ -251,7 +251,7 @@ namespace Sync
                             throw new ServiceException(EncodedStringTable.cw(), 0, 0);
                         }
                         stream.Position = 0L;
-                        SafeFileOps.WriteStoredFile(syncState, bodyMatcher.Item.relative, EncodedStringTable.Gl() + operation.opId, stream, stream.Length, operation.sha256, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, operation.opId);
+                        SafeFileOps.WriteStoredFile(syncState, bodyMatcher.Item.relative, EncodedStringTable.Gl() + operation.opId, stream, stream.Length, operation.sha256, provider.IsPinned, provider.IsPlaceholder, operation.opId);
                     }
                 }
             }
@@ -296,7 +296,7 @@ namespace Sync
             {
                 throw new ServiceException(EncodedStringTable.Ge(), 0, 0);
             }
-            using (SafeFileOps.TreeWalker walker = SafeFileOps.OpenTreeWalker(syncState, path, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, node.recoveryPendingFileId))
+            using (SafeFileOps.TreeWalker walker = SafeFileOps.OpenTreeWalker(syncState, path, provider.IsPinned, provider.IsPlaceholder, node.recoveryPendingFileId))
             {
                 if (!walker.Walk(new Func<string, string, bool, bool>(TryDownloadNow), true))
                 {
@@ -489,7 +489,7 @@ namespace Sync
             checkCancelled();
             // Cancellation is checked before and after the local content is dropped, because that
             // may block for a long time.
-            fileSystemPolicy.Dehydrate(path);
+            provider.Dehydrate(path);
             checkCancelled();
             VerifyRemoteState(context.Item, context.Item.remote, path, relative);
             context.Item.hydrated = false;
@@ -510,7 +510,7 @@ namespace Sync
             stopSource.Cancel();
             debounceTimer?.Dispose();
             rootWatcher?.Dispose();
-            fileSystemPolicy.Dispose();
+            provider.Dispose();
         }
 
         private void OnWatcherChanged(object sender, FileSystemEventArgs e)

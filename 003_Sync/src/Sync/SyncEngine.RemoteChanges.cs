@@ -195,7 +195,7 @@ namespace Sync
             // Gone locally without a queued delete (moved aside by a recovery): fetched again.
             // Changed content: the version held locally is kept in the recovery folder and the
             // new one fetched in its place; a move comes along with the new version.
-            if (!present || contentChanged && !(fileSystemPolicy.FilesOnDemand && fileSystemPolicy.IsPlaceholder(path) && fileSystemPolicy.IsHydrated(path)))
+            if (!present || contentChanged && !(provider.FilesOnDemand && provider.IsPlaceholder(path) && provider.IsHydrated(path)))
             {
                 if (present) FinishRecovery(path, node.relative, EncodedStringTable.cR(), node);
                 node.restorePending = false;
@@ -207,7 +207,7 @@ namespace Sync
                 await HydrateAsync(node, remote, token);
                 return;
             }
-            if (fileSystemPolicy.FilesOnDemand)
+            if (provider.FilesOnDemand)
             {
                 // Placeholders take the new name, place and identity through the provider.
                 if (node.restorePending || context.RelativeName != node.relative || remote.etag != previous.etag)

@@ -23,7 +23,7 @@ namespace Sync
             // State is saved under the run lock, so the save can't interleave with a sync pass
             // that still holds it.
             await runLock.WaitAsync();
-            try { SaveState(); fileSystemPolicy.Dispose(); }
+            try { SaveState(); provider.Dispose(); }
             finally { runLock.Release(); }
         }
 
@@ -33,11 +33,11 @@ namespace Sync
             // conversion.
             if (!remote.canDeferDownload) await DownloadAsync(remote, token, false, null);
 
-            var operations = fileSystemPolicy as IFileOperations ?? throw new ServiceException("onedrive-required", 0, 0);
+            var operations = provider as IFileOperations ?? throw new ServiceException("onedrive-required", 0, 0);
             // The lease follows the item's file identity through moves; every Revalidate below
             // checks it still refers to the same file.
             var matcher = new ParentFolderMatcher { Engine = this, Item = node, Remote = remote };
-            var lease = SafeFileOps.OpenLease(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, matcher.IsRecoverableLocalPath, true);
+            var lease = SafeFileOps.OpenLease(syncState, node, provider.IsPinned, provider.IsPlaceholder, matcher.IsRecoverableLocalPath, true);
 
             try
             {
@@ -74,7 +74,7 @@ namespace Sync
                 // State is persisted before the placeholder conversion, so a crash after it leaves
                 // a record that the node was moved.
                 PersistState();
-                var source = fileSystemPolicy.GetMetadata(lease.Path);
+                var source = provider.GetMetadata(lease.Path);
                 // The handle is closed before reporting to the file system operations, then
                 // revalidated, so the item is still checked to be the same file.
                 lease.Close();
@@ -91,7 +91,7 @@ namespace Sync
                 {
                     lease.Close();
                     lease.Revalidate();
-                    fileSystemPolicy.SetInSync(folderPath, node.pinned);
+                    provider.SetInSync(folderPath, node.pinned);
                     if (node.pinned) await Task.Run(new LocalPathContext { Path = folderPath, Context = matcher }.HydratePath, token);
 
                     lease.Revalidate();

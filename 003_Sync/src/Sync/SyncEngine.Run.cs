@@ -47,12 +47,12 @@ namespace Sync
                 }
 
                 string previousCreationTempRelative = node.creationPendingRelative;
-                if (fileSystemPolicy.FilesOnDemand)
+                if (provider.FilesOnDemand)
                 {
-                    IFileOperations filesOnDemandWorkspace = fileSystemPolicy as IFileOperations;
+                    IFileOperations filesOnDemandWorkspace = provider as IFileOperations;
                     if (filesOnDemandWorkspace == null)
                         throw new ServiceException(EncodedStringTable.GI(), 0, 0);
-                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
+                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
                     {
                         string tempLocal = filesOnDemandWorkspace.CreateAcceptedPlaceholder(syncState.root, previousCreationTempRelative, previousRemote);
                         // The identity marker is bound to the resolved path so VerifyState can
@@ -64,7 +64,7 @@ namespace Sync
                 }
                 else if (node.folder)
                 {
-                    using (SafeFileOps.FileLease folderApplyTransaction = SafeFileOps.CreateFolderLease(syncState, previousCreationTempRelative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
+                    using (SafeFileOps.FileLease folderApplyTransaction = SafeFileOps.CreateFolderLease(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
                     {
                         CompleteCreation(node, folderApplyTransaction.fileId);
                         folderApplyTransaction.VerifyState();
@@ -73,10 +73,10 @@ namespace Sync
                 else
                 {
                     string blobLocal = await DownloadAsync(previousRemote, token, false, null);
-                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder))
+                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
                     using (FileStream localBlobRead = new FileStream(blobLocal, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        var result = SafeFileOps.WriteFileToDirectory(syncState, previousCreationTempRelative, localBlobRead, previousRemote.bytes, previousRemote.sha256, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder);
+                        var result = SafeFileOps.WriteFileToDirectory(syncState, previousCreationTempRelative, localBlobRead, previousRemote.bytes, previousRemote.sha256, provider.IsPinned, provider.IsPlaceholder);
                         applyTransaction.Bind(result.Item2, false, null);
                         CompleteCreation(node, result.Item2);
                         applyTransaction.Verify();
@@ -102,7 +102,7 @@ namespace Sync
                 // or already-moved location for the call and always restored afterwards, even when
                 // opening throws.
                 node.relative = currentCreationTempRelative;
-                promotion = SafeFileOps.OpenLease(syncState, node, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, CreateIdentityPredicate(previousRemote), true);
+                promotion = SafeFileOps.OpenLease(syncState, node, provider.IsPinned, provider.IsPlaceholder, CreateIdentityPredicate(previousRemote), true);
             }
             finally
             {
@@ -124,7 +124,7 @@ namespace Sync
                 PersistState();
                 promotion.VerifyState();
 
-                if (fileSystemPolicy.FilesOnDemand && !node.folder)
+                if (provider.FilesOnDemand && !node.folder)
                     UploadFileContent(node, previousRemote, promotion);
 
                 promotion.Revalidate();
@@ -155,7 +155,7 @@ namespace Sync
             {
                 try
                 {
-                    SafeFileOps.PrepareRoot(syncState, false, fileSystemPolicy.IsPinned);
+                    SafeFileOps.PrepareRoot(syncState, false, provider.IsPinned);
                     if (syncState.unregistered)
                     {
                         SetStatus(EncodedStringTable.DB());
@@ -228,7 +228,7 @@ namespace Sync
                     ReconcileLocalTree();
                     SaveState();
 
-                    if (fileSystemPolicy.FilesOnDemand)
+                    if (provider.FilesOnDemand)
                     {
                         // Folders are marked in sync only when nothing is queued, orphaned or
                         // awaiting reconcile; the root flag always mirrors that result.
@@ -238,11 +238,11 @@ namespace Sync
                             foreach (SyncNode folder in syncState.nodes.Where(DelegateCache.Instance.IsActiveFolder))
                             {
                                 string folderLocal = SafeFileOps.CombineUnderRoot(syncState.root, folder.relative);
-                                if (Directory.Exists(folderLocal) && fileSystemPolicy.IsPlaceholder(folderLocal))
-                                    fileSystemPolicy.SetInSync(folderLocal, true);
+                                if (Directory.Exists(folderLocal) && provider.IsPlaceholder(folderLocal))
+                                    provider.SetInSync(folderLocal, true);
                             }
                         }
-                        fileSystemPolicy.SetInSync(syncState.root, inSync);
+                        provider.SetInSync(syncState.root, inSync);
                     }
                     PublishSnapshot();
 
@@ -290,15 +290,15 @@ namespace Sync
                     // Unregistering is refused while any trash-related node remains.
                     if (syncState.nodes.Any(DelegateCache.Instance.HasPendingTransition))
                         throw new ServiceException(EncodedStringTable.iW(), 0, 0);
-                    fileSystemPolicy.Unregister(syncState.root);
+                    provider.Unregister(syncState.root);
                     syncState.unregistered = true;
                     SaveState();
                 }
                 await remoteClient.SignOutAsync(token);
-                // The file system policy is kept when unregistering and disposed only on a plain
+                // The provider is kept when unregistering and disposed only on a plain
                 // stop.
                 if (!unregister)
-                    fileSystemPolicy.Dispose();
+                    provider.Dispose();
                 SetStatus(EncodedStringTable.Dc());
             }
             finally
@@ -351,13 +351,13 @@ namespace Sync
                     // looping forever.
                     if (read == 0)
                         throw new ServiceException(EncodedStringTable.iX(), 0, 0);
-                    fileSystemPolicy.WriteChunk(request, position, buffer, read, 0);
+                    provider.WriteChunk(request, position, buffer, read, 0);
                     position += read;
                 }
                 // A zero-byte file never enters the copy loop, so one empty transfer at offset 0
                 // is still sent to complete the request.
                 if (remote.bytes == 0L)
-                    fileSystemPolicy.WriteChunk(request, 0L, new byte[0], 0, 0);
+                    provider.WriteChunk(request, 0L, new byte[0], 0, 0);
             }
         }
     }

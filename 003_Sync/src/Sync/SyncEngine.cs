@@ -16,7 +16,7 @@ namespace Sync
 
 		private readonly CloudClient remoteClient;
 
-		private readonly ISyncProvider fileSystemPolicy;
+		private readonly ISyncProvider provider;
 
 		private readonly SemaphoreSlim runLock = new SemaphoreSlim(1, 1);
 
@@ -66,11 +66,11 @@ namespace Sync
 
 		internal bool IsPaused => paused;
 
-		internal SyncEngine(SecureStore localDb, CloudClient client, SyncState existing, ISyncProvider policy)
+		internal SyncEngine(SecureStore localDb, CloudClient client, SyncState existing, ISyncProvider provider)
 		{
 			blobStore = localDb;
 			remoteClient = client;
-			fileSystemPolicy = policy;
+			this.provider = provider;
 			syncState = existing;
 			// The loaded state is rejected outright unless it uses schema 1 or 2 and every
 			// required collection and identifier is present, so nothing later has to guard against
@@ -96,7 +96,7 @@ namespace Sync
 			{
 				throw new ServiceException(EncodedStringTable.Bt(), 0, 0);
 			}
-			SafeFileOps.PrepareRoot(existing, false, (Func<string, bool>)policy.IsPinned);
+			SafeFileOps.PrepareRoot(existing, false, (Func<string, bool>)provider.IsPinned);
 			// An unregistered root always starts paused, whatever the saved paused flag says.
 			paused = existing.paused || existing.unregistered;
 			// The schema is raised to 2 and saved with a backup before any work begins, so a
@@ -107,7 +107,7 @@ namespace Sync
 			// there are not served by this engine.
 			if (!existing.unregistered)
 			{
-				policy.SetHydrationHandler(existing.root, ProcessItemAsync);
+				provider.SetHydrationHandler(existing.root, ProcessItemAsync);
 			}
 			PublishSnapshot();
 		}
@@ -437,7 +437,7 @@ namespace Sync
 		{
 			ScanContext scan = new ScanContext();
 			scan.Engine = this;
-			List<FileEntry> entries = SafeFileOps.EnumerateEntries(syncState.root, fileSystemPolicy.IsPlaceholder);
+			List<FileEntry> entries = SafeFileOps.EnumerateEntries(syncState.root, provider.IsPlaceholder);
 			scan.Excluded = new HashSet<string>(StringComparer.Ordinal);
 			Dictionary<string, SyncNode> nodesByRelative = syncState.nodes.Where((SyncNode i) => !i.retired).GroupBy((SyncNode i) => i.relative, StringComparer.OrdinalIgnoreCase).ToDictionary((IGrouping<string, SyncNode> i) => i.Key, (IGrouping<string, SyncNode> i) => i.First(), StringComparer.OrdinalIgnoreCase);
 			Dictionary<string, SyncNode> nodesByFileId = syncState.nodes.Where((SyncNode i) => !i.retired && i.fileId != null).GroupBy((SyncNode i) => i.fileId, StringComparer.Ordinal).ToDictionary((IGrouping<string, SyncNode> i) => i.Key, (IGrouping<string, SyncNode> i) => i.First(), StringComparer.Ordinal);
@@ -462,7 +462,7 @@ namespace Sync
 				}
 				// With files on demand, a remote-backed node whose folder/file kind differs from
 				// the disk entry stops the whole scan.
-				if (match && fileSystemPolicy.FilesOnDemand && entryMatch.Item.remote != null && entryMatch.Item.folder != metadata.IsFolder)
+				if (match && provider.FilesOnDemand && entryMatch.Item.remote != null && entryMatch.Item.folder != metadata.IsFolder)
 				{
 					throw new ServiceException(EncodedStringTable.bg(), 0, 0);
 				}
@@ -471,7 +471,7 @@ namespace Sync
 					entryMatch.Item = syncState.nodes.FirstOrDefault(entry.IsTrashedRemoteMatch);
 					if (entryMatch.Item != null)
 					{
-						RemoteItem sharedItem = (metadata.IsPlaceholder ? fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
+						RemoteItem sharedItem = (metadata.IsPlaceholder ? provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
 						// For a shared entry, a trashed node is reused only when the provider
 						// metadata names the same remote id, has an etag of valid length 64, and
 						// matches any etag already recorded.
@@ -499,7 +499,7 @@ namespace Sync
 						}
 					}
 				}
-				if (match && fileSystemPolicy.FilesOnDemand && !metadata.IsFolder && entryMatch.Item.remote != null && !fileSystemPolicy.IsPlaceholder(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)))
+				if (match && provider.FilesOnDemand && !metadata.IsFolder && entryMatch.Item.remote != null && !provider.IsPlaceholder(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)))
 				{
 					// A hydrated file must keep the file id the node recorded; a different id
 					// stops the scan instead of being paired.
@@ -525,7 +525,7 @@ namespace Sync
 						// fails, the old path is restored so the node is not left pointing at a
 						// file it never opened.
 						entryMatch.Item.relative = metadata.Relative;
-						session = SafeFileOps.OpenFile(syncState, entryMatch.Item, fileSystemPolicy.IsPinned, fileSystemPolicy.IsPlaceholder, false);
+						session = SafeFileOps.OpenFile(syncState, entryMatch.Item, provider.IsPinned, provider.IsPlaceholder, false);
 					}
 					catch
 					{
@@ -580,7 +580,7 @@ namespace Sync
 				{
 					if (entryMatch.Item.fileId == metadata.FileId && entryMatch.Item.folder == metadata.IsFolder)
 					{
-						RemoteItem sharedItem2 = (metadata.IsPlaceholder ? fileSystemPolicy.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
+						RemoteItem sharedItem2 = (metadata.IsPlaceholder ? provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
 						if (!metadata.IsPlaceholder || (sharedItem2 != null && sharedItem2.id == entryMatch.Item.remote.id && sharedItem2.etag == (entryMatch.Item.materializedRemote ?? entryMatch.Item.remote).etag))
 						{
 							entryMatch.Item.restorePending = true;
@@ -701,7 +701,7 @@ namespace Sync
 								RecordConflict(EncodedStringTable.co(), entryMatch.Item.relative);
 							}
 						}
-						if (metadata.IsFolder && fileSystemPolicy.FilesOnDemand && entryMatch.Item.remote != null && !fileSystemPolicy.IsPlaceholder(SafeFileOps.CombineUnderRoot(syncState.root, entryMatch.Item.relative)))
+						if (metadata.IsFolder && provider.FilesOnDemand && entryMatch.Item.remote != null && !provider.IsPlaceholder(SafeFileOps.CombineUnderRoot(syncState.root, entryMatch.Item.relative)))
 						{
 							ReleasePlaceholder(entryMatch.Item, entryMatch.Item.remote);
 						}
