@@ -66,9 +66,9 @@ namespace Sync
 
 		internal bool IsPaused => paused;
 
-		internal SyncEngine(SecureStore localDb, CloudClient client, SyncState existing, ISyncProvider provider)
+		internal SyncEngine(SecureStore store, CloudClient client, SyncState existing, ISyncProvider provider)
 		{
-			blobStore = localDb;
+			blobStore = store;
 			remoteClient = client;
 			this.provider = provider;
 			syncState = existing;
@@ -112,16 +112,16 @@ namespace Sync
 			PublishSnapshot();
 		}
 
-		internal static SyncState CreateState(SecureStore localDb, string accountId, string root, bool mounted)
+		internal static SyncState CreateState(SecureStore store, string accountId, string root, bool localMode)
 		{
 			SyncState obj = new SyncState
 			{
 				accountId = accountId,
 				root = Path.GetFullPath(root),
-				mode = (mounted ? EncodedStringTable.bC() : EncodedStringTable.Bf())
+				mode = (localMode ? EncodedStringTable.bC() : EncodedStringTable.Bf())
 			};
 			SafeFileOps.PrepareRoot(obj, true, null);
-			localDb.SaveDocument(obj);
+			store.SaveDocument(obj);
 			return obj;
 		}
 
