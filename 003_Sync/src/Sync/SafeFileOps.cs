@@ -924,18 +924,6 @@ namespace Sync {
             return Full;
         }
 
-        internal static FileLease OpenLease(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowReparse, bool Movable = true) {
-            return FileLease.ForNode(State, Node, AllowRootReparse, AllowChildReparse, AllowReparse, Movable);
-        }
-
-        internal static FileLease CreateFolderLease(SyncState State, string Relative, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse) {
-            return FileLease.ForNewFolder(State, Relative, AllowRootReparse, AllowChildReparse);
-        }
-
-        internal static IdentityMarker CreateIdentityMarker(SyncState State, string Relative, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse) {
-            return IdentityMarker.Create(State, Relative, AllowRootReparse, AllowChildReparse);
-        }
-
         internal static LockedSession OpenRecoverySession(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowFileReparse, bool Writable = false) {
             Ensure(Node != null && !Node.folder && Node.recoveryPendingFileId == Node.fileId && Node.recoveryPendingOriginalRelative == Node.relative, EncodedStringTable.bF());
             VaultStore Store = new VaultStore(State, AllowRootReparse, AllowChildReparse);
@@ -957,14 +945,6 @@ namespace Sync {
 
         private static bool RemoteItemsEqual(RemoteItem Left, RemoteItem Right) {
             return Left != null && Right != null && Left.id == Right.id && Left.parentId == Right.parentId && Left.name == Right.name && Left.title == Right.title && Left.kind == Right.kind && Left.role == Right.role && Left.canWrite == Right.canWrite && Left.trashed == Right.trashed && Left.etag == Right.etag && Left.bytes == Right.bytes && Left.sha256 == Right.sha256 && Left.modifiedAt == Right.modifiedAt && Left.extension == Right.extension && Left.canDeferDownload == Right.canDeferDownload;
-        }
-
-        internal static FileLease OpenOrphanLease(SyncState State, RecoveryEntry Entry, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowReparse) {
-            return FileLease.ForOrphan(State, Entry, AllowRootReparse, AllowChildReparse, AllowReparse);
-        }
-
-        internal static OrphanRecovery OpenOrphanRecovery(SyncState State, RecoveryEntry Entry, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse) {
-            return OrphanRecovery.Open(State, Entry, AllowRootReparse, AllowChildReparse);
         }
 
         private static void ValidateLeafName(string Name) {

@@ -33,7 +33,7 @@ namespace Sync
             if (other == null || provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, other.Relative))?.id != remote.id) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
             try
             {
-                using (SafeFileOps.IdentityMarker marker = SafeFileOps.CreateIdentityMarker(syncState, entry.Relative, provider.IsPinned, provider.IsPlaceholder))
+                using (SafeFileOps.IdentityMarker marker = SafeFileOps.IdentityMarker.Create(syncState, entry.Relative, provider.IsPinned, provider.IsPlaceholder))
                 {
                     // The predicate requires the path to still carry the id and etag read above.
                     // If the server item changed in between, the marker is not written under a
@@ -984,7 +984,7 @@ namespace Sync
             {
                 return;
             }
-            using (SafeFileOps.FileLease lease = SafeFileOps.OpenLease(syncState, node, provider.IsPinned, provider.IsPlaceholder,
+            using (SafeFileOps.FileLease lease = SafeFileOps.FileLease.ForNode(syncState, node, provider.IsPinned, provider.IsPlaceholder,
                 path => this.IsSameRemoteIdentity(node, this.provider.GetMetadata(path)), false))
             {
                 this.ApplyProviderPlaceholder(node, remote, lease);

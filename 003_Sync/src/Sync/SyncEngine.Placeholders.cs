@@ -54,7 +54,7 @@ namespace Sync
                         {
                             continue;
                         }
-                        using (var lease = SafeFileOps.OpenLease(syncState, item, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), (string candidate) => candidate == SafeFileOps.CombineUnderRoot(syncState.root, item.relative), false))
+                        using (var lease = SafeFileOps.FileLease.ForNode(syncState, item, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), (string candidate) => candidate == SafeFileOps.CombineUnderRoot(syncState.root, item.relative), false))
                         {
                             // When the remote cannot defer download, the content is fetched before
                             // the placeholder is applied.
@@ -273,7 +273,7 @@ namespace Sync
                 {
                     continue;
                 }
-                using (var lease = SafeFileOps.OpenOrphanLease(syncState, entry, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), CreateIdentityPredicate(entry.remote)))
+                using (var lease = SafeFileOps.FileLease.ForOrphan(syncState, entry, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), CreateIdentityPredicate(entry.remote)))
                 {
                     if (entry.remote.kind == EncodedStringTable.bh())
                     {

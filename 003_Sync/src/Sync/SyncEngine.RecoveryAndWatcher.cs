@@ -17,7 +17,7 @@ namespace Sync
             matcher.Item = node;
             matcher.RelativeFolder = matcher.Item.relative;
             SafeFileOps.CombineUnderRoot(syncState.root, newRelative);
-            using (SafeFileOps.FileLease lease = SafeFileOps.OpenLease(syncState, matcher.Item, provider.IsPinned, provider.IsPlaceholder, matcher.IsLocalPathOfItem, true))
+            using (SafeFileOps.FileLease lease = SafeFileOps.FileLease.ForNode(syncState, matcher.Item, provider.IsPinned, provider.IsPlaceholder, matcher.IsLocalPathOfItem, true))
             {
                 // A case-only rename (same path ignoring case, different exact text) resolves to
                 // the same entry on a case-insensitive file system. The target then only counts as
@@ -64,7 +64,7 @@ namespace Sync
                     }
                     // A failure for one orphan is recorded as a conflict and the loop moves on, so
                     // one bad entry does not block the others.
-                    using (SafeFileOps.FileLease lease = SafeFileOps.OpenOrphanLease(syncState, orphan, provider.IsPinned, provider.IsPlaceholder, CreateIdentityPredicate(orphan.remote)))
+                    using (SafeFileOps.FileLease lease = SafeFileOps.FileLease.ForOrphan(syncState, orphan, provider.IsPinned, provider.IsPlaceholder, CreateIdentityPredicate(orphan.remote)))
                     {
                         // The recovery path and file identity are persisted before the recovery is
                         // committed. After a crash the same destination is reused rather than
@@ -102,7 +102,7 @@ namespace Sync
         {
             // A null recovery means this orphan cannot be resolved here, and the caller falls back
             // to a full recovery move.
-            using (SafeFileOps.OrphanRecovery recovery = SafeFileOps.OpenOrphanRecovery(syncState, orphan, provider.IsPinned, provider.IsPlaceholder))
+            using (SafeFileOps.OrphanRecovery recovery = SafeFileOps.OrphanRecovery.Open(syncState, orphan, provider.IsPinned, provider.IsPlaceholder))
             {
                 if (recovery == null)
                 {

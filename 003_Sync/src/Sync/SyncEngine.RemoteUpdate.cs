@@ -37,7 +37,7 @@ namespace Sync
             // The lease follows the item's file identity through moves; every Revalidate below
             // checks it still refers to the same file.
             var matcher = new ParentFolderMatcher { Engine = this, Item = node, Remote = remote };
-            var lease = SafeFileOps.OpenLease(syncState, node, provider.IsPinned, provider.IsPlaceholder, matcher.IsRecoverableLocalPath, true);
+            var lease = SafeFileOps.FileLease.ForNode(syncState, node, provider.IsPinned, provider.IsPlaceholder, matcher.IsRecoverableLocalPath, true);
 
             try
             {

@@ -52,7 +52,7 @@ namespace Sync
                     IFileOperations filesOnDemandWorkspace = provider as IFileOperations;
                     if (filesOnDemandWorkspace == null)
                         throw new ServiceException(EncodedStringTable.GI(), 0, 0);
-                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
+                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.IdentityMarker.Create(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
                     {
                         string tempLocal = filesOnDemandWorkspace.CreateAcceptedPlaceholder(syncState.root, previousCreationTempRelative, previousRemote);
                         // The identity marker is bound to the resolved path so VerifyState can
@@ -64,7 +64,7 @@ namespace Sync
                 }
                 else if (node.folder)
                 {
-                    using (SafeFileOps.FileLease folderApplyTransaction = SafeFileOps.CreateFolderLease(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
+                    using (SafeFileOps.FileLease folderApplyTransaction = SafeFileOps.FileLease.ForNewFolder(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
                     {
                         CompleteCreation(node, folderApplyTransaction.fileId);
                         folderApplyTransaction.VerifyState();
@@ -73,7 +73,7 @@ namespace Sync
                 else
                 {
                     string blobLocal = await DownloadAsync(previousRemote, token, false, null);
-                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.CreateIdentityMarker(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
+                    using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.IdentityMarker.Create(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
                     using (FileStream localBlobRead = new FileStream(blobLocal, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         var result = SafeFileOps.WriteFileToDirectory(syncState, previousCreationTempRelative, localBlobRead, previousRemote.bytes, previousRemote.sha256, provider.IsPinned, provider.IsPlaceholder);
@@ -102,7 +102,7 @@ namespace Sync
                 // or already-moved location for the call and always restored afterwards, even when
                 // opening throws.
                 node.relative = currentCreationTempRelative;
-                promotion = SafeFileOps.OpenLease(syncState, node, provider.IsPinned, provider.IsPlaceholder, CreateIdentityPredicate(previousRemote), true);
+                promotion = SafeFileOps.FileLease.ForNode(syncState, node, provider.IsPinned, provider.IsPlaceholder, CreateIdentityPredicate(previousRemote), true);
             }
             finally
             {
