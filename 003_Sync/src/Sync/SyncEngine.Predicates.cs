@@ -249,8 +249,6 @@ namespace Sync {
             internal bool HasRemoteId(SyncNode node) => !node.retired && node.remote?.id == Remote.id;
 
             internal bool HasRemoteParentId(SyncNode node) => !node.retired && node.remote?.id == Remote.parentId;
-
-            internal bool MatchesRemoteParentId(SyncNode node) => !node.retired && node.remote?.id == Remote.parentId;
         }
 
         private sealed class ChildContext
@@ -558,16 +556,6 @@ namespace Sync {
             public Func<PendingOperation, bool> SecondPredicate;
 
             internal bool IsRestorePendingParent(SyncNode node)
-            {
-                return !node.retired && node.restorePending && node.folder && Item.relative.StartsWith(node.relative + EncodedStringTable.av(), StringComparison.OrdinalIgnoreCase);
-            }
-
-            internal bool IsAncestorRestorePending(SyncNode node)
-            {
-                return !node.retired && node.restorePending && node.folder && Item.relative.StartsWith(node.relative + EncodedStringTable.av(), StringComparison.OrdinalIgnoreCase);
-            }
-
-            internal bool IsRestorePendingDirectory(SyncNode node)
             {
                 return !node.retired && node.restorePending && node.folder && Item.relative.StartsWith(node.relative + EncodedStringTable.av(), StringComparison.OrdinalIgnoreCase);
             }

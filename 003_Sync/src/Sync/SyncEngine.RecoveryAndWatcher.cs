@@ -676,11 +676,6 @@ namespace Sync
                 return operation.error != null;
             }
 
-            internal bool NeedsReconcileAlt(SyncNode node)
-            {
-                return node.pendingCanonical || node.restorePending || SyncEngine.HasRecoveryPending(node) || SyncEngine.HasCreationPending(node);
-            }
-
             internal bool IsActiveNode(SyncNode node)
             {
                 return !node.retired;
@@ -748,12 +743,7 @@ namespace Sync
 
             internal int CountTargetSeparators(SyncNode node)
             {
-                return (node.creationPendingTargetRelative ?? node.relative).Count(IsBackslashAlt);
-            }
-
-            internal bool IsBackslashAlt(char value)
-            {
-                return value == '\\';
+                return (node.creationPendingTargetRelative ?? node.relative).Count(IsBackslash);
             }
 
             internal bool HasOwnTrashAcknowledgement(SyncNode node)

@@ -249,7 +249,7 @@ namespace Sync
                     string status;
                     if (!conflictRaised && syncState.creationOrphans.Count <= 0
                         && !syncState.operations.Any(DelegateCache.Instance.HasOperationError)
-                        && !syncState.nodes.Any(DelegateCache.Instance.NeedsReconcileAlt))
+                        && !syncState.nodes.Any(DelegateCache.Instance.NeedsReconcile))
                         status = syncState.operations.Count <= 0 ? EncodedStringTable.cn() : EncodedStringTable.aZ();
                     else
                         status = EncodedStringTable.cO();

@@ -538,7 +538,7 @@ namespace Sync
 						if (HasOwnTrashLocation(entryMatch.Item))
 						{
 							entryMatch.Item.restorePending = true;
-							if (!syncState.nodes.Any(entryMatch.IsAncestorRestorePending))
+							if (!syncState.nodes.Any(entryMatch.IsRestorePendingParent))
 							{
 								QueueOperation(entryMatch.Item, EncodedStringTable.ft(), null, null);
 							}
@@ -584,7 +584,7 @@ namespace Sync
 						if (!metadata.IsPlaceholder || (sharedItem2 != null && sharedItem2.id == entryMatch.Item.remote.id && sharedItem2.etag == (entryMatch.Item.materializedRemote ?? entryMatch.Item.remote).etag))
 						{
 							entryMatch.Item.restorePending = true;
-							if (!syncState.nodes.Any(entryMatch.IsRestorePendingDirectory))
+							if (!syncState.nodes.Any(entryMatch.IsRestorePendingParent))
 							{
 								QueueOperation(entryMatch.Item, EncodedStringTable.ft(), null, null);
 							}
