@@ -260,7 +260,7 @@ namespace Sync
             string file = Path.Combine(directory, operation.opId + EncodedStringTable.FS());
             if (!File.Exists(file))
             {
-                SecureStore.WriteFile(file, System.Text.Encoding.UTF8.GetBytes(Utilities.SerializeJson((object)new
+                SecureStore.WriteFile(file, System.Text.Encoding.UTF8.GetBytes(Utilities.SerializeJson(new
                 {
                     schemaVersion = 1,
                     operation = operation,
@@ -382,9 +382,9 @@ namespace Sync
         private Func<string, bool> CreateMatchPredicate(SyncNode node, RemoteItem expected = null)
         {
             RemoteItem current = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(
-                (object)(node.materializedRemote ?? node.remote)));
-            RemoteItem recorded = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson((object)node.remote));
-            RemoteItem second = expected == null ? null : Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson((object)expected));
+                node.materializedRemote ?? node.remote));
+            RemoteItem recorded = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(node.remote));
+            RemoteItem second = expected == null ? null : Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(expected));
             string retiredEtag = node.restorePending ? node.retiredIdentityEtag : null;
             return path =>
             {
@@ -967,7 +967,7 @@ namespace Sync
         /// </summary>
         private Func<string, bool> CreateIdentityPredicate(RemoteItem remote)
         {
-            RemoteItem expected = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson((object)remote));
+            RemoteItem expected = Utilities.DeserializeJson<RemoteItem>(Utilities.SerializeJson(remote));
             return path =>
             {
                 RemoteItem metadata = this.provider.GetMetadata(path);

@@ -54,7 +54,7 @@ namespace Sync
                         {
                             continue;
                         }
-                        using (var lease = SafeFileOps.FileLease.ForNode(syncState, item, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), (string candidate) => candidate == SafeFileOps.CombineUnderRoot(syncState.root, item.relative), false))
+                        using (var lease = SafeFileOps.FileLease.ForNode(syncState, item, provider.IsPinned, provider.IsPlaceholder, (string candidate) => candidate == SafeFileOps.CombineUnderRoot(syncState.root, item.relative), false))
                         {
                             // When the remote cannot defer download, the content is fetched before
                             // the placeholder is applied.
@@ -147,7 +147,7 @@ namespace Sync
                     // marked in sync here.
                     if (provider.FilesOnDemand && File.Exists(path) && !provider.IsPlaceholder(path))
                     {
-                        using (var session = SafeFileOps.OpenFile(syncState, item, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), false))
+                        using (var session = SafeFileOps.OpenFile(syncState, item, provider.IsPinned, provider.IsPlaceholder, false))
                         {
                             string hash = ComputeStreamHash(session);
                             if (item.remote.sha256 == null || hash != item.remote.sha256)
@@ -233,7 +233,7 @@ namespace Sync
                 }
                 else if (node.canonicalBackup != null)
                 {
-                    using (var session = SafeFileOps.OpenCanonicalBackup(syncState, node, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), CreateMatchPredicate(node, null), true))
+                    using (var session = SafeFileOps.OpenCanonicalBackup(syncState, node, provider.IsPinned, provider.IsPlaceholder, CreateMatchPredicate(node, null), true))
                     {
                         EvictIfPlaceholder(session);
                         using (var stream = new FileStream(stagedPath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -273,13 +273,13 @@ namespace Sync
                 {
                     continue;
                 }
-                using (var lease = SafeFileOps.FileLease.ForOrphan(syncState, entry, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), CreateIdentityPredicate(entry.remote)))
+                using (var lease = SafeFileOps.FileLease.ForOrphan(syncState, entry, provider.IsPinned, provider.IsPlaceholder, CreateIdentityPredicate(entry.remote)))
                 {
                     if (entry.remote.kind == EncodedStringTable.bh())
                     {
                         string path = lease.Path;
                         lease.Close();
-                        using (var walker = SafeFileOps.OpenTreeWalker(syncState, path, new Func<string, bool>(provider.IsPinned), new Func<string, bool>(provider.IsPlaceholder), lease.fileId))
+                        using (var walker = SafeFileOps.OpenTreeWalker(syncState, path, provider.IsPinned, provider.IsPlaceholder, lease.fileId))
                         {
                             // The walked tree must hold the leased folder with the entry's identity,
                             // which is detached from the placeholder system; otherwise recovery stops

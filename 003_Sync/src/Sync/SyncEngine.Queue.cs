@@ -98,7 +98,7 @@ namespace Sync
               if (!File.Exists(bodyPath) || Utilities.ComputeFileSha256Hex(bodyPath) != operation.sha256)
                 throw new ServiceException(EncodedStringTable.cw(), 0, 0);
               reporter.Key = node.relative;
-              remote = await this.remoteClient.UploadFileAsync((object) new UploadRequest<string, string, string, string, string, string>(operation.opId, operation.id, operation.parentId, operation.name, operation.kind, operation.expectedEtag), bodyPath, operation.sha256, cancelToken, new Action<long, long>(reporter.ReportKindProgress));
+              remote = await this.remoteClient.UploadFileAsync(new UploadRequest<string, string, string, string, string, string>(operation.opId, operation.id, operation.parentId, operation.name, operation.kind, operation.expectedEtag), bodyPath, operation.sha256, cancelToken, new Action<long, long>(reporter.ReportKindProgress));
             }
             else
             {
@@ -107,35 +107,35 @@ namespace Sync
               {
                 {
                   EncodedStringTable.iY(),
-                  (object) operation.action
+                  operation.action
                 },
                 {
                   EncodedStringTable.iy(),
-                  (object) operation.opId
+                  operation.opId
                 }
               };
               if (operation.action == EncodedStringTable.fV())
               {
-                request[EncodedStringTable.iZ()] = (object) operation.parentId;
-                request[EncodedStringTable.iz()] = (object) operation.name;
+                request[EncodedStringTable.iZ()] = operation.parentId;
+                request[EncodedStringTable.iz()] = operation.name;
               }
               else
               {
-                request[EncodedStringTable.hr()] = (object) operation.id;
-                request[EncodedStringTable.JA()] = (object) operation.expectedEtag;
+                request[EncodedStringTable.hr()] = operation.id;
+                request[EncodedStringTable.JA()] = operation.expectedEtag;
                 if (operation.action == EncodedStringTable.fS())
-                  request[EncodedStringTable.iz()] = (object) operation.name;
+                  request[EncodedStringTable.iz()] = operation.name;
                 if (operation.action == EncodedStringTable.fu())
-                  request[EncodedStringTable.iZ()] = (object) operation.parentId;
+                  request[EncodedStringTable.iZ()] = operation.parentId;
               }
-              remote = await this.remoteClient.PostForItemAsync((object) request, cancelToken);
+              remote = await this.remoteClient.PostForItemAsync(request, cancelToken);
             }
-            SafeFileOps.IndexRemoteItems((IList<RemoteItem>) new RemoteItem[1]
+            SafeFileOps.IndexRemoteItems(new RemoteItem[1]
             {
               new RemoteItem()
               {
                 id = remote.id,
-                parentId = (string) null,
+                parentId = null,
                 name = remote.name,
                 kind = remote.kind,
                 bytes = remote.bytes,
@@ -165,7 +165,7 @@ namespace Sync
                 this.QueueOperation(node, EncodedStringTable.fS(), Path.GetFileName(node.relative), node.parentKey);
               SyncNode parentNode = node.parentKey != null ? this.FindNodeByKey(node.parentKey) : (SyncNode) null;
               if (node.parentKey != operation.parentKey && parentNode?.remote?.id != remote.parentId)
-                this.QueueOperation(node, EncodedStringTable.fu(), (string) null, node.parentKey);
+                this.QueueOperation(node, EncodedStringTable.fu(), null, node.parentKey);
             }
             if (operation.action == EncodedStringTable.fV() && Directory.Exists(SafeFileOps.CombineUnderRoot(this.syncState.root, node.relative)))
               this.ReleasePlaceholder(node, remote);
@@ -236,7 +236,7 @@ namespace Sync
             operation.rejectionStatus = ex.statusCode;
             // A 403 of this kind on a rename or move whose target name or parent already matches
             // remote is journaled and dropped, since the remote already has the intended result.
-            if (ex.statusCode == 403 && ex.description == EncodedStringTable.ct() && node.remote != null && (operation.action == EncodedStringTable.fS() && Path.GetFileName(node.relative) == SafeFileOps.SanitizeFileName(node.remote.name, node.remote.id) || operation.action == EncodedStringTable.fu() && (node.parentKey != null ? this.FindNodeByKey(node.parentKey)?.remote?.id : (string) null) == node.remote.parentId))
+            if (ex.statusCode == 403 && ex.description == EncodedStringTable.ct() && node.remote != null && (operation.action == EncodedStringTable.fS() && Path.GetFileName(node.relative) == SafeFileOps.SanitizeFileName(node.remote.name, node.remote.id) || operation.action == EncodedStringTable.fu() && (node.parentKey != null ? this.FindNodeByKey(node.parentKey)?.remote?.id : null) == node.remote.parentId))
             {
               this.WriteOperationJournal(operation, EncodedStringTable.fs());
               this.syncState.operations.Remove(operation);
@@ -291,7 +291,7 @@ namespace Sync
             // Runs for every attempted operation, including continue paths, so the snapshot and
             // status always reflect the result; flag is true only for a completed operation.
             this.PublishSnapshot();
-            this.statusReporter.EndTransfer(context.Key, flag, (string) null, 0);
+            this.statusReporter.EndTransfer(context.Key, flag, null, 0);
           }
         }
       }

@@ -96,7 +96,7 @@ namespace Sync
 			{
 				throw new ServiceException(EncodedStringTable.Bt(), 0, 0);
 			}
-			SafeFileOps.PrepareRoot(existing, false, (Func<string, bool>)provider.IsPinned);
+			SafeFileOps.PrepareRoot(existing, false, provider.IsPinned);
 			// An unregistered root always starts paused, whatever the saved paused flag says.
 			paused = existing.paused || existing.unregistered;
 			// The schema is raised to 2 and saved with a backup before any work begins, so a
