@@ -58,7 +58,7 @@ namespace Sync
             continue;
           }
           context.Key = operation.opId;
-          bool flag = false;
+          bool finished = false;
           try
           {
             if (!operation.started)
@@ -227,7 +227,7 @@ namespace Sync
               if (File.Exists(blobPath))
                 File.Delete(blobPath);
             }
-            flag = completed;
+            finished = completed;
           }
           catch (ServiceException ex)
           {
@@ -289,9 +289,9 @@ namespace Sync
           finally
           {
             // Runs for every attempted operation, including continue paths, so the snapshot and
-            // status always reflect the result; flag is true only for a completed operation.
+            // status always reflect the result; finished is true only for a completed operation.
             this.PublishSnapshot();
-            this.statusReporter.EndTransfer(context.Key, flag, null, 0);
+            this.statusReporter.EndTransfer(context.Key, finished, null, 0);
           }
         }
       }

@@ -114,15 +114,15 @@ namespace Sync
 
 		internal static SyncState CreateState(SecureStore store, string accountId, string root, bool localMode)
 		{
-			SyncState obj = new SyncState
+			SyncState state = new SyncState
 			{
 				accountId = accountId,
 				root = Path.GetFullPath(root),
 				mode = (localMode ? EncodedStringTable.bC() : EncodedStringTable.Bf())
 			};
-			SafeFileOps.PrepareRoot(obj, true, null);
-			store.SaveDocument(obj);
-			return obj;
+			SafeFileOps.PrepareRoot(state, true, null);
+			store.SaveDocument(state);
+			return state;
 		}
 
 		private void SetStatus(string value)
@@ -173,10 +173,10 @@ namespace Sync
 			// nodeIndex maps the remote id of every live, untrashed file to the remote version its
 			// local copy holds, which is what a hydration request is checked against.
 			nodeIndex = new ConcurrentDictionary<string, RemoteItem>(syncState.nodes.Where(DelegateCache.Instance.IsUploadable).ToDictionary(DelegateCache.Instance.GetNodeRemoteId, DelegateCache.Instance.GetEffectiveRemote, StringComparer.Ordinal), StringComparer.Ordinal);
-			ConcurrentDictionary<string, CachedEntry> concurrentDictionary = new ConcurrentDictionary<string, CachedEntry>(StringComparer.OrdinalIgnoreCase);
+			ConcurrentDictionary<string, CachedEntry> records = new ConcurrentDictionary<string, CachedEntry>(StringComparer.OrdinalIgnoreCase);
 			foreach (RecoveryEntry orphan in syncState.creationOrphans)
 			{
-				CachedEntry cachedEntry = new CachedEntry
+				CachedEntry record = new CachedEntry
 				{
 					Remote = Utilities.CloneItem(orphan.remote),
 					FileIdentity = orphan.recoveryFileId
@@ -189,7 +189,7 @@ namespace Sync
 				{
 					// Two orphans claiming the same path, compared ignoring case, make the state
 					// inconsistent, so the rebuild fails instead of keeping one of them.
-					if (!concurrentDictionary.TryAdd(key, cachedEntry))
+					if (!records.TryAdd(key, record))
 					{
 						throw new ServiceException(EncodedStringTable.FR(), 0, 0);
 					}
@@ -197,7 +197,7 @@ namespace Sync
 			}
 			// The new dictionary replaces the old one in a single assignment, so readers see
 			// either the old map or the complete new one, never a partly filled map.
-			creationRecords = concurrentDictionary;
+			creationRecords = records;
 		}
 
 		private void PersistState()
