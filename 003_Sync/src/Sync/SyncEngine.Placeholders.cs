@@ -68,10 +68,10 @@ namespace Sync
                             item.materializedRemote = null;
                             item.localHash = item.remote.sha256;
                             PersistState();
-                            // The lease is closed before HydrateFile, which receives the file id
+                            // The lease is closed before DehydrateFile, which receives the file id
                             // and Revalidate to check identity again afterwards.
                             lease.Close();
-                            HydrateFile(item, path, lease.fileId, lease.Revalidate);
+                            DehydrateFile(item, path, lease.fileId, lease.Revalidate);
                         }
                         continue;
                     }
@@ -99,7 +99,7 @@ namespace Sync
                         VerifyRemoteState(item, item.remote, path, session.FileId);
                         item.materializedRemote = null;
                         item.localHash = hash;
-                        HydrateFile(item, path, session.FileId, session.ValidateChain);
+                        DehydrateFile(item, path, session.FileId, session.ValidateChain);
                     }
                 }
             }

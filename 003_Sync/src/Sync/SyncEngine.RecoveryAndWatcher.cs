@@ -482,16 +482,16 @@ namespace Sync
             return context.Items.All(context.IsRestorableItem) && !syncState.operations.Any(context.HasOperationInItems);
         }
 
-        private void HydrateFile(SyncNode node, string path, string relative, Action checkCancelled)
+        private void DehydrateFile(SyncNode node, string path, string fileId, Action revalidate)
         {
             HydrateContext context = new HydrateContext();
             context.Item = node;
-            checkCancelled();
-            // Cancellation is checked before and after the local content is dropped, because that
-            // may block for a long time.
+            revalidate();
+            // The caller's handle is revalidated before and after the local content is dropped,
+            // because that may block for a long time.
             provider.Dehydrate(path);
-            checkCancelled();
-            VerifyRemoteState(context.Item, context.Item.remote, path, relative);
+            revalidate();
+            VerifyRemoteState(context.Item, context.Item.remote, path, fileId);
             context.Item.hydrated = false;
             SaveState();
             string cachedPath = blobStore.ResolveEntryPath(context.Item.remote.id, context.Item.remote.etag);
