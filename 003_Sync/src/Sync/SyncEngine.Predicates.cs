@@ -221,7 +221,7 @@ namespace Sync {
 
             internal bool IsNotInTrash(RemoteItem remote) => !SyncEngine.IsInTrash(remote, Files);
 
-            internal int CountNameChars(RemoteItem remote)
+            internal int CountPathSeparators(RemoteItem remote)
             {
                 // Counts backslashes in the mapped name as a depth measure, so "a\b\c" gives 2.
                 // Throws KeyNotFoundException if the id has no entry in Names.

@@ -76,7 +76,7 @@ namespace Sync
                     await ApplyStepAsync(node.relative, () => RetireRemovedAsync(node, filter, pathsById));
             }
             // Trashed items are never brought down; parents come before their children.
-            foreach (RemoteItem remote in page.items.Where(filter.IsNotInTrash).OrderBy(filter.CountNameChars).ToArray())
+            foreach (RemoteItem remote in page.items.Where(filter.IsNotInTrash).OrderBy(filter.CountPathSeparators).ToArray())
             {
                 token.ThrowIfCancellationRequested();
                 ChildContext context = new ChildContext { RelativeName = pathsById[remote.id], Group = new ChildSession { Remote = remote, Group = filter } };
