@@ -65,9 +65,9 @@ namespace Sync
             {
               // A node with no remote item waits while an earlier queued operation matching its
               // kind is still ahead of this one, so creations reach the service in queue order.
-              if (node.remote == null && Enumerable.Any<PendingOperation>(Enumerable.TakeWhile<PendingOperation>((IEnumerable<PendingOperation>) this.syncState.operations, new Func<PendingOperation, bool>(operationContext.IsOtherOperation)), new Func<PendingOperation, bool>(context.IsKindMatch)))
+              if (node.remote == null && this.syncState.operations.TakeWhile(operationContext.IsOtherOperation).Any(context.IsKindMatch))
                 continue;
-              SyncNode parent = operation.parentKey != null ? this.FindNodeByKey(operation.parentKey) : (SyncNode) null;
+              SyncNode parent = operation.parentKey != null ? this.FindNodeByKey(operation.parentKey) : null;
               // The parent must exist remotely first, since its remote id is sent as parentId.
               if (parent != null && parent.remote == null)
                 continue;
@@ -98,7 +98,7 @@ namespace Sync
               if (!File.Exists(bodyPath) || Utilities.ComputeFileSha256Hex(bodyPath) != operation.sha256)
                 throw new ServiceException(EncodedStringTable.cw(), 0, 0);
               reporter.Key = node.relative;
-              remote = await this.remoteClient.UploadFileAsync(new UploadRequest<string, string, string, string, string, string>(operation.opId, operation.id, operation.parentId, operation.name, operation.kind, operation.expectedEtag), bodyPath, operation.sha256, cancelToken, new Action<long, long>(reporter.ReportKindProgress));
+              remote = await this.remoteClient.UploadFileAsync(new UploadRequest<string, string, string, string, string, string>(operation.opId, operation.id, operation.parentId, operation.name, operation.kind, operation.expectedEtag), bodyPath, operation.sha256, cancelToken, reporter.ReportKindProgress);
             }
             else
             {
@@ -163,7 +163,7 @@ namespace Sync
             {
               if (operation.name != null && Path.GetFileName(node.relative) != operation.name && Path.GetFileName(node.relative) != remote.name)
                 this.QueueOperation(node, EncodedStringTable.fS(), Path.GetFileName(node.relative), node.parentKey);
-              SyncNode parentNode = node.parentKey != null ? this.FindNodeByKey(node.parentKey) : (SyncNode) null;
+              SyncNode parentNode = node.parentKey != null ? this.FindNodeByKey(node.parentKey) : null;
               if (node.parentKey != operation.parentKey && parentNode?.remote?.id != remote.parentId)
                 this.QueueOperation(node, EncodedStringTable.fu(), null, node.parentKey);
             }

@@ -195,7 +195,7 @@ namespace Sync
             {
                 // The walker callback defers downloads, so placeholders inside the tree are
                 // dehydrated rather than fetched. A false result aborts the move.
-                if (!walker.WalkPlaceholders(new Func<string, string, bool, bool>(TryDeferDownload)))
+                if (!walker.WalkPlaceholders(TryDeferDownload))
                 {
                     throw new ServiceException(EncodedStringTable.Gk(), 0, 0);
                 }
@@ -298,7 +298,7 @@ namespace Sync
             }
             using (SafeFileOps.TreeWalker walker = SafeFileOps.OpenTreeWalker(syncState, path, provider.IsPinned, provider.IsPlaceholder, node.recoveryPendingFileId))
             {
-                if (!walker.Walk(new Func<string, string, bool, bool>(TryDownloadNow), true))
+                if (!walker.Walk(TryDownloadNow, true))
                 {
                     throw new ServiceException(EncodedStringTable.Gm(), 0, 0);
                 }
