@@ -40,7 +40,7 @@ namespace CloudSync
         internal static string ComputeFileSha256Hex(string path) { using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace(EncodedStringTable.Be(), EncodedStringTable.T()).ToLowerInvariant(); }
         internal static string ComputeStreamSha256Hex(System.IO.Stream stream) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace(EncodedStringTable.Be(), EncodedStringTable.T()).ToLowerInvariant(); }
         internal static string NewGuidString() { return Guid.NewGuid().ToString(EncodedStringTable.aE()); }
-        internal static bool IsValidLength(string value, int length) { return value != null && value.Length == length && Regex.IsMatch(value, EncodedStringTable.BF()); }
+        internal static bool IsWellFormedId(string value, int length) { return value != null && value.Length == length && Regex.IsMatch(value, EncodedStringTable.BF()); }
         /// <summary>
         /// URL-safe base64 with padding removed, for example bytes FB FF become "-_8" instead of
         /// "+/8=".

@@ -75,7 +75,7 @@ namespace Sync {
         private static Credentials Validate(AuthSession t, string accountId, string email) {
             // Tokens must be 32 to 128 URL-safe characters. Lifetime must be 60 to 86400 seconds,
             // and the account id must be non-blank and at most 128 characters.
-            if (!t.Succeeded || !Utilities.IsValidLength(t.deviceId, 32) || !IsValidToken(t.accessToken) || !IsValidToken(t.refreshToken) || t.expiresIn < 60 || t.expiresIn > 86400 || string.IsNullOrWhiteSpace(accountId) || accountId.Length > 128) throw new ServiceException(EncodedStringTable.FP(), 0, 0);
+            if (!t.Succeeded || !Utilities.IsWellFormedId(t.deviceId, 32) || !IsValidToken(t.accessToken) || !IsValidToken(t.refreshToken) || t.expiresIn < 60 || t.expiresIn > 86400 || string.IsNullOrWhiteSpace(accountId) || accountId.Length > 128) throw new ServiceException(EncodedStringTable.FP(), 0, 0);
             return new Credentials { accountId = accountId, email = email, deviceId = t.deviceId, accessToken = t.accessToken, refreshToken = t.refreshToken, expiresAt = DateTime.UtcNow.AddSeconds(t.expiresIn) };
         }
         private static bool IsValidToken(string s) { return s != null && s.Length >= 32 && s.Length <= 128 && Regex.IsMatch(s, "^[A-Za-z0-9._-]{32,128}$"); }
@@ -196,7 +196,7 @@ namespace Sync {
                 // Every page must carry the same generation as the first. A change means the
                 // listing moved mid-walk, and the whole listing fails rather than mixing
                 // snapshots.
-                if (!r.Succeeded || r.items == null || !Utilities.IsValidLength(r.generation, 64) || (generation != null && generation != r.generation)) throw new ServiceException("File cursor changed or is invalid.", 0, 0);
+                if (!r.Succeeded || r.items == null || !Utilities.IsWellFormedId(r.generation, 64) || (generation != null && generation != r.generation)) throw new ServiceException("File cursor changed or is invalid.", 0, 0);
                 generation = r.generation;
                 // Item ids must be unique across all pages. A null id counts as an empty string,
                 // so a second null id is also rejected.
@@ -227,7 +227,7 @@ namespace Sync {
             if (File.Exists(cache)) {
                 try {
                     object stored;
-                    if (Utilities.DeserializeJson<Dictionary<string, object>>(File.ReadAllText(cache + ".json", Encoding.UTF8)).TryGetValue("size_bytes", out stored) && Utilities.IsValidLength(Convert.ToString(stored), 64) && Utilities.ComputeFileSha256Hex(cache) == Convert.ToString(stored) && (f.sha256 == null || f.sha256 == Convert.ToString(stored)) && new FileInfo(cache).Length == f.bytes) return cache;
+                    if (Utilities.DeserializeJson<Dictionary<string, object>>(File.ReadAllText(cache + ".json", Encoding.UTF8)).TryGetValue("size_bytes", out stored) && Utilities.IsWellFormedId(Convert.ToString(stored), 64) && Utilities.ComputeFileSha256Hex(cache) == Convert.ToString(stored) && (f.sha256 == null || f.sha256 == Convert.ToString(stored)) && new FileInfo(cache).Length == f.bytes) return cache;
                 } catch { }
             }
             using (HttpResponseMessage response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, Api("files/" + f.id + EncodedStringTable.ij() + f.etag + (signed ? EncodedStringTable.iK() : ""))), true, cancel)) {
@@ -236,7 +236,7 @@ namespace Sync {
                 // The etag header, the HTTP ETag and the item's etag must all agree. The announced
                 // hash must be present and valid, and it must match the item's hash when the item
                 // has one.
-                if (actual != f.etag || response.Headers.ETag?.Tag?.Trim('"') != f.etag || !Utilities.IsValidLength(expected, 64) || (f.sha256 != null && f.sha256 != expected)) throw new ServiceException("Server file identity is invalid.", 0, 0);
+                if (actual != f.etag || response.Headers.ETag?.Tag?.Trim('"') != f.etag || !Utilities.IsWellFormedId(expected, 64) || (f.sha256 != null && f.sha256 != expected)) throw new ServiceException("Server file identity is invalid.", 0, 0);
                 // Size caps: 96 MiB (100663296 bytes) for pdf items, 40 MiB (41943040 bytes) for
                 // all others.
                 long limit = f.kind == "pdf" ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes;

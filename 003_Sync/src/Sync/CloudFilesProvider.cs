@@ -326,7 +326,7 @@ namespace Sync
                 // An identity counts as valid only when it has a 32-character id and a
                 // 64-character etag. Anything else, including a read failure, means "not a
                 // placeholder".
-                return Utilities.IsValidLength(item?.id, 32) && Utilities.IsValidLength(item?.etag, 64);
+                return Utilities.IsWellFormedId(item?.id, 32) && Utilities.IsWellFormedId(item?.etag, 64);
             }
             catch
             {
@@ -403,8 +403,8 @@ namespace Sync
                     System.IO.Path.GetFullPath(syncRoot).TrimEnd(System.IO.Path.DirectorySeparatorChar),
                     StringComparison.OrdinalIgnoreCase) ||
                 item == null ||
-                !Utilities.IsValidLength(item.id, 32) ||
-                !Utilities.IsValidLength(item.etag, 64) ||
+                !Utilities.IsWellFormedId(item.id, 32) ||
+                !Utilities.IsWellFormedId(item.etag, 64) ||
                 item.bytes < 0 ||
                 item.bytes > Utilities.MaxSessionBytes)
                 throw new ServiceException(EncodedStringTable.GR(), 0, 0);
@@ -446,7 +446,7 @@ namespace Sync
             var acceptedId = System.Text.Encoding.ASCII.GetString(identityBuffer, 0, 24);
             // The id must fill all 24 characters, the terminator must be present, and the returned
             // USN must be positive. Otherwise the create is treated as failed.
-            if (!Utilities.IsValidLength(acceptedId, 24) || identityBuffer[24] != 0 || usn <= 0)
+            if (!Utilities.IsWellFormedId(acceptedId, 24) || identityBuffer[24] != 0 || usn <= 0)
                 throw new ServiceException(EncodedStringTable.Gr(), 0, 0);
             return acceptedId;
         }
@@ -459,7 +459,7 @@ namespace Sync
             RemoteItem previous)
         {
             var fileTime = GetValidatedFileTime(root, item);
-            if (!Utilities.IsValidLength(acceptedId, 24))
+            if (!Utilities.IsWellFormedId(acceptedId, 24))
                 throw new ServiceException(EncodedStringTable.GS(), 0, 0);
             var fullPath = SafeFileOps.CombineUnderRoot(root, relativePath);
             // An existing placeholder is updated in place. Any other file at the path is converted
@@ -469,8 +469,8 @@ namespace Sync
                 // In-place update needs a well-formed previous identity with the same id, which is
                 // passed to the native side as the expected current state.
                 if (previous == null ||
-                    !Utilities.IsValidLength(previous.id, 32) ||
-                    !Utilities.IsValidLength(previous.etag, 64) ||
+                    !Utilities.IsWellFormedId(previous.id, 32) ||
+                    !Utilities.IsWellFormedId(previous.etag, 64) ||
                     previous.id != item.id)
                 {
                     throw new ServiceException(EncodedStringTable.Gs(), 0, 0);
@@ -563,8 +563,8 @@ namespace Sync
             // The etag is optional, but when present it must be exactly 64 characters. The
             // accepted id must always be 24.
             if (item == null ||
-                !Utilities.IsValidLength(acceptedId, 24) ||
-                expectedEtag != null && !Utilities.IsValidLength(expectedEtag, 64))
+                !Utilities.IsWellFormedId(acceptedId, 24) ||
+                expectedEtag != null && !Utilities.IsWellFormedId(expectedEtag, 64))
             {
                 throw new ServiceException(EncodedStringTable.GB(), 0, 0);
             }
@@ -573,7 +573,7 @@ namespace Sync
 
         public void DetachRecoveryDirectory(string path, RemoteItem item, string acceptedId)
         {
-            if (item == null || !Utilities.IsValidLength(acceptedId, 24))
+            if (item == null || !Utilities.IsWellFormedId(acceptedId, 24))
                 throw new ServiceException(EncodedStringTable.GB(), 0, 0);
             ThrowIfFailed(CfDetachRecoveryDirectoryAccepted(path, item.id, item.etag, acceptedId));
         }

@@ -281,13 +281,13 @@ namespace Sync {
             // Regular means: none of the masked attributes, no reparse tag, exactly one hard link,
             // a 24-character expected id, and an actual id equal to it. Extra links would let the
             // content change through another name.
-            return (Attributes & 4461648u) == 0u && ReparseTag == 0u && LinkCount == 1u && Utilities.IsValidLength(ExpectedId, 24) && ActualId == ExpectedId;
+            return (Attributes & 4461648u) == 0u && ReparseTag == 0u && LinkCount == 1u && Utilities.IsWellFormedId(ExpectedId, 24) && ActualId == ExpectedId;
         }
 
         internal static bool IsValidReparseFile(uint Attributes, uint ReparseTag, uint LinkCount, string ActualId, string ExpectedId) {
             // A reparse file must carry the reparse attribute and the expected tag bits. Otherwise
             // it is held to the same link and id rules as a regular file.
-            return (Attributes & 4460624u) == 0u && (Attributes & 1024u) != 0u && (ReparseTag & 4294905855u) == 2415919130u && LinkCount == 1u && Utilities.IsValidLength(ExpectedId, 24) && ActualId == ExpectedId;
+            return (Attributes & 4460624u) == 0u && (Attributes & 1024u) != 0u && (ReparseTag & 4294905855u) == 2415919130u && LinkCount == 1u && Utilities.IsWellFormedId(ExpectedId, 24) && ActualId == ExpectedId;
         }
 
         private static string FormatFileId(ByHandleFileInfo Info) {
@@ -425,11 +425,11 @@ namespace Sync {
             // Published nodes need a remote id. Unpublished ones (Unpublished true) must have no
             // remote but a key, and in placeholder mode a materialized remote with id and etag.
             // Retired and folder nodes never open.
-            Ensure(State != null && Node != null && State.nodes.Contains(Node) && !Node.folder && !Node.retired && Utilities.IsValidLength(Node.fileId, 24) && (Unpublished ? Node.remote == null && Utilities.IsValidLength(Node.key, 32) && (!Placeholder || Node.materializedRemote != null && Utilities.IsValidLength(Node.materializedRemote.id, 32) && Utilities.IsValidLength(Node.materializedRemote.etag, 64)) : Node.remote != null && Utilities.IsValidLength(Node.remote.id, 32)), EncodedStringTable.bb());
+            Ensure(State != null && Node != null && State.nodes.Contains(Node) && !Node.folder && !Node.retired && Utilities.IsWellFormedId(Node.fileId, 24) && (Unpublished ? Node.remote == null && Utilities.IsWellFormedId(Node.key, 32) && (!Placeholder || Node.materializedRemote != null && Utilities.IsWellFormedId(Node.materializedRemote.id, 32) && Utilities.IsWellFormedId(Node.materializedRemote.etag, 64)) : Node.remote != null && Utilities.IsWellFormedId(Node.remote.id, 32)), EncodedStringTable.bb());
             Ensure(State.mode == EncodedStringTable.Bf() || State.mode == EncodedStringTable.bC(), EncodedStringTable.bc());
             Ensure(!Placeholder || State.mode == EncodedStringTable.Bf(), EncodedStringTable.bD());
             bool LocalMode = State.mode == EncodedStringTable.bC();
-            Ensure(!string.IsNullOrWhiteSpace(State.accountId) && Utilities.IsValidLength(State.rootToken, 32) && AllowRootReparse != null && AllowChildReparse != null && (LocalMode || AllowRootReparse(State.root)), EncodedStringTable.bd());
+            Ensure(!string.IsNullOrWhiteSpace(State.accountId) && Utilities.IsWellFormedId(State.rootToken, 32) && AllowRootReparse != null && AllowChildReparse != null && (LocalMode || AllowRootReparse(State.root)), EncodedStringTable.bd());
             // In local mode (the bC comparison) no root reparse is accepted at all. In the other
             // mode the caller's predicate decides.
             PrepareRoot(State, false, LocalMode ? (Func<string, bool>)(Candidate => false) : AllowRootReparse);
@@ -671,7 +671,7 @@ namespace Sync {
                         // Input is capped at 100663296 bytes (96 MiB). The stream must be
                         // seekable, because it is rewound to 0 and its total length is checked
                         // against the declared one.
-                        Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= Utilities.MaxSessionBytes && Utilities.IsValidLength(Sha256, 64) && Source.Length == Length, EncodedStringTable.HT());
+                        Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= Utilities.MaxSessionBytes && Utilities.IsWellFormedId(Sha256, 64) && Source.Length == Length, EncodedStringTable.HT());
                         Source.Position = 0L;
                         Revalidate();
                         string TempName = EncodedStringTable.gS() + Utilities.NewGuidString() + EncodedStringTable.ae();
@@ -907,7 +907,7 @@ namespace Sync {
             foreach (RemoteItem Item in Items.OrderBy(Candidate => Candidate.id, StringComparer.Ordinal)) {
                 // Limits depend on the kind: 100663296 bytes (96 MiB) for the bI kind and 41943040
                 // (40 MiB) otherwise. Ids, etags and hashes must all have their fixed lengths.
-                if (!Utilities.IsValidLength(Item.id, 32) || !Utilities.IsValidLength(Item.etag, 64) || Item.parentId != null && !Utilities.IsValidLength(Item.parentId, 32) || !new[] { EncodedStringTable.bh(), EncodedStringTable.bI(), EncodedStringTable.bi() }.Contains(Item.kind) || Item.bytes < 0L || Item.bytes > (Item.kind == EncodedStringTable.bI() ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes) || Item.sha256 != null && !Utilities.IsValidLength(Item.sha256, 64)) {
+                if (!Utilities.IsWellFormedId(Item.id, 32) || !Utilities.IsWellFormedId(Item.etag, 64) || Item.parentId != null && !Utilities.IsWellFormedId(Item.parentId, 32) || !new[] { EncodedStringTable.bh(), EncodedStringTable.bI(), EncodedStringTable.bi() }.Contains(Item.kind) || Item.bytes < 0L || Item.bytes > (Item.kind == EncodedStringTable.bI() ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes) || Item.sha256 != null && !Utilities.IsWellFormedId(Item.sha256, 64)) {
                     throw new ServiceException(EncodedStringTable.bJ(), 0, 0);
                 }
                 ResolveName(Item);
@@ -1104,7 +1104,7 @@ namespace Sync {
         }
 
         internal static string EnsureFolder(SyncState State, SyncNode Node, string Relative, string Reason, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, string RecoveryRelative = null, Action<string> BeforeMove = null, Func<string, bool> AllowFolderReparse = null, Func<string, bool> ConfirmMove = null) {
-            Ensure(State != null && Node != null && State.nodes.Contains(Node) && Node.folder && !Node.retired && Utilities.IsValidLength(Node.fileId, 24) && Node.relative.Equals(Relative, StringComparison.OrdinalIgnoreCase), EncodedStringTable.bp());
+            Ensure(State != null && Node != null && State.nodes.Contains(Node) && Node.folder && !Node.retired && Utilities.IsWellFormedId(Node.fileId, 24) && Node.relative.Equals(Relative, StringComparison.OrdinalIgnoreCase), EncodedStringTable.bp());
             VaultStore Store = new VaultStore(State, AllowRootReparse, AllowChildReparse);
             try {
                 string FolderId = Node.fileId;
@@ -1418,7 +1418,7 @@ namespace Sync {
             }
 
             internal static FileLease ForNode(SyncState State, SyncNode Node, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowReparse, bool Movable) {
-                Ensure(State != null && Node != null && State.nodes.Contains(Node) && !Node.retired && Utilities.IsValidLength(Node.fileId, 24), EncodedStringTable.gA());
+                Ensure(State != null && Node != null && State.nodes.Contains(Node) && !Node.retired && Utilities.IsWellFormedId(Node.fileId, 24), EncodedStringTable.gA());
                 string NodeId = Node.fileId;
                 bool NodeIsFolder = Node.folder;
                 VaultStore NodeStore = new VaultStore(State, AllowRootReparse, AllowChildReparse);
@@ -1456,9 +1456,9 @@ namespace Sync {
             }
 
             internal static FileLease ForOrphan(SyncState State, RecoveryEntry Entry, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, Func<string, bool> AllowReparse) {
-                Ensure(State != null && State.creationOrphans != null && Entry != null && State.creationOrphans.Contains(Entry) && Utilities.IsValidLength(Entry.key, 32) && Entry.remote != null && Utilities.IsValidLength(Entry.remote.id, 32) && Utilities.IsValidLength(Entry.remote.etag, 64), EncodedStringTable.gB());
+                Ensure(State != null && State.creationOrphans != null && Entry != null && State.creationOrphans.Contains(Entry) && Utilities.IsWellFormedId(Entry.key, 32) && Entry.remote != null && Utilities.IsWellFormedId(Entry.remote.id, 32) && Utilities.IsWellFormedId(Entry.remote.etag, 64), EncodedStringTable.gB());
                 Ensure(Regex.IsMatch(Entry.relative ?? EncodedStringTable.T(), EncodedStringTable.Gb(), RegexOptions.IgnoreCase) && !string.IsNullOrWhiteSpace(Entry.reason) && Entry.reason.Length <= 1024, EncodedStringTable.gB());
-                Ensure(Entry.recoveryFileId == null || Utilities.IsValidLength(Entry.recoveryFileId, 24), EncodedStringTable.gb());
+                Ensure(Entry.recoveryFileId == null || Utilities.IsWellFormedId(Entry.recoveryFileId, 24), EncodedStringTable.gb());
                 Ensure(Entry.recoveryRelative == null || Entry.recoveryFileId != null, EncodedStringTable.gb());
                 string Key = Entry.key;
                 string OrphanRelative = Entry.relative;
@@ -1618,7 +1618,7 @@ namespace Sync {
 
             internal void Bind(string Id, bool Folder, Func<string, bool> Filter) {
                 Revalidate();
-                Ensure(Handle == null && FileId == null && Utilities.IsValidLength(Id, 24), EncodedStringTable.gH());
+                Ensure(Handle == null && FileId == null && Utilities.IsWellFormedId(Id, 24), EncodedStringTable.gH());
                 FileId = Id;
                 IsFolder = Folder;
                 AllowReparse = Filter;
@@ -1715,7 +1715,7 @@ namespace Sync {
             }
 
             internal VaultStore(SyncState State, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse) {
-                Ensure(State != null && State.nodes != null && !string.IsNullOrWhiteSpace(State.accountId) && Utilities.IsValidLength(State.rootToken, 32), EncodedStringTable.gi());
+                Ensure(State != null && State.nodes != null && !string.IsNullOrWhiteSpace(State.accountId) && Utilities.IsWellFormedId(State.rootToken, 32), EncodedStringTable.gi());
                 Ensure(AllowRootReparse != null && AllowChildReparse != null && (State.mode == EncodedStringTable.Bf() || State.mode == EncodedStringTable.bC()), EncodedStringTable.gJ());
                 this.State = State;
                 AccountId = State.accountId;
@@ -1938,7 +1938,7 @@ namespace Sync {
             }
 
             internal Tuple<string, string> WriteStream(SafeFileHandle Folder, string FolderPath, string Name, Stream Source, long Length, string Sha256) {
-                Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= Utilities.MaxSessionBytes && Source.Length == Length && Utilities.IsValidLength(Sha256, 64), EncodedStringTable.bR());
+                Ensure(Source != null && Source.CanRead && Source.CanSeek && Length >= 0L && Length <= Utilities.MaxSessionBytes && Source.Length == Length && Utilities.IsWellFormedId(Sha256, 64), EncodedStringTable.bR());
                 Validate();
                 ValidateLeafName(Name);
                 string TempName = EncodedStringTable.gS() + Utilities.NewGuidString() + EncodedStringTable.ae();
@@ -1996,7 +1996,7 @@ namespace Sync {
             }
 
             internal Tuple<SafeFileHandle, string> OpenStoredFolder(string OriginalRelative, string Reason, string RemoteId, long Length, string Sha256) {
-                Ensure(Utilities.IsValidLength(RemoteId, 32) && Utilities.IsValidLength(Sha256, 64) && Length >= 0L && Length <= Utilities.MaxSessionBytes && !string.IsNullOrWhiteSpace(Reason) && Reason.Length <= 1024, EncodedStringTable.gu());
+                Ensure(Utilities.IsWellFormedId(RemoteId, 32) && Utilities.IsWellFormedId(Sha256, 64) && Length >= 0L && Length <= Utilities.MaxSessionBytes && !string.IsNullOrWhiteSpace(Reason) && Reason.Length <= 1024, EncodedStringTable.gu());
                 CombineUnderRoot(rootPath, OriginalRelative);
                 Validate();
                 SafeFileHandle RecoveryRoot = OpenRelative(RootHandle, EncodedStringTable.BL(), 1048736u, 3u, 3u, true);
@@ -2169,8 +2169,8 @@ namespace Sync {
             }
 
             internal static OrphanRecovery Open(SyncState State, RecoveryEntry Entry, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse) {
-                Ensure(State != null && State.creationOrphans != null && Entry != null && State.creationOrphans.Contains(Entry) && Utilities.IsValidLength(Entry.key, 32) && Entry.remote != null && Utilities.IsValidLength(Entry.remote.id, 32) && Utilities.IsValidLength(Entry.remote.etag, 64), EncodedStringTable.gB());
-                Ensure(Regex.IsMatch(Entry.relative ?? EncodedStringTable.T(), EncodedStringTable.Gb(), RegexOptions.IgnoreCase) && !string.IsNullOrWhiteSpace(Entry.reason) && Entry.reason.Length <= 1024 && (Entry.recoveryFileId == null || Utilities.IsValidLength(Entry.recoveryFileId, 24)) && (Entry.recoveryRelative == null || Entry.recoveryFileId != null), EncodedStringTable.gB());
+                Ensure(State != null && State.creationOrphans != null && Entry != null && State.creationOrphans.Contains(Entry) && Utilities.IsWellFormedId(Entry.key, 32) && Entry.remote != null && Utilities.IsWellFormedId(Entry.remote.id, 32) && Utilities.IsWellFormedId(Entry.remote.etag, 64), EncodedStringTable.gB());
+                Ensure(Regex.IsMatch(Entry.relative ?? EncodedStringTable.T(), EncodedStringTable.Gb(), RegexOptions.IgnoreCase) && !string.IsNullOrWhiteSpace(Entry.reason) && Entry.reason.Length <= 1024 && (Entry.recoveryFileId == null || Utilities.IsWellFormedId(Entry.recoveryFileId, 24)) && (Entry.recoveryRelative == null || Entry.recoveryFileId != null), EncodedStringTable.gB());
                 VaultStore RecoveryStore = new VaultStore(State, AllowRootReparse, AllowChildReparse);
                 try {
                     ResolveContentPath(RecoveryStore, Entry.originalRelative);
@@ -2210,7 +2210,7 @@ namespace Sync {
             private readonly List<SafeFileHandle> Handles = new List<SafeFileHandle>();
 
             internal TreeWalker(SyncState State, string FullPath, Func<string, bool> AllowRootReparse, Func<string, bool> AllowChildReparse, string FolderId, bool AllowDelete, bool PlaceholderMode = false) {
-                Ensure(State != null && Utilities.IsValidLength(FolderId, 24), EncodedStringTable.Ha());
+                Ensure(State != null && Utilities.IsWellFormedId(FolderId, 24), EncodedStringTable.Ha());
                 AllowReparse = AllowChildReparse;
                 Mode = State.mode;
                 this.PlaceholderMode = PlaceholderMode;
@@ -2296,7 +2296,7 @@ namespace Sync {
             }
 
             private static bool IsPlaceholderFile(ByHandleFileInfo Info, AttributeTagInfo Tag, string Id) {
-                return (Info.FileAttributes & 80u) == 0u && (Info.FileAttributes & 1024u) != 0u && (Tag.ReparseTag & 4294905855u) == 2415919130u && Info.NumberOfLinks == 1u && Utilities.IsValidLength(Id, 24) && FormatFileId(Info) == Id;
+                return (Info.FileAttributes & 80u) == 0u && (Info.FileAttributes & 1024u) != 0u && (Tag.ReparseTag & 4294905855u) == 2415919130u && Info.NumberOfLinks == 1u && Utilities.IsWellFormedId(Id, 24) && FormatFileId(Info) == Id;
             }
 
             private string[] ListChildren(DirEntry Entry) {

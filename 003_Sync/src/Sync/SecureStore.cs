@@ -161,7 +161,7 @@ namespace Sync
         {
             // Both parts are length-checked and must be bare names with no path parts before they
             // join into a file name under the entry folder.
-            if (!Utilities.IsValidLength(id, 32) || !Utilities.IsValidLength(etag, 64)
+            if (!Utilities.IsWellFormedId(id, 32) || !Utilities.IsWellFormedId(etag, 64)
                 || id != Path.GetFileName(id) || etag != Path.GetFileName(etag)) throw new ServiceException(EncodedStringTable.bX(), 0, 0);
             return Path.Combine(EntryDirectory, id + EncodedStringTable.Be() + etag + EncodedStringTable.bx());
         }

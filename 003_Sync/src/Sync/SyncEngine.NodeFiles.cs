@@ -541,10 +541,10 @@ namespace Sync
         /// </summary>
         private void CommitCanonicalStage(SyncNode node, PendingOperation operation, RemoteItem remote)
         {
-            if (!Utilities.IsValidLength(node.canonicalStagedFileId, 24) ||
-                !Utilities.IsValidLength(node.canonicalStagedSha256, 64) ||
+            if (!Utilities.IsWellFormedId(node.canonicalStagedFileId, 24) ||
+                !Utilities.IsWellFormedId(node.canonicalStagedSha256, 64) ||
                 node.canonicalStagedSha256 != remote.sha256 ||
-                !Utilities.IsValidLength(node.canonicalStagedOperationId, 32) ||
+                !Utilities.IsWellFormedId(node.canonicalStagedOperationId, 32) ||
                 node.canonicalStagedOperationId != operation.opId ||
                 node.canonicalStagedRelative == null ||
                 !System.Text.RegularExpressions.Regex.IsMatch(
@@ -715,7 +715,7 @@ namespace Sync
             string bodyFile = null, string bodySha256 = null)
         {
             if (node.folder || HasRecoveryPending(node) ||
-                !Utilities.IsValidLength(node.fileId, 24) || HasCanonicalStaging(node) ||
+                !Utilities.IsWellFormedId(node.fileId, 24) || HasCanonicalStaging(node) ||
                 string.IsNullOrEmpty(reason))
             {
                 throw new ServiceException(EncodedStringTable.Ge(), 0, 0);
@@ -734,7 +734,7 @@ namespace Sync
             if (kind.StartsWith(EncodedStringTable.GG(), StringComparison.Ordinal))
             {
                 string storedPath = blobStore.GetStoredPath(bodyFile);
-                if (!Utilities.IsValidLength(bodySha256, 64) || Utilities.ComputeFileSha256Hex(storedPath) != bodySha256)
+                if (!Utilities.IsWellFormedId(bodySha256, 64) || Utilities.ComputeFileSha256Hex(storedPath) != bodySha256)
                 {
                     throw new ServiceException(EncodedStringTable.cw(), 0, 0);
                 }
@@ -767,7 +767,7 @@ namespace Sync
         private void ValidateRecoveryState(SyncNode node)
         {
             if (node.folder || !HasRecoveryPending(node) ||
-                !Utilities.IsValidLength(node.recoveryPendingFileId, 24) ||
+                !Utilities.IsWellFormedId(node.recoveryPendingFileId, 24) ||
                 node.recoveryPendingFileId != node.fileId ||
                 node.recoveryPendingOriginalRelative != node.relative ||
                 string.IsNullOrEmpty(node.recoveryPendingReason) ||
@@ -785,7 +785,7 @@ namespace Sync
             if (kind.StartsWith(EncodedStringTable.GG(), StringComparison.Ordinal))
             {
                 string storedPath = blobStore.GetStoredPath(node.recoveryPendingBodyFile);
-                if (!Utilities.IsValidLength(node.recoveryPendingBodySha256, 64) ||
+                if (!Utilities.IsWellFormedId(node.recoveryPendingBodySha256, 64) ||
                     Utilities.ComputeFileSha256Hex(storedPath) != node.recoveryPendingBodySha256)
                 {
                     throw new ServiceException(EncodedStringTable.cw(), 0, 0);
@@ -800,8 +800,8 @@ namespace Sync
             // kind must use the prefix and have neither.
             if (kind == EncodedStringTable.fY())
             {
-                if (!Utilities.IsValidLength(node.recoveryPendingCopyKey, 32) ||
-                    !Utilities.IsValidLength(node.recoveryPendingCopyOperationId, 32) ||
+                if (!Utilities.IsWellFormedId(node.recoveryPendingCopyKey, 32) ||
+                    !Utilities.IsWellFormedId(node.recoveryPendingCopyOperationId, 32) ||
                     node.recoveryPendingRelative.StartsWith(
                         EncodedStringTable.Gg(), StringComparison.OrdinalIgnoreCase))
                 {
@@ -958,7 +958,7 @@ namespace Sync
             return (current != null && remote.id == current.id && remote.etag == current.etag) ||
                 (node.remote != null && remote.id == node.remote.id &&
                     (remote.etag == node.remote.etag ||
-                    (node.restorePending && Utilities.IsValidLength(node.retiredIdentityEtag, 64) &&
+                    (node.restorePending && Utilities.IsWellFormedId(node.retiredIdentityEtag, 64) &&
                         remote.etag == node.retiredIdentityEtag)));
         }
 
@@ -1018,8 +1018,8 @@ namespace Sync
         {
             RemoteItem pending = node.creationPendingRemote;
             if (!syncState.nodes.Contains(node) || node.retired || pending == null || node.remote == null ||
-                pending.id != node.remote.id || !Utilities.IsValidLength(pending.id, 32) ||
-                !Utilities.IsValidLength(pending.etag, 64) || node.folder != (pending.kind == EncodedStringTable.bh()) ||
+                pending.id != node.remote.id || !Utilities.IsWellFormedId(pending.id, 32) ||
+                !Utilities.IsWellFormedId(pending.etag, 64) || node.folder != (pending.kind == EncodedStringTable.bh()) ||
                 node.creationPendingTargetRelative == null || node.creationPendingRelative == null ||
                 !System.Text.RegularExpressions.Regex.IsMatch(node.creationPendingRelative, EncodedStringTable.Gb()))
             {
@@ -1038,7 +1038,7 @@ namespace Sync
                     throw new ServiceException(EncodedStringTable.Gi(), 0, 0);
                 }
             }
-            else if (!Utilities.IsValidLength(node.creationPendingFileId, 24) || node.fileId != node.creationPendingFileId)
+            else if (!Utilities.IsWellFormedId(node.creationPendingFileId, 24) || node.fileId != node.creationPendingFileId)
             {
                 throw new ServiceException(EncodedStringTable.Gi(), 0, 0);
             }
@@ -1050,7 +1050,7 @@ namespace Sync
         /// </summary>
         private void CompleteCreation(SyncNode node, string fileId)
         {
-            if (!Utilities.IsValidLength(fileId, 24))
+            if (!Utilities.IsWellFormedId(fileId, 24))
             {
                 throw new ServiceException(EncodedStringTable.Gi(), 0, 0);
             }
@@ -1066,7 +1066,7 @@ namespace Sync
         /// </summary>
         private void UploadFileContent(SyncNode node, RemoteItem remote, SafeFileOps.FileLease lease)
         {
-            if (!Utilities.IsValidLength(remote.sha256, 64))
+            if (!Utilities.IsWellFormedId(remote.sha256, 64))
             {
                 this.RecordConflict(EncodedStringTable.GJ(), node.relative);
                 return;

@@ -38,7 +38,7 @@ namespace Sync
                     string path = SafeFileOps.CombineUnderRoot(syncState.root, item.relative);
                     // A missing path or a remote hash that is not exactly 64 characters ends
                     // this pass for the node, and it is left as is.
-                    if (!provider.Exists(path) || !Utilities.IsValidLength(item.remote.sha256, 64))
+                    if (!provider.Exists(path) || !Utilities.IsWellFormedId(item.remote.sha256, 64))
                     {
                         continue;
                     }

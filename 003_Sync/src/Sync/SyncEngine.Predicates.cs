@@ -86,7 +86,7 @@ namespace Sync {
             {
                 if (!node.folder)
                     return false;
-                if (node.remote?.id != Expected.id || !Utilities.IsValidLength(node.ownTrashOperationId, 32))
+                if (node.remote?.id != Expected.id || !Utilities.IsWellFormedId(node.ownTrashOperationId, 32))
                     return false;
                 return node.ownTrashAcknowledgedEtag == Expected.etag;
             }
@@ -137,7 +137,7 @@ namespace Sync {
             {
                 if (!node.folder)
                     return false;
-                if (node.remote?.id != Location.ownTrashLocationAncestorId || !Utilities.IsValidLength(node.ownTrashOperationId, 32))
+                if (node.remote?.id != Location.ownTrashLocationAncestorId || !Utilities.IsWellFormedId(node.ownTrashOperationId, 32))
                     return false;
                 return node.ownTrashAcknowledgedEtag == Location.ownTrashLocationAncestorEtag;
             }
@@ -717,12 +717,12 @@ namespace Sync {
                     return true;
                 // The second remote counts only when it is the expected item and its etag is 64
                 // characters long.
-                if (SecondRemote != null && Expected != null && SecondRemote.id == Expected.id && Utilities.IsValidLength(SecondRemote.etag, 64)
+                if (SecondRemote != null && Expected != null && SecondRemote.id == Expected.id && Utilities.IsWellFormedId(SecondRemote.etag, 64)
                     && current.id == SecondRemote.id && current.etag == SecondRemote.etag)
                     return true;
                 // A bare etag is accepted only for the expected id, and only when it is 64
                 // characters long.
-                return Expected != null && current.id == Expected.id && Utilities.IsValidLength(Etag, 64) && current.etag == Etag;
+                return Expected != null && current.id == Expected.id && Utilities.IsWellFormedId(Etag, 64) && current.etag == Etag;
             }
         }
 

@@ -215,7 +215,7 @@ namespace Sync
                 // (or none), no body or copy data, a 24-character file id equal to the node's own,
                 // the same original path and reason, and a non-empty target. Anything else is
                 // treated as inconsistent state.
-                if (marker.Item.recoveryPendingKind != null && marker.Item.recoveryPendingKind != EncodedStringTable.GL() || (marker.Item.recoveryPendingBodyFile != null || marker.Item.recoveryPendingBodySha256 != null || marker.Item.recoveryPendingCopyKey != null || marker.Item.recoveryPendingCopyOperationId != null || !Utilities.IsValidLength(marker.Item.recoveryPendingFileId, 24) || marker.Item.recoveryPendingFileId != marker.Item.fileId || marker.Item.recoveryPendingOriginalRelative != marker.OriginalRelative || marker.Item.recoveryPendingReason != marker.Reason || string.IsNullOrEmpty(marker.Item.recoveryPendingRelative)))
+                if (marker.Item.recoveryPendingKind != null && marker.Item.recoveryPendingKind != EncodedStringTable.GL() || (marker.Item.recoveryPendingBodyFile != null || marker.Item.recoveryPendingBodySha256 != null || marker.Item.recoveryPendingCopyKey != null || marker.Item.recoveryPendingCopyOperationId != null || !Utilities.IsWellFormedId(marker.Item.recoveryPendingFileId, 24) || marker.Item.recoveryPendingFileId != marker.Item.fileId || marker.Item.recoveryPendingOriginalRelative != marker.OriginalRelative || marker.Item.recoveryPendingReason != marker.Reason || string.IsNullOrEmpty(marker.Item.recoveryPendingRelative)))
                 {
                     throw new ServiceException(EncodedStringTable.Ge(), 0, 0);
                 }
@@ -459,7 +459,7 @@ namespace Sync
             matcher.Location = node;
             // Each stored trash-location field must have its expected length: a 32-character
             // ancestor id and 64-character etags.
-            if (matcher.Location.remote == null || !Utilities.IsValidLength(matcher.Location.ownTrashLocationAncestorId, 32) || !Utilities.IsValidLength(matcher.Location.ownTrashLocationAncestorEtag, 64) || !Utilities.IsValidLength(matcher.Location.ownTrashLocationItemEtag, 64) || !HasMatchingNodes(matcher.Location))
+            if (matcher.Location.remote == null || !Utilities.IsWellFormedId(matcher.Location.ownTrashLocationAncestorId, 32) || !Utilities.IsWellFormedId(matcher.Location.ownTrashLocationAncestorEtag, 64) || !Utilities.IsWellFormedId(matcher.Location.ownTrashLocationItemEtag, 64) || !HasMatchingNodes(matcher.Location))
             {
                 return false;
             }
@@ -597,7 +597,7 @@ namespace Sync
 
             internal bool IsInvalidOrphan(RecoveryEntry entry)
             {
-                return entry == null || !Utilities.IsValidLength(entry.key, 32) || entry.remote == null || !Utilities.IsValidLength(entry.remote.id, 32) || !Utilities.IsValidLength(entry.remote.etag, 64) || entry.relative == null || entry.originalRelative == null || string.IsNullOrWhiteSpace(entry.reason);
+                return entry == null || !Utilities.IsWellFormedId(entry.key, 32) || entry.remote == null || !Utilities.IsWellFormedId(entry.remote.id, 32) || !Utilities.IsWellFormedId(entry.remote.etag, 64) || entry.relative == null || entry.originalRelative == null || string.IsNullOrWhiteSpace(entry.reason);
             }
 
             internal string GetOrphanKey(RecoveryEntry entry)

@@ -317,7 +317,7 @@ namespace Sync
                 remote = entry.Remote;
                 // A request for an item still being created is only served when its id, etag and
                 // recorded 24-length file identity all still match the file on disk.
-                if (requested == null || !Utilities.IsValidLength(entry.FileIdentity, 24) || remote == null
+                if (requested == null || !Utilities.IsWellFormedId(entry.FileIdentity, 24) || remote == null
                     || requested.id != remote.id || requested.etag != remote.etag
                     || SafeFileOps.ReadFileIdentity(SafeFileOps.CombineUnderRoot(syncState.root, request.RelativePath)) != entry.FileIdentity)
                     throw new ServiceException(EncodedStringTable.iw(), 0, 0);

@@ -475,7 +475,7 @@ namespace Sync
 						// For a shared entry, a trashed node is reused only when the provider
 						// metadata names the same remote id, has an etag of valid length 64, and
 						// matches any etag already recorded.
-						if (metadata.IsPlaceholder && (sharedItem == null || sharedItem.id != entryMatch.Item.remote.id || !Utilities.IsValidLength(sharedItem.etag, 64) || (entryMatch.Item.retiredIdentityEtag != null && sharedItem.etag != entryMatch.Item.retiredIdentityEtag)))
+						if (metadata.IsPlaceholder && (sharedItem == null || sharedItem.id != entryMatch.Item.remote.id || !Utilities.IsWellFormedId(sharedItem.etag, 64) || (entryMatch.Item.retiredIdentityEtag != null && sharedItem.etag != entryMatch.Item.retiredIdentityEtag)))
 						{
 							entryMatch.Item = null;
 						}
