@@ -55,7 +55,7 @@ namespace Sync
     sealed class FileEntry
     {
         internal string Relative, ParentRelative, LeafName, FileId;
-        internal bool IsFolder, IsPlaceholder, IsDeleted;
+        internal bool IsFolder, IsPlaceholder, IsDehydrated;
         internal long Size;
     }
 }

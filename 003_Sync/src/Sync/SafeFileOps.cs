@@ -245,11 +245,11 @@ namespace Sync {
                             throw new ServiceException(EncodedStringTable.BV(), 0, 0);
                         }
                     }
-                    // Deletion is inferred only for approved reparse entries that carry the
-                    // offline attribute or bit 0x400000.
-                    bool IsDeleted = IsPlaceholder && (Attributes & (FileAttributes.Offline | (FileAttributes)0x400000)) != 0;
+                    // Only approved reparse entries that carry the offline attribute or bit
+                    // 0x400000 count as dehydrated.
+                    bool IsDehydrated = IsPlaceholder && (Attributes & (FileAttributes.Offline | (FileAttributes)0x400000)) != 0;
                     // FileId holds the volume-serial plus file-index identity.
-                    Entries.Add(new FileEntry { Relative = Relative, ParentRelative = Parent, LeafName = Name, IsFolder = IsFolder, IsPlaceholder = IsPlaceholder, IsDeleted = IsDeleted, Size = IsFolder ? 0L : new FileInfo(FullPath).Length, FileId = ReadFileIdentity(FullPath) });
+                    Entries.Add(new FileEntry { Relative = Relative, ParentRelative = Parent, LeafName = Name, IsFolder = IsFolder, IsPlaceholder = IsPlaceholder, IsDehydrated = IsDehydrated, Size = IsFolder ? 0L : new FileInfo(FullPath).Length, FileId = ReadFileIdentity(FullPath) });
                     if (IsFolder) {
                         Pending.Enqueue(Relative);
                     }

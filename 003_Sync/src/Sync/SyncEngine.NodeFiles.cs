@@ -10,13 +10,13 @@ namespace Sync
     internal sealed partial class SyncEngine : IDisposable
     {
         /// <summary>
-        /// Applies a checksum change only when another entry in the same batch holds the same
-        /// remote id under a different checksum. Folders, deleted entries and providers without
+        /// Applies a file id change only when another entry in the same batch holds the same
+        /// remote id under a different file id. Folders, dehydrated entries and providers without
         /// IFileNotifier are recorded as conflicts and return false.
         /// </summary>
         private bool TryApplyChange(FileEntry entry, List<FileEntry> entries)
         {
-            if (entry.IsFolder || entry.IsDeleted)
+            if (entry.IsFolder || entry.IsDehydrated)
             {
                 this.RecordConflict(EncodedStringTable.fW(), entry.Relative);
                 return false;
@@ -24,8 +24,8 @@ namespace Sync
             if (!(provider is IFileNotifier notifier)) { this.RecordConflict(EncodedStringTable.fW(), entry.Relative); return false; }
             string path = SafeFileOps.CombineUnderRoot(syncState.root, entry.Relative);
             RemoteItem remote = provider.GetMetadata(path);
-            // Looks for a node bound to this remote id whose file id differs from this entry's
-            // checksum. That node's file id points to the entry the change is taken from.
+            // Looks for a node bound to this remote id whose file id differs from this entry's.
+            // That node's file id points to the entry the change is taken from.
             SyncNode node = remote == null ? null : syncState.nodes.FirstOrDefault(candidate => candidate.remote != null && candidate.remote.id == remote.id && candidate.fileId != entry.FileId);
             FileEntry other = node == null ? null : entries.FirstOrDefault(candidate => candidate.FileId == node.fileId);
             // Both paths must resolve to the same remote id at this moment. If the other entry is

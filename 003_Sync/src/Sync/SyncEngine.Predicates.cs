@@ -616,7 +616,7 @@ namespace Sync {
                 if (node.retired || node.folder)
                     return false;
                 // Finds another live file mapped to the same remote id but holding different local
-                // content, judged by file id against the checksum.
+                // content, judged by the entry's file id.
                 return node.remote?.id == Remote.id && node.fileId != Context.FileId;
             }
 

@@ -671,7 +671,7 @@ namespace Sync
 								QueueOperation(entryMatch.Item, EncodedStringTable.fu(), null, entryMatch.Item.parentKey);
 							}
 						}
-						if (!metadata.IsFolder && !metadata.IsDeleted)
+						if (!metadata.IsFolder && !metadata.IsDehydrated)
 						{
 							entryMatch.Item.hydrated = true;
 							if (entryMatch.Item.localHash == null && entryMatch.Item.remote != null)
