@@ -13,21 +13,18 @@ namespace Sync
 {
     internal static class LocaleHelper
     {
-        // === RETURNS: Slovak-only UI text decision ===
         internal static bool Slovak
         {
             // Either of two language codes counts as Slovak.
             get { return System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == EncodedStringTables.EncodedStringTable.aF() || System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == EncodedStringTables.EncodedStringTable.ei(); }
         }
 
-        // === RETURNS: localized UI text ===
         internal static string LocalizedText(string sk, string en, string language = null)
         {
             // The lookup is passed to NativeLocale unchanged. The optional language defaults to null.
             return NativeLocale.Text(sk, en, language);
         }
 
-        // === RETURNS: true when the normalized UI language has RTL layout ===
         internal static bool IsRtlLanguage(string code)
         {
             // Both sides are compared in normalized form, so different spellings of the same
@@ -35,7 +32,6 @@ namespace Sync
             return System.Array.Find(NativeLocale.Languages, delegate(NativeLocale.Language item) { return item.Code == NativeLocale.Normalize(code); }).IsRtl;
         }
 
-        // === RETURNS: MessageBox dialog with localized RTL option for the selected UI language ===
         internal static DialogResult ShowMessage(System.Windows.Forms.IWin32Window owner, string text, string caption, MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1, string code = null)
         {
             // A null code falls back to the current UI language; an explicit code overrides it for
