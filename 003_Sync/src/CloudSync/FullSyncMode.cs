@@ -22,7 +22,7 @@ namespace CloudSync
         public void UpdateMetadata(string path, RemoteItem item) { }
         public void EnsurePlaceholder(string root, string relativePath, RemoteItem item) { }
         public void SetPinned(string path, bool pinned) { }
-        public void CommitUploaded(string root, string relativePath, RemoteItem item, string acceptedId, string expectedEtag = null) { }
+        public void CommitUploaded(string root, string relativePath, RemoteItem item, string hash, string acceptedId = null) { }
         public void SetInSync(string path, bool inSync) { }
         public bool Exists(string path) => false;
         public void Dehydrate(string path) { }

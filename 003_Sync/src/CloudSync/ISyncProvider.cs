@@ -27,9 +27,9 @@ namespace CloudSync
         void EnsurePlaceholder(string root, string relativePath, RemoteItem item);
         void SetPinned(string path, bool pinned);
         /// <summary>
-        /// ExpectedEtag is optional and defaults to null.
+        /// AcceptedId is optional and defaults to null.
         /// </summary>
-        void CommitUploaded(string root, string relativePath, RemoteItem item, string acceptedId, string expectedEtag = null);
+        void CommitUploaded(string root, string relativePath, RemoteItem item, string hash, string acceptedId = null);
         void SetInSync(string path, bool inSync);
         bool Exists(string path);
         void Dehydrate(string path);

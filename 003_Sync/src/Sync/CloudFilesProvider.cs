@@ -547,14 +547,14 @@ namespace Sync
         }
 
         public void CommitUploaded(
-            string root, string relativePath, RemoteItem item, string acceptedId, string expectedEtag = null)
+            string root, string relativePath, RemoteItem item, string hash, string acceptedId = null)
         {
             var fullPath = SafeFileOps.CombineUnderRoot(root, relativePath);
-            // Without an expected etag the commit is unconditional. With one, the conditional
+            // Without an accepted id the commit is unconditional. With one, the conditional
             // entry point is used.
-            ThrowIfFailed(expectedEtag == null ?
-                CfCommitUploaded(fullPath, item.id, item.etag, acceptedId) :
-                CfCommitUploadedAccepted(fullPath, item.id, item.etag, acceptedId, expectedEtag));
+            ThrowIfFailed(acceptedId == null ?
+                CfCommitUploaded(fullPath, item.id, item.etag, hash) :
+                CfCommitUploadedAccepted(fullPath, item.id, item.etag, hash, acceptedId));
         }
 
         public void DetachRecoveryFile(
