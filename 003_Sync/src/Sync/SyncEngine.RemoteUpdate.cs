@@ -41,17 +41,17 @@ namespace Sync
 
             try
             {
-                var folder = node.relative;
-                var folderPath = SafeFileOps.CombineUnderRoot(syncState.root, relative);
+                var currentRelative = node.relative;
+                var targetPath = SafeFileOps.CombineUnderRoot(syncState.root, relative);
 
-                if (folder != relative)
+                if (currentRelative != relative)
                 {
-                    if (File.Exists(folderPath) || Directory.Exists(folderPath))
+                    if (File.Exists(targetPath) || Directory.Exists(targetPath))
                     {
                         // An existing target blocks the move unless it is the same path under
                         // case-insensitive comparison and the same file identity, which allows a
                         // case-only rename of this item.
-                        if (!(string.Equals(SafeFileOps.CombineUnderRoot(syncState.root, folder), folderPath, StringComparison.OrdinalIgnoreCase) && SafeFileOps.ReadFileIdentity(folderPath) == lease.fileId))
+                        if (!(string.Equals(SafeFileOps.CombineUnderRoot(syncState.root, currentRelative), targetPath, StringComparison.OrdinalIgnoreCase) && SafeFileOps.ReadFileIdentity(targetPath) == lease.fileId))
                         {
                             RecordConflict("restore-conflict", relative);
                             return false;
@@ -75,7 +75,7 @@ namespace Sync
                 // a record that the node was moved.
                 PersistState();
                 var source = provider.GetMetadata(lease.Path);
-                // The handle is closed before reporting to the file system operations, then
+                // The handle is closed before the placeholder conversion, then
                 // revalidated, so the item is still checked to be the same file.
                 lease.Close();
                 lease.Revalidate();
@@ -91,11 +91,11 @@ namespace Sync
                 {
                     lease.Close();
                     lease.Revalidate();
-                    provider.SetInSync(folderPath, node.pinned);
-                    if (node.pinned) await Task.Run(new LocalPathContext { Path = folderPath, Context = matcher }.HydratePath, token);
+                    provider.SetInSync(targetPath, node.pinned);
+                    if (node.pinned) await Task.Run(new LocalPathContext { Path = targetPath, Context = matcher }.HydratePath, token);
 
                     lease.Revalidate();
-                    VerifyRemoteState(node, remote, folderPath, lease.fileId);
+                    VerifyRemoteState(node, remote, targetPath, lease.fileId);
                 }
 
                 // Clearing the snapshot marks the conversion as finished; while it is set, the
