@@ -217,8 +217,8 @@ namespace Sync
 					NotifyFilter = (NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes),
 					InternalBufferSize = 32768
 				};
-				rootWatcher.Created += OnWatcherChanged;
-				rootWatcher.Changed += OnWatcherCreated;
+				rootWatcher.Created += OnWatcherCreated;
+				rootWatcher.Changed += OnWatcherChanged;
 				rootWatcher.Deleted += OnWatcherDeleted;
 				rootWatcher.Renamed += OnWatcherRenamed;
 				rootWatcher.Error += OnWatcherError;
