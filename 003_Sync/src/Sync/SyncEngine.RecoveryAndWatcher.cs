@@ -508,7 +508,7 @@ namespace Sync
             // Cancellation comes first, so the loop stops before the timer and watcher it depends
             // on are disposed.
             stopSource.Cancel();
-            debounceTimer?.Dispose();
+            pollTimer?.Dispose();
             rootWatcher?.Dispose();
             provider.Dispose();
         }

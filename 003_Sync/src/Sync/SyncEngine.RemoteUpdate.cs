@@ -16,7 +16,7 @@ namespace Sync
         public async Task DisposeAsync()
         {
             stopSource.Cancel();
-            debounceTimer?.Dispose();
+            pollTimer?.Dispose();
             rootWatcher?.Dispose();
             try { if (runTask != null) await runTask; }
             catch (OperationCanceledException) { }

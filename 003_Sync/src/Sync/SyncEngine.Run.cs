@@ -171,9 +171,9 @@ namespace Sync
                     DateTime now = DateTime.UtcNow;
                     // A full run is taken only when a wake was requested and at least 15 seconds
                     // have passed since the last full run; the wake flag is consumed either way.
-                    bool fullRun = Interlocked.Exchange(ref wakeRequested, 0) != 0 && now - lastChangeTime >= TimeSpan.FromSeconds(15d);
+                    bool fullRun = Interlocked.Exchange(ref wakeRequested, 0) != 0 && now - lastFullRunTime >= TimeSpan.FromSeconds(15d);
                     if (fullRun)
-                        lastChangeTime = now;
+                        lastFullRunTime = now;
                     conflictRaised = false;
                     issues.Clear();
                     SetStatus(EncodedStringTable.cj());

@@ -32,7 +32,7 @@ namespace Sync
 
 		private FileSystemWatcher rootWatcher;
 
-		private Timer debounceTimer;
+		private Timer pollTimer;
 
 		private Task runTask;
 
@@ -42,7 +42,7 @@ namespace Sync
 
 		private int wakeRequested;
 
-		private DateTime lastChangeTime;
+		private DateTime lastFullRunTime;
 
 		private readonly List<CacheEntry> issues = new List<CacheEntry>();
 
@@ -224,7 +224,7 @@ namespace Sync
 				rootWatcher.Error += OnWatcherError;
 				rootWatcher.EnableRaisingEvents = true;
 				// The timer fires at once and then every 30 seconds.
-				debounceTimer = new Timer(OnTimerElapsed, null, 0, 30000);
+				pollTimer = new Timer(OnTimerElapsed, null, 0, 30000);
 				// Start only runs once; a second call finds runTask set and does nothing.
 				runTask = Task.Run(RunSyncLoopAsync);
 			}
