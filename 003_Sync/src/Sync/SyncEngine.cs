@@ -392,13 +392,12 @@ namespace Sync
 			FailedOperationFilter filter = new FailedOperationFilter();
 			filter.Item = node;
 			filter.Context = metadata;
-			List<PendingOperation> operations = syncState.operations;
 			Func<PendingOperation, bool> predicate;
 			if ((predicate = filter.Predicate) == null)
 			{
 				predicate = (filter.Predicate = filter.IsFailedRemoval);
 			}
-			PendingOperation[] matching = operations.Where(predicate).ToArray();
+			PendingOperation[] matching = syncState.operations.Where(predicate).ToArray();
 			foreach (PendingOperation operation in matching)
 			{
 				// A rename operation is matched on the new file name; any other operation is
@@ -419,17 +418,16 @@ namespace Sync
 					}
 				}
 			}
-			List<PendingOperation> operations2 = syncState.operations;
 			Func<PendingOperation, bool> predicate2;
 			if ((predicate2 = filter.FailurePredicate) == null)
 			{
 				predicate2 = (filter.FailurePredicate = filter.IsRenameFailure);
 			}
-			matching = operations2.Where(predicate2).ToArray();
-			foreach (PendingOperation operation2 in matching)
+			matching = syncState.operations.Where(predicate2).ToArray();
+			foreach (PendingOperation operation in matching)
 			{
-				WriteOperationJournal(operation2, EncodedStringTable.fT());
-				syncState.operations.Remove(operation2);
+				WriteOperationJournal(operation, EncodedStringTable.fT());
+				syncState.operations.Remove(operation);
 			}
 		}
 
