@@ -469,19 +469,19 @@ namespace Sync
 					entryMatch.Item = syncState.nodes.FirstOrDefault(entry.IsTrashedRemoteMatch);
 					if (entryMatch.Item != null)
 					{
-						RemoteItem sharedItem = (metadata.IsPlaceholder ? provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
-						// For a shared entry, a trashed node is reused only when the provider
+						RemoteItem placeholderItem = (metadata.IsPlaceholder ? provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
+						// For a placeholder entry, a trashed node is reused only when the provider
 						// metadata names the same remote id, has an etag of valid length 64, and
 						// matches any etag already recorded.
-						if (metadata.IsPlaceholder && (sharedItem == null || sharedItem.id != entryMatch.Item.remote.id || !Utilities.IsWellFormedId(sharedItem.etag, 64) || (entryMatch.Item.retiredIdentityEtag != null && sharedItem.etag != entryMatch.Item.retiredIdentityEtag)))
+						if (metadata.IsPlaceholder && (placeholderItem == null || placeholderItem.id != entryMatch.Item.remote.id || !Utilities.IsWellFormedId(placeholderItem.etag, 64) || (entryMatch.Item.retiredIdentityEtag != null && placeholderItem.etag != entryMatch.Item.retiredIdentityEtag)))
 						{
 							entryMatch.Item = null;
 						}
 						if (entryMatch.Item != null)
 						{
-							if (entryMatch.Item.retiredIdentityEtag == null && sharedItem != null)
+							if (entryMatch.Item.retiredIdentityEtag == null && placeholderItem != null)
 							{
-								entryMatch.Item.retiredIdentityEtag = sharedItem.etag;
+								entryMatch.Item.retiredIdentityEtag = placeholderItem.etag;
 							}
 							entryMatch.Item.retired = false;
 							entryMatch.Item.restorePending = true;
@@ -578,8 +578,8 @@ namespace Sync
 				{
 					if (entryMatch.Item.fileId == metadata.FileId && entryMatch.Item.folder == metadata.IsFolder)
 					{
-						RemoteItem sharedItem2 = (metadata.IsPlaceholder ? provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
-						if (!metadata.IsPlaceholder || (sharedItem2 != null && sharedItem2.id == entryMatch.Item.remote.id && sharedItem2.etag == (entryMatch.Item.materializedRemote ?? entryMatch.Item.remote).etag))
+						RemoteItem placeholderItem = (metadata.IsPlaceholder ? provider.GetMetadata(SafeFileOps.CombineUnderRoot(syncState.root, metadata.Relative)) : null);
+						if (!metadata.IsPlaceholder || (placeholderItem != null && placeholderItem.id == entryMatch.Item.remote.id && placeholderItem.etag == (entryMatch.Item.materializedRemote ?? entryMatch.Item.remote).etag))
 						{
 							entryMatch.Item.restorePending = true;
 							if (!syncState.nodes.Any(entryMatch.IsRestorePendingParent))
@@ -612,7 +612,7 @@ namespace Sync
 							RecordConflict(EncodedStringTable.fU(), metadata.Relative);
 							continue;
 						}
-						// A shared entry that TryApplyChange does not accept is skipped without
+						// A placeholder entry that TryApplyChange does not accept is skipped without
 						// creating a node.
 						if (metadata.IsPlaceholder && !TryApplyChange(metadata, entries))
 						{
