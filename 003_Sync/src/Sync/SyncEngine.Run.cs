@@ -98,7 +98,7 @@ namespace Sync
             SafeFileOps.FileLease promotion;
             try
             {
-                // OpenLease reads the path from node.relative, so it is pointed at the temporary
+                // FileLease.ForNode reads the path from node.relative, so it is pointed at the temporary
                 // or already-moved location for the call and always restored afterwards, even when
                 // opening throws.
                 node.relative = currentCreationTempRelative;
