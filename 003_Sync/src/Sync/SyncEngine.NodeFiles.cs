@@ -104,7 +104,7 @@ namespace Sync
         /// Queues an upload of the locked file's body unless an identical one is already queued for
         /// this node. The name must pass HasAllowedSuffix first.
         /// </summary>
-        private void RecordUploadedBody(SyncNode node, SafeFileOps.LockedSession session, string hash)
+        private void QueueUpload(SyncNode node, SafeFileOps.LockedSession session, string hash)
         {
             if (!HasAllowedSuffix(session.FileName))
             {
@@ -209,10 +209,10 @@ namespace Sync
         }
 
         /// <summary>
-        /// Checks run in order: read-only remote, then reserved name. Each failure is only recorded
+        /// Checks run in order: read-only remote, then allowed suffix. Each failure is only recorded
         /// as a conflict, and nothing is queued.
         /// </summary>
-        private void ApplyRemoteFile(SyncNode node)
+        private void QueueNewFileUpload(SyncNode node)
         {
             if (node.remote != null && !node.remote.canWrite)
             {
@@ -229,7 +229,7 @@ namespace Sync
                 using (SafeFileOps.LockedSession session = this.OpenFileHandle(node, false))
                 {
                     string hash = this.ComputeStreamHash(session);
-                    this.RecordUploadedBody(node, session, hash);
+                    this.QueueUpload(node, session, hash);
                     // After its body is queued, an on-demand placeholder is unpinned so the
                     // provider may dehydrate it.
                     if (provider.FilesOnDemand && provider.IsPlaceholder(session.Path))
@@ -1113,7 +1113,7 @@ namespace Sync
                     // as a conflict instead of becoming a placeholder.
                     if (hash != remote.sha256)
                     {
-                        this.RecordUploadedBody(node, session, hash);
+                        this.QueueUpload(node, session, hash);
                         this.RecordConflict(EncodedStringTable.cV(), node.relative);
                         return;
                     }

@@ -152,7 +152,7 @@ namespace Sync
                             string hash = ComputeStreamHash(session);
                             if (item.remote.sha256 == null || hash != item.remote.sha256)
                             {
-                                RecordUploadedBody(item, session, hash);
+                                QueueUpload(item, session, hash);
                             }
                         }
                         continue;

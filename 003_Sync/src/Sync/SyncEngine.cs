@@ -564,7 +564,7 @@ namespace Sync
 						// content hash differs.
 						if (entryMatch.Item.localHash == null || hash != entryMatch.Item.localHash)
 						{
-							RecordUploadedBody(entryMatch.Item, session, hash);
+							QueueUpload(entryMatch.Item, session, hash);
 						}
 						session.Revalidate();
 					}
@@ -633,7 +633,7 @@ namespace Sync
 						}
 						else
 						{
-							ApplyRemoteFile(entryMatch.Item);
+							QueueNewFileUpload(entryMatch.Item);
 						}
 					}
 					else
@@ -690,7 +690,7 @@ namespace Sync
 									string currentHash = ComputeStreamHash(fileSession);
 									if (entryMatch.Item.localHash == null || currentHash != entryMatch.Item.localHash)
 									{
-										RecordUploadedBody(entryMatch.Item, fileSession, currentHash);
+										QueueUpload(entryMatch.Item, fileSession, currentHash);
 									}
 								}
 							}
