@@ -978,7 +978,7 @@ namespace Sync
         /// <summary>
         /// The state is persisted before the lease is checked again.
         /// </summary>
-        private void ReleasePlaceholder(SyncNode node, RemoteItem remote)
+        private void ConvertToPlaceholder(SyncNode node, RemoteItem remote)
         {
             if (!provider.FilesOnDemand)
             {
@@ -1061,10 +1061,10 @@ namespace Sync
         }
 
         /// <summary>
-        /// A hydrated file is handed to the provider's conflict path. If that fails but the file is
+        /// A hydrated file is handed to ConvertToAcceptedPlaceholder. If that fails but the file is
         /// no longer hydrated, it falls through to hashing.
         /// </summary>
-        private void UploadFileContent(SyncNode node, RemoteItem remote, SafeFileOps.FileLease lease)
+        private void ConvertCreatedFileToPlaceholder(SyncNode node, RemoteItem remote, SafeFileOps.FileLease lease)
         {
             if (!Utilities.IsWellFormedId(remote.sha256, 64))
             {

@@ -168,7 +168,7 @@ namespace Sync
                 this.QueueOperation(node, EncodedStringTable.fu(), null, node.parentKey);
             }
             if (operation.action == EncodedStringTable.fV() && Directory.Exists(SafeFileOps.CombineUnderRoot(this.syncState.root, node.relative)))
-              this.ReleasePlaceholder(node, remote);
+              this.ConvertToPlaceholder(node, remote);
             if (operation.action == EncodedStringTable.Eq())
             {
               node.localHash = operation.sha256;

@@ -125,7 +125,7 @@ namespace Sync
                 promotion.VerifyState();
 
                 if (provider.FilesOnDemand && !node.folder)
-                    UploadFileContent(node, previousRemote, promotion);
+                    ConvertCreatedFileToPlaceholder(node, previousRemote, promotion);
 
                 promotion.Revalidate();
             }

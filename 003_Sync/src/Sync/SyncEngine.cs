@@ -701,7 +701,7 @@ namespace Sync
 						}
 						if (metadata.IsFolder && provider.FilesOnDemand && entryMatch.Item.remote != null && !provider.IsPlaceholder(SafeFileOps.CombineUnderRoot(syncState.root, entryMatch.Item.relative)))
 						{
-							ReleasePlaceholder(entryMatch.Item, entryMatch.Item.remote);
+							ConvertToPlaceholder(entryMatch.Item, entryMatch.Item.remote);
 						}
 					}
 					scan.Excluded.Add(entryMatch.Item.key);
