@@ -192,16 +192,16 @@ namespace Sync
             string storedHash;
             using (SafeFileOps.LockedSession session = this.OpenFileHandle(node, true))
             {
-                // Evicting first makes the body read below come from local bytes, not from a
-                // placeholder fetch.
-                this.EvictIfPlaceholder(session);
+                // Marking it in sync first makes the body read below come from local bytes, not
+                // from a placeholder fetch.
+                this.MarkInSyncIfOnDemand(session);
                 string bodyFile = this.ReadVerifiedBody(session, out storedHash);
                 string target = keepCopy ? SafeFileOps.CombineUnderRoot(syncState.root, conflictRelative) :
                     session.CreateRecoveryPath(node.relative, reason);
                 this.MarkRecoveryPending(node, target, reason, keepCopy ? EncodedStringTable.fY() : EncodedStringTable.fx(), bodyFile, storedHash);
                 session.Rename(node.recoveryPendingRelative);
                 session.Revalidate();
-                this.EnsureHydrated(session);
+                this.DetachIfOnDemand(session);
             }
             // Passes null remotes. A recovery kind that needs replay would throw here, so only the
             // copy kinds are expected from this path.
@@ -432,7 +432,7 @@ namespace Sync
         /// <summary>
         /// Marks an on-demand file in sync and releases the session. Other files are untouched.
         /// </summary>
-        private void EvictIfPlaceholder(SafeFileOps.LockedSession session)
+        private void MarkInSyncIfOnDemand(SafeFileOps.LockedSession session)
         {
             if (IsOnDemandFile(session.Path))
             {
@@ -478,7 +478,7 @@ namespace Sync
         /// No-op for files that are not on-demand. Otherwise it throws when the provider cannot
         /// notify or the path has no metadata.
         /// </summary>
-        private void EnsureHydrated(SafeFileOps.LockedSession session)
+        private void DetachIfOnDemand(SafeFileOps.LockedSession session)
         {
             if (!IsOnDemandFile(session.Path))
             {
@@ -576,20 +576,20 @@ namespace Sync
                 {
                     using (SafeFileOps.LockedSession current = this.OpenFileHandle(node, true))
                     {
-                        this.EvictIfPlaceholder(current);
+                        this.MarkInSyncIfOnDemand(current);
                         if (this.ComputeStreamHash(current) != operation.sha256)
                         {
                             this.RecordConflict(EncodedStringTable.cV(), relative);
                         }
                         current.Rename(node.canonicalBackup);
                         current.Revalidate();
-                        this.EnsureHydrated(current);
+                        this.DetachIfOnDemand(current);
                     }
                 }
                 using (SafeFileOps.LockedSession target = SafeFileOps.OpenCanonicalBackup(
                     syncState, node, provider.IsPinned, provider.IsPlaceholder, this.CreateMatchPredicate(node), false))
                 {
-                    this.EnsureHydrated(target);
+                    this.DetachIfOnDemand(target);
                     if (stagedExists)
                     {
                         staged.Rename(relative);
@@ -853,17 +853,17 @@ namespace Sync
             {
                 using (SafeFileOps.LockedSession existing = this.OpenRecoveryFile(node))
                 {
-                    this.EnsureHydrated(existing);
+                    this.DetachIfOnDemand(existing);
                 }
             }
             else
             {
                 using (SafeFileOps.LockedSession current = this.OpenFileHandle(node, true))
                 {
-                    this.EvictIfPlaceholder(current);
+                    this.MarkInSyncIfOnDemand(current);
                     current.Rename(node.recoveryPendingRelative);
                     current.Revalidate();
-                    this.EnsureHydrated(current);
+                    this.DetachIfOnDemand(current);
                 }
             }
             using (SafeFileOps.LockedSession recovered = this.OpenRecoveryFile(node))

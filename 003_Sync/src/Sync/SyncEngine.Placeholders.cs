@@ -214,7 +214,7 @@ namespace Sync
                         {
                             return;
                         }
-                        EvictIfPlaceholder(session);
+                        MarkInSyncIfOnDemand(session);
                         string backup = session.CreateRecoveryPath(node.relative, EncodedStringTable.Db());
                         // The backup is stored relative to the root. TrimEnd plus 1 skips the
                         // separator, so root "C:\r\" and backup "C:\r\a" give "a".
@@ -228,19 +228,19 @@ namespace Sync
                         }
                         session.Rename(node.canonicalBackup);
                         session.Revalidate();
-                        EnsureHydrated(session);
+                        DetachIfOnDemand(session);
                     }
                 }
                 else if (node.canonicalBackup != null)
                 {
                     using (var session = SafeFileOps.OpenCanonicalBackup(syncState, node, provider.IsPinned, provider.IsPlaceholder, CreateMatchPredicate(node, null), true))
                     {
-                        EvictIfPlaceholder(session);
+                        MarkInSyncIfOnDemand(session);
                         using (var stream = new FileStream(stagedPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             RecordCanonicalStage(node, operation, remote, session.WriteToStore(stream, remote.bytes, remote.sha256));
                         }
-                        EnsureHydrated(session);
+                        DetachIfOnDemand(session);
                     }
                 }
                 else

@@ -328,7 +328,7 @@ namespace Sync
                 {
                     throw new ServiceException(EncodedStringTable.bg(), 0, 0);
                 }
-                EvictIfPlaceholder(session);
+                MarkInSyncIfOnDemand(session);
                 // A hash mismatch is recorded as a conflict but does not stop the recovery, so
                 // local edits are kept in the recovery copy.
                 if (node.localHash != null && ComputeStreamHash(session) != node.localHash)
@@ -342,7 +342,7 @@ namespace Sync
                 MarkRecoveryPending(node, recoveryRelative, reason, reason == EncodedStringTable.cY() ? EncodedStringTable.GF() : EncodedStringTable.Gf(), null, null);
                 session.Rename(node.recoveryPendingRelative);
                 session.Revalidate();
-                EnsureHydrated(session);
+                DetachIfOnDemand(session);
             }
             if (!(node.recoveryPendingKind == EncodedStringTable.GF()))
             {
