@@ -31,7 +31,7 @@ namespace Sync
                     token.ThrowIfCancellationRequested();
                     // Any queued operation for the same node key means local state may still
                     // change, so converting it now could discard pending work.
-                    if (item.pendingCanonical || item.restorePending || HasCreationPending(item) || HasChildren(item) || syncState.operations.Any((PendingOperation operation) => operation.nodeKey == item.key))
+                    if (item.pendingCanonical || item.restorePending || HasCreationPending(item) || HasRelatedRecoveryPending(item) || syncState.operations.Any((PendingOperation operation) => operation.nodeKey == item.key))
                     {
                         continue;
                     }
@@ -138,7 +138,7 @@ namespace Sync
                     // creations or children still record the requested state.
                     item.pinned = keepPinned;
                     SaveState();
-                    if (HasCanonicalStaging(item) || HasCreationPending(item) || HasChildren(item))
+                    if (HasCanonicalStaging(item) || HasCreationPending(item) || HasRelatedRecoveryPending(item))
                     {
                         continue;
                     }

@@ -39,7 +39,7 @@ namespace Sync
           }
           // Nodes with children or active work wait, except an upload that is the node's canonical
           // staged operation, which must proceed to finish that staging.
-          if (this.HasChildren(node) || this.HasActiveWork(node) && (!HasCanonicalStaging(node) || !(operation.action == EncodedStringTable.Eq()) || !(operation.opId == node.canonicalStagedOperationId)))
+          if (this.HasRelatedRecoveryPending(node) || this.HasActiveWork(node) && (!HasCanonicalStaging(node) || !(operation.action == EncodedStringTable.Eq()) || !(operation.opId == node.canonicalStagedOperationId)))
             continue;
           if ((operation.action == EncodedStringTable.fS() || operation.action == EncodedStringTable.fu() || operation.action == EncodedStringTable.fv()) && this.HasOwnTrashLocation(node))
           {

@@ -363,7 +363,7 @@ namespace Sync
 			target.recoveryPendingCopyOperationId = null;
 		}
 
-		private bool HasChildren(SyncNode target)
+		private bool HasRelatedRecoveryPending(SyncNode target)
 		{
 			NodeReferenceFilter filter = new NodeReferenceFilter();
 			filter.Item = target;
@@ -376,7 +376,7 @@ namespace Sync
 			matcher.Folder = target;
 			// A node counts as busy when it has recovery-related nodes, canonical staging or a
 			// pending creation, and a folder is also busy while any node targets a path inside it.
-			if (!HasChildren(matcher.Folder) && !HasCanonicalStaging(matcher.Folder) && !HasCreationPending(matcher.Folder))
+			if (!HasRelatedRecoveryPending(matcher.Folder) && !HasCanonicalStaging(matcher.Folder) && !HasCreationPending(matcher.Folder))
 			{
 				if (matcher.Folder.folder)
 				{
