@@ -186,7 +186,7 @@ namespace Sync
         /// the recovery path, so RecoverPendingChange can resume after a crash. The conflict name
         /// is built up front, so keepCopy and the pending record use one timestamped name.
         /// </summary>
-        private void WriteFileContent(SyncNode node, string reason, bool keepCopy)
+        private void SetAsideLocalFile(SyncNode node, string reason, bool keepCopy)
         {
             string conflictRelative = this.BuildConflictName(node.relative);
             string storedHash;
@@ -626,9 +626,9 @@ namespace Sync
 
         /// <summary>
         /// Folders and hydrated on-demand files only record the conflict. An existing local file
-        /// goes through WriteFileContent. Otherwise the last queued body for the node is restored.
+        /// goes through SetAsideLocalFile. Otherwise the last queued body for the node is restored.
         /// </summary>
-        private void MaterializeFile(SyncNode node, string reason, bool keepCopy)
+        private void SetAsideLocalCopy(SyncNode node, string reason, bool keepCopy)
         {
             if (node.folder)
             {
@@ -644,7 +644,7 @@ namespace Sync
                     this.RecordConflict(reason, node.relative);
                     return;
                 }
-                this.WriteFileContent(node, reason, keepCopy);
+                this.SetAsideLocalFile(node, reason, keepCopy);
                 return;
             }
             PendingOperation bodyOperation = syncState.operations.LastOrDefault(

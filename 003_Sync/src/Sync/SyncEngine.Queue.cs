@@ -261,11 +261,11 @@ namespace Sync
               this.SaveState();
               continue;
             }
-            // For these rejections the local file is materialized from remote and the operation
-            // journaled and dropped; the last argument is false only for the second description.
+            // For these rejections the local copy is set aside and the operation journaled and
+            // dropped; the last argument is false only for the second description.
             if (ex.description == EncodedStringTable.cR() || ex.description == EncodedStringTable.JB())
             {
-              this.MaterializeFile(node, ex.description, ex.description != EncodedStringTable.JB());
+              this.SetAsideLocalCopy(node, ex.description, ex.description != EncodedStringTable.JB());
               this.WriteOperationJournal(operation, ex.description);
               this.syncState.operations.Remove(operation);
               this.SaveState();
