@@ -317,7 +317,7 @@ namespace Sync
         /// <summary>
         /// If the node already has a remote item, the operation is just journaled and dropped.
         /// </summary>
-        private void MoveOperation(SyncNode node, PendingOperation operation)
+        private void RequeueUnderConflictName(SyncNode node, PendingOperation operation)
         {
             this.WriteOperationJournal(operation, EncodedStringTable.GA());
             int index = syncState.operations.IndexOf(operation);

@@ -248,11 +248,11 @@ namespace Sync
               this.RebaseOperation(node, operation);
               continue;
             }
-            // A rejected creation with no remote id is handed to MoveOperation and not retried
-            // here.
+            // A rejected creation with no remote id is handed to RequeueUnderConflictName and not
+            // retried here.
             if (ex.description == EncodedStringTable.GA() && operation.id == null && (operation.action == EncodedStringTable.Eq() || operation.action == EncodedStringTable.fV()))
             {
-              this.MoveOperation(node, operation);
+              this.RequeueUnderConflictName(node, operation);
               continue;
             }
             if (operation.action == EncodedStringTable.ft() && ex.description == EncodedStringTable.cR())
