@@ -499,7 +499,7 @@ namespace Sync
         public void EnsurePlaceholder(
             string root, string relativePath, RemoteItem item)
         {
-            // Unlike the accepted-id paths, moving does not validate the root, the id, the etag or
+            // Unlike the accepted-id paths, this does not validate the root, the id, the etag or
             // the size before calling native code.
             if (!System.DateTime.TryParse(
                 item.modifiedAt,
