@@ -37,7 +37,7 @@ namespace Sync
         /// <summary>
         /// Returns the argument after the given name; a missing name or a name given last throws.
         /// </summary>
-        private static string Value(string[] args, string name)
+        private static string GetArgument(string[] args, string name)
         {
             int index = Array.IndexOf(args, name);
             if (index < 0 || index + 1 >= args.Length) throw new ArgumentException(name);
@@ -74,9 +74,9 @@ namespace Sync
 
         internal static async Task<int> RunAsync(string[] args)
         {
-            string workDir = Path.GetFullPath(Value(args, EncodedStringTable.hq()));
-            string resultsPath = Path.GetFullPath(Value(args, EncodedStringTable.Ce()));
-            var baseUri = new Uri(Value(args, EncodedStringTable.hR()));
+            string workDir = Path.GetFullPath(GetArgument(args, EncodedStringTable.hq()));
+            string resultsPath = Path.GetFullPath(GetArgument(args, EncodedStringTable.Ce()));
+            var baseUri = new Uri(GetArgument(args, EncodedStringTable.hR()));
             // The run refuses (exit code 2, no result file) unless the service is on a loopback
             // address with the expected scheme and the work directory has the expected name prefix
             // and is missing or empty. Checks below create, move and delete files freely under
