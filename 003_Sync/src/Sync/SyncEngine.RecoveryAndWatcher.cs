@@ -615,12 +615,7 @@ namespace Sync
                 return !node.retired && node.remote != null;
             }
 
-            internal string GetRemoteId(SyncNode node)
-            {
-                return node.remote.id;
-            }
-
-            internal bool HasDuplicateOrphans(IGrouping<string, SyncNode> group)
+            internal bool HasDuplicateNodes(IGrouping<string, SyncNode> group)
             {
                 return group.Count() > 1;
             }

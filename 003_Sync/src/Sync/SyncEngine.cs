@@ -86,7 +86,7 @@ namespace Sync
 			}
 			// No two live nodes may hold the same remote item, because RebuildIndexes keys the
 			// node index on remote ids; retired nodes may repeat one and are ignored here.
-			if (existing.nodes.Where(DelegateCache.Instance.IsLiveRemoteNode).GroupBy(DelegateCache.Instance.GetRemoteId, StringComparer.Ordinal).Any(DelegateCache.Instance.HasDuplicateOrphans))
+			if (existing.nodes.Where(DelegateCache.Instance.IsLiveRemoteNode).GroupBy(DelegateCache.Instance.GetNodeRemoteId, StringComparer.Ordinal).Any(DelegateCache.Instance.HasDuplicateNodes))
 			{
 				throw new ServiceException(EncodedStringTable.bu(), 0, 0);
 			}
