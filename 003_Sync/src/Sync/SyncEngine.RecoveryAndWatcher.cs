@@ -701,16 +701,6 @@ namespace Sync
                 return node.fileId;
             }
 
-            internal string GetGroupRelative(IGrouping<string, SyncNode> group)
-            {
-                return group.Key;
-            }
-
-            internal SyncNode GetFirstGroupNode(IGrouping<string, SyncNode> group)
-            {
-                return group.First();
-            }
-
             internal int CountSeparators(FileEntry entry)
             {
                 return entry.Relative.Count(IsBackslash);
@@ -719,11 +709,6 @@ namespace Sync
             internal bool IsBackslash(char value)
             {
                 return value == '\\';
-            }
-
-            internal int GetRelativeLength(SyncNode node)
-            {
-                return node.relative.Length;
             }
 
             internal string GetRemoteItemId(RemoteItem item)
