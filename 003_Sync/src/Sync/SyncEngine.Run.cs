@@ -54,11 +54,11 @@ namespace Sync
                         throw new ServiceException(EncodedStringTable.GI(), 0, 0);
                     using (SafeFileOps.IdentityMarker applyTransaction = SafeFileOps.IdentityMarker.Create(syncState, previousCreationTempRelative, provider.IsPinned, provider.IsPlaceholder))
                     {
-                        string tempLocal = filesOnDemandWorkspace.CreateAcceptedPlaceholder(syncState.root, previousCreationTempRelative, previousRemote);
-                        // The identity marker is bound to the resolved path so VerifyState can
-                        // detect if the item was replaced while it was being completed.
-                        applyTransaction.Bind(tempLocal, node.folder, CreateIdentityPredicate(previousRemote));
-                        CompleteCreation(node, tempLocal);
+                        string acceptedId = filesOnDemandWorkspace.CreateAcceptedPlaceholder(syncState.root, previousCreationTempRelative, previousRemote);
+                        // The identity marker is bound to the accepted file id so Verify can detect
+                        // if the item was replaced while it was being completed.
+                        applyTransaction.Bind(acceptedId, node.folder, CreateIdentityPredicate(previousRemote));
+                        CompleteCreation(node, acceptedId);
                         applyTransaction.Verify();
                     }
                 }
