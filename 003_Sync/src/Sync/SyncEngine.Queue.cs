@@ -11,7 +11,7 @@ namespace Sync
 {
     sealed partial class SyncEngine : IDisposable
     {
-      private async Task ProcessQueueAsync(CancellationToken cancelToken, bool forceScan)
+      private async Task ProcessQueueAsync(CancellationToken cancelToken, bool fullRun)
       {
         // Iterates a snapshot because the loop removes and queues operations; each entry is
         // rechecked against the live list before use.
@@ -25,8 +25,8 @@ namespace Sync
           if (this.paused)
             break;
           // Skips entries already removed by an earlier iteration and entries whose retry time has
-          // not come, unless forceScan overrides the schedule.
-          if (!this.syncState.operations.Contains(operation) || !IsRetryDue(operation, forceScan, DateTime.UtcNow))
+          // not come; on a full run a server retry time that has come also counts.
+          if (!this.syncState.operations.Contains(operation) || !IsRetryDue(operation, fullRun, DateTime.UtcNow))
             continue;
           SyncNode node = this.FindNodeByKey(operation.nodeKey);
           context.Item = node;
@@ -37,8 +37,8 @@ namespace Sync
             this.syncState.operations.Remove(operation);
             continue;
           }
-          // Nodes with children or active work wait, except an upload that is the node's canonical
-          // staged operation, which must proceed to finish that staging.
+          // Nodes with related recovery or active work wait, except an upload that is the node's
+          // canonical staged operation, which must proceed to finish that staging.
           if (this.HasRelatedRecoveryPending(node) || this.HasActiveWork(node) && (!HasCanonicalStaging(node) || !(operation.action == EncodedStringTable.Eq()) || !(operation.opId == node.canonicalStagedOperationId)))
             continue;
           if ((operation.action == EncodedStringTable.fS() || operation.action == EncodedStringTable.fu() || operation.action == EncodedStringTable.fv()) && this.HasOwnTrashLocation(node))
