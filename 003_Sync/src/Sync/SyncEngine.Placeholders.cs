@@ -12,8 +12,8 @@ namespace Sync
     {
         /// <summary>
         /// Converts verified local copies back into online-only placeholders. A node is skipped
-        /// when it is a folder-kind remote, is pinned, or has staging, creation, children or queued
-        /// operations, so only settled leaf files are touched.
+        /// when it is a folder-kind remote, is pinned, or has staging, creation, related recovery
+        /// or queued operations, so only settled leaf files are touched.
         /// </summary>
         public async Task ScanAsync(CancellationToken token)
         {
@@ -135,7 +135,7 @@ namespace Sync
                 {
                     string path = SafeFileOps.CombineUnderRoot(syncState.root, item.relative);
                     // The pinned flag is saved before the skip checks, so nodes with staging,
-                    // creations or children still record the requested state.
+                    // creations or related recovery still record the requested state.
                     item.pinned = keepPinned;
                     SaveState();
                     if (HasCanonicalStaging(item) || HasCreationPending(item) || HasRelatedRecoveryPending(item))
