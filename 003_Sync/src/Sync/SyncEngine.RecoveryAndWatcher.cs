@@ -620,12 +620,12 @@ namespace Sync
                 return group.Count() > 1;
             }
 
-            internal bool HasPathDirectory(CacheEntry entry)
+            internal bool HasMessage(CacheEntry entry)
             {
                 return entry.Message != null;
             }
 
-            internal string GetPathKey(CacheEntry entry)
+            internal string GetDuplicateKey(CacheEntry entry)
             {
                 return entry.Message + EncodedStringTable.aI() + entry.Relative;
             }

@@ -148,7 +148,7 @@ namespace Sync
 				}
 			}
 			CacheEntry[] operationEntries = syncState.operations.Select(builder.BuildRecord).ToArray();
-			builder.Keys = new HashSet<string>(operationEntries.Where(DelegateCache.Instance.HasPathDirectory).Select(DelegateCache.Instance.GetPathKey));
+			builder.Keys = new HashSet<string>(operationEntries.Where(DelegateCache.Instance.HasMessage).Select(DelegateCache.Instance.GetDuplicateKey));
 			CacheEntry[] issueEntries = issues.Where(builder.IsNotDuplicate).ToArray();
 			// Only the newest 40 conflicts are shown, newest first; for example, with 55 recorded,
 			// the first 15 are skipped and the remaining 40 are reversed.
