@@ -630,7 +630,7 @@ namespace Sync
                 return entry.Message + EncodedStringTable.aI() + entry.Relative;
             }
 
-            internal CacheEntry CreatePathEntry(string line, int index)
+            internal CacheEntry CreateConflictEntry(string line, int index)
             {
                 int separator = line.IndexOf(EncodedStringTable.fR(), StringComparison.Ordinal);
                 return new CacheEntry(EncodedStringTable.it() + index.ToString(), separator < 0 ? EncodedStringTable.T() : line.Substring(separator + 2), EncodedStringTable.T(), EncodedStringTable.cO(), separator < 0 ? line : line.Substring(0, separator), 0, default(DateTime), 0L, 0L, default(DateTime));

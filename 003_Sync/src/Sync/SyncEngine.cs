@@ -152,7 +152,7 @@ namespace Sync
 			CacheEntry[] issueEntries = issues.Where(builder.IsNotDuplicate).ToArray();
 			// Only the newest 40 conflicts are shown, newest first; for example, with 55 recorded,
 			// the first 15 are skipped and the remaining 40 are reversed.
-			CacheEntry[] conflictEntries = syncState.conflicts.Skip(Math.Max(0, syncState.conflicts.Count - 40)).Reverse().Select(DelegateCache.Instance.CreatePathEntry)
+			CacheEntry[] conflictEntries = syncState.conflicts.Skip(Math.Max(0, syncState.conflicts.Count - 40)).Reverse().Select(DelegateCache.Instance.CreateConflictEntry)
 				.ToArray();
 			statusReporter.SetEntryLists(operationEntries, issueEntries, conflictEntries);
 		}
