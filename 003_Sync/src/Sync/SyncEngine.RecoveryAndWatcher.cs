@@ -636,7 +636,7 @@ namespace Sync
                 return new CacheEntry(EncodedStringTable.it() + index.ToString(), separator < 0 ? EncodedStringTable.T() : line.Substring(separator + 2), EncodedStringTable.T(), EncodedStringTable.cO(), separator < 0 ? line : line.Substring(0, separator), 0, default(DateTime), 0L, 0L, default(DateTime));
             }
 
-            internal bool IsUploadable(SyncNode node)
+            internal bool IsLiveRemoteFile(SyncNode node)
             {
                 return !node.retired && node.remote != null && !node.folder && !node.remote.trashed;
             }

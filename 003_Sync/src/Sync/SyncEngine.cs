@@ -172,7 +172,7 @@ namespace Sync
 		{
 			// nodeIndex maps the remote id of every live, untrashed file to the remote version its
 			// local copy holds, which is what a hydration request is checked against.
-			nodeIndex = new ConcurrentDictionary<string, RemoteItem>(syncState.nodes.Where(DelegateCache.Instance.IsUploadable).ToDictionary(DelegateCache.Instance.GetNodeRemoteId, DelegateCache.Instance.GetEffectiveRemote, StringComparer.Ordinal), StringComparer.Ordinal);
+			nodeIndex = new ConcurrentDictionary<string, RemoteItem>(syncState.nodes.Where(DelegateCache.Instance.IsLiveRemoteFile).ToDictionary(DelegateCache.Instance.GetNodeRemoteId, DelegateCache.Instance.GetEffectiveRemote, StringComparer.Ordinal), StringComparer.Ordinal);
 			ConcurrentDictionary<string, CachedEntry> records = new ConcurrentDictionary<string, CachedEntry>(StringComparer.OrdinalIgnoreCase);
 			foreach (RecoveryEntry orphan in syncState.creationOrphans)
 			{
