@@ -187,8 +187,8 @@ namespace Sync {
         private sealed class PendingUploadFilter
         {
             public SyncEngine Engine;
-            public Dictionary<string, RemoteItem> Files;
-            public Dictionary<string, string> Names;
+            public Dictionary<string, RemoteItem> RemoteById;
+            public Dictionary<string, string> PathsById;
             public Func<RemoteItem, bool> Predicate;
             public Func<RemoteItem, int> Count;
 
@@ -219,13 +219,13 @@ namespace Sync {
                 return op.error == EncodedStringTable.iU() || op.error == EncodedStringTable.cu();
             }
 
-            internal bool IsNotInTrash(RemoteItem remote) => !SyncEngine.IsInTrash(remote, Files);
+            internal bool IsNotInTrash(RemoteItem remote) => !SyncEngine.IsInTrash(remote, RemoteById);
 
             internal int CountPathSeparators(RemoteItem remote)
             {
-                // Counts backslashes in the mapped name as a depth measure, so "a\b\c" gives 2.
-                // Throws KeyNotFoundException if the id has no entry in Names.
-                return Names[remote.id].Count(c => c == '\\');
+                // Counts backslashes in the mapped path as a depth measure, so "a\b\c" gives 2.
+                // Throws KeyNotFoundException if the id has no entry in PathsById.
+                return PathsById[remote.id].Count(c => c == '\\');
             }
         }
 

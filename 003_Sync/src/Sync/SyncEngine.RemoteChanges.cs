@@ -61,8 +61,8 @@ namespace Sync
         /// </summary>
         private async Task ApplyRemoteItemsAsync(ItemPage page, Dictionary<string, string> pathsById, CancellationToken token)
         {
-            PendingUploadFilter filter = new PendingUploadFilter { Engine = this, Names = pathsById };
-            filter.Files = page.items.ToDictionary(DelegateCache.Instance.GetRemoteItemId, StringComparer.Ordinal);
+            PendingUploadFilter filter = new PendingUploadFilter { Engine = this, PathsById = pathsById };
+            filter.RemoteById = page.items.ToDictionary(DelegateCache.Instance.GetRemoteItemId, StringComparer.Ordinal);
             foreach (SyncNode node in syncState.nodes.Where(DelegateCache.Instance.IsLiveCreationPending).OrderBy(DelegateCache.Instance.CountTargetSeparators).ToArray())
             {
                 token.ThrowIfCancellationRequested();
@@ -117,18 +117,18 @@ namespace Sync
             if (HasRecoveryPending(node))
             {
                 if (node.folder || node.recoveryPendingKind == EncodedStringTable.GF())
-                    RecoverMove(node, SafeFileOps.CombineUnderRoot(syncState.root, node.recoveryPendingRelative), filter.Files);
+                    RecoverMove(node, SafeFileOps.CombineUnderRoot(syncState.root, node.recoveryPendingRelative), filter.RemoteById);
                 else
-                    RecoverPendingChange(node, filter.Files);
+                    RecoverPendingChange(node, filter.RemoteById);
                 return Task.CompletedTask;
             }
             RemoteItem latest;
-            filter.Files.TryGetValue(node.remote.id, out latest);
+            filter.RemoteById.TryGetValue(node.remote.id, out latest);
             // Items still listed outside the trash are applied later; a restore this client
             // queued, or a conflict already recorded for the trash location, waits.
-            if (latest != null && !IsInTrash(latest, filter.Files) || node.restorePending || HasOwnTrashLocation(node))
+            if (latest != null && !IsInTrash(latest, filter.RemoteById) || node.restorePending || HasOwnTrashLocation(node))
                 return Task.CompletedTask;
-            SyncNode folder = FindRestoreTarget(node, latest, filter.Files, pathsById);
+            SyncNode folder = FindRestoreTarget(node, latest, filter.RemoteById, pathsById);
             if (folder != null)
             {
                 // Trashed with a folder this client trashed. The location is kept, so moving the
@@ -156,7 +156,7 @@ namespace Sync
                 string recovered = FinishRecovery(path, node.relative, EncodedStringTable.fv(), node);
                 if (node.folder)
                 {
-                    RecoverMove(node, recovered, filter.Files);
+                    RecoverMove(node, recovered, filter.RemoteById);
                     return Task.CompletedTask;
                 }
             }
