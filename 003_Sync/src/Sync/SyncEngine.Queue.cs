@@ -275,8 +275,8 @@ namespace Sync
             // Backoff is 5 s doubled per attempt, with the exponent capped at 6 and the delay at
             // 300 s, never below the server's subCode seconds. Example: attempts 3 and subCode 0
             // gives 40 s; attempts 8 gives min(300, 320) = 300 s.
-            operation.serverRetryAt = now.AddSeconds((double) ex.subCode);
-            operation.nextAttempt = now.AddSeconds(Math.Max((double) ex.subCode, Math.Min(300.0, 5.0 * Math.Pow(2.0, (double) Math.Min(6, operation.attempts)))));
+            operation.serverRetryAt = now.AddSeconds(ex.subCode);
+            operation.nextAttempt = now.AddSeconds(Math.Max(ex.subCode, Math.Min(300.0, 5.0 * Math.Pow(2.0, Math.Min(6, operation.attempts)))));
             this.RecordConflict(ex.description, node.relative);
             this.SaveState();
             // This description ends the whole pass right away; the listed statuses rethrow to the
