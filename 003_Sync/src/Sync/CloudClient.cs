@@ -222,24 +222,24 @@ namespace Sync {
                 return result.Item;
             }
         }
-        internal async Task<string> DownloadFileAsync(RemoteItem f, CancellationToken cancel, bool signed = false, Action<long, long> progress = null) {
-            string cache = store.ResolveEntryPath(f.id, f.etag);
+        internal async Task<string> DownloadFileAsync(RemoteItem item, CancellationToken cancel, bool signed = false, Action<long, long> progress = null) {
+            string cache = store.ResolveEntryPath(item.id, item.etag);
             if (File.Exists(cache)) {
                 try {
                     object stored;
-                    if (Utilities.DeserializeJson<Dictionary<string, object>>(File.ReadAllText(cache + ".json", Encoding.UTF8)).TryGetValue("size_bytes", out stored) && Utilities.IsWellFormedId(Convert.ToString(stored), 64) && Utilities.ComputeFileSha256Hex(cache) == Convert.ToString(stored) && (f.sha256 == null || f.sha256 == Convert.ToString(stored)) && new FileInfo(cache).Length == f.bytes) return cache;
+                    if (Utilities.DeserializeJson<Dictionary<string, object>>(File.ReadAllText(cache + ".json", Encoding.UTF8)).TryGetValue("size_bytes", out stored) && Utilities.IsWellFormedId(Convert.ToString(stored), 64) && Utilities.ComputeFileSha256Hex(cache) == Convert.ToString(stored) && (item.sha256 == null || item.sha256 == Convert.ToString(stored)) && new FileInfo(cache).Length == item.bytes) return cache;
                 } catch { }
             }
-            using (HttpResponseMessage response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, Api("files/" + f.id + EncodedStringTable.ij() + f.etag + (signed ? EncodedStringTable.iK() : ""))), true, cancel)) {
+            using (HttpResponseMessage response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, Api("files/" + item.id + EncodedStringTable.ij() + item.etag + (signed ? EncodedStringTable.iK() : ""))), true, cancel)) {
                 IEnumerable<string> values; string actual = response.Headers.TryGetValues(EncodedStringTable.ik(), out values) ? string.Join("", values) : null;
                 string expected = response.Headers.TryGetValues(EncodedStringTable.ii(), out values) ? string.Join("", values) : null;
                 // The etag header, the HTTP ETag and the item's etag must all agree. The announced
                 // hash must be present and valid, and it must match the item's hash when the item
                 // has one.
-                if (actual != f.etag || response.Headers.ETag?.Tag?.Trim('"') != f.etag || !Utilities.IsWellFormedId(expected, 64) || (f.sha256 != null && f.sha256 != expected)) throw new ServiceException("Server file identity is invalid.", 0, 0);
+                if (actual != item.etag || response.Headers.ETag?.Tag?.Trim('"') != item.etag || !Utilities.IsWellFormedId(expected, 64) || (item.sha256 != null && item.sha256 != expected)) throw new ServiceException("Server file identity is invalid.", 0, 0);
                 // Size caps: 96 MiB (100663296 bytes) for pdf items, 40 MiB (41943040 bytes) for
                 // all others.
-                long limit = f.kind == "pdf" ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes;
+                long limit = item.kind == "pdf" ? Utilities.MaxSessionBytes : Utilities.MaxPayloadBytes;
                 if (response.Content.Headers.ContentLength > limit) throw new ServiceException("Download exceeds the plan limit.", 0, 0);
                 // A unique part-file name keeps parallel downloads of the same entry from writing
                 // to one file. CreateNew fails instead of overwriting.
@@ -248,12 +248,12 @@ namespace Sync {
                     using (Stream input = await response.Content.ReadAsStreamAsync()) {
                         using (FileStream output = new FileStream(part, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough)) {
                             byte[] buffer = new byte[65536];
-                            if (progress != null) progress(0, f.bytes);
+                            if (progress != null) progress(0, item.bytes);
                             while (true) {
                                 int count = await input.ReadAsync(buffer, 0, buffer.Length, cancel); if (count <= 0) break;
                                 if (output.Length + count > limit) throw new ServiceException("Download exceeds the plan limit.", 0, 0);
                                 await output.WriteAsync(buffer, 0, count, cancel);
-                                if (progress != null) progress(output.Length, f.bytes);
+                                if (progress != null) progress(output.Length, item.bytes);
                             }
                             // Flush(true) forces the data to disk before the file is hashed and
                             // renamed.
@@ -262,12 +262,12 @@ namespace Sync {
                     }
                     // The cache entry is replaced only after the finished file matches both the
                     // announced hash and the expected length.
-                    if (Utilities.ComputeFileSha256Hex(part) != expected || new FileInfo(part).Length != f.bytes) throw new ServiceException("Download failed verification; retried file won.", 0, 0);
+                    if (Utilities.ComputeFileSha256Hex(part) != expected || new FileInfo(part).Length != item.bytes) throw new ServiceException("Download failed verification; retried file won.", 0, 0);
                     if (File.Exists(cache)) File.Delete(cache);
                     File.Move(part, cache);
                     // The sidecar is written after the move, so a cache file without a sidecar
                     // fails the check above and is downloaded again.
-                    SecureStore.WriteFile(cache + ".json", Encoding.UTF8.GetBytes(Utilities.SerializeJson(new UploadCommitBody<string, long>(expected, f.bytes))));
+                    SecureStore.WriteFile(cache + ".json", Encoding.UTF8.GetBytes(Utilities.SerializeJson(new UploadCommitBody<string, long>(expected, item.bytes))));
                     return cache;
                 } finally { if (File.Exists(part)) File.Delete(part); }
             }
