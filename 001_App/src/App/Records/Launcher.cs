@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using App.Text;
 using Microsoft.Web.WebView2.Core;
 
-#region GardaTra for Windows
-
 namespace App.Records
 {
 
@@ -398,5 +396,3 @@ internal static class Launcher
 }
 
 }
-
-#endregion
