@@ -202,7 +202,7 @@ namespace App
             protected override async void OnShown(EventArgs args)
             {
                 base.OnShown(args);
-                string resultKind = null;
+                string caption = null;
                 string error = null;
                 try {
                     _editor = OpenWindow();
@@ -307,14 +307,14 @@ namespace App
 
                         // Every scenario except the gallery one ends by waiting for the page
                         // result, then confirming and closing the editor.
-                        resultKind = await AwaitPageResult();
+                        caption = await AwaitPageResult();
                         if (!(await _editor.ConfirmAndCloseAsync())) {
                             throw new InvalidOperationException(ResourceStrings.GetString1031());
                         }
                         _steps.Add(ResourceStrings.GetString1032());
                     }
 
-                    Write(true, null, resultKind);
+                    Write(true, null, caption);
                 }
                 catch (Exception failure) {
                     // Fallback detail used when the editor has no Core or the diagnostic script
@@ -327,9 +327,9 @@ namespace App
                     } catch {
                     }
                     // The message joins the exception type, its message and the page diagnostics
-                    // with one separator. resultKind is null unless the failure came after
+                    // with one separator. caption is null unless the failure came after
                     // AwaitPageResult.
-                    Write(false, failure.GetType().Name + ResourceStrings.CachedText491() + failure.Message + ResourceStrings.CachedText491() + error, resultKind);
+                    Write(false, failure.GetType().Name + ResourceStrings.CachedText491() + failure.Message + ResourceStrings.CachedText491() + error, caption);
                 }
                 finally {
                     // Windows are disposed before Close so that Launch returns only after all
