@@ -154,10 +154,10 @@ namespace App.Records
             private readonly List<string> checks = new List<string>();
             private readonly List<EditorWindow> openWindows = new List<EditorWindow>();
 
-            internal ProbeWindow(Uri address, string primaryPath)
+            internal ProbeWindow(Uri address, string path)
             {
                 editorAddress = address;
-                resultPath = primaryPath;
+                resultPath = path;
                 // Invisible, unfocused and 1×1 so the probe can host real editors without taking
                 // focus from the user.
                 Opacity = 0;
