@@ -3,7 +3,7 @@ using App.Text;
 namespace App.Records
 {
     /// <summary>
-    /// Holds text handed over at startup until a recognised command takes it.
+    /// Holds text handed over at startup until the page reports a recognised status for it.
     /// </summary>
     sealed class TextBuffer
     {
@@ -17,13 +17,13 @@ namespace App.Records
             IsImport = content != null;
         }
 
-        internal bool TryConsume(string command)
+        internal bool TryConsume(string status)
         {
-            if (!HasText || (command != ResourceStrings.CachedString143() && command != ResourceStrings.CachedString144() && command != ResourceStrings.CachedString145()))
+            if (!HasText || (status != ResourceStrings.CachedString143() && status != ResourceStrings.CachedString144() && status != ResourceStrings.CachedString145()))
                 return false;
 
-            // One of the accepted commands leaves the text in place, so it can be consumed again.
-            if (command != ResourceStrings.CachedString145())
+            // One of the accepted statuses leaves the text in place, so it can be consumed again.
+            if (status != ResourceStrings.CachedString145())
                 Text = null;
             return true;
         }
