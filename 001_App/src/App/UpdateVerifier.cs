@@ -64,7 +64,7 @@ namespace App
 
         // The envelope's key and signature first, then the offer's fields,
         // dates and installer policy.
-        internal static UpdateOffer VerifyOffer(byte[] raw, string expectedKeyId, string anchor, DateTimeOffset now, DateTimeOffset lastIssued, bool? distribution = null)
+        internal static UpdateOffer VerifyOffer(byte[] raw, string expectedKeyId, string anchor, DateTimeOffset now, DateTimeOffset lastIssued, bool? requireSigned = null)
         {
             // The size cap is applied before any decoding.
             if (raw.Length > MaxJsonBytes) throw new UpdateException(ResourceStrings.CachedText499());
@@ -94,8 +94,8 @@ namespace App
             if (offer.installer.url != expectedUrl || offer.installer.bytes < 1024 || offer.installer.bytes > MaxInstallerBytes || !Regex.IsMatch(offer.installer.sha256 ?? ResourceStrings.CachedString34(), ResourceStrings.CachedString257()))
                 throw new UpdateException(ResourceStrings.CachedText499());
             UpdatePublisher publisher = offer.installer.authenticode;
-            // A null distribution behaves like false here.
-            if (distribution == true && (publisher == null || publisher.status != ResourceStrings.CachedText508())) throw new UpdateException(ResourceStrings.CachedText509());
+            // A null requireSigned behaves like false here.
+            if (requireSigned == true && (publisher == null || publisher.status != ResourceStrings.CachedText508())) throw new UpdateException(ResourceStrings.CachedText509());
             if (publisher != null && (publisher.status != ResourceStrings.CachedText508() && publisher.status != ResourceStrings.CachedText510() || (publisher.status == ResourceStrings.CachedText508() && (!Regex.IsMatch(publisher.certificateSha256 ?? ResourceStrings.CachedString34(), ResourceStrings.CachedString257()) || !publisher.rfc3161Sha256))))
                 throw new UpdateException(ResourceStrings.CachedText509());
             return offer;
@@ -112,7 +112,7 @@ namespace App
         // Every check that makes a staged file installable: size, hash, MZ
         // magic bytes, file version and, for signed offers, the publisher's
         // certificate.
-        internal static void VerifyInstalledFile(string path, UpdateOffer offer, bool distribution = false)
+        internal static void VerifyInstalledFile(string path, UpdateOffer offer, bool cacheOnly = false)
         {
             UpdateDisk.RejectReparsePoints(path);
             // Length is compared first, so a file of the wrong size is refused without hashing.
@@ -122,7 +122,7 @@ namespace App
             FileVersionInfo executable = FileVersionInfo.GetVersionInfo(path);
             if (executable.FileVersion != ParseVersion(offer.version).ToString() || executable.OriginalFilename != ResourceStrings.CachedText511()) throw new UpdateException(ResourceStrings.CachedText493());
             if (offer.installer.authenticode != null && offer.installer.authenticode.status == ResourceStrings.CachedText508())
-                try { PublisherTrust.Validate(path, offer.installer.authenticode.certificateSha256, null, ResourceStrings.CachedText512(), distribution); }
+                try { PublisherTrust.Validate(path, offer.installer.authenticode.certificateSha256, null, ResourceStrings.CachedText512(), cacheOnly); }
                 catch (CryptographicException) { throw new UpdateException(ResourceStrings.CachedText509()); }
         }
     }
