@@ -16,8 +16,7 @@ namespace App.Records
 
         internal static void RunSelfTest()
         {
-            var tempRoot = Path.GetTempPath();
-            var root = Path.Combine(tempRoot, ResourceStrings.CachedString327() + Guid.NewGuid().ToString());
+            var root = Path.Combine(Path.GetTempPath(), ResourceStrings.CachedString327() + Guid.NewGuid().ToString());
             Directory.CreateDirectory(root);
             var source = Path.Combine(root, ResourceStrings.CachedString328());
             File.WriteAllText(source, ResourceStrings.CachedString329(), new UTF8Encoding(false));

@@ -110,8 +110,7 @@ namespace GardaTra.Windows
                 if (counterSigner == IntPtr.Zero || ((ProviderSignerInfo)Marshal.PtrToStructure(counterSigner, typeof(ProviderSignerInfo))).Error != 0) throw new CryptographicException("trusted root");
                 // The certificate is read from the file only after trust succeeded, so the hash
                 // and subject checks always apply to the signer that WinVerifyTrust accepted.
-                var certificate = new X509Certificate2(X509Certificate2.CreateFromSignedFile(path));
-                using (certificate)
+                using (var certificate = new X509Certificate2(X509Certificate2.CreateFromSignedFile(path)))
                 using (var sha = SHA256.Create())
                     if (BitConverter.ToString(sha.ComputeHash(certificate.RawData)).Replace("-", "").ToLowerInvariant() != expectedSha256
                         || !MatchesPublisher(certificate, organization ?? ResourceStrings.CachedText471(), country))
