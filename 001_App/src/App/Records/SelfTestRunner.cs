@@ -34,8 +34,8 @@ namespace App.Records
                 Check(TextHelpers.NormalizeText(" Prvý\u00A0riadok  \r\n    code 🖨\uFE0F\0 ") == "Prvý riadok\n    code 🖨\uFE0F", "clean_text");
                 // 500000 characters is accepted exactly; 500001 must fail, as must whitespace only
                 // and a lone high surrogate.
-                Check(TextHelpers.NormalizeText(new string('x', 500000)).Length == 500000, "limit_exact");
-                foreach (var bad in new[] { "  ", new string('x', 500001), "\uD800" })
+                Check(TextHelpers.NormalizeText(new string('x', TextHelpers.MaxTextLength)).Length == TextHelpers.MaxTextLength, "limit_exact");
+                foreach (var bad in new[] { "  ", new string('x', TextHelpers.MaxTextLength + 1), "\uD800" })
                 {
                     bool failed = false;
                     try { TextHelpers.NormalizeText(bad); }
