@@ -25,11 +25,11 @@ namespace App
         private readonly int _manifestTimeoutMs;
         private readonly int _downloadTimeoutMs;
         private readonly Func<string, UpdateOffer, Task> _installerRunner;
-        private readonly bool? _verifyOverride;
+        private readonly bool? _requireSigned;
 
-        internal UpdateClient(HttpMessageHandler messageHandler = null, string expectedKeyId = null, string anchor = null, int manifestTimeoutMs = 15000, int downloadTimeoutMs = 120000, Func<string, UpdateOffer, Task> installerRunner = null, bool? verifyOverride = null)
+        internal UpdateClient(HttpMessageHandler messageHandler = null, string expectedKeyId = null, string anchor = null, int manifestTimeoutMs = 15000, int downloadTimeoutMs = 120000, Func<string, UpdateOffer, Task> installerRunner = null, bool? requireSigned = null)
         {
-            _verifyOverride = verifyOverride;
+            _requireSigned = requireSigned;
             // The default runner moves the verification onto the thread pool, so the timeout race
             // below can complete while it runs.
             _installerRunner = installerRunner ?? ((path, offer) => Task.Run(() => UpdateVerifier.VerifyInstalledFile(path, offer, false)));
@@ -70,7 +70,7 @@ namespace App
                                                                       {
                                                                           return memory.WriteAsync(chunk, 0, count, cts.Token);
                                                                       }).ConfigureAwait(false);
-                return UpdateVerifier.VerifyOffer(memory.ToArray(), _expectedKeyId, _anchor, DateTimeOffset.UtcNow, lastIssued, _verifyOverride);
+                return UpdateVerifier.VerifyOffer(memory.ToArray(), _expectedKeyId, _anchor, DateTimeOffset.UtcNow, lastIssued, _requireSigned);
             }
         }
 
