@@ -205,12 +205,12 @@ namespace GardaTra.Setup {
         /// For a removal, keeps a hash-verified copy of the installed sync program inside the
         /// transaction folder so it can still be run after the live file is gone.
         /// </summary>
-        string CopySyncProgram(string staging) {
+        string CopySyncProgram(string transaction) {
             if (Plan.DeveloperBuild) return null;
             PayloadFile r = Config.files.FirstOrDefault(f=>f.name==Messages.SyncName());
             string old = Path.Combine(Plan.InstallDirectory, Messages.SyncName());
             if (r == null || !File.Exists(old) || FileOps.Hash(old) != r.sha256) return null;
-            string backup = Path.Combine(staging, Messages.Proof()); File.Copy(old,backup,false);
+            string backup = Path.Combine(transaction, Messages.Proof()); File.Copy(old,backup,false);
             if (FileOps.Hash(backup) != r.sha256) throw new SetupException(Messages.EPayload());
             return backup;
         }
