@@ -84,9 +84,9 @@ namespace GardaTra.Setup {
             if (installed > new Version(target.Major, target.Minor, Math.Max(0, target.Build), Math.Max(0, target.Revision)))
                 throw new SetupException(Messages.ENew());
         }
-        void Preflight(string t, string e, string d) {
-            FileOps.Validate(t);
-            if (File.Exists(t) && !ShortcutManager.Owns(t, e, d)) throw new SetupException(Messages.EV());
+        void Preflight(string link, string target, string arguments) {
+            FileOps.Validate(link);
+            if (File.Exists(link) && !ShortcutManager.Owns(link, target, arguments)) throw new SetupException(Messages.EV());
         }
 
         List<ValueBackup> BackupRegistryValues() {
