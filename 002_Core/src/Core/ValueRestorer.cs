@@ -61,10 +61,10 @@ namespace Core {
             values.Add(new ValueBackup{key=Messages.bs(),name=Messages.bN(),afterExisted=true,afterKind=Messages.aY(),after=PrimaryVerbText()});
             // Each managed key adds six records: its own value, a name under r, and four values
             // under the key built from it.
-            foreach(var bind in ManagedValueKeys) {
-                values.Add(Expected(bind+Messages.bT(),Messages.bf(),Messages.aY(),Messages.D()));
-                values.Add(Expected(r+Messages.bt(),bind,Messages.aY(),Messages.D()));
-                var u=Messages.bU()+bind+Messages.bu();
+            foreach(var managedKey in ManagedValueKeys) {
+                values.Add(Expected(managedKey+Messages.bT(),Messages.bf(),Messages.aY(),Messages.D()));
+                values.Add(Expected(r+Messages.bt(),managedKey,Messages.aY(),Messages.D()));
+                var u=Messages.bU()+managedKey+Messages.bu();
                 values.Add(Expected(u,Messages.bV(),Messages.aY(),ApplicationText()));
                 values.Add(Expected(u,Messages.bv(),Messages.aY(),i));
                 values.Add(Expected(u,Messages.bW(),Messages.aY(),Messages.bw()));
