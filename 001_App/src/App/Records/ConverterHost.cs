@@ -80,6 +80,18 @@ namespace App.Records
             return Environment.ExitCode;
         }
 
+        /// <summary>
+        /// Writes a stage run's report and returns its exit code (0 passed, 1 failed).
+        /// </summary>
+        internal static int WriteReport(string outputPath, string mode, bool passed, List<string> checks, string error)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+            // Creates the output folder first because it may not exist yet. The report is
+            // written as UTF-8 without a BOM.
+            File.WriteAllText(outputPath, new JavaScriptSerializer().Serialize(new ScenarioResult<bool, string, List<string>, string, bool, bool, bool>(passed, mode, checks, error, true, false, false)), new UTF8Encoding(false));
+            return passed ? 0 : 1;
+        }
+
         private sealed class WebViewForm : Form
         {
             /// <summary>
@@ -193,11 +205,7 @@ namespace App.Records
 
             private void WriteResult(bool passed, string error)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
-                // Creates the output folder first because it may not exist yet. The report is
-                // written as UTF-8 without a BOM.
-                File.WriteAllText(outputPath, serializer.Serialize(new ScenarioResult<bool, string, List<string>, string, bool, bool, bool>(passed, mode, checks, error, true, false, false)), new UTF8Encoding(false));
-                Environment.ExitCode = passed ? 0 : 1;
+                Environment.ExitCode = WriteReport(outputPath, mode, passed, checks, error);
             }
 
             /// <summary>
