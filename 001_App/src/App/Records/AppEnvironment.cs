@@ -19,6 +19,10 @@ namespace App.Records {
         /// scopes the names there instead.
         /// </summary>
         internal static string UserSid { get { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return Environment.UserName; } } }
+        /// <summary>
+        /// Under Mono, Windows-only calls (DPI, hot keys, foreground rights) are skipped.
+        /// </summary>
+        internal static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
         internal static string DirectoryPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ResourceStrings.CachedString51(), ResourceStrings.CachedString193());
         /// <summary>
         /// Appending the user SID scopes every mutex name to one user, so two users on one machine

@@ -101,7 +101,7 @@ namespace App.Records
             // Automated runs replace the 60 s load timeout with their own value. The timer is
             // restarted by every ShowLoading.
             if(settings!=null)loadTimer.Interval=settings.timeoutMs;loadTimer.Tick+=new EventHandler(OnLoadTimeout);
-            if(Type.GetType("Mono.Runtime")==null)HookDpiChanged();FormClosing+=new FormClosingEventHandler(OnFormClosing);NativeLocale.Apply(this,language);if(NativeLocale.Languages.First(IsCurrentLanguage).IsRtl)buttonPanel.FlowDirection=FlowDirection.RightToLeft;darkMode = IsDarkModePreferred();ApplyTheme();ShowLoading();
+            if(!AppEnvironment.IsMono)HookDpiChanged();FormClosing+=new FormClosingEventHandler(OnFormClosing);NativeLocale.Apply(this,language);if(NativeLocale.Languages.First(IsCurrentLanguage).IsRtl)buttonPanel.FlowDirection=FlowDirection.RightToLeft;darkMode = IsDarkModePreferred();ApplyTheme();ShowLoading();
         }
         protected override async void OnShown(EventArgs args) { base.OnShown(args); await InitializeWebViewAsync(); }
         protected override Boolean ShowWithoutActivation {get { return settings!=null; }}
@@ -174,7 +174,7 @@ namespace App.Records
             // Called from OnHandleCreated before the constructor has built statusPanel, and from
             // ApplyTheme before any handle exists. Both cases must be skipped, and so must Mono,
             // which has no dwmapi.
-            if (statusPanel==null||!IsHandleCreated||Type.GetType("Mono.Runtime")!=null) return;
+            if (statusPanel==null||!IsHandleCreated||AppEnvironment.IsMono) return;
             // High contrast always gets the default title bar. ColorDefault hands caption and text
             // colours back to the system, and the dark caption copies the status panel colours so
             // the two match.

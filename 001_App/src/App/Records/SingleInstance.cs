@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Threading;
 using App.Text;
 
@@ -65,7 +64,7 @@ namespace App.Records
 
             // Grants the owner the right to take focus; zero means it never appeared. Mono has no
             // user32, so focus is left to the owner there.
-            if (pid > 0 && Type.GetType("Mono.Runtime") == null)
+            if (pid > 0 && !AppEnvironment.IsMono)
                 AllowSetForegroundWindow((uint)pid);
         }
 

@@ -107,7 +107,7 @@ namespace App.Records
         {
             // Icon geometry is authored at 96 DPI; at 144 DPI the scale is 1.5, so the 148x29 icon
             // becomes 222x44 pixels with a 42-pixel margin.
-            float scale = (Type.GetType("Mono.Runtime") == null ? WindowsDpi() : graphics.DpiX) / 96f;
+            float scale = (!AppEnvironment.IsMono ? WindowsDpi() : graphics.DpiX) / 96f;
             int width = (int)Math.Ceiling(148f * scale);
             int height = (int)Math.Ceiling(29f * scale);
             int margin = (int)Math.Ceiling(28f * scale);

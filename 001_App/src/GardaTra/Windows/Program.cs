@@ -196,7 +196,7 @@ namespace App
             if(disposed) return false;
             // A failed registration leaves Registered false, so a later call may try again. Mono
             // has no user32, so there the registration counts as refused.
-            if(!Registered&&Type.GetType("Mono.Runtime")==null) Registered=RegisterHotKey(Handle,Id,Modifiers,Key);
+            if(!Registered&&!AppEnvironment.IsMono) Registered=RegisterHotKey(Handle,Id,Modifiers,Key);
             return Registered;
         }
         protected override void WndProc(ref Message message)
