@@ -283,7 +283,7 @@ namespace Sync
             // caller, and other errors move on to the next operation.
             if (ex.description == EncodedStringTable.cS())
               return;
-            if (ex.statusCode == 401 || ex.statusCode == 429 || ex.statusCode >= 500 || ex.description == EncodedStringTable.cm())
+            if (EndsPass(ex))
               throw;
           }
           finally

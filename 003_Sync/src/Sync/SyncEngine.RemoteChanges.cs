@@ -97,7 +97,7 @@ namespace Sync
             {
                 await step();
             }
-            catch (ServiceException ex) when (!(ex.statusCode == 401 || ex.statusCode == 429 || ex.statusCode >= 500 || ex.description == EncodedStringTable.cm()))
+            catch (ServiceException ex) when (!EndsPass(ex))
             {
                 RecordConflict(ex.description, relative);
             }
@@ -109,6 +109,14 @@ namespace Sync
             {
                 RecordConflict(EncodedStringTable.co(), relative);
             }
+        }
+
+        /// <summary>
+        /// Sign-in, rate limit, service and transport failures end a whole pass.
+        /// </summary>
+        private static bool EndsPass(ServiceException ex)
+        {
+            return ex.statusCode == 401 || ex.statusCode == 429 || ex.statusCode >= 500 || ex.description == EncodedStringTable.cm();
         }
 
         private Task RetireRemovedAsync(SyncNode node, PendingUploadFilter filter, Dictionary<string, string> pathsById)
