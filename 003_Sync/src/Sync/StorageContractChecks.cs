@@ -16,7 +16,7 @@ namespace Sync
     /// </summary>
     internal static class StorageContractChecks
     {
-        private static void Check(bool condition, string name)
+        internal static void Check(bool condition, string name)
         {
             if (!condition) throw new InvalidOperationException(name);
         }

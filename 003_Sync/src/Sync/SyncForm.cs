@@ -202,11 +202,6 @@ namespace Sync
             base.Dispose(disposing);
         }
 
-        private static void Check(bool condition, string name)
-        {
-            if (!condition) throw new InvalidOperationException(name);
-        }
-
         private static IEnumerable<Control> Descendants(Control parent)
         {
             foreach (Control child in parent.Controls) { yield return child; foreach (var inner in Descendants(child)) yield return inner; }
@@ -230,10 +225,10 @@ namespace Sync
                         form.CreateControl();
                         form.PerformLayout();
                         var buttons = Descendants(form).OfType<Button>().ToList();
-                        Check(buttons.Count == 7 && buttons.All(button => !string.IsNullOrWhiteSpace(button.Text)) && !string.IsNullOrWhiteSpace(form.statusLabel.Text), "window_text_" + language.Code);
-                        Check(form.trayIcon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().All(item => !string.IsNullOrWhiteSpace(item.Text)), "tray_text_" + language.Code);
-                        Check(form.RightToLeftLayout == language.IsRtl && form.trayIcon.ContextMenuStrip.RightToLeft == (language.IsRtl ? RightToLeft.Yes : RightToLeft.No), "direction_" + language.Code);
-                        Check(Descendants(form).All(control => control.Bounds.Right <= control.Parent.ClientSize.Width), "layout_fits_" + language.Code);
+                        StorageContractChecks.Check(buttons.Count == 7 && buttons.All(button => !string.IsNullOrWhiteSpace(button.Text)) && !string.IsNullOrWhiteSpace(form.statusLabel.Text), "window_text_" + language.Code);
+                        StorageContractChecks.Check(form.trayIcon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().All(item => !string.IsNullOrWhiteSpace(item.Text)), "tray_text_" + language.Code);
+                        StorageContractChecks.Check(form.RightToLeftLayout == language.IsRtl && form.trayIcon.ContextMenuStrip.RightToLeft == (language.IsRtl ? RightToLeft.Yes : RightToLeft.No), "direction_" + language.Code);
+                        StorageContractChecks.Check(Descendants(form).All(control => control.Bounds.Right <= control.Parent.ClientSize.Width), "layout_fits_" + language.Code);
                     }
                 }
                 return 0;
